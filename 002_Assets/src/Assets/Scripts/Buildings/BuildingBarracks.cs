@@ -1,0 +1,459 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BuildingBarracks : Building
+{
+	private struct UnitTrainingData
+	{
+		public ActorManager.Archetype unitArchetype;
+
+		public ActorManager.ActorLevel unitLevel;
+
+		public int unitToTrainCount;
+
+		public float unitTimeToTrain;
+
+		public float currentUnitTrainingTime;
+	}
+
+	public delegate void UnitTrainingCompleted(ActorManager.Archetype unitArchetype);
+
+	private UnitTrainingData[] unitTrainingDataList;
+
+	private List<ActorManager.Archetype> unitTrainingArchetypeList;
+
+	private float totalUnitTrainingTime;
+
+	private float trainingTimeMultiplier;
+
+	private UIUnitTrainingProgressBar uiUnitTrainingProgressBar;
+
+	private bool wasUpgrading;
+
+	private bool wasBoosting;
+
+	private float _boostTimeRemaining;
+
+	public GameObject effectBuildBoostTwirl;
+
+	private UnitTrainingCompleted unitTrainingCompletedDelegate;
+
+	public float boostTimeRemaining
+	{
+		get
+		{
+			return _boostTimeRemaining;
+		}
+		set
+		{
+			_boostTimeRemaining = value;
+			trainingTimeMultiplier = ((_boostTimeRemaining > 0f) ? 4f : 1f);
+			trainingTimeMultiplier += (Singleton<GameSystems>.Instance.playerData.aBoosts[0] ? 0.1f : 0f);
+		}
+	}
+
+	public float TrainingTimeMultiplier => trainingTimeMultiplier;
+
+	private void Start()
+	{
+		Initialise();
+	}
+
+	protected override void Initialise()
+	{
+		base.Initialise();
+		BuildingManager.Instance.BuildingUpgradedCallback += BuildingUpgradedCallback;
+		UpdateTrainingData();
+	}
+
+	public void OnDestroy()
+	{
+		if (effectBuildBoostTwirl != null)
+		{
+			effectBuildBoostTwirl.GetComponent<Effect>().RequestDestroy();
+			effectBuildBoostTwirl = null;
+		}
+		if ((bool)BuildingManager.Instance)
+		{
+			BuildingManager.Instance.BuildingUpgradedCallback -= BuildingUpgradedCallback;
+		}
+	}
+
+	private void BuildingUpgradedCallback()
+	{
+		Singleton<GameSystems>.Instance.uiHud.UpdateGaugeUnits();
+	}
+
+	public void CreateUnitTrainingProgressBar(GameObject unitTrainingProgressBar)
+	{
+		if (!battleMode)
+		{
+			Vector3 position = base.transform.position;
+			position.y += GetGroundSpriteHeight();
+			position.z = 9f;
+			GameObject gameObject = Object.Instantiate(unitTrainingProgressBar, position, Quaternion.identity) as GameObject;
+			gameObject.transform.parent = base.transform;
+			uiUnitTrainingProgressBar = gameObject.GetComponent<UIUnitTrainingProgressBar>();
+			if (newBuilding || isDestroyed)
+			{
+				((Component)uiUnitTrainingProgressBar).gameObject.SetActive(false);
+			}
+		}
+	}
+
+	private void UpdateTrainingData()
+	{
+		int num = 8;
+		unitTrainingDataList = new UnitTrainingData[num];
+		unitTrainingArchetypeList = new List<ActorManager.Archetype>();
+		totalUnitTrainingTime = 0f;
+		PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
+		if (playerData.unitTrainingQueues == null)
+		{
+			return;
+		}
+		int num2 = playerData.unitTrainingQueues.Length;
+		for (int i = 0; i < unitTrainingDataList.Length; i++)
+		{
+			unitTrainingDataList[i] = default(UnitTrainingData);
+			unitTrainingDataList[i].unitArchetype = (ActorManager.Archetype)i;
+			unitTrainingDataList[i].unitToTrainCount = 0;
+		}
+		bool flag = true;
+		for (int j = 0; j < num2; j++)
+		{
+			PlayerData.TrainingQueue trainingQueue = playerData.unitTrainingQueues[j];
+			if (trainingQueue.barracksCellIndex != gridCellIndex)
+			{
+				continue;
+			}
+			int num3 = 0;
+			PlayerData.TrainingQueue.TrainingData[] queueTrainingDataList = trainingQueue.unitTrainingDataList;
+			foreach (PlayerData.TrainingQueue.TrainingData trainingData in queueTrainingDataList)
+			{
+				int num4 = (int)trainingData.unitArchetype;
+				if (num4 >= 8)
+				{
+					continue;
+				}
+				int num5 = trainingData.unitTrainingCount;
+				while (num5-- > 0)
+				{
+					int num6 = Singleton<GameSystems>.Instance.gameData.unitSizes[num4];
+					if (BuildingManager.Instance.GetCurrentUnitCapacity() + num6 > BuildingManager.Instance.GetTotalUnitCapacity())
+					{
+						continue;
+					}
+					AddUnitToTrainingQueue(trainingData.unitArchetype, (ActorManager.ActorLevel)playerData.aUnitLevels[num4], out num3);
+					if (flag)
+					{
+						float num7 = Mathf.CeilToInt(Mathf.Max(Singleton<GameSystems>.Instance.GetCurrentTime() - trainingData.unitTrainingTimeInSeconds, 0));
+						unitTrainingDataList[num4].currentUnitTrainingTime = unitTrainingDataList[num4].unitTimeToTrain / trainingTimeMultiplier - num7;
+						totalUnitTrainingTime = Mathf.Max(totalUnitTrainingTime - num7, 0f);
+						flag = false;
+					}
+				}
+			}
+		}
+	}
+
+	public void UpdateUnitTraining()
+	{
+		bool flag = false;
+		if (boostTimeRemaining > 0f)
+		{
+			boostTimeRemaining -= Time.deltaTime;
+			flag = true;
+		}
+		if (unitTrainingArchetypeList == null)
+		{
+			wasBoosting = boostTimeRemaining > 0f;
+			return;
+		}
+		if (unitTrainingArchetypeList.Count > 0)
+		{
+			int num = (int)unitTrainingArchetypeList[0];
+			UnitTrainingData unitTrainingData = unitTrainingDataList[num];
+			bool flag2 = false;
+			if (!wasBoosting && flag)
+			{
+				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime / trainingTimeMultiplier);
+				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime / trainingTimeMultiplier);
+			}
+			else if (wasBoosting && !flag)
+			{
+				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime * trainingTimeMultiplier);
+				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime * trainingTimeMultiplier);
+			}
+			unitTrainingData.currentUnitTrainingTime -= Time.deltaTime;
+			totalUnitTrainingTime -= Time.deltaTime;
+			if (unitTrainingData.currentUnitTrainingTime <= 0f)
+			{
+				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.unitTimeToTrain / trainingTimeMultiplier);
+				unitTrainingData.unitToTrainCount--;
+				flag2 = true;
+				GameSystems instance = Singleton<GameSystems>.Instance;
+				instance.playerData.aUnitData[num].unitCount++;
+				Web web = new Web();
+				Singleton<GameSystems>.Instance.StartCoroutine(web.UnitProcessTrainingQueue());
+				AchievementManager.Instance.IncrementAchievement("ACH_UNITS1", 1);
+				GoalManager.Instance.IncrementGoal("GOALD_UNITS1", 1);
+				GoalManager.Instance.IncrementGoal("GOALW_UNITS1", 1);
+			}
+			if (unitTrainingData.unitToTrainCount <= 0)
+			{
+				unitTrainingArchetypeList.RemoveAt(0);
+			}
+			unitTrainingDataList[num] = unitTrainingData;
+			if (flag2 && unitTrainingCompletedDelegate != null)
+			{
+				unitTrainingCompletedDelegate(unitTrainingData.unitArchetype);
+			}
+			Singleton<GameSystems>.Instance.uiHud.UpdateGaugeUnits();
+		}
+		if (!isUpgrading)
+		{
+			if (wasUpgrading)
+			{
+				((Component)uiUnitTrainingProgressBar).gameObject.SetActive(true);
+			}
+			uiUnitTrainingProgressBar.UpdateProgressBar(this);
+		}
+		else if (!wasUpgrading)
+		{
+			((Component)uiUnitTrainingProgressBar).gameObject.SetActive(false);
+		}
+		wasUpgrading = isUpgrading;
+		wasBoosting = boostTimeRemaining > 0f;
+	}
+
+	public int AddUnitToTrainingQueue(ActorManager.Archetype unitArchetype, ActorManager.ActorLevel unitLevel, out int unitArchetypeQueueIndex)
+	{
+		UnitTrainingData value = unitTrainingDataList[(int)unitArchetype];
+		if (value.unitToTrainCount == 0)
+		{
+			int num = Mathf.Max((int)(unitLevel - 1), 0);
+			value.unitArchetype = unitArchetype;
+			value.unitLevel = unitLevel;
+			value.unitTimeToTrain = Singleton<GameSystems>.Instance.gameData.unitTimes[(int)unitArchetype, num];
+			value.currentUnitTrainingTime = Mathf.CeilToInt(value.unitTimeToTrain / trainingTimeMultiplier);
+		}
+		value.unitToTrainCount++;
+		if (unitTrainingArchetypeList.Count == 0)
+		{
+			totalUnitTrainingTime = 0f;
+		}
+		totalUnitTrainingTime += Mathf.CeilToInt(value.unitTimeToTrain / trainingTimeMultiplier);
+		if (!unitTrainingArchetypeList.Contains(value.unitArchetype))
+		{
+			unitTrainingArchetypeList.Add(value.unitArchetype);
+		}
+		int count = unitTrainingArchetypeList.Count;
+		unitArchetypeQueueIndex = 0;
+		for (int i = 0; i < count; i++)
+		{
+			if (unitArchetype == unitTrainingArchetypeList[i])
+			{
+				unitArchetypeQueueIndex = i;
+				break;
+			}
+		}
+		unitTrainingDataList[(int)unitArchetype] = value;
+		return value.unitToTrainCount;
+	}
+
+	public int RemoveUnitFromTrainingQueue(ActorManager.Archetype unitArchetype, out int unitArchetypeQueueIndex)
+	{
+		int count = unitTrainingArchetypeList.Count;
+		int result = 0;
+		unitArchetypeQueueIndex = 0;
+		for (int i = 0; i < count; i++)
+		{
+			int index = (int)unitTrainingArchetypeList[i];
+			UnitTrainingData value = unitTrainingDataList[index];
+			if (value.unitArchetype == unitArchetype)
+			{
+				unitArchetypeQueueIndex = i;
+				value.unitToTrainCount--;
+				result = value.unitToTrainCount;
+				if (result == 0)
+				{
+					unitTrainingArchetypeList.Remove(unitArchetype);
+					totalUnitTrainingTime = Mathf.CeilToInt(Mathf.Max(totalUnitTrainingTime - value.currentUnitTrainingTime, 0f));
+				}
+				else
+				{
+					totalUnitTrainingTime = Mathf.FloorToInt(Mathf.Max(totalUnitTrainingTime - value.unitTimeToTrain / trainingTimeMultiplier, 0f));
+				}
+				unitTrainingDataList[index] = value;
+				break;
+			}
+		}
+		return result;
+	}
+
+	public float GetCurrentUnitTrainingTimeRemaining()
+	{
+		float result = 0f;
+		if (unitTrainingArchetypeList.Count > 0)
+		{
+			UnitTrainingData unitTrainingData = unitTrainingDataList[(int)unitTrainingArchetypeList[0]];
+			result = unitTrainingData.currentUnitTrainingTime;
+		}
+		return result;
+	}
+
+	public float GetTotalUnitTrainingTime()
+	{
+		return totalUnitTrainingTime;
+	}
+
+	public int GetUnitToTrainCount(ActorManager.Archetype unitArchetype)
+	{
+		return unitTrainingDataList[(int)unitArchetype].unitToTrainCount;
+	}
+
+	public int GetUnitTrainedCount(ActorManager.Archetype unitArchetype)
+	{
+		return Singleton<GameSystems>.Instance.playerData.aUnitData[(int)unitArchetype].unitCount;
+	}
+
+	public int GetTotalUnitToTrainCount()
+	{
+		int num = unitTrainingDataList.Length;
+		int num2 = 0;
+		for (int i = 0; i < num; i++)
+		{
+			ActorManager.Archetype archetype = (ActorManager.Archetype)i;
+			num2 += GetUnitToTrainCount(archetype) * GetUnitToTrainSize(archetype);
+		}
+		return num2;
+	}
+
+	public int GetCurrentBarracksCapacityInUse()
+	{
+		int num = unitTrainingDataList.Length;
+		int num2 = 0;
+		for (int i = 0; i < num; i++)
+		{
+			ActorManager.Archetype unitArchetype = (ActorManager.Archetype)i;
+			int unitToTrainSize = GetUnitToTrainSize(unitArchetype);
+			num2 += GetUnitTrainedCount(unitArchetype) * unitToTrainSize;
+		}
+		return num2;
+	}
+
+	public int GetTotalBarracksCapacityInUse()
+	{
+		int num = unitTrainingDataList.Length;
+		int num2 = 0;
+		for (int i = 0; i < num; i++)
+		{
+			ActorManager.Archetype unitArchetype = (ActorManager.Archetype)i;
+			int unitToTrainSize = GetUnitToTrainSize(unitArchetype);
+			num2 += GetUnitToTrainCount(unitArchetype) * unitToTrainSize;
+		}
+		return num2;
+	}
+
+	public int GetUnitToTrainCost(ActorManager.Archetype unitArchetype)
+	{
+		int result = 0;
+		if ((int)unitArchetype < 8)
+		{
+			GameSystems instance = Singleton<GameSystems>.Instance;
+			int num = Mathf.Max(instance.playerData.aUnitLevels[(int)unitArchetype] - 1, 0);
+			result = instance.gameData.unitCosts[(int)unitArchetype, num];
+		}
+		return result;
+	}
+
+	public int GetUnitToTrainSize(ActorManager.Archetype unitArchetype)
+	{
+		return Singleton<GameSystems>.Instance.gameData.unitSizes[(int)unitArchetype];
+	}
+
+	public float GetUnitTimeToTrain(ActorManager.Archetype unitArchetype)
+	{
+		return unitTrainingDataList[(int)unitArchetype].unitTimeToTrain;
+	}
+
+	public int GetCurrentUnitToTrainCount()
+	{
+		int result = 0;
+		if (unitTrainingArchetypeList.Count > 0)
+		{
+			result = GetUnitToTrainCount(unitTrainingArchetypeList[0]);
+		}
+		return result;
+	}
+
+	public int GetTrainingQueueCount()
+	{
+		return (unitTrainingArchetypeList != null) ? unitTrainingArchetypeList.Count : 0;
+	}
+
+	public ActorManager.Archetype GetCurrentUnitToTrainArchetype()
+	{
+		ActorManager.Archetype result = ActorManager.Archetype.UnitCount;
+		if (unitTrainingArchetypeList.Count > 0)
+		{
+			result = unitTrainingArchetypeList[0];
+		}
+		return result;
+	}
+
+	public List<ActorManager.Archetype> GetUnitTrainingArchetypeQueue()
+	{
+		return unitTrainingArchetypeList;
+	}
+
+	public void SetUnitTrainingCompletedDelegate(UnitTrainingCompleted newUnitTrainingCompletedDelegate)
+	{
+		unitTrainingCompletedDelegate = newUnitTrainingCompletedDelegate;
+	}
+
+	public void EmptyTrainingQueue()
+	{
+		int num = unitTrainingDataList.Length;
+		for (int i = 0; i < num; i++)
+		{
+			Singleton<GameSystems>.Instance.playerData.aUnitData[i].unitCount += unitTrainingDataList[i].unitToTrainCount;
+			unitTrainingDataList[i].unitToTrainCount = 0;
+			unitTrainingDataList[i].currentUnitTrainingTime = 0f;
+		}
+		unitTrainingArchetypeList.Clear();
+		unitTrainingArchetypeList.TrimExcess();
+		totalUnitTrainingTime = 0f;
+	}
+
+	public override bool HasProgressBar => true;
+
+	private void Update()
+	{
+		if (boostTimeRemaining > 0f && effectBuildBoostTwirl == null)
+		{
+			Vector3 buildingCenterIsometric = GetBuildingCenterIsometric();
+			buildingCenterIsometric.z = GameSystems.GetGroundDepthZFromY(buildingCenterIsometric.y) - 0.1f;
+			effectBuildBoostTwirl = EffectManager.Instance.SpawnEffect("BuildBoostTwirl", buildingCenterIsometric);
+			effectBuildBoostTwirl.transform.localScale = Vector3.one * (GetBuildingSize() / 5f);
+		}
+		else if (boostTimeRemaining <= 0f && effectBuildBoostTwirl != null)
+		{
+			effectBuildBoostTwirl.GetComponent<Effect>().RequestDestroy();
+			effectBuildBoostTwirl = null;
+		}
+	}
+
+	public override void BuildingRepaired()
+	{
+		base.BuildingRepaired();
+		Vector3 position = base.transform.position;
+		((Component)uiUnitTrainingProgressBar).gameObject.transform.parent = null;
+		position.y += GetGroundSpriteHeight();
+		position.z = 9f;
+		((Component)uiUnitTrainingProgressBar).gameObject.transform.position = position;
+		((Component)uiUnitTrainingProgressBar).gameObject.transform.parent = base.transform;
+		((Component)uiUnitTrainingProgressBar).gameObject.SetActive(true);
+	}
+}

@@ -1,5 +1,6 @@
 using UnityEngine;
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 using System;
 using System.Collections.Generic;
 using System.Collections;

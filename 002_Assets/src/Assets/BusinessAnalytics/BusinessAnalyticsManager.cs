@@ -297,7 +297,7 @@ public class BusinessAnalyticsManager : MonoBehaviour
 	 *	@param alienore			Cost for alien ore.
 	 *	@return	Session id for current virtual item. Zero if not valid event parameters.
 	 */
-	public int SendVirtualItemEvent( string verb, int quantity, string itemname, string location, int foodcost, int metalcost, int alienore)
+	public int SendVirtualItemEvent( string verb, int quantity, string itemname, string location, int foodcost, int metalcost = 0, int alienore = 0)
 	{
 		int _ret = 0;
 		

@@ -188,7 +188,7 @@ public class AudioManager : MonoBehaviour
     }
 	
 	#region music
-	public void SetCurrentMusicTrack(MusicTracks track, bool loop, float repeatTime)
+	public void SetCurrentMusicTrack(MusicTracks track, bool loop, float repeatTime = 120f)
 	{
         if (MusicEnabled)
         {
@@ -263,7 +263,7 @@ public class AudioManager : MonoBehaviour
 		}
 	}
 
-	public void PlayOnceOff(Sounds sound, Vector3 position)
+	public void PlayOnceOff(Sounds sound, Vector3 position = default(Vector3))
 	{
 		int soundID				=	(int)sound;
 
@@ -285,7 +285,7 @@ public class AudioManager : MonoBehaviour
 		PlayClipOnceOffWithVariation(clips.audioClips[randomClip], position, pitchVariation, 0);
 	}
 
-	public void PlayClipOnceOffWithVariation(AudioClip clip, Vector3 position, float pitchVariation, float pitchShift)
+	public void PlayClipOnceOffWithVariation(AudioClip clip, Vector3 position, float pitchVariation, float pitchShift = 0f)
 	{
 		if (clip != null && SoundEnabled)
 		{

@@ -1,6 +1,7 @@
 using Pathfinding;
 using UnityEngine;
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 
 public class Building : Health
 {

@@ -78,6 +78,7 @@ public class GameData
 	public int[] nextAttackTargetCosts = new int[10];             // The amounts of prestige to spend to raise player status 1 level.
 	public int[] permaBoostCosts = new int[(int)PlayerData.PermaBoost.Count];                // How much the permanent boosts should cost.
 	public int[] shieldCosts = new int[4];                    // How much the shields should cost.
+	public int[] campaignS4UnlockTimes = new int[9];          // Server times the 9 season 4 missions unlock (ScreenAttack).
 	public int[] conflictTimes = new int[(int)ConflictPhase.Count];							// Conflict times.
 	public OreData[] shopOreData = new OreData[(int)OreAmounts.Count];						// List of ore data for packages.
 	public DebrisCollectData[] debrisCollectData = new DebrisCollectData[8];

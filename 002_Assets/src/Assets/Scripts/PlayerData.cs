@@ -33,6 +33,7 @@ public class PlayerData
 	public bool[] aGlobalConflictBoosts = new bool[(int)GlobalConflictBoosts.Count];// Conflict boost.
 	// Campaign data.
 	public CampaignData[] aCampaignData = new CampaignData[30];					// Mission data.
+	public CampaignData[] aCampaignDataS4 = new CampaignData[9];				// Season 4 mission data (ScreenAttack).
 	public int singlePlayerMissionIndex;										// Single player mission index.
 	public FallingSkies.Constants.Allegiance previousConflictVictor;			// This records who won the last conflict that we participated in so we can report who won when the player comes back.
 	public int attackTime;														// This is how many seconds left that the player can attack for.

@@ -565,7 +565,7 @@ public class UIBattleHUD : StructureScreen
 			if(battleManager.bIsSinglePlayerCampaign)
 			{
 				PlayerData playerData																 = GameSystems.Instance.playerData;
-				CampaignData campaignData 															 = playerData.aCampaignData[battleManager.singlePlayerLevel-1];
+				PlayerData.CampaignData campaignData 															 = playerData.aCampaignData[battleManager.singlePlayerLevel-1];
 				int nPreviousNumStars		 														 = campaignData.complete;
 				int nCurrentNumStars			 													 = battleManager.isVictory;
 

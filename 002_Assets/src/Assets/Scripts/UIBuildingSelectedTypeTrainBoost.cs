@@ -95,13 +95,13 @@ public class UIBuildingSelectedTypeTrainBoost : UIBuildingSelectedTypeTrain
 			GoalManager.Instance.IncrementGoal ("GOALD_UNITS4", 1);
 
 			int virtualCurrencyAmount = totalCost;
-			BusinessAnalyticsManager.Instance.SendVirtualItemEvent (strVirtualCurrency: "boost", 
-			                                                        amount: 1, 
-			                                                        strItemName: barracks.type + " level " + barracks.Level, 
-			                                                        strUserID: Singleton<GameSystems>.Instance.GetUserIdString (), 
-			                                                        transactionIndex: 0, 
-			                                                        strReceipt: 0, 
-			                                                        virtualCurrencyAmount: virtualCurrencyAmount);
+			BusinessAnalyticsManager.Instance.SendVirtualItemEvent (verb: "boost", 
+			                                                        quantity: 1, 
+			                                                        itemname: barracks.type + " level " + barracks.Level, 
+			                                                        location: Singleton<GameSystems>.Instance.GetUserIdString (), 
+			                                                        foodcost: 0, 
+			                                                        metalcost: 0, 
+			                                                        alienore: virtualCurrencyAmount);
 		} else {
 			StructureController.Instance.PushScreen (ScreenConfirmEnterShop.screenName);
 		}

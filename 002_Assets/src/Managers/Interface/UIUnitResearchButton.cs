@@ -1,5 +1,6 @@
 using UnityEngine;
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 
 public class UIUnitResearchButton : MonoBehaviour {
 	private GameObject lockIcon;

@@ -23,6 +23,9 @@ public class BattleManager : MonoBehaviour {
     };
     EBattleState eBattleState = EBattleState.Initialise;
 
+    // Indices into attackData (the replay's attack row); UnitLevel: the attacker had the unit health boost (PlayerData.PermaBoost.XFactor).
+    public enum AttackData { UnitLevel = 13 }
+
     public static BattleManager Instance { get; set; }
     
     // attack ID to evaluate battle outcome

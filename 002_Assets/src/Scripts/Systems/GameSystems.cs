@@ -39,6 +39,9 @@ public class GameSystems : Singleton<GameSystems>
         UnderAttack,
     }
 
+    // Same values as TutorialManager.ETutorialStage; BETTER_BIRDS is the base camp upgrade stage.
+    public enum TutorialStages { INTRODUCTION, SENTRY_TOWER, ENEMY_ATTACK, BUILD_BARRACKS, TRAIN_TROOPS, STRIKE_BACK, FOOD_STORAGE, SECOND_ENGINEER, METAL_STORAGE, BETTER_BIRDS }
+
     public GameState eState { get; set; }
     public GameState eStatePending { get; private set; }
     public PlayerData playerData { get; set; }
@@ -594,7 +597,7 @@ public class GameSystems : Singleton<GameSystems>
         else if (eState == GameState.AuthenticateUser)
         {
             GameCenterManager gcManager = GameCenterManager.Instance;
-            if (gcManager.authenticationStatus == GameCenterManager.eGameCenterAuthenticationStatus.NOT_AUTHENTICATED)
+            if (gcManager.authenticationStatus == GameCenterManager.AuthenticationStatus.NotYetAuthenticated)
             {
                 gcManager.Authenticate();
             }

@@ -14,6 +14,7 @@ public class ScreenPromptOkCancel : StructureScreen
 
 	public delegate void OnConfirmCallback();
 	OnConfirmCallback onConfirmCallback;
+	public GameObject Parent { get; set; }
 
 	override public void Enable ()
 	{

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 
 public class UIGCBattlePhaseResourceDonations : MonoBehaviour {
 	public Constants.ResourceType resourceType;

@@ -1,4 +1,5 @@
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 using UnityEngine;
 
 

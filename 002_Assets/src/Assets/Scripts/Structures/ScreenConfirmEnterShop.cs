@@ -3,6 +3,26 @@ public class ScreenConfirmEnterShop : StructureScreen
   public static string screenName = "ScreenConfirmEnterShop";
   public UnityEngine.GameObject btnExit;
   public UnityEngine.GameObject btnConfirm;
+  private System.Action onConfirm;
+  public static void OnConfirmCallback_ScreenShopAlienOre()
+  {
+    StructureController.Instance.PopToHUD();
+    StructureController.Instance.PushFullScreen(ScreenShop.screenName);
+    StructureController.Instance.PushFullScreen(ScreenShopAlienOre.screenName);
+  }
+  public void InitialiseElements(string title, string message, string buttonText, System.Action onConfirm, UnityEngine.GameObject parent, bool allowExit)
+  {
+    this.onConfirm = onConfirm;
+    UnityEngine.Transform panel = this.btnConfirm.transform.parent;
+    for (int i = 0; i < panel.childCount; i++)
+    {
+      UnityEngine.GameObject child = panel.GetChild(i).gameObject;
+      tk2dTextMesh textMesh = child.GetComponentInChildren<tk2dTextMesh>();
+      if (textMesh == null) continue;
+      textMesh.text = child.name == "Title" ? title : child.name == "Text" ? message : child.name == "Button" ? buttonText : textMesh.text;
+      textMesh.Commit();
+    }
+  }
   public override void Enable()
   {
     this.InitialiseEvents();
@@ -10,6 +30,7 @@ public class ScreenConfirmEnterShop : StructureScreen
   public override void Disable()
   {
     this.FinaliseEvents();
+    this.onConfirm = null;
   }
   private void InitialiseEvents()
   {
@@ -45,8 +66,6 @@ public class ScreenConfirmEnterShop : StructureScreen
   private void BtnConfirm_OnClick()
   {
     AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.Click, UnityEngine.Vector3.zero);
-    StructureController.Instance.PopToHUD();
-    StructureController.Instance.PushFullScreen(ScreenShop.screenName);
-    StructureController.Instance.PushFullScreen(ScreenShopAlienOre.screenName);
+    (this.onConfirm ?? ScreenConfirmEnterShop.OnConfirmCallback_ScreenShopAlienOre)();
   }
 }

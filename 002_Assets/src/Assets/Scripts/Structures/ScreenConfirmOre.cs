@@ -17,7 +17,7 @@ public class ScreenConfirmOre : StructureScreen
   {
     this.FinaliseEvents();
   }
-  public void InitialiseElements(string title, string message, int oreAmount, ScreenConfirmOre.OnConfirmCallback onConfirmCallback)
+  public void InitialiseElements(string title, string message, int oreAmount, ScreenConfirmOre.OnConfirmCallback onConfirmCallback, UnityEngine.GameObject parent = null)
   {
     this.title = title;
     this.message = message;

@@ -362,7 +362,7 @@ public class ScreenGlobalConflict : StructureScreen {
 		if (BattleTimerText) {
 			int timeRemain = playerData.conflictData.endTime - GameSystems.Instance.GetCurrentTime();
 			if (isPreparationStage) {
-                timeRemain -= gameData.conflictTimes[(int)Constants.ConflictPhase.Battle];
+                timeRemain -= gameData.conflictTimes[(int)GameData.ConflictPhase.Battle];
 			}
             if (timeRemain <= dontRefreshCooldown)
             {
@@ -418,7 +418,7 @@ public class ScreenGlobalConflict : StructureScreen {
 				TargetStatePanelTablet.SetActive(true);
 			}
 
-            preparationState = timeRemaining >= gameData.conflictTimes[(int)Constants.ConflictPhase.Battle];
+            preparationState = timeRemaining >= gameData.conflictTimes[(int)GameData.ConflictPhase.Battle];
 
             isPreparationStage = preparationState;
 

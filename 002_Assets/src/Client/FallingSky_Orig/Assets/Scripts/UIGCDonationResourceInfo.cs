@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 
 public class UIGCDonationResourceInfo : MonoBehaviour
 {

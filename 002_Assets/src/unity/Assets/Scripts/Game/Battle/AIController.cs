@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using Pathfinding;
 using FallingSkies;
+using Constants = FallingSkies.Constants;
 using FallingSkies.Constants;
 
 public class AIController : MonoBehaviour
@@ -16,6 +17,7 @@ public class AIController : MonoBehaviour
         Die,
         BattleEnded,
         PreDeploy,
+        Wait,
     }
 
     public delegate void FireDelegate();

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// Screen vignette overlay; GameSystems only keeps a reference type for it.
+public class UIScreenVignette : MonoBehaviour
+{
+}

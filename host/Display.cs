@@ -1,0 +1,56 @@
+// What the player would see, as text: the screen stack, the top screen's active texts and tappable items,
+// the player's resources and the game state. Also finds a tappable item by path or name for `tap`.
+using System.Collections;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+public static class Display
+{
+	public static string TopScreenName()
+	{
+		GameObject top = StructureController.Instance != null ? StructureController.Instance.GetCurrentScreen() : null;
+		return top != null ? top.name : null;
+	}
+
+	public static string PathOf(Transform t)
+	{
+		return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+	}
+
+	/// <summary>The active tk2dUIItem whose path ends with the given path (top screen first, then the whole scene).</summary>
+	public static tk2dUIItem FindItem(string path)
+	{
+		var items = Object.FindObjectsOfType(typeof(tk2dUIItem)).Cast<tk2dUIItem>()
+			.Where(i => i.gameObject.activeInHierarchy && (PathOf(i.transform) == path || PathOf(i.transform).EndsWith("/" + path)));
+		GameObject top = StructureController.Instance != null ? StructureController.Instance.GetCurrentScreen() : null;
+		return items.OrderBy(i => top != null && PathOf(i.transform).StartsWith(PathOf(top.transform) + "/") ? 0 : 1).FirstOrDefault();
+	}
+
+	public static void Show(TextWriter output)
+	{
+		var controller = StructureController.Instance;
+		if (controller != null)
+		{
+			var stack = (Stack)typeof(StructureController).GetField("activeScreens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(controller);
+			output.WriteLine("screens: " + string.Join(" < ", stack.Cast<int>().Select(i => controller.screens[i].name)));
+			GameObject top = controller.GetCurrentScreen();
+			if (top != null)
+			{
+				foreach (tk2dTextMesh text in top.GetComponentsInChildren<tk2dTextMesh>())
+				{
+					if (!string.IsNullOrEmpty(text.text)) output.WriteLine("  text " + text.name + ": " + text.text.Replace("\n", " "));
+				}
+				foreach (tk2dUIItem item in top.GetComponentsInChildren<tk2dUIItem>())
+				{
+					output.WriteLine("  item " + PathOf(item.transform));
+				}
+			}
+		}
+		GameSystems game = Object.FindObjectOfType(typeof(GameSystems)) as GameSystems;
+		if (game != null)
+		{
+			output.WriteLine("state: " + game.eState + (game.playerData != null ? "  food " + game.playerData.food + "  metal " + game.playerData.metal + "  ore " + game.playerData.ore : ""));
+		}
+	}
+}

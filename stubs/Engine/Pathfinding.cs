@@ -23,6 +23,7 @@ namespace Pathfinding
 		public int addPenalty;
 		public bool modifyWalkability, setWalkability, modifyTag;
 		public int setTag;
+		public bool updatePhysics = true;  // re-check the area's obstacles first: none in this stand-in, so walkable, no penalty
 		public GraphUpdateObject(Bounds b) { bounds = b; }
 	}
 
@@ -178,6 +179,7 @@ public class AstarPath : MonoBehaviour
 			for (int x = x0; x <= x1; x++)
 			{
 				Pathfinding.GraphNode n = ns[y * width + x];
+				if (o.updatePhysics) { n.Walkable = true; n.Penalty = 0; }
 				if (o.modifyWalkability) n.Walkable = o.setWalkability;
 				if (o.modifyTag) n.Tag = (uint)o.setTag;
 				n.Penalty = (uint)Math.Max(0L, n.Penalty + (long)o.addPenalty);

@@ -119,6 +119,7 @@ public class GridManager : Singleton<GridManager>
 	}
 
 	// A building takes its cells: walls stay walkable with a penalty, everything else blocks paths.
+	// (UpdateAstarWalkability re-checks the area, which clears penalties; wall damage lowers the wall penalty.)
 	public void AddBuildingToGrid(Building b)
 	{
 		Cells();
@@ -151,7 +152,6 @@ public class GridManager : Singleton<GridManager>
 					blocksDeploy[GridCoordToCellIndex(x, y)] = false;
 				}
 		UpdateAstarWalkability(l.gx, l.gy, s, s, true, AstarTag.BasicGround);
-		if (b.type == BuildingManager.BuildingType.Wall) UpdateGraph(CreateAstarPenaltyGraphUpdateObject(l.gx, l.gy, s, s, -WallPenalty));
 		UpdateApproachTags(l.gx - 1, l.gy - 1, s + 2);
 	}
 
@@ -180,6 +180,7 @@ public class GridManager : Singleton<GridManager>
 				GraphUpdateObject guo = new GraphUpdateObject(RectBounds(x, y, 1, 1));
 				guo.modifyTag = true;
 				guo.setTag = t;
+				guo.updatePhysics = false;
 				UpdateGraph(guo);
 			}
 	}
@@ -200,17 +201,17 @@ public class GridManager : Singleton<GridManager>
 	// the free Location (lower-left cell) nearest to a size x size building centred on 'near'
 	public bool GetClosestDeployableLocation(GridCoord near, GameObject ignore, int size, out GridCoord location)
 	{
-		int cx = near.gx - size / 2, cy = near.gy - size / 2;
-		for (int r = 0; r < Math.Max(gridWidth, gridHeight); r++)
+		int cx = near.gx - size / 2, cy = near.gy - size / 2, best = int.MaxValue;
+		location = near;
+		for (int r = 0; r < Math.Max(gridWidth, gridHeight) && best == int.MaxValue; r++)
 			for (int dy = -r; dy <= r; dy++)
 				for (int dx = -r; dx <= r; dx++)
-					if ((Math.Abs(dx) == r || Math.Abs(dy) == r) && CanDeployObjectAt(cx + dx, cy + dy, size, size, ignore))
+					if ((Math.Abs(dx) == r || Math.Abs(dy) == r) && dx * dx + dy * dy < best && CanDeployObjectAt(cx + dx, cy + dy, size, size, ignore))
 					{
+						best = dx * dx + dy * dy;
 						location = new GridCoord(cx + dx, cy + dy);
-						return true;
 					}
-		location = near;
-		return false;
+		return best != int.MaxValue;
 	}
 
 	// no unit on a building (debris aside) or the cell ring around it: SafeZoneManager draws the same cells
@@ -272,6 +273,7 @@ public class GridManager : Singleton<GridManager>
 	{
 		GraphUpdateObject guo = new GraphUpdateObject(RectBounds(gx, gy, w, h));
 		guo.addPenalty = penalty;
+		guo.updatePhysics = false;
 		return guo;
 	}
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using BuildingSelectionUI = UIBuildingSelectedHUD;
 using System;
 
 public class UIBuildingSelectedTypeTrainBoost : UIBuildingSelectedTypeTrain

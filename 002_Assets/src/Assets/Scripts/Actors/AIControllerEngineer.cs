@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BuildingSelectionUI = UIBuildingSelectedHUD;
 using UnityEngine;
 
 public class AIControllerEngineer : AIController

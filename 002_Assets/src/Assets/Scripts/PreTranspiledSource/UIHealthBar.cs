@@ -17,7 +17,7 @@ public class UIHealthBar : MonoBehaviour
 
 	public bool UpdateHealth()
 	{
-		if (health == null || !health.gameObject.activeInHierarchy || health.IsDead || health.HealthCurr >= health.HealthMax)
+		if (health == null || !health.gameObject.activeInHierarchy || health.IsDead || health.IsFull)
 		{
 			return false;
 		}

@@ -1,4 +1,5 @@
 using System.Collections;
+using BuildingSelectionUI = UIBuildingSelectedHUD;
 using FallingSkies.Constants;
 using UnityEngine;
 using System.Collections.Generic;

@@ -1,4 +1,6 @@
 using UnityEngine;
+using BuildingSelectionUI = UIBuildingSelectedHUD;
+using BuildingList = System.Collections.Generic.List<Building>;
 
 #if UNITY_IPHONE
 using AnalyticsIOS;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using BuildingSelectionUI = UIBuildingSelectedHUD;
 
 public class ScreenShopFood : StructureScreen {
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class UIBuildingSelectedHUD : StructureScreen
+public partial class UIBuildingSelectedHUD : StructureScreen
 {
     #region public variables
 

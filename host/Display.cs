@@ -34,6 +34,10 @@ public static class Display
 		{
 			var stack = (Stack)typeof(StructureController).GetField("activeScreens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(controller);
 			output.WriteLine("screens: " + string.Join(" < ", stack.Cast<int>().Select(i => controller.screens[i].name)));
+			if (controller.errorMessageAnchor != null)
+			{
+				foreach (tk2dTextMesh message in controller.errorMessageAnchor.GetComponentsInChildren<tk2dTextMesh>()) output.WriteLine("  message: " + message.text);
+			}
 			GameObject top = controller.GetCurrentScreen();
 			if (top != null)
 			{

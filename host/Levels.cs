@@ -71,6 +71,7 @@ public static class Levels
 		gameManager.millennialMediaPrefab = Manager("MillennialMedia");
 		Prefabs();
 
+		Make("SceneStart", null, typeof(SceneStart));
 		Make("Main Camera", null, typeof(Camera), typeof(tk2dCamera)).tag = "MainCamera";
 		Make("tk2dCameraUI", null, typeof(Camera), typeof(tk2dCamera)).tag = "tk2dCameraUI";
 		GridManager grid = Make("GridManager", null, typeof(GridManager)).GetComponent<GridManager>();
@@ -120,8 +121,30 @@ public static class Levels
 			actors.alienActors = alien;
 			actors.actorArchetypeMoveSpeed = new[] { 1f, 1f, 1.5f, 1f, 1f, 1.5f, 1f, 0.8f, 1f };
 		}
+		GameObject[] humanBuildings = Buildings("Human"), alienBuildings = Buildings("Alien");
 		foreach (string race in new[] { "Human", "Alien" })
-			Fill(Prefab("Prefabs/BuildingManager" + race, GameType("BuildingManager")), "Prefabs/BuildingManager" + race);
+		{
+			BuildingManager buildings = Prefab("Prefabs/BuildingManager" + race, typeof(BuildingManager)).GetComponent<BuildingManager>();
+			buildings.buildingHumanPrefabs = humanBuildings;
+			buildings.buildingAlienPrefabs = alienBuildings;
+			Fill(buildings.gameObject, "Prefabs/BuildingManager" + race);
+		}
+	}
+
+	// Building prefabs, index type * 10 + level (one prefab per type serves every level): a sprite and the type's class.
+	static GameObject[] Buildings(string race)
+	{
+		var prefabs = new List<GameObject>();
+		foreach (BuildingManager.BuildingType type in Enum.GetValues(typeof(BuildingManager.BuildingType)).Cast<BuildingManager.BuildingType>().Distinct())
+		{
+			string name = type == BuildingManager.BuildingType.Barracks ? "BuildingBarracks" : type == BuildingManager.BuildingType.Academy ? "BuildingAcademy"
+				: type == BuildingManager.BuildingType.Farm ? "BuildingFarm" : type == BuildingManager.BuildingType.MetalMine ? "BuildingResource" : "Building";
+			GameObject prefab = Prefab("Host/Buildings/" + race + "_" + type, typeof(tk2dSprite), typeof(MeshRenderer), GameType(name));
+			prefab.GetComponent<tk2dSprite>().SetSprite(race + "_" + type + "_01");
+			if (type == BuildingManager.BuildingType.Tower_Heavy) prefab.GetComponent<Building>().projectilePrefab = ProjectilePrefab("ShellProjectile");
+			prefabs.AddRange(Enumerable.Repeat(prefab, 10));
+		}
+		return prefabs.ToArray();
 	}
 
 	// Unit prefabs, index type * 5 + level: Actor, its controller, a Seeker and an animated sprite with the clips Actor plays.
@@ -256,6 +279,7 @@ public static class Levels
 		(new Regex("^gauge"), Bar),
 		(new Regex("^ScrollableWindow$"), Scroll),
 		(new Regex("^Content$"), new[] { typeof(BoxCollider) }),
+		(new Regex("(Text|Title|Label)$"), Text),
 		(new Regex("[Bb]tn|[Bb]utton|^go(EndBattle|NextTarget|Attack)|Buy$|Donate$|^(ore)?shop$"), Button),
 		(new Regex("ProgressBar|Fill$"), Bar),
 		(new Regex("Anchor$"), new[] { typeof(tk2dCameraAnchor) }),
@@ -312,6 +336,7 @@ public static class Levels
 		["btnShopMain"] = new[] { "Text", "UI_HUDButton_Shop" }, ["btnAttack"] = new[] { "Text", "UI_HUDButton_Attack" },
 		["finishButton"] = new[] { "Text", "UI_HUDButton_Finish" }, ["trainButton"] = new[] { "Text", "UI_HUDButton_Train" },
 		["upgradeButton"] = new[] { "Text", "UI_HUDButton_Upgrade" },
+		["alienButton"] = new[] { "Selected", "Text" }, ["humanButton"] = new[] { "Selected", "Text" },
 	};
 
 	// Game components a placeholder carries besides what its name gives, by field or object name.
@@ -326,13 +351,12 @@ public static class Levels
 		["PreparationPhasePanel"] = new[] { "UIDonationPanel" }, ["BattlePhasePanel"] = new[] { "UIGCBattlePhasePanel" },
 		["DonationInfoPanel"] = new[] { "UIGCDonationResourceInfo" },
 		["alienText"] = new[] { "tk2dUIItem" }, ["humanText"] = new[] { "tk2dUIItem" },
-		["uiBuildingSelectedTypeGeneric"] = new[] { "UIBuildingSelectedType" },
-		["uiBuildingSelectedTypeInfo"] = new[] { "UIBuildingSelectedType" },
-		["uiBuildingSelectedTypeWall"] = new[] { "UIBuildingSelectedType" }, ["uiBuildingSelectedTypeWallLevelMax"] = new[] { "UIBuildingSelectedType" },
 		["infoButton"] = new[] { "UIShopInfoButton" },
 		["shop"] = new[] { "UIShopButton" }, ["oreshop"] = new[] { "UIShopOreButton" },
 		["uiHealthBarBuildingPrefab"] = new[] { "UIHealthBar", "tk2dUIProgressBar" }, ["uiHealthBarUnitPrefab"] = new[] { "UIHealthBar", "tk2dUIProgressBar" },
-		["errorMessagePrefab"] = new[] { "tk2dTextMesh" }, ["creditObjectPrefabs"] = new[] { "tk2dTextMesh" },
+		["errorMessagePrefab"] = new[] { "tk2dTextMesh" }, ["uiResourceCollectedPrefab"] = new[] { "tk2dTextMesh", "UIResourceCollected" },
+		["unitTrainingProgressBarPrefab"] = new[] { "UIUnitTrainingProgressBar" }, ["unitUpgradeProgressBarPrefab"] = new[] { "UIUnitUpgradeProgressBar" },
+		["buildingCollectFoodIcon"] = new[] { "BuildingCollectResourceIcon" }, ["creditObjectPrefabs"] = new[] { "tk2dTextMesh" },
 	};
 
 	// Array sizes the code indexes, by field name; element names where the code finds elements by name.
@@ -342,13 +366,22 @@ public static class Levels
 		["victoryStars"] = 3, ["unitButtons"] = 8, ["trainUnitButtons"] = 8, ["untrainUnitButtons"] = 8, ["unitTrainedCountLabels"] = 8,
 		["unitResearchButtons"] = 8, ["Goals"] = 2, ["BoostPanels"] = 3, ["Stars"] = 3, ["SinglePlayerMissions"] = 30,
 		["shields"] = 4, ["boosts"] = 6, ["foods"] = 4, ["metals"] = 4, ["creditObjectPrefabs"] = 4,
+		["buildingHumanSpriteCollectionPrefabs"] = 10, ["buildingAlienSpriteCollectionPrefabs"] = 10, ["buildingGroundPatchPrefabs"] = 5,
 	};
 	static readonly Dictionary<string, string[]> Names = new Dictionary<string, string[]>
 	{
 		["ScreenShop.items"] = new[] { "ScreenShopAlienOre", "ScreenShopBoost", "ScreenShopShield", "ScreenShopBuilding", "ScreenShopFood", "ScreenShopMetal" },
+		["ScreenShopBuilding.buildings"] = new[] { "BtnBaseCamp", "BtnBarracks", "BtnAcademy", "BtnWall", "BtnFarm", "BtnFoodStorage", "BtnMetalMine", "BtnMetalStorage", "BtnWorkshop", "BtnHeavyTower", "BtnSpreadTower", "BtnLongTower", "BtnStraightShooter" },
 		["ScreenShopAlienOre.items"] = new[] { "alienore_002", "alienore_003", "alienore_004", "alienore_005", "alienore_006" },
 	};
-	static readonly HashSet<string> Skip = new HashSet<string> { "effectBuildBoostTwirl", "audioClipPool", "screens", "splashScreens" };
+	// scene-set string ids of shop tiles (UIShopButton): {0} = index + first, {1} = the BuildingType of the index
+	static readonly Dictionary<string, (string title, string info, int first)> ShopStrings = new Dictionary<string, (string, string, int)>
+	{
+		["ScreenShopBoost.boosts"] = ("SHOP_Boosts_{0}_Title", "SHOP_Boosts_{0}_Info", 1), ["ScreenShopShield.shields"] = ("SHOP_Shields_{0}_Title", "SHOP_Shields_{0}_Info", 1),
+		["ScreenShopFood.foods"] = ("SHOP_Food_{0}_Title", "SHOP_Food_{0}_Info", 1), ["ScreenShopMetal.metals"] = ("SHOP_Metal_{0}_Title", "SHOP_Metal_{0}_Info", 1),
+		["ScreenShopAlienOre.items"] = ("SHOP_Ore_{0}_Title", "SHOP_Ore_{0}_Info", 2), ["ScreenShopBuilding.buildings"] = ("building_type_{1}", "building_type_{1}_info", 0),
+	};
+	static readonly HashSet<string> Skip = new HashSet<string> { "effectBuildBoostTwirl", "audioClipPool", "buildingPurchaseInProgress", "screens", "splashScreens" };
 
 	// a blank stand-in: the components its key's kind and the tables give, its named children, its own fields filled
 	static GameObject Placeholder(string name, string key, Transform parent, Type type, string prefabKey = null, Type[] kind = null)
@@ -357,6 +390,8 @@ public static class Levels
 		go.name = name;
 		var types = (kind ?? Kind(key)).ToList();
 		if (Components.TryGetValue(key, out string[] extra)) types.AddRange(extra.Select(GameType));
+		if (key.StartsWith("uiBuildingSelectedType"))   // the panel's own class; LevelMax panels and those without one (Research, Wall) are plainer
+			types.Add(game.GetType("UIBuildingSelectedType" + key.Substring(22).Replace("LevelMax", "")) ?? typeof(UIBuildingSelectedTypeGeneric));
 		if (type != typeof(GameObject)) types.Add(type);
 		Add(go, types);
 		if (!Children.TryGetValue(key, out string[] children) && types.Contains(typeof(tk2dUIItem))) children = new[] { "Text" };
@@ -402,6 +437,14 @@ public static class Levels
 				for (int i = 0; i < array.Length; i++)
 					if (!(array.GetValue(i) is Object o && o))
 						array.SetValue(Value(f.Name, names != null ? names[i] : f.Name + i, c, t.GetElementType(), prefabKey), i);
+				if (ShopStrings.TryGetValue(owner + "." + f.Name, out var ids))
+					for (int i = 0; i < array.Length; i++)
+					{
+						UIShopButton tile = ((GameObject)array.GetValue(i)).GetComponent<UIShopButton>();
+						tile.shopButtonTitleStringID = string.Format(ids.title, i + ids.first, (BuildingManager.BuildingType)i);
+						tile.infoTextStringID = string.Format(ids.info, i + ids.first, (BuildingManager.BuildingType)i);
+						if (tile is UIShopOreButton ore) ore.oreAmountIndex = (GameData.OreAmounts)(i + 1);
+					}
 			}
 			else if (Fillable(t) && !(f.GetValue(c) is Object o && o))
 				f.SetValue(c, Value(f.Name, f.Name == "btnEngineer" && c is ScreenShopBuilding ? "BtnEngineer" : f.Name, c, t, prefabKey));
@@ -422,7 +465,7 @@ public static class Levels
 			return type == typeof(GameObject) ? (object)scroll : Get(scroll, type) ?? scroll.AddComponent(type);
 		}
 		string assetKey = null;
-		if (Regex.IsMatch(field, "Prefabs?$"))
+		if (Regex.IsMatch(field, "Prefabs?$|^buildingCollectFoodIcon$"))
 		{
 			assetKey = (prefabKey ?? "Host/" + owner.name) + "/" + name;
 			if (Resources.Load(assetKey) is GameObject built) return type == typeof(GameObject) ? (object)built : Get(built, type);
@@ -432,4 +475,14 @@ public static class Levels
 	}
 
 	static Component Get(GameObject go, Type type) => go.GetComponents<Component>().FirstOrDefault(type.IsInstanceOfType);
+}
+
+// The first script to reach GameSystems (a lazily created singleton that survives level loads). It asks once the
+// level's objects have started, so GameManager has created the managers GameSystems.Start subscribes to.
+public class SceneStart : MonoBehaviour
+{
+	void Start()
+	{
+		_ = GameSystems.Instance;
+	}
 }

@@ -33,9 +33,13 @@ public class Runner
 		Frame();
 	}
 
+	/// <summary>Called after each frame (tests move the server clock along with game time).</summary>
+	public Action AfterFrame;
+
 	public void Frame()
 	{
 		EngineHost.Step(FrameTime);
+		AfterFrame?.Invoke();
 		string top = Display.TopScreenName();
 		if (top != lastTop)
 		{
@@ -44,9 +48,20 @@ public class Runner
 		}
 	}
 
+	/// <summary>Game time runs at wall-clock pace, as on a device: the server stand-in keeps wall-clock time and the game
+	/// checks its timers (construction, training, keep-alive) against it. Tests that move the server clock themselves may turn it off.</summary>
+	public bool RealTime = true;
+
 	public void Wait(float seconds)
 	{
-		for (float t = 0f; t < seconds; t += FrameTime) Frame();
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		int frames = 0;
+		for (float t = 0f; t < seconds; t += FrameTime)
+		{
+			Frame();
+			double ahead = ++frames * FrameTime - clock.Elapsed.TotalSeconds;
+			if (RealTime && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+		}
 	}
 
 	public void Quit()
@@ -71,7 +86,12 @@ public class Runner
 				string path = line.Trim().Substring(4).Trim();
 				tk2dUIItem item = Display.FindItem(path);
 				if (item == null) output.WriteLine("no tappable item: " + path);
-				else { item.Tap(); Frame(); }
+				else
+				{
+					try { item.Tap(); }
+					catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }   // Unity logs and goes on
+					Frame();
+				}
 				break;
 			case "touch":
 				Touch(new Vector2(Number(words, 1, 0f), Number(words, 2, 0f)), Number(words, 3, 0f));

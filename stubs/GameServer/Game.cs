@@ -1,11 +1,12 @@
 // Stand-in for the game's PHP server: not the real server; it keeps each account in memory, answers every action
 // Web.cs sends with the fields the client reads, and applies each action to the stored state (checking costs again).
-// Static tables come from data.json ("Server" holds this stand-in's own settings). Time = unix seconds.
+// Static tables come from data.json ("Server" holds this stand-in's own settings). Time = unix seconds. Building rows and
+// rules follow /work/coord/basedata.md: level is 1-based (0 = new, under construction; table column = level - 1).
 using System.Text.Json.Nodes;
 
 sealed class Bld
 {
-	public int type, loc, level, timeToUpgrade, timeLastCollection, destroyed, boostEnd;
+	public int type, loc, level, timeToUpgrade, timeLastCollection, destroyed, health, boostEnd, kept;   // kept: a farm's or mine's hold at timeLastCollection
 	public Bld Clone() => (Bld)MemberwiseClone();
 }
 
@@ -85,7 +86,7 @@ sealed class Game
 			case "servertest": case "conflictGetUserInfo": return o.ToJsonString();
 			case "syncError": Console.Error.WriteLine("syncError: " + f.GetValueOrDefault("error")); return o.ToJsonString();
 			case "staticData":
-				foreach (var kv in D) if (kv.Key is not ("Server" or "Types" or "GridWidth")) o[kv.Key] = kv.Value.DeepClone();
+				foreach (var kv in D) if (kv.Key is not ("_about" or "Server" or "Types" or "GridWidth")) o[kv.Key] = kv.Value.DeepClone();
 				o["Version"] = version;
 				o["ServerTime"] = now;
 				return o.ToJsonString();
@@ -107,13 +108,7 @@ sealed class Game
 				return o.ToJsonString();
 			}
 			case "conflictGetCurrentState": o["value"] = ConflictState(now); return o.ToJsonString();
-			case "conflictGetPreviousState":
-			{
-				int k = Cycle(now) - 1;
-				int[] c = Conflict(k);
-				o["value"] = new JsonArray(((k % Sv("ConflictStates")) + Sv("ConflictStates")) % Sv("ConflictStates"), c[0], c[1]);
-				return o.ToJsonString();
-			}
+			case "conflictGetPreviousState": o["value"] = ConflictPrevious(now); return o.ToJsonString();
 			case "userLogout": if (!string.IsNullOrEmpty(sid)) sessions.Remove(sid); return o.ToJsonString();
 			case "copybase":
 			{
@@ -156,27 +151,28 @@ sealed class Game
 				return true;
 			case "userSetName": acc.name = f.GetValueOrDefault("name", acc.name); return true;
 			case "tutorialSetStage": acc.tutorial = Math.Clamp(I(f, "stage"), 0, 10); return true;
-			case "base": o["BaseData"] = BaseRows(acc.bases); return true;
+			case "base": o["BaseData"] = BaseRows(acc, acc.bases, now); return true;
 			case "goalGetCurrent": o["Goals"] = new JsonArray(GoalRow(acc, 0), GoalRow(acc, 1)); return true;
 
 			// buildings
 			case "add":
 			{
-				int type = I(f, "type"), time = Tab("Times", type, 0);
+				int type = I(f, "type"), time = BuildTime(acc, type, 0);
 				if (type < 0 || type >= T("DebrisA") || acc.bases.Count(x => x.type == type) >= Tab("Limits", type, BaseCampLevel(acc))
 					|| acc.bases.Any(x => x.loc == I(f, "loc")) || (time > 0 && Busy(acc, now) >= acc.engineers)
 					|| !Pay(acc, Val("BuildingUpgradeResourceType", type), Tab("Costs", type, 0), I(f, "ore"))) return false;
-				var nb = new Bld { type = type, loc = I(f, "loc"), level = -1, timeToUpgrade = now + time, timeLastCollection = now };
+				var nb = new Bld { type = type, loc = I(f, "loc"), timeToUpgrade = now + time, timeLastCollection = now };
 				acc.bases.Add(nb);
 				if (time == 0) Complete(acc, nb, now);
 				return true;
 			}
 			case "lvl":
 			{
-				if (b == null || b.level < 0 || b.level >= 9 || b.timeToUpgrade > 0 || IsDebris(b.type)
-					|| (b.type != T("BaseCamp") && b.level + 1 > BaseCampLevel(acc))) return false;
-				int time = Tab("Times", b.type, b.level + 1);
-				if ((time > 0 && Busy(acc, now) >= acc.engineers) || !Pay(acc, Val("BuildingUpgradeResourceType", b.type), Tab("Costs", b.type, b.level + 1), I(f, "ore"))) return false;
+				if (b == null || b.level < 1 || b.level > 9 || b.timeToUpgrade > 0 || IsDebris(b.type)
+					|| (b.type != T("BaseCamp") && b.level > BaseCampLevel(acc))) return false;
+				int time = BuildTime(acc, b.type, b.level);
+				if ((time > 0 && Busy(acc, now) >= acc.engineers) || !Pay(acc, Val("BuildingUpgradeResourceType", b.type), Tab("Costs", b.type, b.level), I(f, "ore"))) return false;
+				Fold(acc, b, now);
 				b.timeToUpgrade = now + time;
 				if (time == 0) Complete(acc, b, now);
 				return true;
@@ -185,9 +181,10 @@ sealed class Game
 			{
 				b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "location"));
 				if (b == null || b.timeToUpgrade <= now || IsDebris(b.type)) return false;
-				Refund(acc, Val("BuildingUpgradeResourceType", b.type), Tab("Costs", b.type, b.level + 1));
+				Refund(acc, Val("BuildingUpgradeResourceType", b.type), Tab("Costs", b.type, b.level));
 				b.timeToUpgrade = 0;
-				if (b.level < 0) acc.bases.Remove(b);
+				b.timeLastCollection = now;
+				if (b.level == 0) acc.bases.Remove(b);
 				return true;
 			}
 			case "move":
@@ -204,7 +201,7 @@ sealed class Game
 				if (b == null || b.timeToUpgrade <= now || !Spend(acc, OreFor(b.timeToUpgrade - now))) return false;
 				Complete(acc, b, now);
 				return true;
-			case "buildingRepairAll": foreach (Bld x in acc.bases) x.destroyed = 0; return true;
+			case "buildingRepairAll": foreach (Bld x in acc.bases) x.destroyed = x.health = 0; return true;
 			case "buildingSetDestroyed":
 			{
 				int flag = I(f, "bDestroyed") != 0 ? 1 : 0;
@@ -215,7 +212,8 @@ sealed class Game
 			case "buyBuildingBoost":
 			{
 				b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "location"));
-				if (b == null || b.level < 0 || !Spend(acc, Tab("BuildingBoostCosts", b.type, b.level))) return false;
+				if (b == null || b.level < 1 || !Spend(acc, Tab("BuildingBoostCosts", b.type, b.level - 1))) return false;
+				Fold(acc, b, now);
 				b.boostEnd = Math.Max(b.boostEnd, now) + Sv(b.type == T("Barracks") ? "TrainBoostSeconds" : "ResourceBoostSeconds");
 				Ev(acc, "buildingBoosted", 1);
 				return true;
@@ -246,7 +244,7 @@ sealed class Game
 			{
 				int type = I(f, "type"), n = I(f, "amount");
 				b = acc.bases.Find(x => x.type == T("Barracks") && x.loc == I(f, "loc"));
-				if (b == null || b.level < 0 || type < 0 || type > 7 || n < 1 || acc.unitLevels[type] < 1
+				if (b == null || b.level < 1 || type < 0 || type > 7 || n < 1 || acc.unitLevels[type] < 1
 					|| UnitsHoused(acc) + n * Val("UnitSizes", type) > UnitCapacity(acc)
 					|| !Pay(acc, 0, n * Tab("UnitCosts", type, Math.Max(acc.unitLevels[type] - 1, 0)), I(f, "ore"))) return false;
 				if (!acc.queues.TryGetValue(b.loc, out TrainQueue q)) acc.queues[b.loc] = q = new TrainQueue();
@@ -334,7 +332,8 @@ sealed class Game
 				int have = food ? acc.food : acc.metal, target = (int)(I(f, "percent") / 100f * Capacity(acc, food));
 				float perMin = 0;
 				foreach (Bld x in acc.bases)
-					if (x.level >= 0 && x.type == T(food ? "Farm" : "MetalMine")) perMin += 60f * Val(food ? "FarmRates" : "MineRates", x.level) * (x.boostEnd > now ? Sv("ResourceBoostFactor") : 1);
+					if (x.level >= 1 && x.type == T(food ? "Farm" : "MetalMine"))
+						perMin += 60f * Val(food ? "FarmRates" : "MineRates", x.level - 1) * ((x.boostEnd > now ? Sv("ResourceBoostFactor") : 1) + (acc.boosts[food ? 3 : 2] ? 0.1f : 0f));
 				if (I(f, "percent") is < 1 or > 100 || target <= have || perMin <= 0 || !Spend(acc, (int)MathF.Ceiling((target - have) / perMin * (float)D["OrePerMinCost"]))) return false;
 				if (food) acc.food = target; else acc.metal = target;
 				Ev(acc, "oreItem", 1);
@@ -487,7 +486,7 @@ sealed class Game
 		S["Start"]["base"][race.ToString()].AsArray().Select(r => new Bld
 		{
 			type = (int)r[0], loc = (int)r[2] * (int)D["GridWidth"] + (int)r[1], timeLastCollection = now,
-			level = IsDebris((int)r[0]) ? 0 : Math.Max((int)r[3], level),
+			level = IsDebris((int)r[0]) ? (int)r[3] : Math.Max((int)r[3], level),
 		}).ToList();
 
 	static List<Bld> Copy(List<Bld> bases) => bases.Select(x => x.Clone()).ToList();
@@ -496,7 +495,7 @@ sealed class Game
 	{
 		o["ServerTime"] = now;
 		o["UserData"] = UserData(acc);
-		o["BaseData"] = BaseRows(acc.bases);
+		o["BaseData"] = BaseRows(acc, acc.bases, now);
 		o["UnitCounts"] = UnitRows(acc);
 		o["UnitLevels"] = new JsonArray(acc.unitLevels.Select(x => (JsonNode)x).ToArray());
 		var queue = new JsonArray();
@@ -510,9 +509,7 @@ sealed class Game
 		o["ConflictContribution"] = new JsonArray(acc.contrib.Select(x => (JsonNode)x).ToArray());
 		o["ConflictTimes"] = S["ConflictTimes"].DeepClone();
 		o["ConflictState"] = ConflictState(now);
-		int k = Cycle(now) - 1;
-		int[] prev = Conflict(k);
-		o["ConflictPreviousState"] = new JsonArray(0, prev[0], prev[1]);
+		o["ConflictPreviousState"] = ConflictPrevious(now);
 		o["AchievementStatus"] = new JsonArray(acc.ach.Select(kv => (JsonNode)new JsonArray(kv.Key, kv.Value[0], kv.Value[1])).ToArray());
 		o["Goals"] = new JsonArray(GoalRow(acc, 0), GoalRow(acc, 1));
 	}
@@ -527,13 +524,13 @@ sealed class Game
 		return u;
 	}
 
-	static JsonArray BaseRows(List<Bld> bases) => new JsonArray(bases.Select(x => (JsonNode)new JsonObject
+	JsonArray BaseRows(Account a, List<Bld> bases, int now) => new JsonArray(bases.Select(x => (JsonNode)new JsonObject
 	{
-		["type"] = x.type, ["loc"] = x.loc, ["level"] = x.level, ["timeToUpgrade"] = x.timeToUpgrade,
-		["timeLastCollection"] = x.timeLastCollection, ["destroyed"] = x.destroyed, ["boostEnd"] = x.boostEnd,
+		["type"] = x.type, ["loc"] = x.loc, ["level"] = x.level, ["timeToUpgrade"] = x.timeToUpgrade, ["timeLastCollection"] = x.timeLastCollection,
+		["stored"] = a == null ? 0 : Stored(a, x, now), ["destroyed"] = x.destroyed, ["health"] = x.health, ["boostEnd"] = x.boostEnd,
 	}).ToArray());
 
-	static JsonArray ReplayRow(Bld x) => new JsonArray(x.type, x.loc, Math.Max(x.level, 0), x.destroyed, 0);
+	static JsonArray ReplayRow(Bld x) => new JsonArray(x.type, x.loc, x.level, x.timeToUpgrade, x.destroyed);
 
 	static JsonArray UnitRows(Account a) =>
 		new JsonArray(Enumerable.Range(0, 8).Select(i => (JsonNode)new JsonArray(i, a.units[i], a.upgUnit == i ? 1 : 0, a.upgUnit == i ? a.upgEnd : 0)).ToArray());
@@ -587,12 +584,10 @@ sealed class Game
 
 	void Complete(Account a, Bld b, int now)
 	{
-		int end = Math.Min(b.timeToUpgrade, now), start = b.timeToUpgrade - Tab("Times", b.type, b.level + 1);
+		b.timeLastCollection = Math.Min(b.timeToUpgrade, now);
 		b.timeToUpgrade = 0;
-		if (IsDebris(b.type)) { a.bases.Remove(b); return; }
-		// a resource building does not fill while it is built or upgraded
-		b.timeLastCollection = b.level < 0 ? end : b.timeLastCollection < start ? b.timeLastCollection + end - start : Math.Max(b.timeLastCollection, end);
-		b.level++;
+		if (IsDebris(b.type)) a.bases.Remove(b);
+		else b.level++;
 	}
 
 	void Train(Account a, int loc, TrainQueue q, int until)
@@ -614,30 +609,52 @@ sealed class Game
 	int UnitTime(Account a, int arch, Bld barracks, int at) =>
 		(int)MathF.Ceiling(Tab("UnitTimes", arch, Math.Max(a.unitLevels[arch] - 1, 0)) / Mult(a, barracks, at));
 
+	// what a farm or mine holds: kept + rate per second x ((boost ? 2 : 1) + affinity 0.1) since timeLastCollection, up to its
+	// own capacity; nothing is made while it is built or upgraded
+	int Stored(Account a, Bld b, int now)
+	{
+		bool food = b.type == T("Farm");
+		if (b.level < 1 || (!food && b.type != T("MetalMine"))) return 0;
+		int elapsed = b.timeToUpgrade > 0 ? 0 : Math.Max(now - b.timeLastCollection, 0);
+		int boosted = Math.Clamp(b.boostEnd - b.timeLastCollection, 0, elapsed);
+		float made = b.kept + Val(food ? "FarmRates" : "MineRates", b.level - 1) * ((a.boosts[food ? 3 : 2] ? 1.1f : 1f) * elapsed + (Sv("ResourceBoostFactor") - 1f) * boosted);
+		return (int)Math.Min(made, Tab("BuildingCapacities", b.type, b.level - 1));
+	}
+
+	void Fold(Account a, Bld b, int now)
+	{
+		b.kept = Stored(a, b, now);
+		b.timeLastCollection = now;
+	}
+
 	void Collect(Account a, Bld b, int now)
 	{
 		bool food = b.type == T("Farm");
-		if (b.level < 0 || (!food && b.type != T("MetalMine"))) return;
-		float rate = Val(food ? "FarmRates" : "MineRates", b.level) * (a.boosts[food ? 3 : 2] ? 1.1f : 1f);
-		int elapsed = Math.Max(now - b.timeLastCollection, 0);
-		int boosted = Math.Max(0, Math.Min(now, b.boostEnd) - Math.Max(b.timeLastCollection, b.boostEnd - Sv("ResourceBoostSeconds")));
-		int made = (int)Math.Min(rate * elapsed + Val(food ? "FarmRates" : "MineRates", b.level) * (Sv("ResourceBoostFactor") - 1f) * boosted, Tab("BuildingCapacities", b.type, b.level));
-		int have = food ? a.food : a.metal, gain = Math.Clamp(Capacity(a, food) - have, 0, made);
+		Fold(a, b, now);
+		int gain = Math.Clamp(Capacity(a, food) - (food ? a.food : a.metal), 0, b.kept);
 		if (food) a.food += gain; else a.metal += gain;
-		b.timeLastCollection = now - (int)((made - gain) / rate);
+		b.kept -= gain;
 	}
 
 	// ---------------------------------------------------------------- rules
 
 	bool IsDebris(int type) => type >= T("DebrisA");
-	int BaseCampLevel(Account a) => a.bases.Where(x => x.type == T("BaseCamp")).Select(x => Math.Max(x.level, 0)).DefaultIfEmpty(0).Max();
-	int AcademyLevel(Account a) => a.bases.Where(x => x.type == T("Academy") && x.level >= 0).Select(x => x.level).DefaultIfEmpty(-1).Max();
+	// level indexes (table columns) of the base camp and of the best finished academy (-1: none)
+	int BaseCampLevel(Account a) => a.bases.Where(x => x.type == T("BaseCamp")).Select(x => Math.Max(x.level - 1, 0)).DefaultIfEmpty(0).Max();
+	int AcademyLevel(Account a) => a.bases.Where(x => x.type == T("Academy") && x.level >= 1).Select(x => x.level - 1).DefaultIfEmpty(-1).Max();
+
+	// seconds to reach level index `column`, sped up by the best finished workshop
+	int BuildTime(Account a, int type, int column)
+	{
+		float speed = a.bases.Where(x => x.type == T("Workshop") && x.level >= 1).Select(x => (float)D["BuildingWorkshopBoost"][x.level - 1]).DefaultIfEmpty(1f).Max();
+		return IsDebris(type) ? 0 : (int)MathF.Ceiling(Tab("Times", type, column) / Math.Max(speed, 1f));
+	}
 	int Busy(Account a, int now) => a.bases.Count(x => x.timeToUpgrade > now);
-	int UnitCapacity(Account a) => a.bases.Where(x => x.type == T("Barracks") && x.level >= 0).Sum(x => Val("UnitBarracksLimits", x.level));
+	int UnitCapacity(Account a) => a.bases.Where(x => x.type == T("Barracks") && x.level >= 1).Sum(x => Val("UnitBarracksLimits", x.level - 1));
 	int UnitsHoused(Account a) =>
 		Enumerable.Range(0, 8).Sum(i => a.units[i] * Val("UnitSizes", i)) + a.queues.Values.SelectMany(q => q.items).Sum(x => x[1] * Val("UnitSizes", x[0]));
 	int Capacity(Account a, bool food) =>
-		a.bases.Where(x => x.level >= 0 && S[food ? "FoodStores" : "MetalStores"].AsArray().Any(n => T((string)n) == x.type)).Sum(x => Tab("BuildingCapacities", x.type, x.level));
+		a.bases.Where(x => x.level >= 1 && S[food ? "FoodStores" : "MetalStores"].AsArray().Any(n => T((string)n) == x.type)).Sum(x => Tab("BuildingCapacities", x.type, x.level - 1));
 	int OreFor(int seconds) => (int)MathF.Ceiling(Math.Max(seconds, 0) / 60f * (float)D["OrePerMinCost"]);
 
 	// resourceType 0 food, 1 metal; ore pays for a shortfall
@@ -660,8 +677,8 @@ sealed class Game
 
 	void Refund(Account a, int resourceType, int amount)
 	{
-		if (resourceType == 0) a.food = Math.Max(a.food, Math.Min(a.food + amount, Capacity(a, true)));
-		else a.metal = Math.Max(a.metal, Math.Min(a.metal + amount, Capacity(a, false)));
+		if (resourceType == 0) a.food = Math.Min(a.food + amount, Capacity(a, true));
+		else a.metal = Math.Min(a.metal + amount, Capacity(a, false));
 	}
 
 	// ---------------------------------------------------------------- global conflict
@@ -671,11 +688,18 @@ sealed class Game
 	int ConflictEnd(int now) => Sv("ConflictEpoch") + (Cycle(now) + 1) * Period;
 	int[] Conflict(int cycle) => conflicts.TryGetValue(cycle, out int[] c) ? c : conflicts[cycle] = new int[8];
 
+	int StateIndex(int cycle) => (cycle % Sv("ConflictStates") + Sv("ConflictStates")) % Sv("ConflictStates");
+
 	JsonArray ConflictState(int now)
 	{
-		int k = Cycle(now), n = Sv("ConflictStates");
-		int[] c = Conflict(k);
-		return new JsonArray((k % n + n) % n, c[0], c[1], c[2], c[3], c[4], c[5], c[6], c[7], ConflictEnd(now));
+		int[] c = Conflict(Cycle(now));
+		return new JsonArray(StateIndex(Cycle(now)), c[0], c[1], c[2], c[3], c[4], c[5], c[6], c[7], ConflictEnd(now));
+	}
+
+	JsonArray ConflictPrevious(int now)
+	{
+		int[] c = Conflict(Cycle(now) - 1);
+		return new JsonArray(StateIndex(Cycle(now) - 1), c[0], c[1]);
 	}
 
 	// ---------------------------------------------------------------- battles
@@ -713,7 +737,7 @@ sealed class Game
 		else
 		{
 			at.defenderName = at.mission > 0 ? "Mission " + at.mission : (string)S["BotNames"][1 - acc.race];
-			at.bases = Layout(1 - acc.race, at.mission > 0 ? Math.Min(9, (at.mission - 1) / 3) : 0, now);
+			at.bases = Layout(1 - acc.race, at.mission > 0 ? Math.Min(9, 1 + (at.mission - 1) / 3) : 1, now);
 			at.food = loot[0];
 			at.metal = loot[1];
 		}
@@ -723,7 +747,7 @@ sealed class Game
 		o["0"] = at.id;
 		o["1"] = at.metal;
 		o["2"] = at.food;
-		o["4"] = BaseRows(at.bases);
+		o["4"] = BaseRows(target, at.bases, now);
 		o["5"] = at.defender;
 		o["6"] = at.defenderName;
 		o["7"] = UnitRows(acc);
@@ -762,7 +786,7 @@ sealed class Game
 			for (int i = 0; i + 2 < h.Length; i += 3)
 			{
 				Bld b = d.bases.Find(x => x.type.ToString() == h[i] && x.loc.ToString() == h[i + 1]);
-				if (b != null && int.TryParse(h[i + 2], out int hp) && hp <= 0) b.destroyed = 1;
+				if (b != null && int.TryParse(h[i + 2], out int hp) && hp <= 0) { b.destroyed = 1; b.health = 0; }
 			}
 			if (at.success > 0 && ConflictEnd(now) - now < (int)S["ConflictTimes"][1]) Conflict(Cycle(now))[acc.race]++;
 			if (at.success > 0) Ev(acc, "playerAttackWon", 1);

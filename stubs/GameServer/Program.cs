@@ -47,7 +47,12 @@ app.Run(async ctx =>
 			string value = kv.Value.ToString();
 			fields[Decrypt(kv.Key)] = value.Length == 0 ? value : Decrypt(value);
 		}
-		lock (game) reply = Crypt.SimpleTripleDes(game.Handle(fields, req.Query["s"].ToString()));
+		lock (game)
+		{
+			try { reply = game.Handle(fields, req.Query["s"].ToString()); }
+			catch (Exception e) { Console.Error.WriteLine(e); reply = "{\"result\":false}"; }
+		}
+		reply = Crypt.SimpleTripleDes(reply);
 	}
 	await ctx.Response.WriteAsync(reply);
 });

@@ -38,6 +38,14 @@ public static class Display
 			{
 				foreach (tk2dTextMesh message in controller.errorMessageAnchor.GetComponentsInChildren<tk2dTextMesh>()) output.WriteLine("  message: " + message.text);
 			}
+			foreach (GameObject overlay in controller.screens.Where(g => g.activeInHierarchy && !stack.Cast<int>().Any(i => controller.screens[i] == g)))
+			{
+				// shown without being pushed (the tutorial HUD)
+				foreach (tk2dTextMesh text in overlay.GetComponentsInChildren<tk2dTextMesh>())
+				{
+					if (!string.IsNullOrEmpty(text.text)) output.WriteLine("  " + overlay.name + " text " + text.name + ": " + text.text.Replace("\n", " "));
+				}
+			}
 			GameObject top = controller.GetCurrentScreen();
 			if (top != null)
 			{
@@ -49,6 +57,19 @@ public static class Display
 				{
 					output.WriteLine("  item " + PathOf(item.transform));
 				}
+			}
+		}
+		if (BuildingManager.Instance != null && Camera.main != null)
+		{
+			var buildings = new System.Collections.Generic.List<Building>();
+			BuildingManager.Instance.GetPlayerBuildings(buildings);
+			foreach (Building b in buildings)
+			{
+				// where to touch it: the screen point of its middle cell
+				GridManager grid = GridManager.Instance;
+				GridManager.GridRect r = b.GetBuildingGridRect();
+				Vector3 screen = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(r.gx + r.gw / 2, r.gy + r.gh / 2)));
+				output.WriteLine("  building " + b.type + " level " + (b.Level + 1) + (b.isUpgrading ? " (building)" : "") + " at " + Mathf.RoundToInt(screen.x) + " " + Mathf.RoundToInt(screen.y));
 			}
 		}
 		GameSystems game = Object.FindObjectOfType(typeof(GameSystems)) as GameSystems;

@@ -91,11 +91,15 @@ public static class Levels
 		{
 			GameObject screen = Placeholder(name, name, root.transform, type == null ? typeof(GameObject) : GameType(type), null, Plain);
 			screen.tag = tag;
+			if (name == "UIBuildingSelectedHUD")   // one panel shows at a time: all start hidden
+				for (int i = 0; i < screen.transform.childCount; i++) screen.transform.GetChild(i).gameObject.SetActive(!screen.transform.GetChild(i).name.StartsWith("uiBuildingSelectedType"));
 			screen.SetActive(false);
 			screens.Add(screen);
 		}
 		controller.screens = screens.ToArray();
 		Fill(controller.gameObject);
+		// the credits asset (CSV lines "Kind,Text" split by '\r') is not in the repository: a placeholder roll
+		screens.Find(s => s.name == "ScreenSettings").GetComponent<ScreenSettings>().credits = new TextAsset("Company,FALLING SKIES\rTitle,Credits\rPerson,(the credits asset is not in the repository)\rLineBreak\r");
 	}
 
 	// Prefabs Resources.Load asks for, built once (they outlive level loads like project assets).
@@ -271,8 +275,8 @@ public static class Levels
 	// by key (the field name, or the object name for named children), first match
 	static readonly (Regex name, Type[] kind)[] Kinds =
 	{
-		(new Regex("^(Button|Ore|DamageAmount|PanelMiddle|Middle|Top|Lock|UI_.*)$"), Picture),
-		(new Regex("^(Prestige|Time|Cost|Limits|MaxLevel|CurrentResource|TotalResource)$"), Text),
+		(new Regex("^(Button|Ore|PanelMiddle|Middle|Top|Lock|UI_.*)$"), Picture),
+		(new Regex("^(Prestige|Time|Cost|Limits|MaxLevel|CurrentResource|TotalResource|removeButtonCost|AlienWins|HumanWins)$"), Text),
 		(new Regex("^(Food|Metal)$"), Bar),
 		(new Regex("^ProgressBarHighlight$"), new[] { typeof(tk2dClippedSprite), typeof(tk2dUIProgressBar) }),
 		(new Regex("SpriteCollection"), new[] { typeof(tk2dSpriteCollection) }),
@@ -281,7 +285,7 @@ public static class Levels
 		(new Regex("^Content$"), new[] { typeof(BoxCollider) }),
 		(new Regex("(Text|Title|Label)$"), Text),
 		(new Regex("[Bb]tn|[Bb]utton|^go(EndBattle|NextTarget|Attack)|Buy$|Donate$|^(ore)?shop$"), Button),
-		(new Regex("ProgressBar|Fill$"), Bar),
+		(new Regex("(?i)progressbar|fill$"), Bar),
 		(new Regex("Anchor$"), new[] { typeof(tk2dCameraAnchor) }),
 		(new Regex("(?i)text|title|label|desc|name|cost|amount|timer|reward|progress$|version|userid|count"), Text),
 		(new Regex("Panel|Group|Bars|Slots|^unlockable|Goals|TutorialArrow"), Plain),
@@ -320,7 +324,7 @@ public static class Levels
 		["troopsExpendedPrefab"] = new[] { "Text", "UnitSprite" },
 		["ScreenPostBattle"] = new[] { "ResultAnchor" },
 		["ResultAnchor"] = new[] { "DamageAmount", "ResultText", "Food", "Metal", "Prestige", "RewardsText", "TroopsExpendedText", "Star1", "Star2", "Star3" },
-		["DamageAmount"] = new[] { "Text" }, ["Food"] = new[] { "Text" }, ["Metal"] = new[] { "Text" }, ["Ore"] = new[] { "Text" },
+		["Food"] = new[] { "Text" }, ["Metal"] = new[] { "Text" }, ["Prestige"] = new[] { "Text" }, ["Ore"] = new[] { "Text" },
 		["resourceBarsAnchor"] = new[] { "Food", "Metal", "Ore" },
 		["PurchasePanel"] = new[] { "Cost", "SaleBanner", "Text", "Limits" },
 		["shop"] = new[] { "PurchasePanel" }, ["oreshop"] = new[] { "PurchasePanel" },
@@ -345,9 +349,11 @@ public static class Levels
 		["UIUnitLevelStars"] = new[] { "UIUnitLevelStars" }, ["UnitLevelStars"] = new[] { "UIUnitLevelStars" },
 		["InfoButton"] = new[] { "UITrainUnitInfoButton" },
 		["unitResearchButtons"] = new[] { "UIUnitResearchButton" },
-		["upgradeUnlockPanels"] = new[] { "UIBuildingUnlockPanel" },
+		["upgradeUnlockPanels"] = new[] { "UIBuildingUnlockPanel" }, ["upgradeUnlockPanels8"] = new[] { "UIBuildingUnlockPanelWorkshop" },
 		["SinglePlayerMissions"] = new[] { "UISinglePlayerMission" },
 		["unitInfoPanel"] = new[] { "UITrainUnitPanelInfo" },
+		["unitResearchPanelActive"] = new[] { "UIUnitResearchPanelActive" }, ["unitResearchPanelUpgrade"] = new[] { "UIUnitResearchPanelUpgrade" },
+		["unitResearchPanelInfo"] = new[] { "UIUnitResearchPanelInfo" },
 		["PreparationPhasePanel"] = new[] { "UIDonationPanel" }, ["BattlePhasePanel"] = new[] { "UIGCBattlePhasePanel" },
 		["DonationInfoPanel"] = new[] { "UIGCDonationResourceInfo" },
 		["alienText"] = new[] { "tk2dUIItem" }, ["humanText"] = new[] { "tk2dUIItem" },
@@ -381,6 +387,16 @@ public static class Levels
 		["ScreenShopFood.foods"] = ("SHOP_Food_{0}_Title", "SHOP_Food_{0}_Info", 1), ["ScreenShopMetal.metals"] = ("SHOP_Metal_{0}_Title", "SHOP_Metal_{0}_Info", 1),
 		["ScreenShopAlienOre.items"] = ("SHOP_Ore_{0}_Title", "SHOP_Ore_{0}_Info", 2), ["ScreenShopBuilding.buildings"] = ("building_type_{1}", "building_type_{1}_info", 0),
 	};
+	// the building shop's tiles that carry a race icon (ShopBuildingIcon), by tile name
+	static readonly Dictionary<string, ShopBuildingIcon.Building> ShopIcons = new Dictionary<string, ShopBuildingIcon.Building>
+	{
+		["BtnBarracks"] = ShopBuildingIcon.Building.Barracks, ["BtnAcademy"] = ShopBuildingIcon.Building.Academy, ["BtnWall"] = ShopBuildingIcon.Building.Wall,
+		["BtnFarm"] = ShopBuildingIcon.Building.Farm, ["BtnFoodStorage"] = ShopBuildingIcon.Building.FoodStorage, ["BtnMetalMine"] = ShopBuildingIcon.Building.MetalMine,
+		["BtnMetalStorage"] = ShopBuildingIcon.Building.MetalStorage, ["BtnWorkshop"] = ShopBuildingIcon.Building.Workshop,
+		["BtnHeavyTower"] = ShopBuildingIcon.Building.HeavyWeaponPlatform, ["BtnSpreadTower"] = ShopBuildingIcon.Building.SpreadShooter,
+		["BtnLongTower"] = ShopBuildingIcon.Building.LongRangeShooter, ["BtnStraightShooter"] = ShopBuildingIcon.Building.StraightShooter,
+		["BtnEngineer"] = ShopBuildingIcon.Building.Engineer,
+	};
 	static readonly HashSet<string> Skip = new HashSet<string> { "effectBuildBoostTwirl", "audioClipPool", "buildingPurchaseInProgress", "screens", "splashScreens" };
 
 	// a blank stand-in: the components its key's kind and the tables give, its named children, its own fields filled
@@ -389,7 +405,7 @@ public static class Levels
 		GameObject go = prefabKey != null ? Prefab(prefabKey) : Make(name, parent);
 		go.name = name;
 		var types = (kind ?? Kind(key)).ToList();
-		if (Components.TryGetValue(key, out string[] extra)) types.AddRange(extra.Select(GameType));
+		if (Components.TryGetValue(name, out string[] extra) || Components.TryGetValue(key, out extra)) types.AddRange(extra.Select(GameType));
 		if (key.StartsWith("uiBuildingSelectedType"))   // the panel's own class; LevelMax panels and those without one (Research, Wall) are plainer
 			types.Add(game.GetType("UIBuildingSelectedType" + key.Substring(22).Replace("LevelMax", "")) ?? typeof(UIBuildingSelectedTypeGeneric));
 		if (type != typeof(GameObject)) types.Add(type);
@@ -398,6 +414,14 @@ public static class Levels
 		foreach (string child in children ?? new string[0])
 			if (go.transform.FindChild(child) == null) Placeholder(child, child, go.transform, typeof(GameObject));
 		Fill(go, prefabKey);
+		if (go.GetComponent<UIShopButton>() is UIShopButton tile)   // a shop tile: title and icon on its face, info text on its back
+		{
+			tile.shopButtonTitle.transform.parent = tile.panelMain.transform;
+			tile.infoText.transform.parent = tile.panelInfo.transform;
+			if (ShopIcons.TryGetValue(name, out ShopBuildingIcon.Building icon))
+				Make("Icon", tile.panelMain.transform, typeof(tk2dSprite), typeof(MeshRenderer), typeof(ShopBuildingIcon)).GetComponent<ShopBuildingIcon>().building = icon;
+			if (name == "BtnEngineer") (tile.shopButtonTitleStringID, tile.infoTextStringID) = ("SHOP_Engineer_Title", "SHOP_Engineer_Info");
+		}
 		return go;
 	}
 

@@ -1,5 +1,6 @@
 // The start: does the Unity editor's part and no more. It builds the levels (Levels.cs), runs the frame loop and
-// reads typed commands, one a line, from standard input: tap PATH, touch X Y [SECONDS], wait SECONDS, show, quit.
+// reads typed commands, one a line, from standard input: tap PATH, hold PATH SECONDS, touch X Y [SECONDS [X2 Y2]] (a drag
+// to X2 Y2), wait SECONDS, show, quit.
 using System;
 using System.Globalization;
 using UnityEngine;
@@ -93,29 +94,48 @@ public class Runner
 					Frame();
 				}
 				break;
+			case "hold":   // a finger held on an item that long (the hold-to-repeat buttons), then lifted
+				tk2dUIItem held = Display.FindItem(words.Length > 1 ? words[1] : "");
+				if (held == null) output.WriteLine("no tappable item: " + (words.Length > 1 ? words[1] : ""));
+				else
+				{
+					try { held.Press(new tk2dUITouch(new Touch())); Wait(Number(words, 2, 1f)); held.Release(); }
+					catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }
+					Frame();
+				}
+				break;
 			case "touch":
-				Touch(new Vector2(Number(words, 1, 0f), Number(words, 2, 0f)), Number(words, 3, 0f));
+				Touch(new Vector2(Number(words, 1, 0f), Number(words, 2, 0f)), Number(words, 3, 0f),
+					words.Length > 5 ? new Vector2(Number(words, 4, 0f), Number(words, 5, 0f)) : (Vector2?)null);
 				break;
 			case "show":
 				Display.Show(output);
 				break;
 			default:
-				output.WriteLine("commands: tap PATH | touch X Y [SECONDS] | wait SECONDS | show | quit");
+				output.WriteLine("commands: tap PATH | hold PATH SECONDS | touch X Y [SECONDS [X2 Y2]] | wait SECONDS | show | quit");
 				break;
 		}
 		return true;
 	}
 
-	public void Touch(Vector2 position, float seconds)
+	/// <summary>A finger on the world at a screen position, held that long; with an end point it drags there meanwhile.
+	/// The full-screen UIScreenButton takes the touch, as tk2dUIManager hands it a touch no other item is under.</summary>
+	public void Touch(Vector2 position, float seconds, Vector2? to = null)
 	{
+		Vector2 end = to ?? position;
+		var button = UnityEngine.Object.FindObjectOfType(typeof(UIScreenButton)) as UIScreenButton;
 		EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Began, position = position });
+		if (button != null) button.Press(new tk2dUITouch(new Touch()));
 		Frame();
-		for (float t = 0f; t < seconds; t += FrameTime)
+		int steps = Mathf.CeilToInt(seconds / FrameTime);
+		for (int i = 1; i <= steps; i++)
 		{
-			EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Stationary, position = position });
+			Vector2 at = position + (end - position) * ((float)i / steps);
+			EngineHost.SetTouches(new Touch { fingerId = 0, phase = to == null ? TouchPhase.Stationary : TouchPhase.Moved, position = at });
 			Frame();
 		}
-		EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Ended, position = position });
+		EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Ended, position = end });
+		if (button != null && button.gameObject.activeInHierarchy) button.Release();
 		Frame();
 		EngineHost.SetTouches();
 		Frame();

@@ -52,6 +52,9 @@ public class Play
 	{
 		Server.Ensure();
 		EngineHost.Reset();
+		// a new run is a new process: the billing plug-in's events keep no handlers of the last run's destroyed screens
+		GoogleIABManager.purchaseSucceededEvent = null;
+		GoogleIABManager.purchaseFailedEvent = null;
 		Device = device ?? "test-" + Guid.NewGuid().ToString("N");
 		Environment.SetEnvironmentVariable("FS_DEVICE_ID", Device);
 		Environment.SetEnvironmentVariable("FS_PLAYERPREFS", Path.Combine(Path.GetTempPath(), Device + ".prefs.json"));
@@ -96,6 +99,12 @@ public class Play
 	{
 		string said = Do("tap " + path);
 		Assert.DoesNotContain("no tappable item", said);
+	}
+
+	/// <summary>A finger held on the item at that path for the given game seconds, then lifted.</summary>
+	public void Hold(string path, float seconds)
+	{
+		Assert.DoesNotContain("no tappable item", Do("hold " + path + " " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 	}
 
 	public string Show() => Do("show");

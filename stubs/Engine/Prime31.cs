@@ -3,7 +3,8 @@
 // Billing answers unpaid: products are listed, but every purchase ends in purchaseFailedEvent. The only way to make one
 // purchase succeed is GoogleIAB.TestCompleteNextPurchase(), which is for tests only.
 // Play Game Services: sign-in always succeeds with a player id derived from SystemInfo.deviceUniqueIdentifier;
-// achievement progress is kept in memory per player.
+// achievement progress is kept in memory per player. The app's achievements, as set up in the Play console, are the ids
+// listed in PlayGamesAchievements.txt beside this assembly (the metadata lists them all, as the service does).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -166,6 +167,7 @@ public static class PlayGameServices
 	}
 
 	static readonly Dictionary<string, Dictionary<string, Achievement>> players = new Dictionary<string, Dictionary<string, Achievement>>();
+	static readonly string[] console = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "PlayGamesAchievements.txt"));
 	static string playerId;
 
 	public static void authenticate()
@@ -222,6 +224,7 @@ public static class PlayGameServices
 	{
 		List<GPGAchievementMetadata> list = new List<GPGAchievementMetadata>();
 		if (playerId == null) return list;
+		foreach (string id in console) Find(id);
 		foreach (KeyValuePair<string, Achievement> pair in players[playerId])
 		{
 			Achievement a = pair.Value;

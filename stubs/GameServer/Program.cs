@@ -2,7 +2,8 @@
 // (proxy-form requests for http://game-api.example/build02/index.php[?s=session] arrive through HTTP_PROXY) and the
 // Apmetrix analytics GETs. Settings: env FS_SERVER_PORT or --port (default 8777).
 // Test-only (the client never sends it): POST /fs-test with plain form fields next=timeout|maintenance|false (answer
-// the next game request so), advance=SECONDS (move the server clock on), version=X (the version the server reports).
+// the next game request so), advance=SECONDS (move the server clock on), version=X (the version the server reports),
+// food=N / ore=N (set every account's food / ore; seen at the next login).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

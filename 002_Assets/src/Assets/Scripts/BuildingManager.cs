@@ -104,6 +104,8 @@ public class BuildingManager : MonoBehaviour
 	{
 		int now = Singleton<GameSystems>.Instance.GetCurrentTime();
 		bool finishedAway = false;
+		for (int i = buildings.Count - 1; i >= 0; --i)   // a re-query (the under-attack wait) replaces the base
+			RemoveBuilding(buildings[i]);
 		for (int i = 0; i < baseData.Count; ++i)
 		{
 			JSONNode row = baseData[i];

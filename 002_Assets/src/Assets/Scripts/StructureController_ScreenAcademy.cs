@@ -588,6 +588,7 @@ public class ScreenAcademy : StructureScreen
 			gameSystems.playerData.unitArchetypeTimeToUpgrade = gameSystems.gameData.unitUpgradeTimes[unitArchetypeActiveIndex, unitArchetypeActiveLevel];
 			
 			gameSystems.playerData.food = gameSystems.playerData.food - upgradeCost;
+			gameSystems.playerData.ore -= oreAmount;
 			gameSystems.uiHud.UpdateGaugeFood(gameSystems.playerData);			
 
 			Web web = new Web();

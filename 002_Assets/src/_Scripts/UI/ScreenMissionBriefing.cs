@@ -203,7 +203,7 @@ public class ScreenMissionBriefing : StructureScreen
 		AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.Click);
 		
 		int missionNumber = -GameSystems.Instance.playerData.singlePlayerMissionIndex;
-		GameSystems.Instance.TransitionToAttackMode(missionNumber);
+		GameSystems.Instance.TransitionToAttackMode(missionNumber, false, 0, true);
 	}
 
 	void Item_OnUpUIItem(tk2dUIItem uiItem)

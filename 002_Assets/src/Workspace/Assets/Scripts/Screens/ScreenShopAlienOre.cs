@@ -258,6 +258,7 @@ public class ScreenShopAlienOre : StructureScreen
     private void PurchaseFailedEvent(string error)
     {
         purchasing = false;
+        GameSystems.Instance.allowReload = true;
 
         FSDebug.Log("Purchase Failed: " + error);
     }

@@ -17,7 +17,7 @@ public class AIController : MonoBehaviour
         Die,
         BattleEnded,
         PreDeploy,
-        Wait,
+        Wait = Deploying,
     }
 
     public delegate void FireDelegate();

@@ -71,6 +71,14 @@ public static class Display
 				Vector3 screen = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(r.gx + r.gw / 2, r.gy + r.gh / 2)));
 				output.WriteLine("  building " + b.type + " level " + (b.Level + 1) + (b.isUpgrading ? " (building)" : "") + " at " + Mathf.RoundToInt(screen.x) + " " + Mathf.RoundToInt(screen.y));
 			}
+			// a new building being placed (not yet in the list) and its overlay; greyed confirm = it does not fit there
+			if (Object.FindObjectOfType(typeof(UIBuildingCreate)) is UIBuildingCreate create && create.selectedBuilding)
+			{
+				Vector3 screen = Camera.main.WorldToScreenPoint(create.selectedBuilding.transform.position);
+				output.WriteLine("  placing " + create.selectedBuilding.type + " at " + Mathf.RoundToInt(screen.x) + " " + Mathf.RoundToInt(screen.y)
+					+ (UIShader.IsActiveShader(create.btnConfirm, "Torus/Monochrome") ? " (does not fit)" : ""));
+				foreach (tk2dUIItem item in create.GetComponentsInChildren<tk2dUIItem>()) output.WriteLine("  item " + PathOf(item.transform));
+			}
 		}
 		GameSystems game = Object.FindObjectOfType(typeof(GameSystems)) as GameSystems;
 		if (game != null)

@@ -1,4 +1,5 @@
-// Jobs 23, 24, 25 and the replay half of 20: multiplayer attack, campaign, under attack, replay.
+// Jobs 23, 20 (replay), 24 and 25: multiplayer attack, replay from the battle log, campaign mission, under attack;
+// then the battle rules they rest on. Armies and defences are made through the server's own actions.
 using System;
 using System.Collections;
 using System.Linq;
@@ -7,6 +8,8 @@ using Xunit;
 
 public class BattleTests
 {
+	const int BarracksLoc = 12 * 44 + 30, TowerLoc = 26 * 44 + 18;
+
 	static void Send(Play play, Func<Web, IEnumerator> action)
 	{
 		var web = new Web();
@@ -14,115 +17,397 @@ public class BattleTests
 		play.Until(() => web.queryReady);
 	}
 
-	// a veteran with a barracks and trained units, made through the server's own actions, logged in again
-	static Play Army(string race = "human", int units = 10)
+	// a veteran with a barracks and that many trained soldiers, logged in again
+	static Play Army(int units, string race = "human")
 	{
 		var first = Play.Veteran(race);
-		int loc = 12 * 44 + 30;
-		Send(first, w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, loc));
-		Server.Test("advance", "30");
+		Send(first, w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, BarracksLoc));
+		Server.Test("advance", "20");
 		Send(first, w => w.BuildingCheckUpgrades());
-		Send(first, w => w.UnitStartTraining(0, loc, units));
-		Server.Test("advance", (units * 30).ToString());
+		Send(first, w => w.UnitStartTraining(0, BarracksLoc, units));
+		Server.Test("advance", (units * 10 + 10).ToString());
 		Send(first, w => w.UnitProcessTrainingQueue());
 		var play = new Play(first.Device);
 		play.Until(() => Play.InBuildMode);
+		Assert.Equal(units, Play.Game.playerData.aUnitData[0].unitCount);
 		return play;
 	}
 
-	// a defender of the other race past the tutorial, with a straight-shooter tower beside its base camp
-	static Play Defender(string race = "alien")
+	// an account of the other race with a straight-shooter tower above its base camp; returns its user id
+	static int Defender(out string device, string race = "alien")
 	{
 		var d = Play.Veteran(race);
-		Send(d, w => w.BuildingAdd((int)BuildingManager.BuildingType.Tower_Straight, 26 * 44 + 18));
-		Server.Test("advance", "30");
+		Send(d, w => w.BuildingAdd((int)BuildingManager.BuildingType.Tower_Straight, TowerLoc));
+		Server.Test("advance", "20");
 		Send(d, w => w.BuildingCheckUpgrades());
-		return d;
+		device = d.Device;
+		return Play.Game.playerData.userId;
 	}
 
-	[Fact]
-	public void ExploreUnderAttack()
+	static BattleManager Battle => BattleManager.Instance;
+
+	static void UntilScouting(Play play)
 	{
-		var def = Defender();
-		int defId = Play.Game.playerData.userId;
-		var a = Army("human", 5);
-		Web start = new Web();
-		Play.Game.StartCoroutine(start.AttackStart(defId));
-		a.Until(() => start.queryReady);
-		int attackId = start.json["0"].AsInt;
-		Send(a, w => w.AttackCommit(attackId, defId));
-		Send(a, w => w.AttackPostBattle(attackId, 10, 10, 0, -5, 5000, "0,1032,0,", 5, 0));
-		var d = new Play(def.Device);
-		d.UntilScreen("ScreenUnderAttack", 30);
-		Console.WriteLine(d.Show());
-		d.Runner.Wait(12);
-		Console.WriteLine(d.Show());
-		Server.Test("advance", "170");
-		d.Runner.Wait(12);
-		Console.WriteLine(d.Show());
-		Console.WriteLine("destroyed " + BuildingManager.Instance.GetPlayerBuildingRepairingListCount() + " count " + BuildingManager.Instance.GetPlayerBuildingCount());
-		d.Tap("btnConfirm");
-		d.Runner.Wait(12);
-		Console.WriteLine("destroyed " + BuildingManager.Instance.GetPlayerBuildingRepairingListCount() + " count " + BuildingManager.Instance.GetPlayerBuildingCount());
-		Console.WriteLine(string.Join("\n", EngineHost.Exceptions));
+		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle && Battle != null && Battle.IsScouting(), 30);
 	}
 
-	[Fact]
-	public void ExploreCampaign()
+	// from Build mode straight at one opponent (>0) or campaign mission (<0), as the game's own transition does
+	static void AttackDirectly(Play play, int target)
 	{
-		var play = Army("human", 20);
-		play.Tap("btnAttack");
-		play.Tap("SinglePlayerMissions0/btnAttack");
-		Console.WriteLine(play.Show());
-		play.Tap("playButton");
-		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle, 20);
-		Console.WriteLine(play.Show());
-		play.Do("touch 100 100 3");
-		for (int k = 0; k < 30 && Display.TopScreenName() != "ScreenPostBattle"; k++) { play.Runner.Wait(5); }
-		Console.WriteLine(play.Show());
-		play.Tap("btnReturnHome");
-		play.Until(() => Play.InBuildMode);
-		play.Tap("btnAttack");
-		Console.WriteLine(play.Show());
-		Console.WriteLine(string.Join("\n", EngineHost.Exceptions));
+		if (target < 0) Play.Game.playerData.singlePlayerMissionIndex = -target;   // as the map does
+		Play.Game.TransitionToAttackMode(target, false, 0, target < 0);
+		UntilScouting(play);
 	}
 
-	[Fact]
-	public void Explore()
+	// a touch on the world over a grid cell
+	static void Touch(Play play, int gx, int gy, float seconds = 0f)
 	{
-		var def = Defender();
-		var play = Army();
-		Console.WriteLine("units " + Play.Game.playerData.aUnitData[0].unitCount);
+		GridManager grid = GridManager.Instance;
+		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
+		play.Do(FormattableString.Invariant($"touch {p.x} {p.y} {seconds}"));
+	}
+
+	static Building TargetBuilding(BuildingManager.BuildingType type) => BuildingManager.Instance.GetPlayerBuildingList(type)[0];
+
+	[Fact]
+	public void AnAttackFromTheHudScoutsDeploysFightsTheTowerAndBringsTheLootHome()
+	{
+		int defender = Defender(out string defenderDevice);
+		var play = Army(10);
+		int food = Play.Game.playerData.food, metal = Play.Game.playerData.metal, prestige = Play.Game.playerData.prestige;
 		play.Tap("btnAttack");
 		play.Tap("ScreenSinglePlayerMap/btnAttack");
-		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle, 20);
-		Console.WriteLine(play.Show());
-		play.Do("touch 100 100");
-		play.Do("touch 120 100");
-		play.Do("touch 100 120 1.5");
-		for (int k = 0; k < 12 && Display.TopScreenName() != "ScreenPostBattle"; k++) { play.Runner.Wait(5); Console.WriteLine(play.Show()); }
-		Console.WriteLine(play.Show());
+		UntilScouting(play);
+		int skips = 0;
+		for (; Battle.targetUserId != defender && skips < 40; skips++)
+		{
+			play.Tap("goNextTargetButton");
+			play.Until(() => Battle == null || !Battle.IsScouting(), 10);
+			UntilScouting(play);
+		}
+		Assert.Equal(defender, Battle.targetUserId);
+		Assert.Contains("targetNameText: Commander", play.Show());
+
+		Touch(play, 18, 33);
+		Assert.True(Battle.IsBattleInProgress());
+		Touch(play, 12, 20, 1.2f);
+		play.UntilScreen("ScreenPostBattle", 200);
+		BattleManager battle = Battle;
+		Assert.True(ActorManager.Instance.actorInstanceList.Any(a => a.actorDead));   // the tower fired back
+		Assert.True(battle.metalTaken > 0 && battle.foodTaken > 0);
+		string shown = play.Show();
+		Assert.Contains("DamageAmount: " + battle.GetDamagePercentage() + "%", shown);
+		Assert.Contains(battle.isVictory > 0 ? "VICTORY!" : "DEFEAT!", shown);
+
 		play.Tap("btnReturnHome");
 		play.Until(() => Play.InBuildMode);
-		Console.WriteLine(play.Show());
-		Console.WriteLine(string.Join("\n", EngineHost.Exceptions));
-		Console.WriteLine("=== DEFENDER");
-		var d = new Play(def.Device);
-		d.Until(() => Display.TopScreenName() != null && Display.TopScreenName() != "ScreenInAppPurchasesMsg" && Play.Game.eState == GameSystems.GameState.Build, 30);
-		d.Runner.Wait(2);
-		Console.WriteLine(d.Show());
-		Console.WriteLine("destroyed " + BuildingManager.Instance.GetPlayerBuildingRepairingListCount());
-		d.Tap("btnConfirm");
-		d.Runner.Wait(15);
-		Console.WriteLine("destroyed " + BuildingManager.Instance.GetPlayerBuildingRepairingListCount());
-		d.Tap("btnLog");
-		d.Until(() => GameObject.Find("1") != null, 5);
-		Console.WriteLine(d.Show());
-		d.Tap("1/ReplayButton");
-		d.Until(() => Play.Game.eState == GameSystems.GameState.Battle, 20);
-		for (int k = 0; k < 14 && Display.TopScreenName() != "ScreenPostBattle"; k++) { d.Runner.Wait(5); Console.WriteLine(d.Show()); }
-		d.Runner.Wait(5); 
-		Console.WriteLine(d.Show());
-		Console.WriteLine(string.Join("\n", EngineHost.Exceptions));
+		PlayerData me = Play.Game.playerData;
+		Assert.Equal(food - (skips + 1) * 50 + battle.foodWon, me.food);
+		Assert.Equal(metal + battle.metalWon, me.metal);
+		Assert.Equal(Math.Max(0, prestige + battle.prestigeWon), me.prestige);
+		Assert.True(me.aUnitData[0].unitCount < 10);
+
+		var defence = new Play(defenderDevice);
+		defence.Until(() => Play.Game != null && Play.Game.eState == GameSystems.GameState.Build, 30);
+		if (BuildingManager.Instance.GetPlayerBuildingRepairingListCount() > 0) defence.Tap("btnConfirm");
+		defence.Tap("btnLog");
+		defence.Until(() => GameObject.Find(battle.battleId.ToString()) != null, 5);
+		Assert.Contains("MetalStolenText: " + battle.metalTaken.ToString("#,0"), defence.Show());
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void TheDefenderReplaysTheAttackFromTheBattleLogWithItsRecordedUnits()
+	{
+		int defender = Defender(out string defenderDevice);
+		var play = Army(8);
+		AttackDirectly(play, defender);
+		Touch(play, 18, 33);
+		Touch(play, 12, 20, 1f);
+		play.Runner.Wait(20f);
+		play.Tap("goEndBattleButton");
+		play.UntilScreen("ScreenPostBattle", 10);
+		int id = Battle.battleId, food = Battle.foodTaken, metal = Battle.metalTaken, stars = Battle.isVictory, placed = Battle.aUnitsPlaced[0];
+		int damage = Battle.GetDamagePercentage();
+
+		var defence = new Play(defenderDevice);
+		defence.Until(() => Play.Game != null && Play.Game.eState == GameSystems.GameState.Build, 30);
+		var results = new System.Collections.Generic.List<string>();
+		for (int run = 0; run < 2; run++)
+		{
+			if (Display.TopScreenName() == "ScreenHaveBeenAttacked") defence.Tap("btnConfirm");
+			defence.Tap("btnLog");
+			defence.Until(() => GameObject.Find(id.ToString()) != null, 5);
+			defence.Tap(id + "/ReplayButton");
+			defence.Until(() => Play.Game.eState == GameSystems.GameState.Battle && Battle != null && Battle.IsBattleInProgress(), 30);
+			Assert.True(Battle.bIsReplay);
+			Assert.Equal(placed, Battle.aUnitCounts[0]);
+			defence.Until(() => ActorManager.Instance.actorInstanceList.Count > 0, 5);
+			Assert.InRange(Battle.battleTimer, 180000 - 40, 180000);
+			defence.UntilScreen("ScreenPostBattle", 200);
+			Assert.Equal(0, Battle.aUnitCounts[0]);
+			results.Add($"{Battle.foodTaken} {Battle.metalTaken} {Battle.isVictory} {Battle.GetDamagePercentage()}");
+			Assert.Contains(stars > 0 ? "DEFEAT!" : "VICTORY!", defence.Show());
+			defence.Tap("btnReturnHome");
+			defence.Until(() => Play.Game.eState == GameSystems.GameState.Build, 30);
+		}
+		Assert.Equal($"{food} {metal} {stars} {damage}", results[0]);
+		Assert.Equal(results[0], results[1]);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void ACampaignMissionFromTheMapBriefingIsWonAndTheMapShowsItDone()
+	{
+		var play = Army(20);
+		int food = Play.Game.playerData.food;
+		play.Tap("btnAttack");
+		Assert.Null(Display.FindItem("SinglePlayerMissions1/btnAttack"));   // mission 2 is locked
+		play.Tap("SinglePlayerMissions0/btnAttack");
+		play.UntilScreen(ScreenMissionBriefing.screenName);
+		Assert.Contains("Mission 1", play.Show());
+		play.Tap("playButton");
+		UntilScouting(play);
+		Assert.True(Battle.bIsSinglePlayerCampaign);
+		Assert.Equal(1, Battle.singlePlayerLevel);
+		Assert.False(GameSystems.Instance.uiBattleHud.goNextTargetButton.activeSelf);
+		Touch(play, 12, 20, 3f);
+		play.UntilScreen("ScreenPostBattle", 200);
+		Assert.Equal(3, Battle.isVictory);
+		int foodWon = Battle.foodWon;
+		Assert.True(foodWon > 0);
+
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+		Assert.Equal(3, Play.Game.playerData.aCampaignData[0].complete);
+		Assert.Equal(food + foodWon, Play.Game.playerData.food);
+		play.Tap("btnAttack");
+		Assert.Contains("textSinglePlayerScore: x3", play.Show());
+		Assert.NotNull(Display.FindItem("SinglePlayerMissions1/btnAttack"));
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void ALoginDuringAnAttackWaitsThenShowsTheAttackAndTheBaseRepairs()
+	{
+		var target = Play.Veteran("alien");
+		int defender = Play.Game.playerData.userId;
+		var attacker = Army(1);
+		var start = new Web();
+		Play.Game.StartCoroutine(start.AttackStart(defender));
+		attacker.Until(() => start.queryReady);
+		int attack = start.json["0"].AsInt, attackerId = Play.Game.playerData.userId;
+		Send(attacker, w => w.AttackCommit(attack, defender));
+		string attackerSession = Play.Game.phpSessionID;
+
+		var play = new Play(target.Device);
+		play.UntilScreen(ScreenUnderAttack.screenName, 30);
+		Assert.Contains("Estimated time remaining: 2m", play.Show());
+		play.Runner.Wait(12f);   // it asks the server again and goes on waiting
+		Assert.Equal(GameSystems.GameState.UnderAttack, Play.Game.eState);
+
+		// meanwhile, on the attacker's device, the battle ends with the defender's base camp wrecked
+		string ownSession = Play.Game.phpSessionID;
+		int ownId = Play.Game.playerData.userId;
+		Play.Game.phpSessionID = attackerSession;
+		Play.Game.playerData.userId = attackerId;
+		Send(play, w => w.AttackPostBattle(attack, 10, 10, 1, 4, 60000, "0,1032,0,", 1, 0));
+		Send(play, w => w.AttackEnd(attack, defender));
+		Play.Game.phpSessionID = ownSession;
+		Play.Game.playerData.userId = ownId;
+
+		play.UntilScreen("ScreenHaveBeenAttacked", 15);
+		Assert.Equal(GameSystems.GameState.Build, Play.Game.eState);
+		Assert.True(TargetBuilding(BuildingManager.BuildingType.BaseCamp).isDestroyed);
+		play.Tap("btnConfirm");
+		play.Until(() => BuildingManager.Instance.GetPlayerBuildingRepairingListCount() == 0, 30);
+
+		var again = new Play(target.Device);
+		again.Until(() => Play.InBuildMode);
+		Assert.False(TargetBuilding(BuildingManager.BuildingType.BaseCamp).isDestroyed);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	// ---- the rules the battles rest on ----
+
+	static float SafeZoneAlpha => SafeZoneManager.Instance.GetComponentsInChildren<tk2dSprite>().Max(t => t.color.a);
+
+	[Fact]
+	public void ATouchDeploysOnlyOnAFreeCellAwayFromBuildingsWhileUnitsAreLeft()
+	{
+		var play = Army(1);
+		AttackDirectly(play, -1);
+		Touch(play, 21, 21);   // on the base camp (cells 20..23)
+		Touch(play, 19, 21);   // beside it
+		Assert.Equal(1, Battle.aUnitCounts[0]);
+		Assert.True(Battle.IsScouting());
+		Touch(play, 17, 21);
+		Assert.Equal(0, Battle.aUnitCounts[0]);
+		Assert.True(Battle.IsBattleInProgress());
+		Assert.Single(ActorManager.Instance.actorInstanceList);
+		play.Until(() => SafeZoneAlpha < 0.05f, 5);   // the red ring fades once a unit is down
+		Touch(play, 17, 17);   // a free cell, but no unit left
+		play.Runner.Wait(0.5f);
+		Assert.True(SafeZoneAlpha > 0.1f);
+		Assert.Single(ActorManager.Instance.actorInstanceList);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void UnitsGoForTheNearestBuildingUnlessTheyHaveAPriorityAndTowersShootThoseInRangeAtTheirRate()
+	{
+		int defender = Defender(out _);
+		var play = Army(3);
+		AttackDirectly(play, defender);
+		Building farm = TargetBuilding(BuildingManager.BuildingType.Farm), tower = TargetBuilding(BuildingManager.BuildingType.Tower_Straight);
+		Touch(play, 33, 12);   // next to the farm (28..30, 14..16), out of the tower's reach (18..19, 25..26, range 7)
+		Actor far = ActorManager.Instance.actorInstanceList[0];
+		play.Until(() => far.aiController.targetList.Count > 0, 5);
+		Assert.Same(farm, far.aiController.targetList[0]);
+
+		foreach (AIController pooled in ActorManager.Instance.GetComponentsInChildren<AIController>(true).Where(c => !c.gameObject.activeSelf))
+			pooled.priorityTargetArchetype = BuildingManager.Archetype.Defensive;
+		Touch(play, 33, 11);
+		Actor near = ActorManager.Instance.actorInstanceList.First(a => a != far);
+		play.Until(() => near.aiController.targetList.Count > 0, 5);
+		Assert.Same(tower, near.aiController.targetList[0]);
+
+		var hits = new System.Collections.Generic.List<(int timer, int health)>();
+		play.Until(() =>
+		{
+			if (hits.Count == 0 || hits[hits.Count - 1].health != near.HealthCurr) hits.Add((Battle.battleTimer, near.HealthCurr));
+			return near.actorDead || Battle.IsBattleComplete();
+		}, 120);
+		Assert.True(near.actorDead);
+		Assert.Equal(Enumerable.Range(0, 6).Select(i => 100 - 20 * i), hits.Select(h => h.health));
+		for (int i = 2; i < hits.Count; i++) Assert.InRange(hits[i - 1].timer - hits[i].timer, 980, 1040);
+		Assert.Equal(far.HealthMax, far.HealthCurr);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void LootFollowsEachHoldersDamageAndWhatIsWonStopsAtTheStoresRoom()
+	{
+		var army = Army(6);
+		Server.Test("food", "1990");   // 10 short of the base camp's 2000
+		var play = new Play(army.Device);
+		play.Until(() => Play.InBuildMode);
+		AttackDirectly(play, -1);   // mission 1: 500 food and 500 metal
+		var holders = BuildingManager.Instance.GetPlayerBuildingTargetableList().Where(b => b.food + b.metal > 0).ToList();
+		var share = holders.ToDictionary(b => b, b => (food: b.food, metal: b.metal));
+		Assert.Equal(500, holders.Sum(b => b.food));
+		Assert.Equal(500, holders.Sum(b => b.metal));
+		Touch(play, 26, 12, 1f);
+		play.Until(() => holders.Any(b => b.HealthCurr < b.HealthMax && !b.IsDead), 60);
+		foreach (Building b in holders.Where(b => !b.IsDead))
+		{
+			float dealt = b.HealthMax - b.HealthCurr;
+			Assert.InRange(share[b].food - b.food, dealt * share[b].food / b.HealthMax - 1f, dealt * share[b].food / b.HealthMax);
+			Assert.InRange(share[b].metal - b.metal, dealt * share[b].metal / b.HealthMax - 1f, dealt * share[b].metal / b.HealthMax);
+		}
+		Assert.Equal(500 - Battle.foodTaken, Battle.targetFood);
+		play.Until(() => holders.Any(b => b.IsDead), 120);
+		Assert.All(holders.Where(b => b.IsDead), b => Assert.Equal(0, b.food + b.metal));
+		play.UntilScreen("ScreenPostBattle", 200);
+		Assert.True(Battle.foodTaken > 10);
+		Assert.Equal(10, Battle.foodWon);
+		Assert.Equal(2000, Battle.playerFood);
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+		Assert.Equal(2000, Play.Game.playerData.food);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void StarsComeFromTheBaseCampHalfAndAllOfTheBaseAndPrestigeFollowsThem()
+	{
+		var target = Play.Veteran("alien");
+		int defender = Play.Game.playerData.userId;
+		var play = Army(20);
+		AttackDirectly(play, defender);
+		var stars = new System.Collections.Generic.List<(int stars, int damage, bool baseCamp)>();
+		Touch(play, 26, 12, 1.5f);
+		play.Until(() =>
+		{
+			if (Battle.isVictory > stars.Count) stars.Add((Battle.isVictory, Battle.GetDamagePercentage(), Battle.killedBaseCamp));
+			return Display.TopScreenName() == "ScreenPostBattle";
+		}, 200);
+		Assert.Equal(3, Battle.isVictory);
+		Assert.Equal(100, stars[2].damage);
+		Assert.Contains(stars, s => s.baseCamp && (stars.IndexOf(s) == 0 || !stars[stars.IndexOf(s) - 1].baseCamp));
+		Assert.Contains(stars, s => s.damage >= 50 && s.damage < 100);
+		int won = Battle.prestigeWon;
+		Assert.InRange(won, 12, 16);   // 3 or 4 for each of base camp, 50 %, 75 %, 100 %
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+		Assert.Equal(won, Play.Game.playerData.prestige);
+
+		AttackDirectly(play, defender);
+		Touch(play, 26, 12);
+		play.Tap("goEndBattleButton");
+		play.UntilScreen("ScreenPostBattle", 10);
+		Assert.Equal(0, Battle.isVictory);
+		int lost = Battle.prestigeWon;
+		Assert.InRange(lost, -16, -12);   // under 50, 40, 30 and 20 %
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+		Assert.Equal(Math.Max(0, won + lost), Play.Game.playerData.prestige);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void TheBattleBeginsAfterThirtySecondsOfScoutingAndEndsWhenTheTimerRunsOutOrOnSurrender()
+	{
+		var play = Army(2);
+		AttackDirectly(play, -1);
+		play.Runner.Wait(29f);
+		Assert.True(Battle.IsScouting());
+		play.Until(() => Battle.IsBattleInProgress(), 2);
+		Touch(play, 26, 12);   // one soldier cannot bring 3,000 hit points down in three minutes
+		play.Runner.Wait(170f);
+		Assert.False(Battle.IsBattleComplete());
+		play.Until(() => Battle.IsBattleComplete(), 15);
+		Assert.Equal(180000, Battle.duration);
+		play.UntilScreen("ScreenPostBattle", 5);
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+
+		AttackDirectly(play, -1);
+		Touch(play, 26, 12);
+		play.Runner.Wait(5f);
+		play.Tap("goEndBattleButton");
+		play.Until(() => Battle.IsBattleComplete(), 1);
+		Assert.InRange(Battle.duration, 4000, 6000);
+		play.UntilScreen("ScreenPostBattle", 5);
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	[Fact]
+	public void EndingTheScoutCancelsTheAttackAndATargetWithoutTheFoodIsPaidInOre()
+	{
+		var play = Army(2);
+		AttackDirectly(play, -1);
+		play.Tap("goEndBattleButton");
+		play.Until(() => Play.InBuildMode, 10);
+		Assert.Equal(2, Play.Game.playerData.aUnitData[0].unitCount);
+
+		Server.Test("food", "20");
+		var poor = new Play(play.Device);
+		poor.Until(() => Play.InBuildMode);
+		int ore = Play.Game.playerData.ore;
+		poor.Tap("btnAttack");
+		poor.Tap("ScreenSinglePlayerMap/btnAttack");
+		poor.UntilScreen(ScreenConfirmOre.screenName);   // 30 food short at 60 a minute: ceil(0.5 min * 0.2) = 1 ore
+		poor.Tap("ScreenConfirmOre/btnConfirm");
+		UntilScouting(poor);
+		Assert.Equal(ore - 1, Battle.playerOre);
+		int first = Battle.battleId;
+		poor.Tap("goNextTargetButton");
+		poor.UntilScreen(ScreenConfirmOre.screenName);
+		poor.Tap("ScreenConfirmOre/btnConfirm");
+		poor.Until(() => Battle != null && Battle.IsScouting() && Battle.battleId != first, 10);
+		Assert.Equal(ore - 2, Battle.playerOre);
+		Assert.Equal(0, Battle.playerFood);
+		Assert.Empty(EngineHost.Exceptions);
 	}
 }

@@ -10,9 +10,15 @@ public class BuildScratch
 	{
 		var play = Play.Veteran();
 		var bm = BuildingManager.Instance;
-		var farm = bm.GetPlayerBuildingList(BuildingManager.BuildingType.Farm)[0];
-		var bf = System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance; log.WriteLine(string.Join(",", System.Linq.Enumerable.Select(new[]{"on","started","awoken","destroyed"}, n => n + "=" + typeof(MonoBehaviour).GetField(n, bf)?.GetValue(farm))) + " live " + typeof(GameObject).GetField("live", bf).GetValue(farm.gameObject) + " active " + farm.gameObject.activeInHierarchy + " enabled " + farm.enabled); log.WriteLine(farm.GetType() + " repair " + farm.healthRepairPerSecond + " children " + farm.transform.childCount + " prefab " + bm.buildingCollectFoodIcon + " comps " + string.Join(",", System.Linq.Enumerable.Select(bm.buildingCollectFoodIcon.GetComponents<Component>(), c => c.GetType().Name)));
-		for (int i = 0; i < farm.transform.childCount; i++) log.WriteLine(" child " + farm.transform.GetChild(i).name + " " + string.Join(",", System.Linq.Enumerable.Select(farm.transform.GetChild(i).gameObject.GetComponents<Component>(), c => c.GetType().Name)));
+		play.Tap("btnShopMain"); play.Tap("ScreenShopBuilding"); play.Tap("BtnBarracks"); play.Tap("UIBuildingCreate/btnConfirm");
+		play.Do("wait 12");
+		var barracks = bm.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0];
+		typeof(BuildingManager).GetMethod("SelectBuilding").Invoke(bm, new object[]{barracks});
+		play.Do("wait 0.1");
+		play.Tap("boostButton");
+		play.Tap("ScreenConfirmOre/btnConfirm");
+		log.WriteLine("huds " + Object.FindObjectsOfType(typeof(UIBuildingSelectedHUD)).Length + " " + GameObject.Find("UIBuildingSelectedHUD"));
+		log.WriteLine(play.Show());
 		log.WriteLine(string.Join("\n", EngineHost.Exceptions));
 	}
 }

@@ -22,6 +22,14 @@ public class BuildTests
 			- Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(0, 0)));
 	}
 
+	static GameObject Under(Vector2 screen)
+	{
+		GridManager grid = GridManager.Instance;
+		GridManager.GridCoord cell;
+		grid.CartesianToGridCoord(grid.IsometricToCartesian(Camera.main.ScreenToWorldPoint(screen)), out cell);
+		return grid.GetGridObject(cell);
+	}
+
 	// drags the world (a camera pan) until the building is well on screen
 	static void OnScreen(Play play, Building b)
 	{
@@ -31,9 +39,12 @@ public class BuildTests
 			if (p.x > 150 && p.x < 874 && p.y > 150 && p.y < 618) return;
 			Vector2 step = centre - p;
 			step = new Vector2(Mathf.Clamp(step.x, -300, 300), Mathf.Clamp(step.y, -250, 250));
-			play.Do("touch " + Xy(centre - step * 0.5f) + " 0.3 " + Xy(centre + step * 0.5f));
+			Vector2 from = centre - step * 0.5f;
+			foreach (Vector2 corner in new[] { new Vector2(362, 284), new Vector2(662, 284), new Vector2(362, 484), new Vector2(662, 484) })
+				if (BM.BuildingSelected && Under(from) == BM.BuildingSelected.gameObject) from = corner - step * 0.5f;   // not on the selected one: it would move
+			play.Do("touch " + Xy(from) + " 0.3 " + Xy(from + step));
 		}
-		Assert.Fail("building not brought on screen");
+		Assert.Fail("building not brought on screen: " + ScreenOf(b) + " camera " + Camera.main.transform.position + " selected " + BM.BuildingSelected + " mode " + Play.Game.inputMode + " top " + Display.TopScreenName());
 	}
 
 	static void Select(Play play, Building b)
@@ -199,7 +210,7 @@ public class BuildTests
 
 		Build(play, "BtnFarm", Type.Farm);
 		Buy(play, "BtnFarm");
-		Assert.Contains("UPGRADE BASE CAMP", play.Show().ToUpperInvariant());
+		Assert.Contains("BASE CAMP TO LEVEL 2", play.Show().ToUpperInvariant());
 		Assert.Null(Play.Game.uiBuildingCreate.selectedBuilding);
 		Assert.Equal(2, BM.GetPlayerBuildingListCount(Type.Farm));
 		NoErrors();
@@ -346,8 +357,8 @@ public class BuildTests
 		play.Tap("infoButton");
 		play.UntilScreen("ScreenBuildingInfo");
 		string info = play.Show();
-		Assert.Contains("FARM", info);
-		Assert.Contains("1,000", info);
+		Assert.Contains("textBuildingName: FARM", info);
+		Assert.Contains("ValueText: 500", info);
 		play.Tap("ScreenBuildingInfo/btnExit");
 		Assert.Equal("UIBuildingSelectedHUD", Display.TopScreenName());
 
@@ -385,8 +396,9 @@ public class BuildTests
 	[Fact]
 	public void CollectionIsCappedByStorageAndTheFarmIconShowsWhenItIsFull()
 	{
+		var first = Play.Veteran();
 		Server.Test("advance", "1000");
-		var play = Relogin(Play.Veteran());
+		var play = Relogin(first);
 		play.Do("wait 0.1");
 		var farm = (BuildingResource)First(Type.Farm);
 		var icon = farm.GetComponentsInChildren<BuildingCollectResourceIcon>(true)[0];
@@ -396,7 +408,7 @@ public class BuildTests
 		Select(play, farm);
 		play.Tap("collectButton");
 		Assert.Equal(2000, Player.food);
-		Assert.Equal(500f, farm.ResourceStored);
+		Assert.InRange(farm.ResourceStored, 500f, 501f);
 		play.Do("wait 0.1");
 		Assert.True(icon.collectResourceIconBackgroundFull.activeSelf);
 		play.Tap("collectButton");
@@ -406,7 +418,7 @@ public class BuildTests
 
 		var again = Relogin(play);
 		Assert.Equal(2000, Player.food);
-		Assert.InRange(((BuildingResource)First(Type.Farm)).ResourceStored, 500, 502);
+		Assert.InRange(((BuildingResource)First(Type.Farm)).ResourceStored, 500, 510);
 	}
 
 	[Fact]

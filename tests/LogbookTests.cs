@@ -241,7 +241,7 @@ public class LogbookTests
 		{
 			int attackId = attacks[i] = Send(attacker, w => w.AttackStart(defenderId, 0)).json["0"].AsInt;
 			Assert.True(attackId > 0);
-			Send(attacker, w => w.AttackPostBattle(attackId, 120, 240, 1, 9, 60, "", 0, 0));
+			Send(attacker, w => w.AttackPostBattle(attackId, 30, 50, 1, 9, 60, "", 0, 0));
 			Send(attacker, w => w.AttackEnd(attackId, defenderId));
 		}
 
@@ -250,8 +250,8 @@ public class LogbookTests
 		ScreenLogbook logbook = OpenLogbook(play);
 		string row = "ScrollableWindow/Content/" + attacks[4];   // the newest first
 		play.Until(() => GameObject.Find("ScreenBattleLog/" + row) != null, 5f);
-		Assert.Equal("240", Text("ScreenBattleLog", row + "/FoodStolenText"));
-		Assert.Equal("120", Text("ScreenBattleLog", row + "/MetalStolenText"));
+		Assert.Equal("50", Text("ScreenBattleLog", row + "/FoodStolenText"));
+		Assert.Equal("30", Text("ScreenBattleLog", row + "/MetalStolenText"));
 		Assert.Equal("-9", Text("ScreenBattleLog", row + "/Prestige"));
 		Assert.EndsWith(" ago", Text("ScreenBattleLog", row + "/Time"));
 		Assert.True(Child("ScreenBattleLog", row + "/ReplayButton").activeSelf);

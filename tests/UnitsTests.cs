@@ -200,6 +200,10 @@ public class UnitsTests
 		var play = With("BtnAcademy");
 		int food = Player.food;
 		Open(play, Type.Academy, "researchButton", "ScreenAcademy");
+		play.Tap("unitResearchButtons0/InfoButton");
+		play.Do("wait 0.3");
+		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelInfo").activeSelf);
+		Assert.Equal(new[] { "10", "100", "25", "1" }, play.Show().Split('\n').Where(l => l.Contains("text ValueText")).Select(l => l.Split(": ")[1].Trim()));
 		Assert.Equal(0, Player.aUnitLevels[1]);
 		play.Tap("unitResearchButtons1");
 		play.Do("wait 0.3");
@@ -296,29 +300,62 @@ public class UnitsTests
 	}
 
 	[Fact]
-	public void AResearchedUnitTrainsWithItsNewLevelsCostAndTime()
+	public void AnInstantResearchIsSettledAndTheUnitTrainsWithItsNewLevelsCostAndTime()
 	{
 		var play = With("BtnAcademy", "BtnBarracks");
-		Open(play, Type.Academy, "upgradeButton", "ScreenBuildingUpgrade");
-		play.Tap("btnUpgrade");
-		play.Do("wait 61");
-		Assert.Equal(1, First(Type.Academy).Level);
+		foreach (Type type in new[] { Type.BaseCamp, Type.Academy })   // research level 2 needs academy level 2, which needs the base camp's
+		{
+			Open(play, type, "upgradeButton", "ScreenBuildingUpgrade");
+			play.Tap("btnUpgrade");
+			play.Do("wait 61");
+			Assert.Equal(1, First(type).Level);
+		}
+		int food = Player.food, researched = AchievementManager.Instance.achievementProgress["ACH_UNITS2"].progress;
 		Open(play, Type.Academy, "researchButton", "ScreenAcademy");
-		Research(play, 0);
-		play.Tap("researchFinishNowButton");
-		play.UntilScreen("ScreenConfirmOre", 1);
-		play.Tap("ScreenConfirmOre/btnConfirm");
-		play.Do("wait 0.1");
-		Assert.Equal(2, Player.aUnitLevels[0]);
+		Research(play, 0);   // instant: no countdown; a second later the server is asked to settle it and it counts
+		Assert.Equal((2, -1, food - 500), (Player.aUnitLevels[0], Player.unitArchetypeUpgradingIndex, Player.food));
+		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelUpgrade").activeSelf);
+		Assert.Null(First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>());
+		play.Do("wait 1");
+		Assert.Equal(researched + 1, AchievementManager.Instance.achievementProgress["ACH_UNITS2"].progress);
 		play.Tap("btnExit");
+		play = Relogin(play);
+		Assert.Equal(2, Player.aUnitLevels[0]);
 
-		int food = Player.food;
+		food = Player.food;
+
 		Open(play, Type.Barracks, "trainButton", "ScreenUnitTraining");
 		Assert.Equal("40", Text("trainUnitButtons0/Cost"));
 		play.Tap("trainUnitButtons0");
 		Assert.Equal(food - 40, Player.food);
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 11.9f, 12f);
 		play.Until(() => Player.aUnitData[0].unitCount == 1, 12.5f);
+		NoErrors();
+	}
+
+	[Fact]
+	public void TheQueueTrainsEachUnitTypeInTurnInTheOrderItWasFirstQueued()
+	{
+		var play = With("BtnAcademy", "BtnBarracks");
+		Open(play, Type.Academy, "researchButton", "ScreenAcademy");
+		Research(play, 1);
+		play.Tap("researchFinishNowButton");
+		play.UntilScreen("ScreenConfirmOre", 1);
+		play.Tap("ScreenConfirmOre/btnConfirm");
+		play.Tap("btnExit");
+		Open(play, Type.Barracks, "trainButton", "ScreenUnitTraining");
+		foreach (int unit in new[] { 1, 0, 0, 1 }) play.Tap("trainUnitButtons" + unit);
+		Assert.Equal(new[] { ActorManager.Archetype.LongRange, ActorManager.Archetype.CloseRange }, Barracks.GetUnitTrainingArchetypeQueue());
+		Assert.Equal("x2", Text("untrainUnitButtons0/unitTrainingCountText"));
+		play.Do("wait 16");
+		Assert.Equal((1, 0), (Player.aUnitData[1].unitCount, Player.aUnitData[0].unitCount));
+		NoErrors();
+
+		play = Relogin(play);
+		Assert.Equal(new[] { ActorManager.Archetype.LongRange, ActorManager.Archetype.CloseRange }, Barracks.GetUnitTrainingArchetypeQueue());
+		play.Until(() => Player.aUnitData[1].unitCount == 2, 15);
+		Assert.Equal(0, Player.aUnitData[0].unitCount);
+		play.Until(() => Player.aUnitData[0].unitCount == 2, 21);
 		NoErrors();
 	}
 }

@@ -68,6 +68,7 @@ sealed class Game
 		else if (key == "advance") offset += int.Parse(value);
 		else if (key == "version") version = value;
 		else if (key is "food" or "ore") foreach (Account acc in accounts.Values) { if (key == "food") acc.food = int.Parse(value); else acc.ore = int.Parse(value); }
+		else if (key == "tutorial") foreach (Account acc in accounts.Values) acc.tutorial = int.Parse(value);
 	}
 
 	public string Handle(Dictionary<string, string> f, string sid)

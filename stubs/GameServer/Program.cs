@@ -3,7 +3,7 @@
 // Apmetrix analytics GETs. Settings: env FS_SERVER_PORT or --port (default 8777).
 // Test-only (the client never sends it): POST /fs-test with plain form fields next=timeout|maintenance|false (answer
 // the next game request so), advance=SECONDS (move the server clock on), version=X (the version the server reports),
-// food=N / ore=N (set every account's food / ore; seen at the next login).
+// food=N / ore=N / tutorial=STAGE (set every account's food / ore / tutorial stage, 10 = done; seen at the next login).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

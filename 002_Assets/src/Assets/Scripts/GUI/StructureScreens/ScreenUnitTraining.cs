@@ -381,7 +381,7 @@ public class ScreenUnitTraining : StructureScreen
 		
 		int currentUnitArchetypeIndex = (int)currentUnitArchetype;
 		ActorManager.ActorLevel trainedUnitLevel = (ActorManager.ActorLevel)(Singleton<GameSystems>.Instance.playerData.aUnitLevels[currentUnitArchetypeIndex] - 1);
-		int unitTrainingCount = buildingBarracks.AddUnitToTrainingQueue( currentUnitArchetype, trainedUnitLevel, out currentUnitArchetypeIndex );
+		int unitTrainingCount = buildingBarracks.AddUnitToTrainingQueue( currentUnitArchetype, trainedUnitLevel + 1, out currentUnitArchetypeIndex );
 		
 		UIUntrainUnitButton untrainUnitButton = untrainUnitButtons[currentUnitArchetypeIndex];
 		if(unitTrainingCount == 1)

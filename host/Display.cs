@@ -85,5 +85,7 @@ public static class Display
 		{
 			output.WriteLine("state: " + game.eState + (game.playerData != null ? "  food " + game.playerData.food + "  metal " + game.playerData.metal + "  ore " + game.playerData.ore : ""));
 		}
+		if (NotificationManager.Instance != null)   // what the device holds, as its notification list would show it
+			foreach (NotificationManager.LocalNotification n in NotificationManager.Instance.Scheduled) output.WriteLine("  notification " + n.fireDate.ToString("yyyy-MM-dd HH:mm:ss") + ": " + n.text);
 	}
 }

@@ -54,21 +54,21 @@ public static class Levels
 	static void TitleScreen()
 	{
 		GameManager gameManager = Make("GameManager", null, typeof(GameManager)).GetComponent<GameManager>();
-		gameManager.achievementManagerPrefab = Manager("AchievementManager");
-		gameManager.goalManagerPrefab = Manager("GoalManager");
-		gameManager.gameCenterManagerPrefab = Manager("GameCenterManager");
-		gameManager.localisationManagerPrefab = Manager("LocalisationManager");
-		gameManager.iapManagerPrefab = Manager("IAPManager");
-		gameManager.uiHealthBarManagerPrefab = Manager("UIHealthBarManager");
-		gameManager.effectManagerPrefab = Manager("EffectManager");
-		gameManager.safeZoneManagerPrefab = Manager("SafeZoneManager");
-		gameManager.transitionManagerPrefab = Manager("TransitionManager");
-		gameManager.projectileManagerPrefab = Manager("ProjectileManager");
-		gameManager.businessAnalyticsManagerPrefab = Manager("BusinessAnalyticsManager");
-		gameManager.apmetrixInterfacePrefab = Manager("ApmetrixTaskMaster");
-		gameManager.apmetrixWrapperPrefab = Manager("Apmetrix");
-		gameManager.notificationManagerPrefab = Manager("NotificationManager");
-		gameManager.millennialMediaPrefab = Manager("MillennialMedia");
+		gameManager.achievementManagerPrefab = Manager(typeof(AchievementManager));
+		gameManager.goalManagerPrefab = Manager(typeof(GoalManager));
+		gameManager.gameCenterManagerPrefab = Manager(typeof(GameCenterManager));
+		gameManager.localisationManagerPrefab = Manager(typeof(LocalisationManager));
+		gameManager.iapManagerPrefab = Manager(typeof(IAPManager));
+		gameManager.uiHealthBarManagerPrefab = Manager(typeof(UIHealthBarManager));
+		gameManager.effectManagerPrefab = Manager(typeof(EffectManager));
+		gameManager.safeZoneManagerPrefab = Manager(typeof(SafeZoneManager));
+		gameManager.transitionManagerPrefab = Manager(typeof(TransitionManager));
+		gameManager.projectileManagerPrefab = Manager(typeof(ProjectileManager));
+		gameManager.businessAnalyticsManagerPrefab = Manager(typeof(BusinessAnalyticsManager));
+		gameManager.apmetrixInterfacePrefab = Manager(typeof(ApmetrixTaskMaster));
+		gameManager.apmetrixWrapperPrefab = Manager(typeof(Apmetrix));
+		gameManager.notificationManagerPrefab = Manager(typeof(NotificationManager));
+		gameManager.millennialMediaPrefab = Manager(typeof(MillennialMedia));
 		Prefabs();
 
 		Make("SceneStart", null, typeof(SceneStart));
@@ -135,15 +135,20 @@ public static class Levels
 		}
 	}
 
+	static readonly Dictionary<BuildingManager.BuildingType, Type> BuildingClasses = new Dictionary<BuildingManager.BuildingType, Type>
+	{
+		[BuildingManager.BuildingType.Barracks] = typeof(BuildingBarracks), [BuildingManager.BuildingType.Academy] = typeof(BuildingAcademy),
+		[BuildingManager.BuildingType.Farm] = typeof(BuildingFarm), [BuildingManager.BuildingType.MetalMine] = typeof(BuildingResource),
+	};
+
 	// Building prefabs, index type * 10 + level (one prefab per type serves every level): a sprite and the type's class.
 	static GameObject[] Buildings(string race)
 	{
 		var prefabs = new List<GameObject>();
 		foreach (BuildingManager.BuildingType type in Enum.GetValues(typeof(BuildingManager.BuildingType)).Cast<BuildingManager.BuildingType>().Distinct())
 		{
-			string name = type == BuildingManager.BuildingType.Barracks ? "BuildingBarracks" : type == BuildingManager.BuildingType.Academy ? "BuildingAcademy"
-				: type == BuildingManager.BuildingType.Farm ? "BuildingFarm" : type == BuildingManager.BuildingType.MetalMine ? "BuildingResource" : "Building";
-			GameObject prefab = Prefab("Host/Buildings/" + race + "_" + type, typeof(tk2dSprite), typeof(MeshRenderer), GameType(name));
+			Type kind = BuildingClasses.TryGetValue(type, out Type special) ? special : typeof(Building);
+			GameObject prefab = Prefab("Host/Buildings/" + race + "_" + type, typeof(tk2dSprite), typeof(MeshRenderer), kind);
 			prefab.GetComponent<tk2dSprite>().SetSprite(race + "_" + type + "_01");
 			if (type == BuildingManager.BuildingType.Tower_Heavy) prefab.GetComponent<Building>().projectilePrefab = ProjectilePrefab("ShellProjectile");
 			prefabs.AddRange(Enumerable.Repeat(prefab, 10));
@@ -173,7 +178,7 @@ public static class Levels
 			for (int level = 0; level < (int)ActorManager.ActorLevel.Count; level++)
 			{
 				var archetype = (ActorManager.Archetype)type;
-				Type controller = archetype == ActorManager.Archetype.Engineer ? GameType("AIControllerEngineer") : typeof(AIController);
+				Type controller = archetype == ActorManager.Archetype.Engineer ? typeof(AIControllerEngineer) : typeof(AIController);
 				GameObject unit = Prefab("Host/Units/" + race + "_" + names[type] + "_" + (level + 1), typeof(tk2dSprite), typeof(MeshRenderer), typeof(tk2dSpriteAnimator), typeof(Seeker), typeof(Actor), controller);
 				unit.GetComponent<tk2dSpriteAnimator>().Library = library;
 				Actor actor = unit.GetComponent<Actor>();
@@ -189,33 +194,33 @@ public static class Levels
 
 	static Projectile ProjectilePrefab(string name)
 	{
-		GameObject prefab = Resources.Load("Host/Projectiles/" + name) as GameObject ?? Prefab("Host/Projectiles/" + name, typeof(tk2dSprite), typeof(MeshRenderer), GameType("Projectile"));
-		prefab.name = name;
+		GameObject prefab = Resources.Load("Host/Projectiles/" + name) as GameObject ?? Prefab("Host/Projectiles/" + name, typeof(tk2dSprite), typeof(MeshRenderer), typeof(Projectile));
 		return prefab.GetComponent<Projectile>();
 	}
 
 	static readonly string[] EffectNames = { "BattlePlacementRing", "CollectFood", "CollectMetal", "BuildBoostTwirl", "MuzzleFlashAlienTower", "MuzzleFlashHumanTower", "MeleeImpact", "ActorDie", "ActorHealDamage", "BuildingExplosion" };
 
 	// A manager prefab (GameManager instantiates it): the manager component and its wired fields.
-	static GameObject Manager(string type)
+	static GameObject Manager(Type type)
 	{
-		string key = "Host/Managers/" + type;
+		string key = "Host/Managers/" + type.Name;
 		if (Resources.Load(key) is GameObject built) return built;
-		GameObject prefab = Prefab(key, GameType(type));
-		if (type == "EffectManager")
+		GameObject prefab = Prefab(key, type);
+		if (type == typeof(EffectManager))
 			prefab.GetComponent<EffectManager>().effectPrefabs = EffectNames.Select(name =>
 			{
-				GameObject effect = Prefab("Host/Effects/" + name, typeof(tk2dSprite), typeof(MeshRenderer), GameType(name == "BuildBoostTwirl" ? "EffectBuildBoostTwirl" : "Effect"));
-				effect.name = name;
+				GameObject effect = Prefab("Host/Effects/" + name, typeof(tk2dSprite), typeof(MeshRenderer), name == "BuildBoostTwirl" ? typeof(EffectBuildBoostTwirl) : typeof(Effect));
 				Effect e = effect.GetComponent<Effect>();
 				e.sprite = effect.GetComponent<tk2dSprite>();
 				e.lifetime = name == "BuildBoostTwirl" ? 0f : name.StartsWith("MuzzleFlash") ? 0.1f : 0.5f;
 				return effect;
 			}).ToArray();
-		if (type == "ProjectileManager")
+		if (type == typeof(ProjectileManager))
+		{
 			prefab.GetComponent<ProjectileManager>().projectilePrefabs = new[] { "TracerBlueProjectile", "TracerOrangeProjectile", "TracerBlueSpreadProjectile", "TracerOrangeSpreadProjectile", "ShellProjectile" }
 				.Select(name => ProjectilePrefab(name).gameObject).ToArray();
-		if (type == "ProjectileManager") ProjectilePrefab("ShellProjectile").damageRadiusCells = 1;
+			ProjectilePrefab("ShellProjectile").damageRadiusCells = 1;
+		}
 		Fill(prefab, key);
 		return prefab;
 	}
@@ -307,6 +312,7 @@ public static class Levels
 		["barracksPanelUnitSlots"] = new[] { "Image", "UIUnitLevelStars", "UnitCountText" },
 		["unitButtons"] = new[] { "Image", "UIUnitLevelStars", "UnitCountText" },
 		["UIUnitLevelStars"] = new[] { "Star1", "Star2", "Star3", "Star4", "Star5", "Star6" },
+		["UnitLevelStars"] = new[] { "Star1", "Star2", "Star3", "Star4", "Star5" },
 		["unlockableBuildings"] = new[] { "Text", "Building" },
 		["unlockableUnits"] = new[] { "UIUnitLevelStars", "Unit" },
 		["trainUnitButtons"] = new[] { "Lock", "Cost", "FoodIcon", "UnitHead", "InfoButton" },
@@ -406,7 +412,7 @@ public static class Levels
 		go.name = name;
 		var types = (kind ?? Kind(key)).ToList();
 		if (Components.TryGetValue(name, out string[] extra) || Components.TryGetValue(key, out extra)) types.AddRange(extra.Select(GameType));
-		if (key.StartsWith("uiBuildingSelectedType"))   // the panel's own class; LevelMax panels and those without one (Research, Wall) are plainer
+		if (key.StartsWith("uiBuildingSelectedType"))   // the panel's own class; LevelMax panels and those without one (Wall) are plainer
 			types.Add(game.GetType("UIBuildingSelectedType" + key.Substring(22).Replace("LevelMax", "")) ?? typeof(UIBuildingSelectedTypeGeneric));
 		if (type != typeof(GameObject)) types.Add(type);
 		Add(go, types);

@@ -257,7 +257,7 @@ public class BattleTests
 	public void UnitsGoForTheNearestBuildingUnlessTheyHaveAPriorityAndTowersShootThoseInRangeAtTheirRate()
 	{
 		int defender = Defender(out _);
-		var play = Army(3);
+		var play = Army(2);
 		AttackDirectly(play, defender);
 		Building farm = TargetBuilding(BuildingManager.BuildingType.Farm), tower = TargetBuilding(BuildingManager.BuildingType.Tower_Straight);
 		Touch(play, 33, 12);   // next to the farm (28..30, 14..16), out of the tower's reach (18..19, 25..26, range 7)
@@ -282,6 +282,9 @@ public class BattleTests
 		Assert.Equal(Enumerable.Range(0, 6).Select(i => 100 - 20 * i), hits.Select(h => h.health));
 		for (int i = 2; i < hits.Count; i++) Assert.InRange(hits[i - 1].timer - hits[i].timer, 980, 1040);
 		Assert.Equal(far.HealthMax, far.HealthCurr);
+		play.Until(() => Battle.IsBattleComplete(), 200);   // the last unit falls once it comes near the tower
+		Assert.True(far.actorDead);
+		Assert.True(Battle.duration < 180000);
 		Assert.Empty(EngineHost.Exceptions);
 	}
 

@@ -123,6 +123,12 @@ public class BuildTests
 		Assert.True(moved.x > 0.5f && moved.y < -0.2f, "camera moved " + moved);
 		Assert.Null(BM.BuildingSelected);
 		Assert.Equal(FallingSkies.Constants.InputMode.Default, Play.Game.inputMode);
+		Select(play, First(Type.BaseCamp));
+		Vector2 ground = new Vector2(512, 700);
+		Assert.Null(Under(ground));
+		play.Do("touch " + Xy(ground) + " 0.1");
+		Assert.Null(BM.BuildingSelected);
+		Assert.Equal("UIHud", Display.TopScreenName());
 
 		float size = Camera.main.orthographicSize;
 		var button = (UIScreenButton)UnityEngine.Object.FindObjectOfType(typeof(UIScreenButton));
@@ -158,8 +164,12 @@ public class BuildTests
 	{
 		var play = Play.Veteran();
 		play.Do("touch 512 384 0.1");
+		play.Do("wait 30");
+		Server.Test("next", "timeout");   // the next game request is refused: only a keep-alive is sent here
+		play.Do("touch 512 384 0.1");
+		play.Do("wait 1");
+		Assert.NotEqual("ScreenError", Display.TopScreenName());
 		play.Do("wait 61");
-		Server.Test("next", "timeout");
 		play.Do("touch 512 384 0.1");
 		play.UntilScreen("ScreenError", 5);
 	}
@@ -173,8 +183,10 @@ public class BuildTests
 		Assert.Equal(Type.Barracks, barracks.type);
 		Assert.True(Play.Game.uiBuildingCreate.gameObject.activeSelf);
 		GridManager.GridCoord spawned = barracks.Location;
+		Vector3 overlay = Play.Game.uiBuildingCreate.transform.position;
 		Drag(play, barracks, 0, 4);
 		Assert.Equal(new GridManager.GridCoord(spawned.gx, spawned.gy + 4), barracks.Location);
+		Assert.NotEqual(overlay, Play.Game.uiBuildingCreate.transform.position);
 		int food = Player.food;
 		play.Tap("UIBuildingCreate/btnConfirm");
 		Assert.False(Play.Game.uiBuildingCreate.gameObject.activeSelf);
@@ -198,6 +210,8 @@ public class BuildTests
 		Building farm = Play.Game.uiBuildingCreate.selectedBuilding;
 		Building baseCamp = First(Type.BaseCamp);
 		Drag(play, farm, baseCamp.Location.gx - farm.Location.gx, baseCamp.Location.gy - farm.Location.gy);
+		Assert.Contains("placing Farm", play.Show());
+		Assert.Contains("(does not fit)", play.Show());
 		play.Tap("UIBuildingCreate/btnConfirm");
 		Assert.Same(farm, Play.Game.uiBuildingCreate.selectedBuilding);
 		Assert.Single(BM.GetPlayerBuildingList(Type.Farm));
@@ -249,6 +263,22 @@ public class BuildTests
 		Assert.Equal(ore - 1 - oreCost, Player.ore);
 		Assert.Equal(1, First(Type.Farm).Level);
 		Assert.Single(BM.GetPlayerBuildingList(Type.Tower_Straight));
+	}
+
+	[Fact]
+	public void WithTooLittleOreAShortfallLeadsToTheShop()
+	{
+		var first = Play.Veteran();
+		Server.Test("food", "50");
+		Server.Test("ore", "0");
+		var play = Relogin(first);
+		Buy(play, "BtnBarracks");
+		play.Tap("UIBuildingCreate/btnConfirm");
+		play.Tap("ScreenConfirmOre/btnConfirm");
+		Assert.Equal("ScreenConfirmEnterShop", Display.TopScreenName());
+		Assert.Empty(BM.GetPlayerBuildingList(Type.Barracks));
+		Assert.Equal(50, Player.food);
+		NoErrors();
 	}
 
 	[Fact]
@@ -362,6 +392,10 @@ public class BuildTests
 		play.Tap("ScreenBuildingInfo/btnExit");
 		Assert.Equal("UIBuildingSelectedHUD", Display.TopScreenName());
 
+		Select(play, First(Type.BaseCamp));
+		play.Tap("upgradeButton");
+		Assert.Contains("Text: 20x", play.Show());   // base camp level 2 allows 20 walls
+		play.Tap("ScreenBuildingUpgrade/btnExit");
 		UpgradeNow(play, First(Type.BaseCamp));
 		Building workshop = Build(play, "BtnWorkshop", Type.Workshop);
 		Select(play, workshop);

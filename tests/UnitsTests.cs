@@ -78,6 +78,7 @@ public class UnitsTests
 
 		play.Tap("trainUnitButtons0/InfoButton");
 		Assert.True(GameObject.Find("ScreenUnitTraining/unitInfoPanel").activeSelf);
+		Assert.Equal(1, GameObject.Find("unitInfoPanel/UnitLevelStars").GetComponentsInChildren<Transform>().Length - 1);   // one star: level 1
 		Assert.Equal(new[] { "10", "100", "25", "1" }, play.Show().Split('\n').Where(l => l.Contains("text ValueText")).Select(l => l.Split(": ")[1].Trim()));
 		play.Tap("btnExit");
 		Assert.Equal("UIBuildingSelectedHUD", Display.TopScreenName());

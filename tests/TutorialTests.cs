@@ -1,0 +1,102 @@
+// Job 26: the tutorial's ten stages, from a new account to the normal game.
+using System.Globalization;
+using UnityEngine;
+using Xunit;
+
+public class TutorialTests
+{
+	static int Stage => Play.Game.playerData.tutorialStage;
+
+	static void TouchBuilding(Play play, BuildingManager.BuildingType type)
+	{
+		GridManager.GridRect r = BuildingManager.Instance.GetPlayerBuildingList(type)[0].GetBuildingGridRect();
+		TouchCell(play, r.gx + r.gw / 2, r.gy + r.gh / 2, 0.1f);
+	}
+
+	static void TouchCell(Play play, int gx, int gy, float seconds)
+	{
+		GridManager grid = GridManager.Instance;
+		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
+		play.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} {2}", p.x, p.y, seconds));
+	}
+
+	static void Dialog(Play play, string text)
+	{
+		play.UntilScreen("ScreenDialogBox", 120f);
+		Assert.Contains(LocalisationManager.Instance.GetString(text), play.Show());
+		play.Tap("btnOkay");
+	}
+
+	static void BuyBuilding(Play play, string button)
+	{
+		play.Tap("btnShopMain");
+		play.Tap("ScreenShopBuilding");
+		play.Tap(button);
+		play.Tap("UIBuildingCreate/btnConfirm");
+	}
+
+	[Fact]
+	public void NewAccountWalksTheTenStagesThenPlaysTheNormalGame()
+	{
+		var play = Play.NewPlayer("human");
+		Assert.NotNull(Play.Game.tutorialManager);
+
+		Dialog(play, "Tutorial_SentryTower01");
+		BuyBuilding(play, "BtnStraightShooter");
+		Dialog(play, "Tutorial_EnemyAttack01");
+		Assert.True(BuildingManager.Instance.tutorialBuildingSelectionDisabled);
+		play.Until(() => Stage == 3, 120f);
+		Assert.False(BuildingManager.Instance.tutorialBuildingSelectionDisabled);
+
+		Dialog(play, "Tutorial_BuildBarracks01");
+		BuyBuilding(play, "BtnBarracks");
+		play.Until(() => Stage == 4);
+		play.Until(() => BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0].UpgradeLevel > 0);
+		TouchBuilding(play, BuildingManager.BuildingType.Barracks);
+		play.Tap("trainButton");
+		Assert.True(BuildingManager.Instance.tutorialBuildingDeselectionDisabled && BuildingManager.Instance.tutorialBuildingDragDisabled);
+		for (int i = 0; i < 10; i++) play.Tap("trainUnitButtons0");
+		play.Tap("btnFinishNow");
+		play.UntilScreen("ScreenConfirmOre");
+		play.Tap("btnConfirm");
+		play.Tap("ScreenUnitTraining/btnExit");
+		play.Until(() => Stage == 5);
+
+		Dialog(play, "Tutorial_StrikeBack01");
+		play.Tap("btnAttack");
+		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle);
+		play.Until(() => Stage == 6);
+		play.Tap("unitButtons0");
+		TouchCell(play, 12, 20, 1.2f);
+		play.UntilScreen("ScreenPostBattle", 200f);
+		System.Console.Error.WriteLine("DBG " + play.Show());
+		play.Tap("btnReturnHome");
+		play.Until(() => Play.InBuildMode);
+
+		Dialog(play, "Tutorial_FoodStorage01");
+		BuyBuilding(play, "BtnFoodStorage");
+		play.Until(() => Stage == 7);
+		Dialog(play, "Tutorial_SecondEngineer01");
+		play.Tap("btnShopMain");
+		play.Tap("ScreenShopBuilding");
+		play.Tap("BtnEngineer");
+		play.Tap("btnConfirm");
+		play.Until(() => Stage == 8);
+		BuyBuilding(play, "BtnMetalStorage");
+		play.Until(() => Stage == 9);
+
+		Dialog(play, "Tutorial_BaseCampUpgrade01");
+		TouchBuilding(play, BuildingManager.BuildingType.BaseCamp);
+		play.Tap("upgradeButton");
+		play.Tap("ScreenBuildingUpgrade/btnUpgrade");
+		Dialog(play, "Tutorial_Finished");
+		play.Until(() => Stage == 10);
+		Assert.True(Play.Game.uiHud.btnGlobalConflict.activeSelf);
+		Assert.Empty(EngineHost.Exceptions);
+
+		var again = new Play(play.Device);
+		again.Until(() => Play.InBuildMode);
+		Assert.Equal(10, Stage);
+		Assert.Null(Play.Game.tutorialManager);
+	}
+}

@@ -343,6 +343,7 @@ public static class Levels
 		["TutorialArrowPrimary"] = new[] { "Arrow" }, ["TutorialArrowSecondary"] = new[] { "Arrow" },
 		["SwitchTeamPanel"] = new[] { "Arrow" },
 		["BattleProgress"] = new[] { "AlienFill", "AlienWinPercentText", "HumanWinPercentText", "AlienWins", "HumanWins" },
+		["PreparationPhasePanel"] = new[] { "DonateFood", "DonateMetal", "DonateOre" }, ["BattlePhasePanel"] = new[] { "FoodDonations", "MetalDonations", "OreDonations" },
 		["btnShopMain"] = new[] { "Text", "UI_HUDButton_Shop" }, ["btnAttack"] = new[] { "Text", "UI_HUDButton_Attack" },
 		["finishButton"] = new[] { "Text", "UI_HUDButton_Finish" }, ["trainButton"] = new[] { "Text", "UI_HUDButton_Train" },
 		["upgradeButton"] = new[] { "Text", "UI_HUDButton_Upgrade" },
@@ -362,6 +363,9 @@ public static class Levels
 		["unitResearchPanelInfo"] = new[] { "UIUnitResearchPanelInfo" },
 		["PreparationPhasePanel"] = new[] { "UIDonationPanel" }, ["BattlePhasePanel"] = new[] { "UIGCBattlePhasePanel" },
 		["DonationInfoPanel"] = new[] { "UIGCDonationResourceInfo" },
+		["DonateFood"] = new[] { "UIDonateResourceType" }, ["DonateMetal"] = new[] { "UIDonateResourceType" }, ["DonateOre"] = new[] { "UIDonateResourceType" },
+		["FoodDonations"] = new[] { "UIGCBattlePhaseResourceDonations" }, ["MetalDonations"] = new[] { "UIGCBattlePhaseResourceDonations" },
+		["OreDonations"] = new[] { "UIGCBattlePhaseResourceDonations" },
 		["alienText"] = new[] { "tk2dUIItem" }, ["humanText"] = new[] { "tk2dUIItem" },
 		["infoButton"] = new[] { "UIShopInfoButton" },
 		["shop"] = new[] { "UIShopButton" }, ["oreshop"] = new[] { "UIShopOreButton" },
@@ -369,6 +373,14 @@ public static class Levels
 		["errorMessagePrefab"] = new[] { "tk2dTextMesh" }, ["uiResourceCollectedPrefab"] = new[] { "tk2dTextMesh", "UIResourceCollected" },
 		["unitTrainingProgressBarPrefab"] = new[] { "UIUnitTrainingProgressBar" }, ["unitUpgradeProgressBarPrefab"] = new[] { "UIUnitUpgradeProgressBar" },
 		["buildingCollectFoodIcon"] = new[] { "BuildingCollectResourceIcon" }, ["creditObjectPrefabs"] = new[] { "tk2dTextMesh" },
+	};
+
+	// Inspector values of non-object fields, by object name: (field, value).
+	static readonly Dictionary<string, (string field, object value)> Values = new Dictionary<string, (string, object)>
+	{
+		["DonateFood"] = ("donationResourceType", FallingSkies.Constants.ResourceType.Food), ["FoodDonations"] = ("resourceType", FallingSkies.Constants.ResourceType.Food),
+		["DonateMetal"] = ("donationResourceType", FallingSkies.Constants.ResourceType.Metal), ["MetalDonations"] = ("resourceType", FallingSkies.Constants.ResourceType.Metal),
+		["DonateOre"] = ("donationResourceType", FallingSkies.Constants.ResourceType.Ore), ["OreDonations"] = ("resourceType", FallingSkies.Constants.ResourceType.Ore),
 	};
 
 	// Array sizes the code indexes, by field name; element names where the code finds elements by name.
@@ -416,6 +428,8 @@ public static class Levels
 			types.Add(game.GetType("UIBuildingSelectedType" + key.Substring(22).Replace("LevelMax", "")) ?? typeof(UIBuildingSelectedTypeGeneric));
 		if (type != typeof(GameObject)) types.Add(type);
 		Add(go, types);
+		if (Values.TryGetValue(name, out var value))
+			foreach (Component c in go.GetComponents<Component>()) c.GetType().GetField(value.field)?.SetValue(c, value.value);
 		if (!Children.TryGetValue(key, out string[] children) && types.Contains(typeof(tk2dUIItem))) children = new[] { "Text" };
 		foreach (string child in children ?? new string[0])
 			if (go.transform.FindChild(child) == null) Placeholder(child, child, go.transform, typeof(GameObject));

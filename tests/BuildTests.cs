@@ -30,21 +30,21 @@ public class BuildTests
 		return grid.GetGridObject(cell);
 	}
 
-	// drags the world (a camera pan) until the building is well on screen
+	// drags the world (a camera pan) until the building is well on screen; the drag does not start on the selected
+	// building, which it would move
 	static void OnScreen(Play play, Building b)
 	{
+		Vector2[] starts = { new Vector2(512, 384), new Vector2(362, 284), new Vector2(662, 284), new Vector2(362, 484), new Vector2(662, 484) };
 		for (int i = 0; i < 20; i++)
 		{
-			Vector2 p = ScreenOf(b), centre = new Vector2(512, 384);
+			Vector2 p = ScreenOf(b);
 			if (p.x > 150 && p.x < 874 && p.y > 150 && p.y < 618) return;
-			Vector2 step = centre - p;
+			Vector2 step = starts[0] - p;
 			step = new Vector2(Mathf.Clamp(step.x, -300, 300), Mathf.Clamp(step.y, -250, 250));
-			Vector2 from = centre - step * 0.5f;
-			foreach (Vector2 corner in new[] { new Vector2(362, 284), new Vector2(662, 284), new Vector2(362, 484), new Vector2(662, 484) })
-				if (BM.BuildingSelected && Under(from) == BM.BuildingSelected.gameObject) from = corner - step * 0.5f;   // not on the selected one: it would move
+			Vector2 from = Array.Find(starts, c => !BM.BuildingSelected || Under(c - step * 0.5f) != BM.BuildingSelected.gameObject) - step * 0.5f;
 			play.Do("touch " + Xy(from) + " 0.3 " + Xy(from + step));
 		}
-		Assert.Fail("building not brought on screen: " + ScreenOf(b) + " camera " + Camera.main.transform.position + " selected " + BM.BuildingSelected + " mode " + Play.Game.inputMode + " top " + Display.TopScreenName());
+		Assert.Fail("building not brought on screen: " + ScreenOf(b));
 	}
 
 	static void Select(Play play, Building b)

@@ -44,17 +44,20 @@ public class TutorialTests
 		Dialog(play, "Tutorial_SentryTower01");
 		BuyBuilding(play, "BtnStraightShooter");
 		Dialog(play, "Tutorial_EnemyAttack01");
-		Assert.True(BuildingManager.Instance.tutorialBuildingSelectionDisabled);
+		TouchBuilding(play, BuildingManager.BuildingType.BaseCamp);
+		Assert.Null(BuildingManager.Instance.BuildingSelected);   // the selection lock holds while the enemies come
 		play.Until(() => Stage == 3, 120f);
-		Assert.False(BuildingManager.Instance.tutorialBuildingSelectionDisabled);
 
 		Dialog(play, "Tutorial_BuildBarracks01");
 		BuyBuilding(play, "BtnBarracks");
 		play.Until(() => Stage == 4);
 		play.Until(() => BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0].UpgradeLevel > 0);
+		Assert.Contains("UITutorialHUD text TutorialText: " + LocalisationManager.Instance.GetString("Tutorial_TrainTroops01"), play.Show());
 		TouchBuilding(play, BuildingManager.BuildingType.Barracks);
+		play.Until(() => BuildingManager.Instance.tutorialBuildingDeselectionDisabled);
+		TouchCell(play, 6, 6, 0.1f);
+		Assert.Equal(BuildingManager.BuildingType.Barracks, BuildingManager.Instance.BuildingSelected.type);   // the deselection lock
 		play.Tap("trainButton");
-		Assert.True(BuildingManager.Instance.tutorialBuildingDeselectionDisabled && BuildingManager.Instance.tutorialBuildingDragDisabled);
 		for (int i = 0; i < 10; i++) play.Tap("trainUnitButtons0");
 		play.Tap("btnFinishNow");
 		play.UntilScreen("ScreenConfirmOre");
@@ -69,7 +72,7 @@ public class TutorialTests
 		play.Tap("unitButtons0");
 		TouchCell(play, 12, 20, 1.2f);
 		play.UntilScreen("ScreenPostBattle", 200f);
-		System.Console.Error.WriteLine("DBG " + play.Show());
+		Assert.Contains("VICTORY!", play.Show());
 		play.Tap("btnReturnHome");
 		play.Until(() => Play.InBuildMode);
 
@@ -82,6 +85,7 @@ public class TutorialTests
 		play.Tap("BtnEngineer");
 		play.Tap("btnConfirm");
 		play.Until(() => Stage == 8);
+		Assert.Equal(2, Play.Game.playerData.engineers);
 		BuyBuilding(play, "BtnMetalStorage");
 		play.Until(() => Stage == 9);
 
@@ -92,11 +96,33 @@ public class TutorialTests
 		Dialog(play, "Tutorial_Finished");
 		play.Until(() => Stage == 10);
 		Assert.True(Play.Game.uiHud.btnGlobalConflict.activeSelf);
+		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // topped up at the end
 		Assert.Empty(EngineHost.Exceptions);
 
 		var again = new Play(play.Device);
 		again.Until(() => Play.InBuildMode);
 		Assert.Equal(10, Stage);
 		Assert.Null(Play.Game.tutorialManager);
+	}
+
+	[Fact]
+	public void TheShopSellsOnlyTheStagesBuildingAndARelogResumesAtTheStoredStage()
+	{
+		var play = Play.NewPlayer("alien");
+		Dialog(play, "Tutorial_SentryTower01");
+		play.Tap("btnShopMain");
+		play.Tap("ScreenShopBuilding");
+		play.Tap("BtnBarracks");
+		Assert.Equal("ScreenShopBuilding", Display.TopScreenName());
+		play.Tap("BtnStraightShooter");
+		play.Tap("UIBuildingCreate/btnConfirm");
+		play.Until(() => Stage == 2);
+
+		var again = new Play(play.Device);
+		again.Until(() => Play.InBuildMode);
+		Assert.Equal(2, Stage);
+		Dialog(again, "Tutorial_EnemyAttack01");
+		again.Until(() => Stage == 3, 120f);
+		Assert.Empty(EngineHost.Exceptions);
 	}
 }

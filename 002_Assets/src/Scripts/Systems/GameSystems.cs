@@ -751,8 +751,8 @@ public class GameSystems : Singleton<GameSystems>
 
                         CheckHaveBeenAttacked();
 
-                        AddLocalNotifications();
                         eState = GameState.Build;
+                        AddLocalNotifications();
                     }
 
                     web = null;
@@ -1637,7 +1637,7 @@ public class GameSystems : Singleton<GameSystems>
             }
             else
             {
-                float battleEnd = (globalConflictEndTime - gameData.conflictTimes[0]) - GetCurrentTime();
+                float battleEnd = globalConflictEndTime - GetCurrentTime();
                 notificationManager.AddLocalNotification(localisationManager.GetString("PN_GlobalConflict_BattleEnd"), battleEnd);                
             }
         }

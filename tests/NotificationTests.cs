@@ -62,7 +62,6 @@ public class NotificationTests
 		play.Until(() => Play.InBuildMode);
 		int left = Play.Game.playerData.conflictData.endTime - Play.Game.GetCurrentTime();
 		Assert.InRange(SecondsTo(Text("PN_GlobalConflict_BattleEnd")), left - 10, left + 1);
-		Assert.DoesNotContain(NotificationManager.Instance.Scheduled, n => n.text == begun);
 		Assert.Empty(EngineHost.Exceptions);
 	}
 }

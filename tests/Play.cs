@@ -40,6 +40,14 @@ public static class Server
 			new FormUrlEncodedContent(new Dictionary<string, string> { { field, value } })).Result;
 		Assert.True(reply.IsSuccessStatusCode);
 	}
+
+	/// <summary>The query strings of the analytics (Apmetrix) GETs the server has received so far.</summary>
+	public static string[] Analytics()
+	{
+		Ensure();
+		using var client = new HttpClient();
+		return client.GetStringAsync("http://127.0.0.1:" + Port + "/fs-test/analytics").Result.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+	}
 }
 
 public class Play

@@ -103,6 +103,8 @@ public class TutorialTests
 		again.Until(() => Play.InBuildMode);
 		Assert.Equal(10, Stage);
 		Assert.Null(Play.Game.tutorialManager);
+		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // the server kept the top-up
+		Assert.InRange(Play.Game.playerData.shieldTime - Play.Game.GetCurrentTime(), 43000, 43200);
 	}
 
 	[Fact]

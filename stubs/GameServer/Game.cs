@@ -41,6 +41,7 @@ sealed class Game
 	readonly List<Attack> attacks = new();
 	readonly Dictionary<int, int[]> conflicts = new();             // cycle -> [humanWins, alienWins, hFood, hMetal, hOre, aFood, aMetal, aOre]
 	readonly HashSet<string> transactions = new();
+	public readonly List<string> analytics = new();               // query strings of the Apmetrix GETs received
 	int offset, nextAttack = 1;
 	string version, nextReply;
 
@@ -152,7 +153,15 @@ sealed class Game
 				Settle(acc, now, slack);
 				return true;
 			case "userSetName": acc.name = f.GetValueOrDefault("name", acc.name); return true;
-			case "tutorialSetStage": acc.tutorial = Math.Clamp(I(f, "stage"), 0, 10); return true;
+			case "tutorialSetStage":
+				if (acc.tutorial == 9 && I(f, "stage") == 10)   // the last stage's end: TutorialManager tops up food and metal and gives a 12 h shield
+				{
+					acc.food = Capacity(acc, true);
+					acc.metal = Capacity(acc, false);
+					acc.shield = now + 43200;
+				}
+				acc.tutorial = Math.Clamp(I(f, "stage"), 0, 10);
+				return true;
 			case "base": o["BaseData"] = BaseRows(acc, acc.bases, now); return true;
 			case "goalGetCurrent": o["Goals"] = new JsonArray(GoalRow(acc, 0), GoalRow(acc, 1)); return true;
 
@@ -723,6 +732,7 @@ sealed class Game
 		else
 		{
 			if (defender == 0 && !Pay(acc, 0, Val("AttackFindTargetCosts", BaseCampLevel(acc)), ore)) return false;
+			acc.shield = 0;   // attacking another player drops one's own shield (the client's ShieldActive prompt)
 			target = defender > 0 ? accounts.GetValueOrDefault(defender) : PickTarget(acc, now);
 			if (target == acc || (target != null && target.race == acc.race)) target = null;
 		}

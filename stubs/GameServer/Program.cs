@@ -4,6 +4,7 @@
 // Test-only (the client never sends it): POST /fs-test with plain form fields next=timeout|maintenance|false (answer
 // the next game request so), advance=SECONDS (move the server clock on), version=X (the version the server reports),
 // food=N / ore=N / tutorial=STAGE (set every account's food / ore / tutorial stage, 10 = done; seen at the next login).
+// GET /fs-test/analytics lists the query strings of the Apmetrix GETs received, one a line.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -25,7 +26,15 @@ app.Run(async ctx =>
 	HttpRequest req = ctx.Request;
 	if (HttpMethods.IsGet(req.Method) && req.Path.StartsWithSegments("/apmetrix"))
 	{
+		lock (game) game.analytics.Add(req.QueryString.Value);
 		await ctx.Response.WriteAsync("OK");
+		return;
+	}
+	if (HttpMethods.IsGet(req.Method) && req.Path == "/fs-test/analytics")
+	{
+		string received;
+		lock (game) received = string.Join("\n", game.analytics);
+		await ctx.Response.WriteAsync(received);
 		return;
 	}
 	if (!HttpMethods.IsPost(req.Method))

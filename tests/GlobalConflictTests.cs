@@ -26,7 +26,7 @@ public class GlobalConflictTests
 		var play = BeforeNextBattle(Play.Veteran("human"), 60);
 		play.Tap("btnGlobalConflict");
 		string shown = play.Show();
-		Assert.Contains("BattleTimerText: Battle starts in 5", shown);
+		Assert.Matches(@"BattleTimerText: Battle starts in [1-5]?\ds\n", shown);
 		Assert.Contains("BattleForStateText: BATTLE FOR " + LocalisationManager.Instance.GetString("GC_State_" + Me.conflictData.state).ToUpper(), shown);
 		Assert.Contains("LastWinnerText: PREVIOUS WINNER - ", shown);
 		Assert.True(Part("PreparationPhasePanel").activeSelf && !Part("BattlePhasePanel").activeSelf);

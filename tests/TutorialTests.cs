@@ -13,11 +13,13 @@ public class TutorialTests
 		TouchCell(play, r.gx + r.gw / 2, r.gy + r.gh / 2, 0.1f);
 	}
 
-	static void TouchCell(Play play, int gx, int gy, float seconds)
+	// a touch on the world over a cell, held that long; with dragX the finger moves that far right meanwhile
+	static void TouchCell(Play play, int gx, int gy, float seconds, float dragX = 0f)
 	{
 		GridManager grid = GridManager.Instance;
 		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
-		play.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} {2}", p.x, p.y, seconds));
+		play.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} {2}", p.x, p.y, seconds)
+			+ (dragX != 0f ? string.Format(CultureInfo.InvariantCulture, " {0} {1}", p.x + dragX, p.y) : ""));
 	}
 
 	static void Dialog(Play play, string text)
@@ -56,7 +58,11 @@ public class TutorialTests
 		TouchBuilding(play, BuildingManager.BuildingType.Barracks);
 		play.Until(() => BuildingManager.Instance.tutorialBuildingDeselectionDisabled);
 		TouchCell(play, 6, 6, 0.1f);
-		Assert.Equal(BuildingManager.BuildingType.Barracks, BuildingManager.Instance.BuildingSelected.type);   // the deselection lock
+		Building barracks = BuildingManager.Instance.BuildingSelected;
+		Assert.Equal(BuildingManager.BuildingType.Barracks, barracks.type);   // the deselection lock
+		GridManager.GridCoord at = barracks.Location;
+		TouchCell(play, at.gx + 1, at.gy + 1, 0.5f, 150f);
+		Assert.True(at == barracks.Location);   // the drag lock
 		play.Tap("trainButton");
 		for (int i = 0; i < 10; i++) play.Tap("trainUnitButtons0");
 		play.Tap("btnFinishNow");

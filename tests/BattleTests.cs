@@ -74,9 +74,13 @@ public class BattleTests
 	{
 		int defender = Defender(out string defenderDevice);
 		var play = Army(10);
+		Send(play, w => w.BuyShield(12));
+		Play.Game.playerData.shieldTime = Play.Game.GetCurrentTime() + 12 * 3600;   // as ScreenShopShield sets it
 		int food = Play.Game.playerData.food, metal = Play.Game.playerData.metal, prestige = Play.Game.playerData.prestige;
 		play.Tap("btnAttack");
 		play.Tap("ScreenSinglePlayerMap/btnAttack");
+		play.UntilScreen(ScreenPromptOkCancel.screenName);   // attacking drops the shield
+		play.Tap("ScreenPromptOkCancel/btnConfirm");
 		UntilScouting(play);
 		int skips = 0;
 		for (; Battle.targetUserId != defender && skips < 40; skips++)
@@ -91,9 +95,15 @@ public class BattleTests
 		Touch(play, 18, 33);
 		Assert.True(Battle.IsBattleInProgress());
 		Touch(play, 12, 20, 1.2f);
+		play.Runner.Wait(10f);
+		string hud = play.Show();
+		int left = (int)Math.Ceiling(Battle.battleTimer / 1000f);
+		Assert.Contains($"goBattleTimer: {left / 60}m {left % 60}s", hud);
+		Assert.Contains("availableLootBattleMetalText: " + Battle.targetMetal.ToString("#,0"), hud);
+		Assert.Contains("damagePercentageText: " + Battle.GetDamagePercentage() + "%", hud);
 		play.UntilScreen("ScreenPostBattle", 200);
 		BattleManager battle = Battle;
-		Assert.True(ActorManager.Instance.actorInstanceList.Any(a => a.actorDead));   // the tower fired back
+		Assert.Contains(ActorManager.Instance.actorInstanceList, a => a.actorDead);   // the tower fired back
 		Assert.True(battle.metalTaken > 0 && battle.foodTaken > 0);
 		string shown = play.Show();
 		Assert.Contains("DamageAmount: " + battle.GetDamagePercentage() + "%", shown);
@@ -106,6 +116,7 @@ public class BattleTests
 		Assert.Equal(metal + battle.metalWon, me.metal);
 		Assert.Equal(Math.Max(0, prestige + battle.prestigeWon), me.prestige);
 		Assert.True(me.aUnitData[0].unitCount < 10);
+		Assert.True(me.shieldTime <= Play.Game.GetCurrentTime());
 
 		var defence = new Play(defenderDevice);
 		defence.Until(() => Play.Game != null && Play.Game.eState == GameSystems.GameState.Build, 30);
@@ -336,6 +347,7 @@ public class BattleTests
 			return Display.TopScreenName() == "ScreenPostBattle";
 		}, 200);
 		Assert.Equal(3, Battle.isVictory);
+		Assert.All(GameSystems.Instance.uiBattleHud.victoryStars, star => Assert.Equal("UI_AchiveRibbon_01", star.GetComponent<tk2dSprite>().CurrentSprite.name));
 		Assert.Equal(100, stars[2].damage);
 		Assert.Contains(stars, s => s.baseCamp && (stars.IndexOf(s) == 0 || !stars[stars.IndexOf(s) - 1].baseCamp));
 		Assert.Contains(stars, s => s.damage >= 50 && s.damage < 100);

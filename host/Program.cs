@@ -89,9 +89,11 @@ public class Runner
 				if (item == null) output.WriteLine("no tappable item: " + path);
 				else
 				{
+					EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Stationary });   // a tap is a finger on the device
 					try { item.Tap(); }
 					catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }   // Unity logs and goes on
 					Frame();
+					EngineHost.SetTouches();
 				}
 				break;
 			case "hold":   // a finger held on an item that long (the hold-to-repeat buttons), then lifted

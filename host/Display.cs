@@ -7,10 +7,19 @@ using UnityEngine;
 
 public static class Display
 {
+	static GameObject TopScreen() => StructureController.Instance != null ? StructureController.Instance.GetCurrentScreen() : null;
+
 	public static string TopScreenName()
 	{
-		GameObject top = StructureController.Instance != null ? StructureController.Instance.GetCurrentScreen() : null;
+		GameObject top = TopScreen();
 		return top != null ? top.name : null;
+	}
+
+	/// <summary>The screen point of a grid cell's middle.</summary>
+	public static Vector3 ScreenOf(int gx, int gy)
+	{
+		GridManager grid = GridManager.Instance;
+		return Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
 	}
 
 	public static string PathOf(Transform t)
@@ -23,8 +32,15 @@ public static class Display
 	{
 		var items = Object.FindObjectsOfType(typeof(tk2dUIItem)).Cast<tk2dUIItem>()
 			.Where(i => i.gameObject.activeInHierarchy && (PathOf(i.transform) == path || PathOf(i.transform).EndsWith("/" + path)));
-		GameObject top = StructureController.Instance != null ? StructureController.Instance.GetCurrentScreen() : null;
+		GameObject top = TopScreen();
 		return items.OrderBy(i => top != null && PathOf(i.transform).StartsWith(PathOf(top.transform) + "/") ? 0 : 1).FirstOrDefault();
+	}
+
+	/// <summary>Where to touch a building: the screen point of its middle cell.</summary>
+	public static Vector3 TouchPoint(Building b)
+	{
+		GridManager.GridRect r = b.GetBuildingGridRect();
+		return ScreenOf(r.gx + r.gw / 2, r.gy + r.gh / 2);
 	}
 
 	public static void Show(TextWriter output)
@@ -32,13 +48,14 @@ public static class Display
 		var controller = StructureController.Instance;
 		if (controller != null)
 		{
-			var stack = (Stack)typeof(StructureController).GetField("activeScreens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(controller);
-			output.WriteLine("screens: " + string.Join(" < ", stack.Cast<int>().Select(i => controller.screens[i].name)));
+			var stack = ((Stack)typeof(StructureController).GetField("activeScreens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(controller))
+				.Cast<int>().Select(i => controller.screens[i]).ToList();
+			output.WriteLine("screens: " + string.Join(" < ", stack.Select(s => s.name)));
 			if (controller.errorMessageAnchor != null)
 			{
 				foreach (tk2dTextMesh message in controller.errorMessageAnchor.GetComponentsInChildren<tk2dTextMesh>()) output.WriteLine("  message: " + message.text);
 			}
-			foreach (GameObject overlay in controller.screens.Where(g => g.activeInHierarchy && !stack.Cast<int>().Any(i => controller.screens[i] == g)))
+			foreach (GameObject overlay in controller.screens.Where(g => g.activeInHierarchy && !stack.Contains(g)))
 			{
 				// shown without being pushed (the tutorial HUD)
 				foreach (tk2dTextMesh text in overlay.GetComponentsInChildren<tk2dTextMesh>())
@@ -65,10 +82,7 @@ public static class Display
 			BuildingManager.Instance.GetPlayerBuildings(buildings);
 			foreach (Building b in buildings)
 			{
-				// where to touch it: the screen point of its middle cell
-				GridManager grid = GridManager.Instance;
-				GridManager.GridRect r = b.GetBuildingGridRect();
-				Vector3 screen = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(r.gx + r.gw / 2, r.gy + r.gh / 2)));
+				Vector3 screen = TouchPoint(b);
 				output.WriteLine("  building " + b.type + " level " + (b.Level + 1) + (b.isUpgrading ? " (building)" : "") + " at " + Mathf.RoundToInt(screen.x) + " " + Mathf.RoundToInt(screen.y));
 			}
 			// a new building being placed (not yet in the list) and its overlay; greyed confirm = it does not fit there

@@ -90,8 +90,7 @@ public class Runner
 				else
 				{
 					EngineHost.SetTouches(new Touch { fingerId = 0, phase = TouchPhase.Stationary });   // a tap is a finger on the device
-					try { item.Tap(); }
-					catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }   // Unity logs and goes on
+					Logged(item.Tap);
 					Frame();
 					EngineHost.SetTouches();
 				}
@@ -101,8 +100,7 @@ public class Runner
 				if (held == null) output.WriteLine("no tappable item: " + (words.Length > 1 ? words[1] : ""));
 				else
 				{
-					try { held.Press(new tk2dUITouch(new Touch())); Wait(Number(words, 2, 1f)); held.Release(); }
-					catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }
+					Logged(() => { held.Press(new tk2dUITouch(new Touch())); Wait(Number(words, 2, 1f)); held.Release(); });
 					Frame();
 				}
 				break;
@@ -141,6 +139,13 @@ public class Runner
 		Frame();
 		EngineHost.SetTouches();
 		Frame();
+	}
+
+	// Unity logs an exception a handler throws and goes on
+	static void Logged(Action action)
+	{
+		try { action(); }
+		catch (Exception ex) { Console.Error.WriteLine("Exception: " + ex); EngineHost.Exceptions.Add(ex); }
 	}
 
 	static float Number(string[] words, int index, float fallback)

@@ -30,11 +30,8 @@ public class AnalyticsTests
 		Assert.True(first.All(e => e["t"] != "ev" || e["e.v2"] == Play.Game.GetUserIdString()));
 
 		from = Server.Analytics().Length;
-		var web = new Web();
-		Play.Game.StartCoroutine(web.TutorialSetStage(10));
-		play.Until(() => web.queryReady);
-		play = new Play(play.Device);
-		play.Until(() => Play.InBuildMode);
+		play.Send(web => web.TutorialSetStage(10));
+		play = play.Again();
 		play.Tap("btnShopMain");
 		play.Tap("ScreenShopBoost");
 		play.Tap("boosts0");

@@ -1,45 +1,19 @@
 // Jobs 23, 20 (replay), 24 and 25: multiplayer attack, replay from the battle log, campaign mission, under attack;
 // then the battle rules they rest on. Armies and defences are made through the server's own actions.
 using System;
-using System.Collections;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
 public class BattleTests
 {
-	const int BarracksLoc = 12 * 44 + 30, TowerLoc = 26 * 44 + 18;
-
-	static void Send(Play play, Func<Web, IEnumerator> action)
+	// an alien account with a straight-shooter tower above its base camp; returns its user id
+	static int Defender(out string device)
 	{
-		var web = new Web();
-		Play.Game.StartCoroutine(action(web));
-		play.Until(() => web.queryReady);
-	}
-
-	// a veteran with a barracks and that many trained soldiers, logged in again
-	static Play Army(int units, string race = "human")
-	{
-		var first = Play.Veteran(race);
-		Send(first, w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, BarracksLoc));
+		var d = Play.Veteran("alien");
+		d.Send(w => w.BuildingAdd((int)BuildingManager.BuildingType.Tower_Straight, 26 * 44 + 18));
 		Server.Test("advance", "20");
-		Send(first, w => w.BuildingCheckUpgrades());
-		Send(first, w => w.UnitStartTraining(0, BarracksLoc, units));
-		Server.Test("advance", (units * 10 + 10).ToString());
-		Send(first, w => w.UnitProcessTrainingQueue());
-		var play = new Play(first.Device);
-		play.Until(() => Play.InBuildMode);
-		Assert.Equal(units, Play.Game.playerData.aUnitData[0].unitCount);
-		return play;
-	}
-
-	// an account of the other race with a straight-shooter tower above its base camp; returns its user id
-	static int Defender(out string device, string race = "alien")
-	{
-		var d = Play.Veteran(race);
-		Send(d, w => w.BuildingAdd((int)BuildingManager.BuildingType.Tower_Straight, TowerLoc));
-		Server.Test("advance", "20");
-		Send(d, w => w.BuildingCheckUpgrades());
+		d.Send(w => w.BuildingCheckUpgrades());
 		device = d.Device;
 		return Play.Game.playerData.userId;
 	}
@@ -59,22 +33,14 @@ public class BattleTests
 		UntilScouting(play);
 	}
 
-	// a touch on the world over a grid cell
-	static void Touch(Play play, int gx, int gy, float seconds = 0f)
-	{
-		GridManager grid = GridManager.Instance;
-		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
-		play.Do(FormattableString.Invariant($"touch {p.x} {p.y} {seconds}"));
-	}
-
 	static Building TargetBuilding(BuildingManager.BuildingType type) => BuildingManager.Instance.GetPlayerBuildingList(type)[0];
 
 	[Fact]
 	public void AnAttackFromTheHudScoutsDeploysFightsTheTowerAndBringsTheLootHome()
 	{
 		int defender = Defender(out string defenderDevice);
-		var play = Army(10);
-		Send(play, w => w.BuyShield(12));
+		var play = Play.Army(10);
+		play.Send(w => w.BuyShield(12));
 		Play.Game.playerData.shieldTime = Play.Game.GetCurrentTime() + 12 * 3600;   // as ScreenShopShield sets it
 		int food = Play.Game.playerData.food, metal = Play.Game.playerData.metal, prestige = Play.Game.playerData.prestige;
 		play.Tap("btnAttack");
@@ -92,9 +58,9 @@ public class BattleTests
 		Assert.Equal(defender, Battle.targetUserId);
 		Assert.Contains("targetNameText: Commander", play.Show());
 
-		Touch(play, 18, 33);
+		play.TouchCell(18, 33);
 		Assert.True(Battle.IsBattleInProgress());
-		Touch(play, 12, 20, 1.2f);
+		play.TouchCell(12, 20, 1.2f);
 		play.Runner.Wait(10f);
 		string hud = play.Show();
 		int left = (int)Math.Ceiling(Battle.battleTimer / 1000f);
@@ -131,10 +97,10 @@ public class BattleTests
 	public void TheDefenderReplaysTheAttackFromTheBattleLogWithItsRecordedUnits()
 	{
 		int defender = Defender(out string defenderDevice);
-		var play = Army(8);
+		var play = Play.Army(8);
 		AttackDirectly(play, defender);
-		Touch(play, 18, 33);
-		Touch(play, 12, 20, 1f);
+		play.TouchCell(18, 33);
+		play.TouchCell(12, 20, 1f);
 		play.Runner.Wait(20f);
 		play.Tap("goEndBattleButton");
 		play.UntilScreen("ScreenPostBattle", 10);
@@ -170,7 +136,7 @@ public class BattleTests
 	[Fact]
 	public void ACampaignMissionFromTheMapBriefingIsWonAndTheMapShowsItDone()
 	{
-		var play = Army(20);
+		var play = Play.Army(20);
 		int food = Play.Game.playerData.food;
 		play.Tap("btnAttack");
 		Assert.Null(Display.FindItem("SinglePlayerMissions1/btnAttack"));   // mission 2 is locked
@@ -182,7 +148,7 @@ public class BattleTests
 		Assert.True(Battle.bIsSinglePlayerCampaign);
 		Assert.Equal(1, Battle.singlePlayerLevel);
 		Assert.False(GameSystems.Instance.uiBattleHud.goNextTargetButton.activeSelf);
-		Touch(play, 12, 20, 3f);
+		play.TouchCell(12, 20, 3f);
 		play.UntilScreen("ScreenPostBattle", 200);
 		Assert.Equal(3, Battle.isVictory);
 		int foodWon = Battle.foodWon;
@@ -203,12 +169,9 @@ public class BattleTests
 	{
 		var target = Play.Veteran("alien");
 		int defender = Play.Game.playerData.userId;
-		var attacker = Army(1);
-		var start = new Web();
-		Play.Game.StartCoroutine(start.AttackStart(defender));
-		attacker.Until(() => start.queryReady);
-		int attack = start.json["0"].AsInt, attackerId = Play.Game.playerData.userId;
-		Send(attacker, w => w.AttackCommit(attack, defender));
+		var attacker = Play.Army(1);
+		int attack = attacker.Send(w => w.AttackStart(defender)).json["0"].AsInt, attackerId = Play.Game.playerData.userId;
+		attacker.Send(w => w.AttackCommit(attack, defender));
 		string attackerSession = Play.Game.phpSessionID;
 
 		var play = new Play(target.Device);
@@ -222,8 +185,8 @@ public class BattleTests
 		int ownId = Play.Game.playerData.userId;
 		Play.Game.phpSessionID = attackerSession;
 		Play.Game.playerData.userId = attackerId;
-		Send(play, w => w.AttackPostBattle(attack, 10, 10, 1, 4, 60000, "0,1032,0,", 1, 0));
-		Send(play, w => w.AttackEnd(attack, defender));
+		play.Send(w => w.AttackPostBattle(attack, 10, 10, 1, 4, 60000, "0,1032,0,", 1, 0));
+		play.Send(w => w.AttackEnd(attack, defender));
 		Play.Game.phpSessionID = ownSession;
 		Play.Game.playerData.userId = ownId;
 
@@ -233,8 +196,7 @@ public class BattleTests
 		play.Tap("btnConfirm");
 		play.Until(() => BuildingManager.Instance.GetPlayerBuildingRepairingListCount() == 0, 30);
 
-		var again = new Play(target.Device);
-		again.Until(() => Play.InBuildMode);
+		target.Again();
 		Assert.False(TargetBuilding(BuildingManager.BuildingType.BaseCamp).isDestroyed);
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -246,18 +208,18 @@ public class BattleTests
 	[Fact]
 	public void ATouchDeploysOnlyOnAFreeCellAwayFromBuildingsWhileUnitsAreLeft()
 	{
-		var play = Army(1);
+		var play = Play.Army(1);
 		AttackDirectly(play, -1);
-		Touch(play, 21, 21);   // on the base camp (cells 20..23)
-		Touch(play, 19, 21);   // beside it
+		play.TouchCell(21, 21);   // on the base camp (cells 20..23)
+		play.TouchCell(19, 21);   // beside it
 		Assert.Equal(1, Battle.aUnitCounts[0]);
 		Assert.True(Battle.IsScouting());
-		Touch(play, 17, 21);
+		play.TouchCell(17, 21);
 		Assert.Equal(0, Battle.aUnitCounts[0]);
 		Assert.True(Battle.IsBattleInProgress());
 		Assert.Single(ActorManager.Instance.actorInstanceList);
 		play.Until(() => SafeZoneAlpha < 0.05f, 5);   // the red ring fades once a unit is down
-		Touch(play, 17, 17);   // a free cell, but no unit left
+		play.TouchCell(17, 17);   // a free cell, but no unit left
 		play.Runner.Wait(0.5f);
 		Assert.True(SafeZoneAlpha > 0.1f);
 		Assert.Single(ActorManager.Instance.actorInstanceList);
@@ -268,17 +230,17 @@ public class BattleTests
 	public void UnitsGoForTheNearestBuildingUnlessTheyHaveAPriorityAndTowersShootThoseInRangeAtTheirRate()
 	{
 		int defender = Defender(out _);
-		var play = Army(2);
+		var play = Play.Army(2);
 		AttackDirectly(play, defender);
 		Building farm = TargetBuilding(BuildingManager.BuildingType.Farm), tower = TargetBuilding(BuildingManager.BuildingType.Tower_Straight);
-		Touch(play, 33, 12);   // next to the farm (28..30, 14..16), out of the tower's reach (18..19, 25..26, range 7)
+		play.TouchCell(33, 12);   // next to the farm (28..30, 14..16), out of the tower's reach (18..19, 25..26, range 7)
 		Actor far = ActorManager.Instance.actorInstanceList[0];
 		play.Until(() => far.aiController.targetList.Count > 0, 5);
 		Assert.Same(farm, far.aiController.targetList[0]);
 
 		foreach (AIController pooled in ActorManager.Instance.GetComponentsInChildren<AIController>(true).Where(c => !c.gameObject.activeSelf))
 			pooled.priorityTargetArchetype = BuildingManager.Archetype.Defensive;
-		Touch(play, 33, 11);
+		play.TouchCell(33, 11);
 		Actor near = ActorManager.Instance.actorInstanceList.First(a => a != far);
 		play.Until(() => near.aiController.targetList.Count > 0, 5);
 		Assert.Same(tower, near.aiController.targetList[0]);
@@ -302,16 +264,15 @@ public class BattleTests
 	[Fact]
 	public void LootFollowsEachHoldersDamageAndWhatIsWonStopsAtTheStoresRoom()
 	{
-		var army = Army(6);
+		var army = Play.Army(6);
 		Server.Test("food", "1990");   // 10 short of the base camp's 2000
-		var play = new Play(army.Device);
-		play.Until(() => Play.InBuildMode);
+		var play = army.Again();
 		AttackDirectly(play, -1);   // mission 1: 500 food and 500 metal
 		var holders = BuildingManager.Instance.GetPlayerBuildingTargetableList().Where(b => b.food + b.metal > 0).ToList();
 		var share = holders.ToDictionary(b => b, b => (food: b.food, metal: b.metal));
 		Assert.Equal(500, holders.Sum(b => b.food));
 		Assert.Equal(500, holders.Sum(b => b.metal));
-		Touch(play, 26, 12, 1f);
+		play.TouchCell(26, 12, 1f);
 		play.Until(() => holders.Any(b => b.HealthCurr < b.HealthMax && !b.IsDead), 60);
 		foreach (Building b in holders.Where(b => !b.IsDead))
 		{
@@ -337,10 +298,10 @@ public class BattleTests
 	{
 		var target = Play.Veteran("alien");
 		int defender = Play.Game.playerData.userId;
-		var play = Army(20);
+		var play = Play.Army(20);
 		AttackDirectly(play, defender);
 		var stars = new System.Collections.Generic.List<(int stars, int damage, bool baseCamp)>();
-		Touch(play, 26, 12, 1.5f);
+		play.TouchCell(26, 12, 1.5f);
 		play.Until(() =>
 		{
 			if (Battle.isVictory > stars.Count) stars.Add((Battle.isVictory, Battle.GetDamagePercentage(), Battle.killedBaseCamp));
@@ -358,7 +319,7 @@ public class BattleTests
 		Assert.Equal(won, Play.Game.playerData.prestige);
 
 		AttackDirectly(play, defender);
-		Touch(play, 26, 12);
+		play.TouchCell(26, 12);
 		play.Tap("goEndBattleButton");
 		play.UntilScreen("ScreenPostBattle", 10);
 		Assert.Equal(0, Battle.isVictory);
@@ -373,12 +334,12 @@ public class BattleTests
 	[Fact]
 	public void TheBattleBeginsAfterThirtySecondsOfScoutingAndEndsWhenTheTimerRunsOutOrOnSurrender()
 	{
-		var play = Army(2);
+		var play = Play.Army(2);
 		AttackDirectly(play, -1);
 		play.Runner.Wait(29f);
 		Assert.True(Battle.IsScouting());
 		play.Until(() => Battle.IsBattleInProgress(), 2);
-		Touch(play, 26, 12);   // one soldier cannot bring 3,000 hit points down in three minutes
+		play.TouchCell(26, 12);   // one soldier cannot bring 3,000 hit points down in three minutes
 		play.Runner.Wait(170f);
 		Assert.False(Battle.IsBattleComplete());
 		play.Until(() => Battle.IsBattleComplete(), 15);
@@ -388,7 +349,7 @@ public class BattleTests
 		play.Until(() => Play.InBuildMode);
 
 		AttackDirectly(play, -1);
-		Touch(play, 26, 12);
+		play.TouchCell(26, 12);
 		play.Runner.Wait(5f);
 		play.Tap("goEndBattleButton");
 		play.Until(() => Battle.IsBattleComplete(), 1);
@@ -400,15 +361,14 @@ public class BattleTests
 	[Fact]
 	public void EndingTheScoutCancelsTheAttackAndATargetWithoutTheFoodIsPaidInOre()
 	{
-		var play = Army(2);
+		var play = Play.Army(2);
 		AttackDirectly(play, -1);
 		play.Tap("goEndBattleButton");
 		play.Until(() => Play.InBuildMode, 10);
 		Assert.Equal(2, Play.Game.playerData.aUnitData[0].unitCount);
 
 		Server.Test("food", "20");
-		var poor = new Play(play.Device);
-		poor.Until(() => Play.InBuildMode);
+		var poor = play.Again();
 		int ore = Play.Game.playerData.ore;
 		poor.Tap("btnAttack");
 		poor.Tap("ScreenSinglePlayerMap/btnAttack");

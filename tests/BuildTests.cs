@@ -15,12 +15,7 @@ public class BuildTests
 	static Vector2 ScreenOf(Building b) => Camera.main.WorldToScreenPoint(b.transform.position);
 
 	// screen offset of a move by (dx, dy) cells
-	static Vector2 Cells(int dx, int dy)
-	{
-		GridManager grid = GridManager.Instance;
-		return Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(dx, dy)))
-			- Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(0, 0)));
-	}
+	static Vector2 Cells(int dx, int dy) => Display.ScreenOf(dx, dy) - Display.ScreenOf(0, 0);
 
 	static GameObject Under(Vector2 screen)
 	{
@@ -62,34 +57,11 @@ public class BuildTests
 		play.Do("touch " + Xy(from) + " 0.5 " + Xy(from + Cells(dx, dy)));
 	}
 
-	static void NoErrors()
-	{
-		Assert.NotEqual("ScreenError", Display.TopScreenName());
-		Assert.Empty(EngineHost.Exceptions);
-	}
-
-	static Play Relogin(Play play)
-	{
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
-		return again;
-	}
-
 	static void Buy(Play play, string button)
 	{
 		play.Tap("btnShopMain");
 		play.Tap("ScreenShopBuilding");
 		play.Tap(button);
-	}
-
-	// places a building from the shop where it spawns and waits until it is built
-	static Building Build(Play play, string button, Type type)
-	{
-		int count = BM.GetPlayerBuildingListCount(type);
-		Buy(play, button);
-		play.Tap("UIBuildingCreate/btnConfirm");
-		play.Until(() => BM.GetPlayerBuildingListCount(type) > count && !BM.GetPlayerBuildingList(type)[count].isUpgrading, 120);
-		return BM.GetPlayerBuildingList(type)[count];
 	}
 
 	// upgrades the selected building through the upgrade screen, paying any shortfall with ore, then finishes it with ore
@@ -110,7 +82,7 @@ public class BuildTests
 		play.Tap("finishButton");
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		play.Until(() => b.Level == level + 1 && !b.isUpgrading, 2);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -156,7 +128,7 @@ public class BuildTests
 		camera = Camera.main.transform.position;
 		play.Do("touch 512 384 0.5 412 434");
 		Assert.Equal(camera, Camera.main.transform.position);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -194,9 +166,9 @@ public class BuildTests
 		Assert.True(barracks.isUpgrading);
 		Assert.Equal(0, BM.GetAvailableEngineers());
 		play.Until(() => !barracks.isUpgrading, 15);
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(barracks.Location, First(Type.Barracks).Location);
 		Assert.False(First(Type.Barracks).isUpgrading);
 		Assert.Equal(food - 100, Player.food);
@@ -222,12 +194,12 @@ public class BuildTests
 		Assert.False(Play.Game.uiBuildingCreate.gameObject.activeSelf);
 		Assert.Equal(metal, Player.metal);
 
-		Build(play, "BtnFarm", Type.Farm);
+		play.Build("BtnFarm");
 		Buy(play, "BtnFarm");
 		Assert.Contains("BASE CAMP TO LEVEL 2", play.Show().ToUpperInvariant());
 		Assert.Null(Play.Game.uiBuildingCreate.selectedBuilding);
 		Assert.Equal(2, BM.GetPlayerBuildingListCount(Type.Farm));
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -257,9 +229,9 @@ public class BuildTests
 		Assert.Equal(ore - 1 - oreCost, Player.ore);
 		Assert.True(First(Type.Tower_Straight).isUpgrading);
 		play.Until(() => !First(Type.Tower_Straight).isUpgrading, 15);
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(ore - 1 - oreCost, Player.ore);
 		Assert.Equal(1, First(Type.Farm).Level);
 		Assert.Single(BM.GetPlayerBuildingList(Type.Tower_Straight));
@@ -271,14 +243,14 @@ public class BuildTests
 		var first = Play.Veteran();
 		Server.Test("food", "50");
 		Server.Test("ore", "0");
-		var play = Relogin(first);
+		var play = first.Again();
 		Buy(play, "BtnBarracks");
 		play.Tap("UIBuildingCreate/btnConfirm");
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		Assert.Equal("ScreenConfirmEnterShop", Display.TopScreenName());
 		Assert.Empty(BM.GetPlayerBuildingList(Type.Barracks));
 		Assert.Equal(50, Player.food);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -293,9 +265,9 @@ public class BuildTests
 		Assert.Same(farm.gameObject, GridManager.Instance.GetGridObject(new GridManager.GridCoord(from.gx, from.gy - 3)));
 		Assert.Null(GridManager.Instance.GetGridObject(new GridManager.GridCoord(from.gx + 2, from.gy + 2)));
 		play.Do("wait 1");
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(new GridManager.GridCoord(from.gx, from.gy - 3), First(Type.Farm).Location);
 	}
 
@@ -311,8 +283,8 @@ public class BuildTests
 		Assert.Same(mine.gameObject, GridManager.Instance.GetGridObject(from));
 		Assert.Same(baseCamp.gameObject, GridManager.Instance.GetGridObject(baseCamp.Location));
 		play.Do("wait 1");
-		NoErrors();
-		var again = Relogin(play);
+		Play.NoErrors();
+		play.Again();
 		Assert.Equal(from, First(Type.MetalMine).Location);
 	}
 
@@ -338,9 +310,9 @@ public class BuildTests
 		Assert.Equal(1, baseCamp.Level);
 		Assert.Equal(1, upgraded);
 		Assert.Equal(4000, BM.GetTotalMetalCapacity());
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(1, First(Type.BaseCamp).Level);
 		Assert.Equal(500, Player.metal);
 	}
@@ -370,9 +342,9 @@ public class BuildTests
 		Assert.False(farm.isUpgrading);
 		Assert.Equal(500, Player.metal);
 		Assert.Equal(0, farm.Level);
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(0, First(Type.Farm).Level);
 		Assert.False(First(Type.Farm).isUpgrading);
 		Assert.Equal(500, Player.metal);
@@ -397,12 +369,12 @@ public class BuildTests
 		Assert.Contains("Text: 20x", play.Show());   // base camp level 2 allows 20 walls
 		play.Tap("ScreenBuildingUpgrade/btnExit");
 		UpgradeNow(play, First(Type.BaseCamp));
-		Building workshop = Build(play, "BtnWorkshop", Type.Workshop);
+		Building workshop = play.Build("BtnWorkshop");
 		Select(play, workshop);
 		play.Tap("upgradeButton");
 		play.UntilScreen("ScreenBuildingUpgrade");
 		Assert.Contains("5%", play.Show());
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -420,10 +392,10 @@ public class BuildTests
 		Assert.Equal(stored.ToString("#,0"), popup.GetComponent<tk2dTextMesh>().text);
 		Assert.False(((BuildingResource)farm).CanCollect);
 		play.Do("wait 2");
-		NoErrors();
+		Play.NoErrors();
 		int collected = Player.food;
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.InRange(Player.food, collected - 1, collected + 1);
 	}
 
@@ -432,7 +404,7 @@ public class BuildTests
 	{
 		var first = Play.Veteran();
 		Server.Test("advance", "1000");
-		var play = Relogin(first);
+		var play = first.Again();
 		play.Do("wait 0.1");
 		var farm = (BuildingResource)First(Type.Farm);
 		var icon = farm.GetComponentsInChildren<BuildingCollectResourceIcon>(true)[0];
@@ -448,9 +420,9 @@ public class BuildTests
 		play.Tap("collectButton");
 		Assert.Contains("FOOD STORAGE", play.Show().ToUpperInvariant());
 		play.Do("wait 1");
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Equal(2000, Player.food);
 		Assert.InRange(((BuildingResource)First(Type.Farm)).ResourceStored, 500, 510);
 	}
@@ -459,7 +431,7 @@ public class BuildTests
 	public void BoostABarracksForAnHour()
 	{
 		var play = Play.Veteran();
-		var barracks = (BuildingBarracks)Build(play, "BtnBarracks", Type.Barracks);
+		var barracks = (BuildingBarracks)play.Build("BtnBarracks");
 		Select(play, barracks);
 		int ore = Player.ore;
 		play.Tap("boostButton");
@@ -468,9 +440,9 @@ public class BuildTests
 		Assert.InRange(barracks.boostTimeRemaining, 3590, 3600);
 		play.Do("wait 1");
 		Assert.Contains("uiBuildingSelectedTypeTrain/", play.Show());
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.InRange(((BuildingBarracks)First(Type.Barracks)).boostTimeRemaining, 3580, 3600);
 		Assert.Equal(ore - 5, Player.ore);
 	}
@@ -481,7 +453,7 @@ public class BuildTests
 		var play = Play.Veteran();
 		UpgradeNow(play, First(Type.BaseCamp));
 		UpgradeNow(play, First(Type.BaseCamp));
-		Build(play, "BtnMetalStorage", Type.MetalStore);
+		play.Build("BtnMetalStorage");
 		UpgradeNow(play, First(Type.BaseCamp));
 		var farm = (BuildingResource)First(Type.Farm);
 		for (int i = 0; i < 3; i++) UpgradeNow(play, farm);
@@ -495,9 +467,9 @@ public class BuildTests
 		Assert.Equal(2 * rate, farm.ProductionRate);
 		play.Do("wait 1");
 		Assert.Contains("uiBuildingSelectedTypeResource/collectButton", play.Show());
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.InRange(((BuildingResource)First(Type.Farm)).boostTimeRemaining, 86390, 86400);
 		Assert.Equal(2 * rate, ((BuildingResource)First(Type.Farm)).ProductionRate);
 	}
@@ -517,9 +489,9 @@ public class BuildTests
 		play.Until(() => !debris, 35);
 		Assert.Empty(BM.GetPlayerBuildingList(Type.DebrisA));
 		Assert.Null(BM.BuildingSelected);
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Empty(BM.GetPlayerBuildingList(Type.DebrisA));
 		Assert.Equal(food - 200, Player.food);
 	}
@@ -548,9 +520,9 @@ public class BuildTests
 		Assert.Equal(ore - 1, Player.ore);
 		play.Until(() => BM.GetPlayerBuildingListCount(Type.Academy) == 1, 2);
 		play.Do("wait 1");
-		NoErrors();
+		Play.NoErrors();
 
-		var again = Relogin(play);
+		play.Again();
 		Assert.Empty(BM.GetPlayerBuildingList(Type.DebrisB));
 		Assert.Equal(metal - 300, Player.metal);
 		Assert.Equal(ore - 1, Player.ore);

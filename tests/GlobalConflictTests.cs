@@ -7,15 +7,6 @@ public class GlobalConflictTests
 {
 	static PlayerData Me => Play.Game.playerData;
 
-	// logs in again with the server clock moved to the next conflict, the given seconds before its battle phase starts
-	static Play BeforeNextBattle(Play play, int seconds)
-	{
-		Server.Test("advance", (Me.conflictData.endTime + Play.Game.gameData.conflictTimes[0] - seconds - Play.Game.GetCurrentTime()).ToString());
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
-		return again;
-	}
-
 	static GameObject Part(string path) => StructureController.Instance.GetScreen("ScreenGlobalConflict").transform.FindChild(path).gameObject;
 
 	static string Text(string path) => Part(path).GetComponent<tk2dTextMesh>().text;
@@ -23,7 +14,7 @@ public class GlobalConflictTests
 	[Fact]
 	public void DonationsInPreparationShowInTheBattlePhaseAndSwitchingSidesCostsOreAndReloads()
 	{
-		var play = BeforeNextBattle(Play.Veteran("human"), 60);
+		var play = Play.Veteran("human").BeforeNextBattle(60);
 		play.Tap("btnGlobalConflict");
 		string shown = play.Show();
 		Assert.Matches(@"BattleTimerText: Battle starts in [1-5]?\ds\n", shown);
@@ -61,8 +52,7 @@ public class GlobalConflictTests
 		play.Tap("btnConfirm");
 		play.Until(() => Play.InBuildMode && Me.allegiance == Allegiance.Alien);
 		Assert.Equal(399, Me.ore);
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(Allegiance.Alien, Me.allegiance);
 		Assert.Equal(399, Me.ore);
 		Assert.Empty(EngineHost.Exceptions);
@@ -71,7 +61,7 @@ public class GlobalConflictTests
 	[Fact]
 	public void AFoodShortfallCostsOreButATierBeyondTheStoragesIsRefused()
 	{
-		var play = BeforeNextBattle(Play.Veteran("alien"), 600);
+		var play = Play.Veteran("alien").BeforeNextBattle(600);
 		play.Tap("btnGlobalConflict");
 		play.Tap("DonateFood/btnDonate");
 		play.Tap("DonateFood/btnDonate");   // tier 2 needs 9,000 more food: the shortfall is offered for ore
@@ -89,12 +79,9 @@ public class GlobalConflictTests
 	[Fact]
 	public void TheBoostWorksInTheBattlePhaseOnlyAndTheNextPreparationKeepsJustTheOreTier()
 	{
-		var play = BeforeNextBattle(Play.Veteran("human"), 20);
-		var web = new Web();
-		Play.Game.StartCoroutine(web.ConflictUpdateContribution(1, 0, 1));
-		play.Until(() => web.queryReady);
-		play = new Play(play.Device);
-		play.Until(() => Play.InBuildMode);
+		var play = Play.Veteran("human").BeforeNextBattle(20);
+		play.Send(web => web.ConflictUpdateContribution(1, 0, 1));
+		play = play.Again();
 		Assert.Equal(new[] { 1, 0, 1, 0, 0 }, Me.aGlobalContributionLevel);
 		Assert.Equal(1f, Play.Game.GetResourceGlobalConflictBoostModifier(ResourceType.Food));
 		play.Until(() => !Play.Game.isPreparationPhase, 30f);
@@ -102,8 +89,7 @@ public class GlobalConflictTests
 		Assert.Equal(1f, Play.Game.GetResourceGlobalConflictBoostModifier(ResourceType.Metal));
 
 		Server.Test("advance", (Me.conflictData.endTime - 10 - Play.Game.GetCurrentTime()).ToString());
-		play = new Play(play.Device);
-		play.Until(() => Play.InBuildMode);
+		play = play.Again();
 		Assert.False(Play.Game.isPreparationPhase);
 		int state = Me.conflictData.state;
 		play.Until(() => Play.Game.isPreparationPhase, 30f);

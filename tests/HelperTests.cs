@@ -5,8 +5,6 @@ using Svelto.Tasks;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class HelperTests
 {
 	[Fact]

@@ -1,6 +1,5 @@
 // Jobs 18, 19, 20 (the log book and its battle log), 21, 27: achievements, goals, the log book, active boosts, settings.
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -9,14 +8,6 @@ using Xunit;
 
 public class LogbookTests
 {
-	static Web Send(Play play, Func<Web, IEnumerator> action)
-	{
-		var web = new Web();
-		Play.Game.StartCoroutine(action(web));
-		play.Until(() => web.queryReady);
-		return web;
-	}
-
 	static T Screen<T>(string name) where T : Component => StructureController.Instance.GetScreen(name).GetComponent<T>();
 
 	// a child of a screen, active or not
@@ -31,6 +22,13 @@ public class LogbookTests
 		play.Tap("UIHud/btnLog");
 		play.UntilScreen("ScreenBattleLog");
 		return Screen<ScreenLogbook>(ScreenLogbook.screenName);
+	}
+
+	static void OpenTab(Play play, string tab, string screen)
+	{
+		OpenLogbook(play);
+		play.Tap(tab);
+		play.UntilScreen(screen);
 	}
 
 	// buys the 12 hour shield in the shield shop (ore item: goal GOALD_ORE4, achievement ACH_MISC3)
@@ -50,8 +48,7 @@ public class LogbookTests
 		int index = daily.Select(g => (string)g[0]).ToList().IndexOf("GOALD_ORE4"), now = Play.Game.GetCurrentTime(), day = now / 86400 + 1;
 		while (day % daily.Count != index) day++;
 		Server.Test("advance", ((day + 1) * 86400 - secondsLeft - now).ToString());
-		var play = new Play(first.Device);
-		play.Until(() => Play.InBuildMode);
+		var play = first.Again();
 		Assert.Equal("GOALD_ORE4", GoalManager.Instance.activeGoals[0].name);
 		return play;
 	}
@@ -88,8 +85,7 @@ public class LogbookTests
 		play.UntilScreen("UIHud");
 		Assert.False(hud.achievementAlert.activeSelf);
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(ore + reward, Play.Game.playerData.ore);
 		Assert.Equal(1, AchievementManager.Instance.achievementProgress["ACH_ORE5"].rewarded);
 		Assert.False(AchievementManager.Instance.IsCompleteAndUnrewarded("ACH_ORE5"));
@@ -143,8 +139,7 @@ public class LogbookTests
 		finally { Console.SetError(error); }
 		Assert.Contains("Play Games achievement " + misc5 + ": unlocked", output.ToString());
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(ore + rewards, Play.Game.playerData.ore);
 		Assert.Equal(3, AchievementManager.Instance.achievementProgress["ACH_MISC5"].rewarded);
 		Assert.Empty(EngineHost.Exceptions);
@@ -180,8 +175,7 @@ public class LogbookTests
 		GoalManager.Instance.ClaimReward(0);
 		Assert.Equal(ore + goal.oreReward, Play.Game.playerData.ore);
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(1, GoalManager.Instance.activeGoals[0].rewarded);
 		Assert.Equal(ore + goal.oreReward, Play.Game.playerData.ore);
 		Assert.Equal(prestige + goal.prestigeReward, Play.Game.playerData.prestige);
@@ -198,9 +192,7 @@ public class LogbookTests
 		Assert.Equal(0, goals.activeGoals[0].progress);
 		BuyShield(play);
 		Assert.Equal(1, goals.activeGoals[0].progress);
-		OpenLogbook(play);
-		play.Tap("btnGoals");
-		play.UntilScreen("ScreenGoals");
+		OpenTab(play, "btnGoals", "ScreenGoals");
 		Assert.True(Child("ScreenGoals", "Goals0/ClaimRewardButton").activeSelf);
 		int ore = Play.Game.playerData.ore, end = goals.activeGoals[0].timeEnd;
 
@@ -216,37 +208,22 @@ public class LogbookTests
 		Assert.Empty(EngineHost.Exceptions);
 	}
 
-	// an alien with units trained through the server's own actions
-	static Play Attacker()
-	{
-		var play = Play.Veteran("alien");
-		int loc = 12 * 44 + 30;
-		Send(play, w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, loc));
-		Server.Test("advance", "30");
-		Send(play, w => w.BuildingCheckUpgrades());
-		Send(play, w => w.UnitStartTraining(0, loc, 2));
-		Server.Test("advance", "60");
-		Send(play, w => w.UnitProcessTrainingQueue());
-		return play;
-	}
-
 	[Fact]
 	public void LogbookOpensOnTheBattleLogOfAttacksOnThePlayerAndSwitchesTabs()
 	{
 		var defender = Play.Veteran("human");
 		int defenderId = Play.Game.playerData.userId;
-		var attacker = Attacker();
+		var attacker = Play.Army(2, "alien");
 		int[] attacks = new int[5];
 		for (int i = 0; i < attacks.Length; i++)
 		{
-			int attackId = attacks[i] = Send(attacker, w => w.AttackStart(defenderId, 0)).json["0"].AsInt;
+			int attackId = attacks[i] = attacker.Send(w => w.AttackStart(defenderId, 0)).json["0"].AsInt;
 			Assert.True(attackId > 0);
-			Send(attacker, w => w.AttackPostBattle(attackId, 30, 50, 1, 9, 60, "", 0, 0));
-			Send(attacker, w => w.AttackEnd(attackId, defenderId));
+			attacker.Send(w => w.AttackPostBattle(attackId, 30, 50, 1, 9, 60, "", 0, 0));
+			attacker.Send(w => w.AttackEnd(attackId, defenderId));
 		}
 
-		var play = new Play(defender.Device);
-		play.Until(() => Play.InBuildMode);
+		var play = defender.Again();
 		ScreenLogbook logbook = OpenLogbook(play);
 		string row = "ScrollableWindow/Content/" + attacks[4];   // the newest first
 		play.Until(() => GameObject.Find("ScreenBattleLog/" + row) != null, 5f);
@@ -277,9 +254,7 @@ public class LogbookTests
 	public void ActiveBoostsListThePermanentBoostsInForceAndLinkToTheBoostShopAndTheConflict()
 	{
 		var play = Play.Veteran();
-		OpenLogbook(play);
-		play.Tap("btnActiveBoosts");
-		play.UntilScreen("ScreenActiveBoosts");
+		OpenTab(play, "btnActiveBoosts", "ScreenActiveBoosts");
 		string shown = play.Show();
 		Assert.Contains("text HeaderText: PERMANENT BOOSTS", shown);
 		Assert.Contains("text BoostName: DRILL SERGEANT", shown);
@@ -293,9 +268,7 @@ public class LogbookTests
 		play.UntilScreen("UIHud");
 		Assert.True(Play.Game.playerData.aBoosts[0]);
 
-		OpenLogbook(play);
-		play.Tap("btnActiveBoosts");
-		play.UntilScreen("ScreenActiveBoosts");
+		OpenTab(play, "btnActiveBoosts", "ScreenActiveBoosts");
 		GameObject drill = StructureController.Instance.GetScreen("ScreenActiveBoosts").GetComponentsInChildren<tk2dTextMesh>().First(t => t.text == "DRILL SERGEANT").transform.parent.gameObject;
 		Assert.False(drill.transform.FindChild("PermanentBoostBuy").gameObject.activeSelf);
 		Assert.False(UIShader.IsActiveShader(drill.transform.FindChild("IconBackground").gameObject, "Torus/Monochrome"));
@@ -311,9 +284,7 @@ public class LogbookTests
 	public void SettingsShowUserAndVersionKeepMusicAndSoundInPlayerPrefsAndRollTheCredits()
 	{
 		var play = Play.Veteran();
-		OpenLogbook(play);
-		play.Tap("btnSettings");
-		play.UntilScreen("ScreenSettings");
+		OpenTab(play, "btnSettings", "ScreenSettings");
 		Assert.Equal(Play.Game.playerData.userId.ToString(), Text("ScreenSettings", "settingsUserID"));
 		Assert.Equal(Play.Game.version, Text("ScreenSettings", "settingsVersion"));
 		Assert.True(MusicPlaying());
@@ -334,13 +305,10 @@ public class LogbookTests
 		Assert.Equal("Adjust game settings", Text("ScreenSettings", "settingsTitle"));
 		Assert.DoesNotContain(StructureController.Instance.GetScreen("ScreenSettings").GetComponentsInChildren<tk2dTextMesh>(), t => t.name.StartsWith("creditObjectPrefabs"));
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		var again = play.Again();
 		Assert.False(AudioManager.Instance.MusicEnabled);
 		Assert.False(AudioManager.Instance.SoundEnabled);
-		OpenLogbook(again);
-		again.Tap("btnSettings");
-		again.UntilScreen("ScreenSettings");
+		OpenTab(again, "btnSettings", "ScreenSettings");
 		again.Tap("btnMusicOff");
 		Assert.True(AudioManager.Instance.MusicEnabled);
 		Assert.True(MusicPlaying());

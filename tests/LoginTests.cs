@@ -15,8 +15,7 @@ public class LoginTests
 		Assert.True(Play.Game.playerData.food > 0);
 		Assert.NotEmpty(BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.BaseCamp));
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(FallingSkies.Constants.Allegiance.Alien, Play.Game.playerData.allegiance);
 		Assert.NotEmpty(BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.BaseCamp));
 		Assert.Empty(EngineHost.Exceptions);

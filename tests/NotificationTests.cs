@@ -1,6 +1,5 @@
 // Job 28: local notifications, as the device would hold them (NotificationManager.Scheduled).
 using System;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -21,16 +20,7 @@ public class NotificationTests
 		Assert.Equal(2, NotificationManager.Instance.Scheduled.Count);
 		Assert.Contains("notification ", play.Show());
 
-		play.Tap("btnShopMain");
-		play.Tap("ScreenShopBuilding");
-		play.Tap("BtnBarracks");
-		play.Tap("UIBuildingCreate/btnConfirm");
-		Building barracks = BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0];
-		play.Until(() => barracks.UpgradeLevel > 0);
-		GridManager grid = GridManager.Instance;
-		GridManager.GridRect r = barracks.GetBuildingGridRect();
-		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(r.gx + r.gw / 2, r.gy + r.gh / 2)));
-		play.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} 0.1", p.x, p.y));
+		play.TouchBuilding(play.Build("BtnBarracks"));
 		play.Tap("trainButton");
 		bool cancelled = false;
 		NotificationManager.Instance.LocalNotificationsCancelled += () => cancelled = true;
@@ -49,17 +39,12 @@ public class NotificationTests
 	[Fact]
 	public void TheConflictNotificationIsTheBattleStartInPreparationAndTheEndInBattle()
 	{
-		var first = Play.Veteran("alien");
-		PlayerData me = Play.Game.playerData;
-		Server.Test("advance", (me.conflictData.endTime + Play.Game.gameData.conflictTimes[0] - 100 - Play.Game.GetCurrentTime()).ToString());
-		var play = new Play(first.Device);
-		play.Until(() => Play.InBuildMode);
+		var play = Play.Veteran("alien").BeforeNextBattle(100);
 		string begun = string.Format(Text("PN_GlobalConflict_BattleStart"), Text("GC_State_" + Play.Game.playerData.conflictData.state));
 		Assert.InRange(SecondsTo(begun), 80, 100);
 
 		play.Until(() => !Play.Game.isPreparationPhase, 120f);
-		play = new Play(first.Device);
-		play.Until(() => Play.InBuildMode);
+		play = play.Again();
 		int left = Play.Game.playerData.conflictData.endTime - Play.Game.GetCurrentTime();
 		Assert.InRange(SecondsTo(Text("PN_GlobalConflict_BattleEnd")), left - 10, left + 1);
 		Assert.Empty(EngineHost.Exceptions);

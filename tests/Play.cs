@@ -1,7 +1,9 @@
 // Test helpers: the server stand-in (started once, as a process, on a free port) and one game run from the start
 // through the host's own Runner, as a player would drive it with typed commands.
 using System;
+using System.Collections;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -9,6 +11,8 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]   // one engine, one scene
 
 public static class Server
 {
@@ -117,6 +121,59 @@ public class Play
 
 	public string Show() => Do("show");
 
+	/// <summary>A finger on the world over a grid cell, held that long; with dragX it moves that far right meanwhile.</summary>
+	public void TouchCell(int gx, int gy, float seconds = 0f, float dragX = 0f)
+	{
+		Vector2 p = Display.ScreenOf(gx, gy);
+		Runner.Touch(p, seconds, dragX != 0f ? p + new Vector2(dragX, 0f) : (Vector2?)null);
+	}
+
+	/// <summary>A short touch on a building (its middle cell), which selects it.</summary>
+	public void TouchBuilding(Building b) => Runner.Touch(Display.TouchPoint(b), 0.1f);
+
+	/// <summary>Buys a building in the building shop and confirms it where it spawns.</summary>
+	public void PlaceBuilding(string button)
+	{
+		Tap("btnShopMain");
+		Tap("ScreenShopBuilding");
+		Tap(button);
+		Tap("UIBuildingCreate/btnConfirm");
+	}
+
+	/// <summary>Places a building from the building shop and waits until it is built.</summary>
+	public Building Build(string button)
+	{
+		BuildingManager buildings = BuildingManager.Instance;
+		int count = buildings.GetPlayerBuildingCount();
+		PlaceBuilding(button);
+		Building Built() => buildings.GetPlayerBuildings().Last().GetComponent<Building>();
+		Until(() => buildings.GetPlayerBuildingCount() > count && !Built().isUpgrading, 30);
+		return Built();
+	}
+
+	/// <summary>Sends one Web action, as the game's own code does, and waits for its answer.</summary>
+	public Web Send(Func<Web, IEnumerator> action)
+	{
+		var web = new Web();
+		Game.StartCoroutine(action(web));
+		Until(() => web.queryReady);
+		return web;
+	}
+
+	public static void NoErrors()
+	{
+		Assert.NotEqual("ScreenError", Display.TopScreenName());
+		Assert.Empty(EngineHost.Exceptions);
+	}
+
+	/// <summary>The same player starting the game again, back in Build mode.</summary>
+	public Play Again()
+	{
+		var again = new Play(Device);
+		again.Until(() => InBuildMode);
+		return again;
+	}
+
 	/// <summary>A new account, from the start to Build mode: purchases notice, story, race select.</summary>
 	public static Play NewPlayer(string race = "human")
 	{
@@ -136,11 +193,30 @@ public class Play
 	public static Play Veteran(string race = "human")
 	{
 		var first = NewPlayer(race);
-		var web = new Web();
-		Game.StartCoroutine(web.TutorialSetStage(10));
-		first.Until(() => web.queryReady);
-		var play = new Play(first.Device);
-		play.Until(() => InBuildMode);
+		first.Send(web => web.TutorialSetStage(10));
+		return first.Again();
+	}
+
+	/// <summary>A veteran with a barracks and that many trained soldiers (made through the server's own actions), logged in again.</summary>
+	public static Play Army(int units, string race = "human")
+	{
+		const int barracks = 12 * 44 + 30;
+		var first = Veteran(race);
+		first.Send(w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, barracks));
+		Server.Test("advance", "20");
+		first.Send(w => w.BuildingCheckUpgrades());
+		first.Send(w => w.UnitStartTraining(0, barracks, units));
+		Server.Test("advance", (units * 10 + 10).ToString());
+		first.Send(w => w.UnitProcessTrainingQueue());
+		var play = first.Again();
+		Assert.Equal(units, Game.playerData.aUnitData[0].unitCount);
 		return play;
+	}
+
+	/// <summary>Starts again with the server clock moved to the next global conflict, that many seconds before its battle phase.</summary>
+	public Play BeforeNextBattle(int seconds)
+	{
+		Server.Test("advance", (Game.playerData.conflictData.endTime + Game.gameData.conflictTimes[0] - seconds - Game.GetCurrentTime()).ToString());
+		return Again();
 	}
 }

@@ -10,13 +10,6 @@ public class ShopsTests
 	static string Top => Display.TopScreenName();
 	static string ShieldText => Play.Game.uiHud.gaugeProtection.GetComponentsInChildren<tk2dTextMesh>()[0].text;
 
-	static Play Relogin(Play play)
-	{
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
-		return again;
-	}
-
 	static void Confirm(Play play)
 	{
 		Assert.Equal("ScreenConfirmOre", Top);
@@ -62,7 +55,7 @@ public class ShopsTests
 			GoogleIABManager.purchaseFailedEvent -= onFailed;
 			GoogleIABManager.consumePurchaseSucceededEvent -= onConsumed;
 		}
-		Relogin(play);
+		play.Again();
 		Assert.Equal(ore + 1200, Player.ore);
 		Assert.Empty(EngineHost.Exceptions);
 	}
@@ -126,7 +119,7 @@ public class ShopsTests
 		Assert.Equal("1d 11h", ShieldText);
 
 		int left = Player.shieldTime - Play.Game.GetCurrentTime();
-		Relogin(play);
+		play.Again();
 		Assert.Equal(250, Player.ore);
 		Assert.InRange(Player.shieldTime - Play.Game.GetCurrentTime(), left - 3, left);
 		Assert.Empty(EngineHost.Exceptions);
@@ -162,7 +155,7 @@ public class ShopsTests
 		play.Tap("btnConfirm");
 		Assert.StartsWith("screens: ScreenShopAlienOre < ScreenShop < UIHud", play.Show());
 
-		Relogin(play);
+		play.Again();
 		Assert.True(Player.aBoosts[0]);
 		Assert.False(Player.aBoosts[2]);
 		Assert.Equal(0, Player.ore);
@@ -196,7 +189,7 @@ public class ShopsTests
 		int ore = Player.ore;
 		Assert.True(ore < 500);
 
-		Relogin(play);
+		play.Again();
 		Assert.Equal(ore, Player.ore);
 		Assert.Equal(foodCap, Player.food);
 		Assert.Equal(metalCap, Player.metal);
@@ -233,7 +226,7 @@ public class ShopsTests
 		Assert.Contains("message: You already have the maximum number of engineers.", play.Show());
 
 		int left = Player.ore;
-		Relogin(play);
+		play.Again();
 		Assert.Equal(max, Player.engineers);
 		Assert.Equal(left, Player.ore);
 		Assert.Empty(EngineHost.Exceptions);

@@ -1,5 +1,4 @@
 // Job 26: the tutorial's ten stages, from a new account to the normal game.
-using System.Globalization;
 using UnityEngine;
 using Xunit;
 
@@ -7,34 +6,13 @@ public class TutorialTests
 {
 	static int Stage => Play.Game.playerData.tutorialStage;
 
-	static void TouchBuilding(Play play, BuildingManager.BuildingType type)
-	{
-		GridManager.GridRect r = BuildingManager.Instance.GetPlayerBuildingList(type)[0].GetBuildingGridRect();
-		TouchCell(play, r.gx + r.gw / 2, r.gy + r.gh / 2, 0.1f);
-	}
-
-	// a touch on the world over a cell, held that long; with dragX the finger moves that far right meanwhile
-	static void TouchCell(Play play, int gx, int gy, float seconds, float dragX = 0f)
-	{
-		GridManager grid = GridManager.Instance;
-		Vector3 p = Camera.main.WorldToScreenPoint(grid.CartesianToIsometric(grid.GridCoordToCartesian(gx, gy)));
-		play.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} {2}", p.x, p.y, seconds)
-			+ (dragX != 0f ? string.Format(CultureInfo.InvariantCulture, " {0} {1}", p.x + dragX, p.y) : ""));
-	}
+	static void TouchBuilding(Play play, BuildingManager.BuildingType type) => play.TouchBuilding(BuildingManager.Instance.GetPlayerBuildingList(type)[0]);
 
 	static void Dialog(Play play, string text)
 	{
 		play.UntilScreen("ScreenDialogBox", 120f);
 		Assert.Contains(LocalisationManager.Instance.GetString(text), play.Show());
 		play.Tap("btnOkay");
-	}
-
-	static void BuyBuilding(Play play, string button)
-	{
-		play.Tap("btnShopMain");
-		play.Tap("ScreenShopBuilding");
-		play.Tap(button);
-		play.Tap("UIBuildingCreate/btnConfirm");
 	}
 
 	[Fact]
@@ -44,24 +22,24 @@ public class TutorialTests
 		Assert.NotNull(Play.Game.tutorialManager);
 
 		Dialog(play, "Tutorial_SentryTower01");
-		BuyBuilding(play, "BtnStraightShooter");
+		play.PlaceBuilding("BtnStraightShooter");
 		Dialog(play, "Tutorial_EnemyAttack01");
 		TouchBuilding(play, BuildingManager.BuildingType.BaseCamp);
 		Assert.Null(BuildingManager.Instance.BuildingSelected);   // the selection lock holds while the enemies come
 		play.Until(() => Stage == 3, 120f);
 
 		Dialog(play, "Tutorial_BuildBarracks01");
-		BuyBuilding(play, "BtnBarracks");
+		play.PlaceBuilding("BtnBarracks");
 		play.Until(() => Stage == 4);
 		play.Until(() => BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0].UpgradeLevel > 0);
 		Assert.Contains("UITutorialHUD text TutorialText: " + LocalisationManager.Instance.GetString("Tutorial_TrainTroops01"), play.Show());
 		TouchBuilding(play, BuildingManager.BuildingType.Barracks);
 		play.Until(() => BuildingManager.Instance.tutorialBuildingDeselectionDisabled);
-		TouchCell(play, 6, 6, 0.1f);
+		play.TouchCell(6, 6, 0.1f);
 		Building barracks = BuildingManager.Instance.BuildingSelected;
 		Assert.Equal(BuildingManager.BuildingType.Barracks, barracks.type);   // the deselection lock
 		GridManager.GridCoord at = barracks.Location;
-		TouchCell(play, at.gx + 1, at.gy + 1, 0.5f, 150f);
+		play.TouchCell(at.gx + 1, at.gy + 1, 0.5f, 150f);
 		Assert.True(at == barracks.Location);   // the drag lock
 		play.Tap("trainButton");
 		for (int i = 0; i < 10; i++) play.Tap("trainUnitButtons0");
@@ -76,14 +54,14 @@ public class TutorialTests
 		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle);
 		play.Until(() => Stage == 6);
 		play.Tap("unitButtons0");
-		TouchCell(play, 12, 20, 1.2f);
+		play.TouchCell(12, 20, 1.2f);
 		play.UntilScreen("ScreenPostBattle", 200f);
 		Assert.Contains("VICTORY!", play.Show());
 		play.Tap("btnReturnHome");
 		play.Until(() => Play.InBuildMode);
 
 		Dialog(play, "Tutorial_FoodStorage01");
-		BuyBuilding(play, "BtnFoodStorage");
+		play.PlaceBuilding("BtnFoodStorage");
 		play.Until(() => Stage == 7);
 		Dialog(play, "Tutorial_SecondEngineer01");
 		play.Tap("btnShopMain");
@@ -92,7 +70,7 @@ public class TutorialTests
 		play.Tap("btnConfirm");
 		play.Until(() => Stage == 8);
 		Assert.Equal(2, Play.Game.playerData.engineers);
-		BuyBuilding(play, "BtnMetalStorage");
+		play.PlaceBuilding("BtnMetalStorage");
 		play.Until(() => Stage == 9);
 
 		Dialog(play, "Tutorial_BaseCampUpgrade01");
@@ -105,8 +83,7 @@ public class TutorialTests
 		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // topped up at the end
 		Assert.Empty(EngineHost.Exceptions);
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		play.Again();
 		Assert.Equal(10, Stage);
 		Assert.Null(Play.Game.tutorialManager);
 		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // the server kept the top-up
@@ -126,8 +103,7 @@ public class TutorialTests
 		play.Tap("UIBuildingCreate/btnConfirm");
 		play.Until(() => Stage == 2);
 
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		var again = play.Again();
 		Assert.Equal(2, Stage);
 		Dialog(again, "Tutorial_EnemyAttack01");
 		again.Until(() => Stage == 3, 120f);

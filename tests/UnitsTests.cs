@@ -1,6 +1,5 @@
 // Jobs 14-15: train units in the barracks (queue, remove, ore for a food shortfall, finish with ore, boost, capacity) and
 // research them in the academy (start, countdown, complete, finish with ore, academy level). The server keeps it all.
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -17,22 +16,13 @@ public class UnitsTests
 	static Play With(params string[] shopButtons)
 	{
 		var play = Play.Veteran();
-		foreach (string button in shopButtons)
-		{
-			int count = BuildingManager.Instance.GetPlayerBuildingCount();
-			play.Tap("btnShopMain");
-			play.Tap("ScreenShopBuilding");
-			play.Tap(button);
-			play.Tap("UIBuildingCreate/btnConfirm");
-			play.Until(() => BuildingManager.Instance.GetPlayerBuildingCount() > count && !BuildingManager.Instance.GetPlayerBuildings().Last().GetComponent<Building>().isUpgrading, 30);
-		}
+		foreach (string button in shopButtons) play.Build(button);
 		return play;
 	}
 
 	static Play Relogin(Play play)
 	{
-		var again = new Play(play.Device);
-		again.Until(() => Play.InBuildMode);
+		var again = play.Again();
 		again.Do("wait 0.1");
 		return again;
 	}
@@ -40,16 +30,9 @@ public class UnitsTests
 	// touches the building, then the selected-building panel's button that opens its screen
 	static void Open(Play play, Type type, string button, string screen)
 	{
-		Vector3 p = Camera.main.WorldToScreenPoint(First(type).transform.position);
-		play.Do("touch " + p.x.ToString(CultureInfo.InvariantCulture) + " " + p.y.ToString(CultureInfo.InvariantCulture) + " 0.1");
+		play.TouchBuilding(First(type));
 		play.Tap(button);
 		play.UntilScreen(screen, 1);
-	}
-
-	static void NoErrors()
-	{
-		Assert.NotEqual("ScreenError", Display.TopScreenName());
-		Assert.Empty(EngineHost.Exceptions);
 	}
 
 	[Fact]
@@ -82,12 +65,12 @@ public class UnitsTests
 		Assert.Equal(new[] { "10", "100", "25", "1" }, play.Show().Split('\n').Where(l => l.Contains("text ValueText")).Select(l => l.Split(": ")[1].Trim()));
 		play.Tap("btnExit");
 		Assert.Equal("UIBuildingSelectedHUD", Display.TopScreenName());
-		NoErrors();
+		Play.NoErrors();
 
 		Relogin(play);
 		Assert.Equal(1, Player.aUnitData[0].unitCount);
 		Assert.Equal(food - 25, Player.food);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -108,14 +91,14 @@ public class UnitsTests
 		int left = Barracks.GetUnitToTrainCount(ActorManager.Archetype.CloseRange);
 		Assert.InRange(left, 10, 16);
 		Assert.Equal(food - left * 25, Player.food);
-		NoErrors();
+		Play.NoErrors();
 
 		play = Relogin(play);
 		Assert.Equal(left, Barracks.GetUnitToTrainCount(ActorManager.Archetype.CloseRange));
 		Assert.Equal(food - left * 25, Player.food);
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 1f, 9f);
 		play.Until(() => Player.aUnitData[0].unitCount == 1, 10);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -132,7 +115,7 @@ public class UnitsTests
 		Assert.Equal("ScreenUnitTraining", Display.TopScreenName());
 		Assert.Equal((0, 499), (Player.food, Player.ore));
 		Assert.Equal(1, Barracks.GetUnitToTrainCount(ActorManager.Archetype.CloseRange));
-		NoErrors();
+		Play.NoErrors();
 
 		Relogin(play);
 		Assert.Equal((0, 499), (Player.food, Player.ore));
@@ -152,7 +135,7 @@ public class UnitsTests
 		Assert.Equal((7, 499), (Player.aUnitData[0].unitCount, Player.ore));
 		Assert.Equal(0, Barracks.GetTrainingQueueCount());
 		Assert.Equal("x7", Text("unitTrainedCountLabels0"));
-		NoErrors();
+		Play.NoErrors();
 
 		Server.Test("ore", "0");
 		play = Relogin(play);
@@ -164,7 +147,7 @@ public class UnitsTests
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		Assert.Equal("ScreenConfirmEnterShop", Display.TopScreenName());
 		Assert.Equal(1, Barracks.GetTrainingQueueCount());
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -179,7 +162,7 @@ public class UnitsTests
 		play.Tap("trainUnitButtons0");
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 2.9f, 3f);   // 10 s / 4, rounded up
 		play.Until(() => Player.aUnitData[0].unitCount == 1, 3.5f);
-		NoErrors();
+		Play.NoErrors();
 
 		play.Do("wait 2");
 		Relogin(play);
@@ -217,7 +200,7 @@ public class UnitsTests
 		Assert.NotNull(First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>());
 		play.Do("wait 60");
 		Assert.Equal("Research time: 4m 0s", Text("unitResearchPanelActive/researchTimeText"));
-		NoErrors();
+		Play.NoErrors();
 
 		play = Relogin(play);
 		Assert.InRange(Player.unitArchetypeTimeToUpgrade, 230f, 240f);
@@ -226,7 +209,7 @@ public class UnitsTests
 		play.Until(() => Player.aUnitLevels[1] == 1, 245);
 		play.Do("wait 0.1");
 		Assert.Null(First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>());
-		NoErrors();
+		Play.NoErrors();
 
 		Relogin(play);
 		Assert.Equal(1, Player.aUnitLevels[1]);
@@ -247,7 +230,7 @@ public class UnitsTests
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		Assert.Equal("ScreenConfirmEnterShop", Display.TopScreenName());
 		Assert.Equal(1, Player.unitArchetypeUpgradingIndex);
-		NoErrors();
+		Play.NoErrors();
 
 		Server.Test("ore", "500");
 		play = Relogin(play);
@@ -259,7 +242,7 @@ public class UnitsTests
 		play.Do("wait 0.1");
 		Assert.Equal((1, 499), (Player.aUnitLevels[1], Player.ore));
 		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelUpgrade").activeSelf);
-		NoErrors();
+		Play.NoErrors();
 
 		Relogin(play);
 		Assert.Equal((1, 499, -1), (Player.aUnitLevels[1], Player.ore, Player.unitArchetypeUpgradingIndex));
@@ -279,7 +262,7 @@ public class UnitsTests
 		Research(play, 0);
 		Assert.Contains("message: Units are being researched", play.Show());
 		Assert.Equal((1, food - 300), (Player.unitArchetypeUpgradingIndex, Player.food));
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -294,7 +277,7 @@ public class UnitsTests
 		Assert.Equal("1", Text("ScreenConfirmOre/Button/Text"));
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		Assert.Equal((1, 0, 499), (Player.unitArchetypeUpgradingIndex, Player.food, Player.ore));
-		NoErrors();
+		Play.NoErrors();
 
 		Relogin(play);
 		Assert.Equal((1, 0, 499), (Player.unitArchetypeUpgradingIndex, Player.food, Player.ore));
@@ -331,7 +314,7 @@ public class UnitsTests
 		Assert.Equal(food - 40, Player.food);
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 11.9f, 12f);
 		play.Until(() => Player.aUnitData[0].unitCount == 1, 12.5f);
-		NoErrors();
+		Play.NoErrors();
 	}
 
 	[Fact]
@@ -350,13 +333,13 @@ public class UnitsTests
 		Assert.Equal("x2", Text("untrainUnitButtons0/unitTrainingCountText"));
 		play.Do("wait 16");
 		Assert.Equal((1, 0), (Player.aUnitData[1].unitCount, Player.aUnitData[0].unitCount));
-		NoErrors();
+		Play.NoErrors();
 
 		play = Relogin(play);
 		Assert.Equal(new[] { ActorManager.Archetype.LongRange, ActorManager.Archetype.CloseRange }, Barracks.GetUnitTrainingArchetypeQueue());
 		play.Until(() => Player.aUnitData[1].unitCount == 2, 15);
 		Assert.Equal(0, Player.aUnitData[0].unitCount);
 		play.Until(() => Player.aUnitData[0].unitCount == 2, 21);
-		NoErrors();
+		Play.NoErrors();
 	}
 }

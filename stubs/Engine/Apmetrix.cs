@@ -92,13 +92,7 @@ public class Apmetrix : MonoBehaviour
 	public int logEvent(int eventType, string[] values)
 	{
 		if (values == null || values.Length == 0) return 0;
-		List<string> pairs = new List<string> { ApmetrixConstants.ApmetrixKey.EVENT_TYPE, eventType.ToString() };
-		for (int i = 0; i < values.Length; i++)
-		{
-			pairs.Add(ApmetrixConstants.ApmetrixKey.EVENT_VALUE + i);
-			pairs.Add(values[i]);
-		}
-		return Send(ApmetrixConstants.ApmetrixValue.EVENT, pairs.ToArray());
+		return Send(ApmetrixConstants.ApmetrixValue.EVENT, WithValues(values, ApmetrixConstants.ApmetrixKey.EVENT_TYPE, eventType.ToString()));
 	}
 
 	public int inApPurchase(int quantity, string itemName, string location, float cost, string receipt, string currency)
@@ -121,13 +115,19 @@ public class Apmetrix : MonoBehaviour
 
 	public int ApTrak(string verb, string location, string[] values)
 	{
-		List<string> pairs = new List<string> { ApmetrixConstants.ApmetrixKey.VERB, verb, ApmetrixConstants.ApmetrixKey.LOCATION, location };
+		return Send(ApmetrixConstants.ApmetrixValue.TRACK, WithValues(values, ApmetrixConstants.ApmetrixKey.VERB, verb, ApmetrixConstants.ApmetrixKey.LOCATION, location));
+	}
+
+	// the key/value pairs followed by each value under EVENT_VALUE + its index
+	static string[] WithValues(string[] values, params string[] pairs)
+	{
+		List<string> all = new List<string>(pairs);
 		for (int i = 0; values != null && i < values.Length; i++)
 		{
-			pairs.Add(ApmetrixConstants.ApmetrixKey.EVENT_VALUE + i);
-			pairs.Add(values[i]);
+			all.Add(ApmetrixConstants.ApmetrixKey.EVENT_VALUE + i);
+			all.Add(values[i]);
 		}
-		return Send(ApmetrixConstants.ApmetrixValue.TRACK, pairs.ToArray());
+		return all.ToArray();
 	}
 
 	// keyValues: key, value, key, value...

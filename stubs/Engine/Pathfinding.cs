@@ -11,15 +11,16 @@ namespace Pathfinding
 
 	public class GraphNode
 	{
-		public uint Tag, Penalty;
-		public bool Walkable = true;
-		public Vector3 position;
+		public uint Tag;
+		internal uint Penalty;
+		internal bool Walkable = true;
+		internal Vector3 position;
 		internal int x, y, index;
 	}
 
 	public class GraphUpdateObject
 	{
-		public Bounds bounds;
+		internal readonly Bounds bounds;
 		public int addPenalty;
 		public bool modifyWalkability, setWalkability, modifyTag;
 		public int setTag;
@@ -138,7 +139,7 @@ public class AstarPath : MonoBehaviour
 
 	Pathfinding.GraphNode[] Nodes { get { if (nodes == null) Scan(); return nodes; } }
 
-	public void Scan()
+	void Scan()
 	{
 		if (width <= 0 || depth <= 0) Debug.LogError("AstarPath: grid graph size not set");
 		nodes = new Pathfinding.GraphNode[Math.Max(0, width) * Math.Max(0, depth)];

@@ -46,19 +46,16 @@ public class GooglePurchase
 
 public class GoogleSkuInfo
 {
-	public string productId, title, price;
-	public long priceAmountMicros;
+	public string title, price;
 }
 
 public class GoogleIABManager : Prime31Manager<GoogleIABManager>
 {
-	public static Action billingSupportedEvent;
 	public static Action<List<GooglePurchase>, List<GoogleSkuInfo>> queryInventorySucceededEvent;
 	public static Action<string> queryInventoryFailedEvent;
 	public static Action<GooglePurchase> purchaseSucceededEvent;
 	public static Action<string> purchaseFailedEvent;
 	public static Action<GooglePurchase> consumePurchaseSucceededEvent;
-	public static Action<string> consumePurchaseFailedEvent;
 
 	internal static void Send(Action reply) => Reply(reply);
 }
@@ -66,17 +63,13 @@ public class GoogleIABManager : Prime31Manager<GoogleIABManager>
 public static class GoogleIAB
 {
 	// US prices of the ore packs by the pack number in the product id (alienore_00Nm); other ids cost the lowest tier
-	static readonly Dictionary<char, long> packMicros = new Dictionary<char, long>
-		{ { '2', 4990000 }, { '3', 9990000 }, { '4', 19990000 }, { '5', 49990000 }, { '6', 99990000 } };
+	static readonly Dictionary<char, string> packPrices = new Dictionary<char, string>
+		{ { '2', "$4.99" }, { '3', "$9.99" }, { '4', "$19.99" }, { '5', "$49.99" }, { '6', "$99.99" } };
 	static readonly Dictionary<string, GooglePurchase> owned = new Dictionary<string, GooglePurchase>();
 	static bool bound;
 	static int paidPurchases, orders;
 
-	public static void init(string publicKey)
-	{
-		bound = true;
-		GoogleIABManager.Send(() => GoogleIABManager.billingSupportedEvent?.Invoke());
-	}
+	public static void init(string publicKey) { bound = true; }
 
 	public static void unbindService() { bound = false; }
 
@@ -92,10 +85,8 @@ public static class GoogleIAB
 		foreach (string sku in skus)
 		{
 			char pack = sku.Length >= 2 ? sku[sku.Length - 2] : ' ';
-			long micros = packMicros.TryGetValue(pack, out long m) ? m : 990000;
 			// the shop matches products by title (IAPManager.GetProductCost), so the title is the product id
-			infos.Add(new GoogleSkuInfo { productId = sku, title = sku, priceAmountMicros = micros,
-				price = "$" + (micros / 1000000.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) });
+			infos.Add(new GoogleSkuInfo { title = sku, price = packPrices.TryGetValue(pack, out string price) ? price : "$0.99" });
 		}
 		GoogleIABManager.Send(() => GoogleIABManager.queryInventorySucceededEvent?.Invoke(purchases, infos));
 	}
@@ -121,13 +112,8 @@ public static class GoogleIAB
 
 	public static void consumeProduct(string sku)
 	{
-		if (owned.TryGetValue(sku, out GooglePurchase purchase))
-		{
-			owned.Remove(sku);
+		if (owned.Remove(sku, out GooglePurchase purchase))
 			GoogleIABManager.Send(() => GoogleIABManager.consumePurchaseSucceededEvent?.Invoke(purchase));
-		}
-		else
-			GoogleIABManager.Send(() => GoogleIABManager.consumePurchaseFailedEvent?.Invoke("Item not owned: " + sku));
 	}
 
 	// TEST ONLY: the next purchaseProduct call is paid and succeeds

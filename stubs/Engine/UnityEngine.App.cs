@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace UnityEngine
 {
@@ -37,7 +36,7 @@ namespace UnityEngine
 	{
 		public static float time => (float)(Scene.inFixed ? Scene.fixedNow : Scene.now);
 		public static float deltaTime { get; internal set; }
-		public static float fixedDeltaTime => 0.02f;
+		public static float fixedDeltaTime => Scene.FixedStep;
 	}
 
 	public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
@@ -46,7 +45,6 @@ namespace UnityEngine
 	{
 		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
-		public Vector2 deltaPosition { get; set; }
 		public TouchPhase phase { get; set; }
 	}
 
@@ -81,28 +79,23 @@ namespace UnityEngine
 		internal sealed class Store
 		{
 			public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
-			public Dictionary<string, float> floats { get; set; } = new Dictionary<string, float>();
 			public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
 		}
 		internal static Store store;
-		static readonly JsonSerializerOptions options = new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 		static string FilePath => Environment.GetEnvironmentVariable("FS_PLAYERPREFS") ?? "playerprefs.json";
-		static Store S => store ??= File.Exists(FilePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath), options) : new Store();
+		static Store S => store ??= File.Exists(FilePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath)) : new Store();
 
-		public static bool HasKey(string key) => S.ints.ContainsKey(key) || S.floats.ContainsKey(key) || S.strings.ContainsKey(key);
+		public static bool HasKey(string key) => S.ints.ContainsKey(key) || S.strings.ContainsKey(key);
 		public static void DeleteKey(string key)
 		{
 			S.ints.Remove(key);
-			S.floats.Remove(key);
 			S.strings.Remove(key);
 		}
 		public static void SetInt(string key, int value) { DeleteKey(key); S.ints[key] = value; }
-		public static void SetFloat(string key, float value) { DeleteKey(key); S.floats[key] = value; }
 		public static void SetString(string key, string value) { DeleteKey(key); S.strings[key] = value; }
 		public static int GetInt(string key, int defaultValue = 0) => S.ints.TryGetValue(key, out var v) ? v : defaultValue;
-		public static float GetFloat(string key, float defaultValue = 0f) => S.floats.TryGetValue(key, out var v) ? v : defaultValue;
 		public static string GetString(string key, string defaultValue = "") => S.strings.TryGetValue(key, out var v) ? v : defaultValue;
-		public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(S, options));
+		public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(S));
 	}
 
 	public static class Debug

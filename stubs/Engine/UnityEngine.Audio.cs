@@ -8,7 +8,7 @@ namespace UnityEngine
 	public class AudioClip : Object
 	{
 		public AudioClip(string name, float length) { this.name = name; this.length = length; }
-		public float length { get; }
+		internal float length { get; }
 	}
 
 	public class AudioSource : Behaviour

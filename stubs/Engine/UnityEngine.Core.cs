@@ -34,7 +34,6 @@ namespace UnityEngine
 		}
 		public static Object FindObjectOfType(Type type) => Scene.FindObjects(type).FirstOrDefault();
 		public static Object[] FindObjectsOfType(Type type) => Scene.FindObjects(type).ToArray();
-		public static T[] FindObjectsOfType<T>() where T : Object => Scene.FindObjects(typeof(T)).Cast<T>().ToArray();
 	}
 
 	public sealed class GameObject : Object
@@ -151,9 +150,7 @@ namespace UnityEngine
 		public GameObject gameObject => go;
 		public Transform transform => go.transform;
 		public override string name { get => go.name; set => go.name = value; }
-		public string tag { get => go.tag; set => go.tag = value; }
 		public T GetComponent<T>() => go.GetComponent<T>();
-		public Component GetComponent(string type) => go.GetComponent(type);
 		public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
 		public Renderer renderer => GetComponent<Renderer>();
@@ -192,12 +189,12 @@ namespace UnityEngine
 		public static void print(object message) => Debug.Log(message);
 	}
 
-	public class Transform : Component, IEnumerable
+	public class Transform : Component
 	{
 		internal Transform parentT;
 		internal readonly List<Transform> children = new List<Transform>();
 		public Vector3 localPosition { get; set; }
-		public Quaternion localRotation { get; set; } = new Quaternion(0f, 0f, 0f, 1f);
+		public Quaternion localRotation { get; set; } = Quaternion.identity;
 		public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
 
 		public Transform parent
@@ -226,7 +223,6 @@ namespace UnityEngine
 				if ((t = t.children.FirstOrDefault(c => c.name == part)) == null) return null;
 			return t;
 		}
-		public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
 		public Vector3 position
 		{
@@ -235,47 +231,34 @@ namespace UnityEngine
 		}
 		public Quaternion rotation
 		{
-			get => parentT == null ? localRotation : Mul(parentT.rotation, localRotation);
-			set => localRotation = parentT == null ? value : Mul(Inverse(parentT.rotation), value);
+			get => parentT == null ? localRotation : parentT.rotation * localRotation;
+			set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
 		}
 		public Vector3 lossyScale => parentT == null ? localScale : Scale(parentT.lossyScale, localScale);
-		public void Rotate(Vector3 eulerAngles) => localRotation = Mul(localRotation, Quaternion.Euler(eulerAngles));
+		public void Rotate(Vector3 eulerAngles) => localRotation = localRotation * Quaternion.Euler(eulerAngles);
 
 		Vector3 ToWorld(Vector3 p)
 		{
-			var v = Turn(localRotation, Scale(localScale, p)) + localPosition;
+			var v = localRotation * Scale(localScale, p) + localPosition;
 			return parentT == null ? v : parentT.ToWorld(v);
 		}
 		Vector3 ToLocal(Vector3 p)
 		{
 			if (parentT != null) p = parentT.ToLocal(p);
-			return Div(Turn(Inverse(localRotation), p - localPosition), localScale);
+			return Div(Quaternion.Inverse(localRotation) * (p - localPosition), localScale);
 		}
 		static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 		static float Div(float a, float b) => b == 0f ? 0f : a / b;
 		static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
-		static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-		static Quaternion Mul(Quaternion a, Quaternion b) => new Quaternion(
-			a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-			a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-			a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-			a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-		static Vector3 Turn(Quaternion q, Vector3 v)
-		{
-			var r = Mul(Mul(q, new Quaternion(v.x, v.y, v.z, 0f)), Inverse(q));
-			return new Vector3(r.x, r.y, r.z);
-		}
 	}
 
-	public class YieldInstruction { }
-
-	public sealed class WaitForSeconds : YieldInstruction
+	public sealed class WaitForSeconds
 	{
 		internal readonly float seconds;
 		public WaitForSeconds(float seconds) { this.seconds = seconds; }
 	}
 
-	public sealed class Coroutine : YieldInstruction
+	public sealed class Coroutine
 	{
 		internal MonoBehaviour owner;
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();

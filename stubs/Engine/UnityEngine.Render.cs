@@ -5,11 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
 
 	public class Camera : Behaviour
 	{
-		public bool orthographic = true;
 		public float orthographicSize = 5f;
 		public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
 		public int cullingMask = -1;
@@ -22,7 +21,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				foreach (Camera c in FindObjectsOfType<Camera>())
+				foreach (Camera c in FindObjectsOfType(typeof(Camera)))
 					if (c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera") return c;
 				return null;
 			}
@@ -60,7 +59,7 @@ namespace UnityEngine
 	{
 		public Shader shader;
 		public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-		public Material(Material source) { shader = source.shader; name = source.name; }
+		internal Material(Material source) { shader = source.shader; name = source.name; }
 	}
 
 	public class Renderer : Component
@@ -104,16 +103,13 @@ namespace UnityEngine
 	public class BoxCollider : Collider
 	{
 		public Vector3 size = Vector3.one;
-		public Vector3 center = Vector3.zero;
-		// world box: centre and size scaled by the transform (rotation ignored: the game's colliders are axis-aligned)
+		// world box: size scaled by the transform (rotation ignored: the game's colliders are axis-aligned)
 		public override Bounds bounds
 		{
 			get
 			{
 				Vector3 s = transform.lossyScale;
-				Vector3 c = new Vector3(center.x * s.x, center.y * s.y, center.z * s.z);
-				Vector3 sz = new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z));
-				return new Bounds(transform.position + c, sz);
+				return new Bounds(transform.position, new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z)));
 			}
 		}
 	}

@@ -61,7 +61,7 @@ namespace UnityEngine
 		internal static int frame;
 		internal static bool inFixed, building, loading;
 		internal static string pendingLevel;
-		const float FixedStep = 0.02f;
+		internal const float FixedStep = 0.02f;
 
 		internal static void Step(float dt)
 		{

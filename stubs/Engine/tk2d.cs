@@ -1,6 +1,6 @@
 // Stand-in for 2D Toolkit (tk2d): not the vendor's code; only the members the scripts call.
 // Nothing is drawn. Missing art is a blank placeholder: a sprite name resolves in a collection that accepts any name
-// (a new name becomes a blank definition with a unit-sized box); the host may give definitions real bounds.
+// (a new name becomes a blank definition); every sprite is a unit-sized box with no attach points.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -86,22 +86,14 @@ public class tk2dTextMesh : MonoBehaviour
 
 public class tk2dSpriteDefinition
 {
-	public class AttachPoint
-	{
-		public string name;
-		public Vector3 position;
-	}
-
 	public string name;
-	public Bounds bounds = new Bounds(Vector3.zero, new Vector3(1f, 1f, 0f));
-	public AttachPoint[] attachPoints = new AttachPoint[0];
 }
 
 public class tk2dSpriteCollectionData : UnityEngine.Object
 {
-	public List<tk2dSpriteDefinition> spriteDefinitions = new List<tk2dSpriteDefinition>();
+	readonly List<tk2dSpriteDefinition> spriteDefinitions = new List<tk2dSpriteDefinition>();
 
-	public int GetSpriteIdByName(string spriteName)
+	internal int GetSpriteIdByName(string spriteName)
 	{
 		int id = spriteDefinitions.FindIndex(d => d.name == spriteName);
 		if (id >= 0) return id;
@@ -109,7 +101,7 @@ public class tk2dSpriteCollectionData : UnityEngine.Object
 		return spriteDefinitions.Count - 1;
 	}
 
-	public tk2dSpriteDefinition GetDefinition(int id)
+	internal tk2dSpriteDefinition GetDefinition(int id)
 	{
 		while (spriteDefinitions.Count <= Math.Max(id, 0)) spriteDefinitions.Add(new tk2dSpriteDefinition { name = "sprite" + spriteDefinitions.Count });
 		return spriteDefinitions[Math.Max(id, 0)];
@@ -143,20 +135,9 @@ public class tk2dBaseSprite : MonoBehaviour
 
 	public int GetSpriteIdByName(string spriteName) => Collection.GetSpriteIdByName(spriteName);
 
-	public void SetSprite(int newSpriteId)
-	{
-		spriteId = newSpriteId;
-		tk2dSpriteAttachPoint points = GetComponent<tk2dSpriteAttachPoint>();
-		if (points != null) points.Rebuild();
-	}
+	public void SetSprite(int newSpriteId) { spriteId = newSpriteId; }
 
 	public void SetSprite(string spriteName) => SetSprite(GetSpriteIdByName(spriteName));
-
-	public void SetSprite(tk2dSpriteCollectionData newCollection, int newSpriteId)
-	{
-		if (newCollection != null) collection = newCollection;
-		SetSprite(newSpriteId);
-	}
 
 	public void SetSprite(tk2dSpriteCollectionData newCollection, string spriteName)
 	{
@@ -164,14 +145,8 @@ public class tk2dBaseSprite : MonoBehaviour
 		SetSprite(spriteName);
 	}
 
-	// local bounds of the current sprite, scaled by the sprite's scale
-	public Bounds GetBounds()
-	{
-		Bounds b = CurrentSprite.bounds;
-		Vector3 c = b.center, s = b.size;
-		return new Bounds(new Vector3(c.x * scale.x, c.y * scale.y, c.z * scale.z),
-			new Vector3(Mathf.Abs(s.x * scale.x), Mathf.Abs(s.y * scale.y), Mathf.Abs(s.z * scale.z)));
-	}
+	// local bounds of the current sprite (a unit box), scaled by the sprite's scale
+	public Bounds GetBounds() => new Bounds(Vector3.zero, new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), 0f));
 }
 
 public class tk2dSprite : tk2dBaseSprite { }
@@ -181,38 +156,14 @@ public class tk2dClippedSprite : tk2dBaseSprite
 	public Rect ClipRect = new Rect(0f, 0f, 1f, 1f);
 }
 
-// keeps one child transform per attach point of the current sprite definition, named after it
+// the sprites have no attach points (no art): the list stays empty
 public class tk2dSpriteAttachPoint : MonoBehaviour
 {
 	public List<Transform> attachPoints = new List<Transform>();
-
-	void Awake() { Rebuild(); }
-
-	public void Rebuild()
-	{
-		tk2dBaseSprite sprite = GetComponent<tk2dBaseSprite>();
-		tk2dSpriteDefinition.AttachPoint[] points = sprite != null ? sprite.CurrentSprite.attachPoints : new tk2dSpriteDefinition.AttachPoint[0];
-		List<Transform> kept = new List<Transform>();
-		foreach (tk2dSpriteDefinition.AttachPoint point in points)
-		{
-			Transform t = attachPoints.Find(a => a != null && a.name == point.name);
-			if (t == null)
-			{
-				t = new GameObject(point.name).transform;
-				t.parent = transform;
-			}
-			t.localPosition = point.position;
-			kept.Add(t);
-		}
-		foreach (Transform old in attachPoints)
-			if (old != null && !kept.Contains(old)) Destroy(old.gameObject);
-		attachPoints = kept;
-	}
 }
 
 public class tk2dSpriteAnimationFrame
 {
-	public tk2dSpriteCollectionData spriteCollection;
 	public int spriteId;
 	public bool triggerEvent;
 	public int eventInt;
@@ -238,7 +189,7 @@ public class tk2dSpriteAnimator : MonoBehaviour
 {
 	public tk2dSpriteAnimation Library;
 	public Action<tk2dSpriteAnimator, tk2dSpriteAnimationClip, int> AnimationEventTriggered;
-	public tk2dSpriteAnimationClip CurrentClip { get; private set; }
+	tk2dSpriteAnimationClip current;
 	bool playing;
 	float clipTime;
 	int lastFrame;
@@ -251,8 +202,8 @@ public class tk2dSpriteAnimator : MonoBehaviour
 
 	public void Play(tk2dSpriteAnimationClip clip)
 	{
-		if (clip == CurrentClip && playing) return;
-		CurrentClip = clip;
+		if (clip == current && playing) return;
+		current = clip;
 		playing = clip != null && clip.frames.Length > 0;
 		clipTime = 0f;
 		lastFrame = -1;
@@ -264,7 +215,7 @@ public class tk2dSpriteAnimator : MonoBehaviour
 	public void UpdateAnimation(float deltaTime)
 	{
 		if (!playing) return;
-		tk2dSpriteAnimationClip clip = CurrentClip;
+		tk2dSpriteAnimationClip clip = current;
 		int count = clip.frames.Length;
 		clipTime += deltaTime * Math.Max(clip.fps, 0f);
 		int reached = (int)clipTime;
@@ -278,7 +229,7 @@ public class tk2dSpriteAnimator : MonoBehaviour
 			if (frame.triggerEvent && AnimationEventTriggered != null)
 			{
 				AnimationEventTriggered(this, clip, index);
-				if (CurrentClip != clip || !playing) return;
+				if (current != clip || !playing) return;
 			}
 		}
 		if (clip.wrapMode == tk2dSpriteAnimationClip.WrapMode.Once)
@@ -295,7 +246,7 @@ public class tk2dSpriteAnimator : MonoBehaviour
 	void ShowFrame(tk2dSpriteAnimationFrame frame)
 	{
 		tk2dBaseSprite sprite = GetComponent<tk2dBaseSprite>();
-		if (sprite != null) sprite.SetSprite(frame.spriteCollection, frame.spriteId);
+		if (sprite != null) sprite.SetSprite(frame.spriteId);
 	}
 }
 

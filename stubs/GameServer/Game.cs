@@ -1,12 +1,12 @@
 // Stand-in for the game's PHP server: not the real server; it keeps each account in memory, answers every action
-// Web.cs sends with the fields the client reads, and applies each action to the stored state (checking costs again).
+// the game sends (Web.cs) with the fields the client reads, and applies each action to the stored state (checking costs again).
 // Static tables come from data.json ("Server" holds this stand-in's own settings). Time = unix seconds. Building rows and
 // rules follow /work/coord/basedata.md: level is 1-based (0 = new, under construction; table column = level - 1).
 using System.Text.Json.Nodes;
 
 sealed class Bld
 {
-	public int type, loc, level, timeToUpgrade, timeLastCollection, destroyed, health, boostEnd, kept;   // kept: a farm's or mine's hold at timeLastCollection
+	public int type, loc, level, timeToUpgrade, timeLastCollection, destroyed, boostEnd, kept;   // kept: a farm's or mine's hold at timeLastCollection
 	public Bld Clone() => (Bld)MemberwiseClone();
 }
 
@@ -86,7 +86,7 @@ sealed class Game
 		switch (a)
 		{
 			case "version": o["Version"] = version; return o.ToJsonString();
-			case "servertest": case "conflictGetUserInfo": return o.ToJsonString();
+			case "conflictGetUserInfo": return o.ToJsonString();
 			case "syncError": Console.Error.WriteLine("syncError: " + f.GetValueOrDefault("error")); return o.ToJsonString();
 			case "staticData":
 				foreach (var kv in D) if (kv.Key is not ("_about" or "Server" or "Types" or "GridWidth")) o[kv.Key] = kv.Value.DeepClone();
@@ -113,12 +113,6 @@ sealed class Game
 			case "conflictGetCurrentState": o["value"] = ConflictState(now); return o.ToJsonString();
 			case "conflictGetPreviousState": o["value"] = ConflictPrevious(now); return o.ToJsonString();
 			case "userLogout": if (!string.IsNullOrEmpty(sid)) sessions.Remove(sid); return o.ToJsonString();
-			case "copybase":
-			{
-				if (!accounts.TryGetValue(I(f, "fromId"), out Account from) || !accounts.TryGetValue(I(f, "toId"), out Account to)) return Fail();
-				to.bases = Copy(from.bases);
-				return o.ToJsonString();
-			}
 		}
 		Account acct = null;
 		if (!string.IsNullOrEmpty(sid))
@@ -146,13 +140,12 @@ sealed class Game
 	bool Act(string a, Dictionary<string, string> f, Account acc, int now, JsonObject o)
 	{
 		int slack = Sv("CompleteSlack");
-		Bld b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "loc"));
+		Bld b = At(acc, f, "loc");
 		switch (a)
 		{
 			case "userKeepConnectionAlive": case "checkUpgrades": case "unitCheckUpgrades": case "unitProcessTrainingQueue": case "debrisCompleteCollect":
 				Settle(acc, now, slack);
 				return true;
-			case "userSetName": acc.name = f.GetValueOrDefault("name", acc.name); return true;
 			case "tutorialSetStage":
 				if (acc.tutorial == 9 && I(f, "stage") == 10)   // the last stage's end: TutorialManager tops up food and metal and gives a 12 h shield
 				{
@@ -162,8 +155,6 @@ sealed class Game
 				}
 				acc.tutorial = Math.Clamp(I(f, "stage"), 0, 10);
 				return true;
-			case "base": o["BaseData"] = BaseRows(acc, acc.bases, now); return true;
-			case "goalGetCurrent": o["Goals"] = new JsonArray(GoalRow(acc, 0), GoalRow(acc, 1)); return true;
 
 			// buildings
 			case "add":
@@ -190,7 +181,7 @@ sealed class Game
 			}
 			case "buildingCancelUpgrade":
 			{
-				b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "location"));
+				b = At(acc, f, "location");
 				if (b == null || b.timeToUpgrade <= now || IsDebris(b.type)) return false;
 				Refund(acc, Val("BuildingUpgradeResourceType", b.type), Tab("Costs", b.type, b.level));
 				b.timeToUpgrade = 0;
@@ -200,7 +191,7 @@ sealed class Game
 			}
 			case "move":
 			{
-				b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "locFrom"));
+				b = At(acc, f, "locFrom");
 				int to = I(f, "locTo");
 				if (b == null || acc.bases.Any(x => x != b && x.loc == to)) return false;
 				if (acc.queues.Remove(b.loc, out TrainQueue q)) acc.queues[to] = q;
@@ -212,17 +203,10 @@ sealed class Game
 				if (b == null || b.timeToUpgrade <= now || !Spend(acc, OreFor(b.timeToUpgrade - now))) return false;
 				Complete(acc, b, now);
 				return true;
-			case "buildingRepairAll": foreach (Bld x in acc.bases) x.destroyed = x.health = 0; return true;
-			case "buildingSetDestroyed":
-			{
-				int flag = I(f, "bDestroyed") != 0 ? 1 : 0;
-				Bld x = acc.bases.Find(y => y.type == I(f, "type") && y.destroyed != flag);
-				if (x != null) x.destroyed = flag;
-				return true;
-			}
+			case "buildingRepairAll": foreach (Bld x in acc.bases) x.destroyed = 0; return true;
 			case "buyBuildingBoost":
 			{
-				b = acc.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, "location"));
+				b = At(acc, f, "location");
 				if (b == null || b.level < 1 || !Spend(acc, Tab("BuildingBoostCosts", b.type, b.level - 1))) return false;
 				Fold(acc, b, now);
 				b.boostEnd = Math.Max(b.boostEnd, now) + Sv(b.type == T("Barracks") ? "TrainBoostSeconds" : "ResourceBoostSeconds");
@@ -288,7 +272,7 @@ sealed class Game
 				Bld bar = acc.bases.Find(x => x.type == T("Barracks") && x.loc == I(f, "loc"));
 				int left = q.start - now;
 				foreach (int[] item in q.items) left += item[1] * UnitTime(acc, item[0], bar, now);
-				if (!Spend(acc, (int)MathF.Ceiling(Math.Max(left, 0) * Mult(acc, bar, now) / 60f * (float)D["OrePerMinCost"]))) return false;
+				if (!Spend(acc, OreFor(left * Mult(acc, bar, now)))) return false;
 				foreach (int[] item in q.items)
 				{
 					acc.units[item[0]] += item[1];
@@ -411,7 +395,7 @@ sealed class Game
 			case "attackStart": return AttackStart(acc, I(f, "defenderid"), I(f, "ore"), now, o);
 			case "attackCommit":
 			{
-				Attack at = attacks.Find(x => x.id == I(f, "attackid") && x.attacker == acc.id);
+				Attack at = Own(acc, I(f, "attackid"));
 				if (at == null) return false;
 				at.committed = true;
 				if (accounts.TryGetValue(at.defender, out Account d)) { d.attackTime = now; d.scoutTime = 0; }
@@ -426,14 +410,14 @@ sealed class Game
 			}
 			case "attackEnd":
 			{
-				Attack at = attacks.Find(x => x.id == I(f, "attackid") && x.attacker == acc.id);
+				Attack at = Own(acc, I(f, "attackid"));
 				if (at == null) return false;
 				if (accounts.TryGetValue(at.defender, out Account d)) { d.attackTime = 0; d.scoutTime = 0; }
 				return true;
 			}
 			case "attackAddUnit":
 			{
-				Attack at = attacks.Find(x => x.id == I(f, "attackid") && x.attacker == acc.id);
+				Attack at = Own(acc, I(f, "attackid"));
 				int type = I(f, "type"), n = I(f, "count");
 				if (at == null || type < 0 || type > 7 || n < 1 || acc.units[type] < n) return false;
 				acc.units[type] -= n;
@@ -500,6 +484,9 @@ sealed class Game
 			level = IsDebris((int)r[0]) ? (int)r[3] : Math.Max((int)r[3], level),
 		}).ToList();
 
+	static Bld At(Account a, Dictionary<string, string> f, string loc) => a.bases.Find(x => x.type == I(f, "type") && x.loc == I(f, loc));
+	Attack Own(Account a, int id) => attacks.Find(x => x.id == id && x.attacker == a.id);
+
 	static List<Bld> Copy(List<Bld> bases) => bases.Select(x => x.Clone()).ToList();
 
 	void Starting(Account acc, int now, JsonObject o)
@@ -538,7 +525,7 @@ sealed class Game
 	JsonArray BaseRows(Account a, List<Bld> bases, int now) => new JsonArray(bases.Select(x => (JsonNode)new JsonObject
 	{
 		["type"] = x.type, ["loc"] = x.loc, ["level"] = x.level, ["timeToUpgrade"] = x.timeToUpgrade, ["timeLastCollection"] = x.timeLastCollection,
-		["stored"] = a == null ? 0 : Stored(a, x, now), ["destroyed"] = x.destroyed, ["health"] = x.health, ["boostEnd"] = x.boostEnd,
+		["stored"] = a == null ? 0 : Stored(a, x, now), ["destroyed"] = x.destroyed, ["health"] = 0, ["boostEnd"] = x.boostEnd,   // a building is wrecked at 0 hit points
 	}).ToArray());
 
 	static JsonArray ReplayRow(Bld x) => new JsonArray(x.type, x.loc, x.level, x.timeToUpgrade, x.destroyed);
@@ -640,11 +627,16 @@ sealed class Game
 
 	void Collect(Account a, Bld b, int now)
 	{
-		bool food = b.type == T("Farm");
 		Fold(a, b, now);
-		int gain = Math.Clamp(Capacity(a, food) - (food ? a.food : a.metal), 0, b.kept);
-		if (food) a.food += gain; else a.metal += gain;
-		b.kept -= gain;
+		b.kept -= Gain(a, b.type == T("Farm"), b.kept);
+	}
+
+	// adds up to the stores' room; returns what was added
+	int Gain(Account a, bool food, int amount)
+	{
+		int add = Math.Clamp(Capacity(a, food) - (food ? a.food : a.metal), 0, amount);
+		if (food) a.food += add; else a.metal += add;
+		return add;
 	}
 
 	// ---------------------------------------------------------------- rules
@@ -666,7 +658,7 @@ sealed class Game
 		Enumerable.Range(0, 8).Sum(i => a.units[i] * Val("UnitSizes", i)) + a.queues.Values.SelectMany(q => q.items).Sum(x => x[1] * Val("UnitSizes", x[0]));
 	int Capacity(Account a, bool food) =>
 		a.bases.Where(x => x.level >= 1 && S[food ? "FoodStores" : "MetalStores"].AsArray().Any(n => T((string)n) == x.type)).Sum(x => Tab("BuildingCapacities", x.type, x.level - 1));
-	int OreFor(int seconds) => (int)MathF.Ceiling(Math.Max(seconds, 0) / 60f * (float)D["OrePerMinCost"]);
+	int OreFor(float seconds) => (int)MathF.Ceiling(Math.Max(seconds, 0) / 60f * (float)D["OrePerMinCost"]);
 
 	// resourceType 0 food, 1 metal; ore pays for a shortfall
 	bool Pay(Account a, int resourceType, int cost, int ore)
@@ -778,7 +770,7 @@ sealed class Game
 
 	bool PostBattle(Account acc, Dictionary<string, string> f, int now)
 	{
-		Attack at = attacks.Find(x => x.id == I(f, "attackId") && x.attacker == acc.id);
+		Attack at = Own(acc, I(f, "attackId"));
 		if (at == null || at.posted) return false;
 		at.posted = true;
 		at.metalTaken = Math.Clamp(I(f, "metalTaken"), 0, at.metal);
@@ -786,8 +778,8 @@ sealed class Game
 		at.success = Math.Clamp(I(f, "success"), 0, 3);
 		at.prestige = I(f, "prestige");
 		at.duration = I(f, "duration");
-		acc.food += Math.Clamp(Capacity(acc, true) - acc.food, 0, at.foodTaken);
-		acc.metal += Math.Clamp(Capacity(acc, false) - acc.metal, 0, at.metalTaken);
+		Gain(acc, true, at.foodTaken);
+		Gain(acc, false, at.metalTaken);
 		acc.prestige = Math.Max(0, acc.prestige + at.prestige);
 		if (accounts.TryGetValue(at.defender, out Account d))
 		{
@@ -798,7 +790,7 @@ sealed class Game
 			for (int i = 0; i + 2 < h.Length; i += 3)
 			{
 				Bld b = d.bases.Find(x => x.type.ToString() == h[i] && x.loc.ToString() == h[i + 1]);
-				if (b != null && int.TryParse(h[i + 2], out int hp) && hp <= 0) { b.destroyed = 1; b.health = 0; }
+				if (b != null && int.TryParse(h[i + 2], out int hp) && hp <= 0) b.destroyed = 1;
 			}
 			if (at.success > 0 && ConflictEnd(now) - now < (int)S["ConflictTimes"][1]) Conflict(Cycle(now))[acc.race]++;
 			if (at.success > 0) Ev(acc, "playerAttackWon", 1);

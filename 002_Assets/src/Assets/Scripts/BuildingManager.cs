@@ -534,7 +534,7 @@ public class BuildingManager : MonoBehaviour
 		SpendOre(ore);
 		AddBuilding(b);
 		PlaceBuilding(b, false);
-		StartUpgrade(b);
+		UpgradeBuilding(b, ore);
 		Web web = new Web();
 		yield return gameSystems.StartCoroutine(web.BuildingAdd((int)b.type, b.gridCellIndex, ore));
 		buildingPurchaseInProgress = null;
@@ -557,14 +557,14 @@ public class BuildingManager : MonoBehaviour
 	// the caller pays and tells the server ("lvl")
 	public void UpgradeBuilding(Building b, int ore)
 	{
-		StartUpgrade(b);
+		StartWork(b, GetBuildingUpgradeTime((int)b.type, b.UpgradeLevel, true));
 	}
 
-	private void StartUpgrade(Building b)
+	private void StartWork(Building b, int seconds)
 	{
 		b.isUpgrading = true;
-		b.upgradeTimeRemaining = GetBuildingUpgradeTime((int)b.type, b.UpgradeLevel, true);
-		b.timeToUpgrade = Singleton<GameSystems>.Instance.GetCurrentTime() + (int)b.upgradeTimeRemaining;
+		b.upgradeTimeRemaining = seconds;
+		b.timeToUpgrade = Singleton<GameSystems>.Instance.GetCurrentTime() + seconds;
 		Changed(b);
 	}
 
@@ -592,11 +592,8 @@ public class BuildingManager : MonoBehaviour
 	// the caller pays and tells the server ("debrisStartCollect")
 	public void ClearDebris(Building b)
 	{
-		b.isUpgrading = true;
-		b.upgradeTimeRemaining = GetDebrisCollectData(b).time;
-		b.timeToUpgrade = Singleton<GameSystems>.Instance.GetCurrentTime() + GetDebrisCollectData(b).time;
 		AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.DebrisStart);
-		Changed(b);
+		StartWork(b, GetDebrisCollectData(b).time);
 	}
 
 	public void FinishDebrisClearing(Building b, int ore)
@@ -658,10 +655,7 @@ public class BuildingManager : MonoBehaviour
 	{
 		Singleton<GameSystems>.Instance.uiHud.Refresh();
 		if (BuildingSelected == b)
-		{
-			selectionDirty = true;
-			ShowSelectionHud(false);
-		}
+			RefreshSelection();
 	}
 
 	private tk2dSpriteCollectionData GetSpriteCollection(Building b)
@@ -960,14 +954,14 @@ public class BuildingManager : MonoBehaviour
 			if (barracks != null)
 				barracks.UpdateUnitTraining();
 		}
-		List<Building> academies = GetPlayerBuildingList(BuildingType.Academy);
-		if (academies.Count > 0)
+		Building academy = buildings.Find(b => b.type == BuildingType.Academy);
+		if (academy)
 		{
-			bool stillResearching = ((BuildingAcademy)academies[0]).UpdateUnitUpgrading();
+			bool stillResearching = ((BuildingAcademy)academy).UpdateUnitUpgrading();
 			if (researching && !stillResearching)
 			{
 				Send(new Web().UnitCheckUpgrades());
-				Changed(academies[0]);
+				Changed(academy);
 			}
 			researching = stillResearching;
 		}

@@ -1,21 +1,9 @@
 using UnityEngine;
 
 // Selected-building panel of an academy: its research button opens the academy screen.
-public class UIBuildingSelectedTypeResearch : UIBuildingSelectedType
+public class UIBuildingSelectedTypeResearch : UIBuildingSelectedTypeGeneric
 {
 	public GameObject researchButton;
-
-	public override void Enable(Building building)
-	{
-		base.Enable(building);
-		InitialiseEvents();
-	}
-
-	public override void Disable()
-	{
-		FinaliseEvents();
-		base.Disable();
-	}
 
 	protected override void InitialiseEvents()
 	{

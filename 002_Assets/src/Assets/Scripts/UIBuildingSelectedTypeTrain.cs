@@ -1,21 +1,9 @@
 using UnityEngine;
 
 // Selected-building panel of a barracks: its train button opens the unit training screen.
-public class UIBuildingSelectedTypeTrain : UIBuildingSelectedType
+public class UIBuildingSelectedTypeTrain : UIBuildingSelectedTypeGeneric
 {
 	public GameObject trainButton;
-
-	public override void Enable(Building building)
-	{
-		base.Enable(building);
-		InitialiseEvents();
-	}
-
-	public override void Disable()
-	{
-		FinaliseEvents();
-		base.Disable();
-	}
 
 	protected override void InitialiseEvents()
 	{

@@ -39,8 +39,8 @@ public class GameSystems : Singleton<GameSystems>
         UnderAttack,
     }
 
-    // Same values as TutorialManager.ETutorialStage; BETTER_BIRDS is the base camp upgrade stage.
-    public enum TutorialStages { INTRODUCTION, SENTRY_TOWER, ENEMY_ATTACK, BUILD_BARRACKS, TRAIN_TROOPS, STRIKE_BACK, FOOD_STORAGE, SECOND_ENGINEER, METAL_STORAGE, BETTER_BIRDS }
+    // UIBuildingSelectedHUD's name for TutorialManager's base camp upgrade stage.
+    public enum TutorialStages { BETTER_BIRDS = (int)TutorialManager.ETutorialStage.BaseCampUpgrade }
 
     public GameState eState { get; set; }
     public GameState eStatePending { get; private set; }

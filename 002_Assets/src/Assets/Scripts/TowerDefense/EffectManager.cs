@@ -34,7 +34,6 @@ public class EffectManager : MonoBehaviour
 			{
 				GameObject effectObject = Instantiate(prefab) as GameObject;
 				effectObject.name = effectName;
-				effectObject.GetComponent<Effect>().OnStart();
 				return effectObject;
 			}
 		}

@@ -3,7 +3,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Reflection;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -50,6 +52,13 @@ public static class Levels
 		("ScreenSeason4Campaign", null, S), ("ScreenPostBattle", "ScreenPostBattle", S),
 	};
 	const string S = "StructureScreen", R = "StructureScreenResources";
+
+	// texts the scene itself holds (its callers push the screen without any), from the strings file: (path under UIRoot, key)
+	static readonly (string path, string key)[] SceneTexts =
+	{
+		("ScreenConfirmEnterShop/Title", "ScreenConfirmEnterShop_NotEnoughOre_Title"), ("ScreenConfirmEnterShop/Text", "ScreenConfirmEnterShop_NotEnoughOre_Body"),
+		("ScreenConfirmEnterShop/Button/Text", "ScreenConfirmEnterShop_NotEnoughOre_Button"),
+	};
 
 	static void TitleScreen()
 	{
@@ -98,6 +107,8 @@ public static class Levels
 		}
 		controller.screens = screens.ToArray();
 		Fill(controller.gameObject);
+		var strings = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(game.Location), "Localisation.json")));
+		foreach (var (path, key) in SceneTexts) root.transform.FindChild(path).GetComponent<tk2dTextMesh>().text = strings[key];
 		// the credits asset (CSV lines "Kind,Text" split by '\r') is not in the repository: a placeholder roll
 		screens.Find(s => s.name == "ScreenSettings").GetComponent<ScreenSettings>().credits = new TextAsset("Company,FALLING SKIES\rTitle,Credits\rPerson,(the credits asset is not in the repository)\rLineBreak\r");
 	}
@@ -415,6 +426,12 @@ public static class Levels
 		["BtnLongTower"] = ShopBuildingIcon.Building.LongRangeShooter, ["BtnStraightShooter"] = ShopBuildingIcon.Building.StraightShooter,
 		["BtnEngineer"] = ShopBuildingIcon.Building.Engineer,
 	};
+	// objects a screen holds inside another field's object, so that hiding that one hides them: field -> holder field
+	static readonly Dictionary<string, string> Holders = new Dictionary<string, string>
+	{
+		["btnFinishNow"] = "unitTrainingGroup", ["finishNowText"] = "unitTrainingGroup", ["totalTrainingTimeText"] = "unitTrainingGroup",
+		["unlockableBuildings"] = "textUnlocks", ["unlockableUnits"] = "textUnlocks",
+	};
 	static readonly HashSet<string> Skip = new HashSet<string> { "effectBuildBoostTwirl", "audioClipPool", "buildingPurchaseInProgress", "screens", "splashScreens" };
 
 	// a blank stand-in: the components its key's kind and the tables give, its named children, its own fields filled
@@ -493,6 +510,10 @@ public static class Levels
 			else if (Fillable(t) && !(f.GetValue(c) is Object o && o))
 				f.SetValue(c, Value(f.Name, f.Name == "btnEngineer" && c is ScreenShopBuilding ? "BtnEngineer" : f.Name, c, t, prefabKey));
 		}
+		foreach (var (field, holder) in Holders)
+			if (c.GetType().GetField(holder)?.GetValue(c) is GameObject h)
+				foreach (GameObject held in c.GetType().GetField(field).GetValue(c) as GameObject[] ?? new[] { (GameObject)c.GetType().GetField(field).GetValue(c) })
+					held.transform.parent = h.transform;
 	}
 
 	// the placeholder for one field value: in the scene under its owner, or a prefab for "...Prefab(s)" fields

@@ -1,6 +1,6 @@
 // The start: does the Unity editor's part and no more. It builds the levels (Levels.cs), runs the frame loop and
 // reads typed commands, one a line, from standard input: tap PATH, hold PATH SECONDS, touch X Y [SECONDS [X2 Y2]] (a drag
-// to X2 Y2), wait SECONDS, show, quit.
+// to X2 Y2), wait SECONDS, pause SECONDS (the app in the background), show, quit.
 using System;
 using System.Globalization;
 using UnityEngine;
@@ -83,7 +83,7 @@ public class Runner
 			case "wait":
 				Wait(Number(words, 1, 1f));
 				break;
-			case "tap":
+			case "tap" when words.Length > 1:
 				string path = line.Trim().Substring(4).Trim();
 				tk2dUIItem item = Display.FindItem(path);
 				if (item == null) output.WriteLine("no tappable item: " + path);
@@ -104,6 +104,12 @@ public class Runner
 					Frame();
 				}
 				break;
+			case "pause":   // the app in the background that long (no frames run), then back, as a phone does
+				EngineHost.Pause(true);
+				if (RealTime) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Number(words, 1, 1f)));
+				EngineHost.Pause(false);
+				Frame();
+				break;
 			case "touch":
 				Touch(new Vector2(Number(words, 1, 0f), Number(words, 2, 0f)), Number(words, 3, 0f),
 					words.Length > 5 ? new Vector2(Number(words, 4, 0f), Number(words, 5, 0f)) : (Vector2?)null);
@@ -112,7 +118,7 @@ public class Runner
 				Display.Show(output);
 				break;
 			default:
-				output.WriteLine("commands: tap PATH | hold PATH SECONDS | touch X Y [SECONDS [X2 Y2]] | wait SECONDS | show | quit");
+				output.WriteLine("commands: tap PATH | hold PATH SECONDS | touch X Y [SECONDS [X2 Y2]] | wait SECONDS | pause SECONDS | show | quit");
 				break;
 		}
 		return true;

@@ -213,6 +213,7 @@ public class BuildTests
 		play.Tap("upgradeButton");
 		play.Tap("btnUpgrade");
 		play.Until(() => First(Type.Farm).isUpgrading, 2);
+		play.Do("wait 0.1");
 		Assert.Equal(0, Player.metal);
 
 		Buy(play, "BtnStraightShooter");
@@ -248,6 +249,7 @@ public class BuildTests
 		play.Tap("UIBuildingCreate/btnConfirm");
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		Assert.Equal("ScreenConfirmEnterShop", Display.TopScreenName());
+		Assert.Contains("text Text: " + LocalisationManager.Instance.GetString("ScreenConfirmEnterShop_NotEnoughOre_Body"), play.Show());
 		Assert.Empty(BM.GetPlayerBuildingList(Type.Barracks));
 		Assert.Equal(50, Player.food);
 		Play.NoErrors();
@@ -301,6 +303,7 @@ public class BuildTests
 		play.UntilScreen("ScreenBuildingUpgrade");
 		play.Tap("btnUpgrade");
 		play.Until(() => baseCamp.isUpgrading, 2);
+		play.Do("wait 0.1");   // the server's answer
 		Assert.Equal(500, Player.metal);
 		Assert.Equal("UIBuildingSelectedHUD", Display.TopScreenName());
 		Assert.Contains("finishButton", play.Show());
@@ -336,6 +339,7 @@ public class BuildTests
 		play.Tap("upgradeButton");
 		play.Tap("btnUpgrade");
 		play.Until(() => farm.isUpgrading, 2);
+		play.Do("wait 0.1");
 		Assert.Equal(0, Player.metal);
 		play.Tap("cancelButton");
 		play.Tap("ScreenPromptOkCancel/btnConfirm");
@@ -373,7 +377,9 @@ public class BuildTests
 		Select(play, workshop);
 		play.Tap("upgradeButton");
 		play.UntilScreen("ScreenBuildingUpgrade");
-		Assert.Contains("5%", play.Show());
+		string shown = play.Show();
+		Assert.Contains("5%", shown);
+		Assert.DoesNotMatch(@"text Text: \d+x", shown);   // the base camp's unlock items are gone
 		Play.NoErrors();
 	}
 

@@ -305,6 +305,7 @@ public class LogbookTests
 		Assert.Equal("Adjust game settings", Text("ScreenSettings", "settingsTitle"));
 		Assert.DoesNotContain(StructureController.Instance.GetScreen("ScreenSettings").GetComponentsInChildren<tk2dTextMesh>(), t => t.name.StartsWith("creditObjectPrefabs"));
 
+		play.Runner.Quit();   // the app closed (Unity writes PlayerPrefs out), then opened again
 		var again = play.Again();
 		Assert.False(AudioManager.Instance.MusicEnabled);
 		Assert.False(AudioManager.Instance.SoundEnabled);

@@ -8,6 +8,7 @@ public class LoginTests
 	public void NewPlayerReachesBuildModeWithTheStartingBaseAndAReturningPlayerGoesStraightBack()
 	{
 		var play = Play.NewPlayer("alien");
+		Assert.StartsWith("commands:", play.Do("tap"));   // a bare tap is no command
 		Assert.NotNull(AchievementManager.Instance);
 		Assert.NotNull(GoalManager.Instance);
 		Assert.NotNull(TransitionManager.Instance);

@@ -13,14 +13,23 @@ public class NotificationTests
 		(NotificationManager.Instance.Scheduled.Single(n => n.text == text).fireDate - DateTime.Now).TotalSeconds;
 
 	[Fact]
-	public void EnteringTheBaseSchedulesTheReturnPromptAndTheConflictAndTrainingReschedulesThem()
+	public void EnteringTheBaseSchedulesTheReturnPromptAndTheConflictAndTrainingReschedulesThemWithTheResearch()
 	{
 		var play = Play.Veteran("human");
 		Assert.InRange(SecondsTo(Text("PN_ReturnPrompt")), 2 * 86400 - 60, 2 * 86400);
 		Assert.Equal(2, NotificationManager.Instance.Scheduled.Count);
 		Assert.Contains("notification ", play.Show());
 
-		play.TouchBuilding(play.Build("BtnBarracks"));
+		Building barracks = play.Build("BtnBarracks");
+		play.TouchBuilding(play.Build("BtnAcademy"));   // a research runs: training keeps its notification
+		play.Tap("researchButton");
+		play.Tap("unitResearchButtons1");
+		play.Do("wait 0.3");
+		play.Tap("researchUnitButton");
+		play.Do("wait 0.3");
+		play.Tap("btnExit");
+		double research = SecondsTo(Text("PN_UnitUpgradeComplete"));
+		play.TouchBuilding(barracks);
 		play.Tap("trainButton");
 		bool cancelled = false;
 		NotificationManager.Instance.LocalNotificationsCancelled += () => cancelled = true;
@@ -30,7 +39,8 @@ public class NotificationTests
 		play.Do("wait 1");
 		Assert.InRange(SecondsTo(Text("PN_UnitTrainingComplete")), 10, 20);
 		Assert.InRange(SecondsTo(Text("PN_ReturnPrompt")), 2 * 86400 - 60, 2 * 86400);
-		Assert.Equal(3, NotificationManager.Instance.Scheduled.Count);
+		Assert.InRange(SecondsTo(Text("PN_UnitUpgradeComplete")), research - 5, research);
+		Assert.Equal(4, NotificationManager.Instance.Scheduled.Count);
 		string shown = play.Show();
 		foreach (var n in NotificationManager.Instance.Scheduled) Assert.Contains("notification " + n.fireDate.ToString("yyyy-MM-dd HH:mm:ss") + ": " + n.text, shown);
 		Assert.Empty(EngineHost.Exceptions);

@@ -46,6 +46,23 @@ public class SessionTests
 	}
 
 	[Fact]
+	public void AnErrorInAnswerToFinishNowLeavesTheErrorScreenOnTop()
+	{
+		var play = Play.Veteran();
+		Building baseCamp = BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.BaseCamp)[0];
+		play.TouchBuilding(baseCamp);
+		play.Tap("upgradeButton");
+		play.Tap("btnUpgrade");
+		play.Until(() => baseCamp.isUpgrading, 2);
+		Server.Test("next", "timeout");
+		play.Tap("finishButton");
+		play.Tap("ScreenConfirmOre/btnConfirm");
+		play.Do("wait 1");
+		Assert.Equal(ScreenError.screenName, Display.TopScreenName());
+		Assert.Contains(LocalisationManager.Instance.GetString("Screen_SessionExpired_Msg"), ErrorText());
+	}
+
+	[Fact]
 	public void FiveMinutesWithoutATouchEndInTheInactivityError()
 	{
 		var play = Play.Veteran();
@@ -63,8 +80,7 @@ public class SessionTests
 	{
 		var play = Play.Veteran();
 		string session = Play.Game.phpSessionID;
-		EngineHost.Pause(true);
-		EngineHost.Pause(false);
+		play.Do("pause 1");
 		play.Until(() => Play.Game.eState != GameSystems.GameState.Build);
 		play.Until(() => Play.InBuildMode && Play.Game.phpSessionID != session);
 

@@ -79,6 +79,7 @@ public class TutorialTests
 		play.Tap("ScreenBuildingUpgrade/btnUpgrade");
 		Dialog(play, "Tutorial_Finished");
 		play.Until(() => Stage == 10);
+		play.Do("wait 0.1");
 		Assert.True(Play.Game.uiHud.btnGlobalConflict.activeSelf);
 		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // topped up at the end
 		Assert.Empty(EngineHost.Exceptions);

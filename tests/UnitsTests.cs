@@ -58,6 +58,7 @@ public class UnitsTests
 		play.Until(() => Player.aUnitData[0].unitCount == 1, 6);
 		Assert.Equal("x1", Text("unitTrainedCountLabels0"));
 		Assert.Equal(0, Barracks.GetTrainingQueueCount());
+		Assert.Contains("no tappable item", play.Do("tap btnFinishNow"));   // hidden with the empty queue
 
 		play.Tap("trainUnitButtons0/InfoButton");
 		Assert.True(GameObject.Find("ScreenUnitTraining/unitInfoPanel").activeSelf);

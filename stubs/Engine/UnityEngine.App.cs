@@ -111,8 +111,8 @@ namespace UnityEngine
 		public void AddField(string fieldName, string value) => fields.Add(new KeyValuePair<string, string>(fieldName, value));
 	}
 
-	// The request is made synchronously in the constructor, so isDone is true at once and runs are deterministic.
-	// HTTP_PROXY is read at each request; loopback addresses are reached directly.
+	// The request is made synchronously in the constructor (runs are deterministic); as on a device, the answer (isDone,
+	// error) shows from the next frame on. HTTP_PROXY is read at each request; loopback addresses are reached directly.
 	public sealed class WWW : IDisposable
 	{
 		sealed class EnvProxy : IWebProxy
@@ -124,9 +124,11 @@ namespace UnityEngine
 		}
 		static readonly HttpClient http = new HttpClient(new HttpClientHandler { Proxy = new EnvProxy(), UseProxy = true }) { Timeout = TimeSpan.FromSeconds(15) };
 
+		readonly int frameMade = Scene.frame;
+		readonly string failure;
 		public string text { get; } = "";
-		public string error { get; }
-		public bool isDone => true;
+		public string error => isDone ? failure : null;
+		public bool isDone => Scene.frame > frameMade;
 
 		public WWW(string url) : this(url, null) { }
 		public WWW(string url, WWWForm form)
@@ -139,11 +141,11 @@ namespace UnityEngine
 				using var body = new MemoryStream();
 				response.Content.ReadAsStream().CopyTo(body);
 				text = Encoding.UTF8.GetString(body.ToArray());
-				if (!response.IsSuccessStatusCode) error = (int)response.StatusCode + " " + response.ReasonPhrase;
+				if (!response.IsSuccessStatusCode) failure = (int)response.StatusCode + " " + response.ReasonPhrase;
 			}
 			catch (Exception ex)
 			{
-				error = ex.Message;
+				failure = ex.Message;
 			}
 		}
 		public void Dispose() { }

@@ -1,7 +1,7 @@
 // Stand-in for the game's PHP server: not the real server; it keeps each account in memory, answers every action
 // the game sends (Web.cs) with the fields the client reads, and applies each action to the stored state (checking costs again).
 // Static tables come from data.json ("Server" holds this stand-in's own settings). Time = unix seconds. Building rows and
-// rules follow /work/coord/basedata.md: level is 1-based (0 = new, under construction; table column = level - 1).
+// rules follow the client's reader (BuildingManager.CreateBuildings): level is 1-based (0 = new, under construction; table column = level - 1).
 using System.Text.Json.Nodes;
 
 sealed class Bld

@@ -6,8 +6,9 @@ using SimpleJSON;
 using FallingSkies.Constants;
 
 // The loaded base (the player's in build mode, the target's in a battle or replay): builds it from the server's base
-// rows (format in /work/coord/basedata.md), holds and places the buildings, selects, moves, upgrades, repairs and
-// collects them, clears debris, counts capacities and rates, and ticks timers, barracks and academy in build mode.
+// rows (objects with type, loc = grid cell index, level 1-based with 0 = new, and the timers; CreateBuildings reads
+// them), holds and places the buildings, selects, moves, upgrades, repairs and collects them, clears debris, counts
+// capacities and rates, and ticks timers, barracks and academy in build mode.
 public class BuildingManager : MonoBehaviour
 {
 	public enum BuildingType
@@ -92,10 +93,17 @@ public class BuildingManager : MonoBehaviour
 		Instance = this;
 	}
 
+	void Start()
+	{
+		NotificationManager.Instance.LocalNotificationsCancelled += AddOwnNotifications;
+	}
+
 	void OnDestroy()
 	{
 		if (Instance == this)
 			Instance = null;
+		if (NotificationManager.Instance != null)
+			NotificationManager.Instance.LocalNotificationsCancelled -= AddOwnNotifications;
 	}
 
 	#region Loading
@@ -743,6 +751,13 @@ public class BuildingManager : MonoBehaviour
 		float seconds = Singleton<GameSystems>.Instance.playerData.unitArchetypeTimeToUpgrade;
 		if (seconds > 0f)
 			NotificationManager.Instance.AddLocalNotification(LocalisationManager.Instance.GetString("PN_UnitUpgradeComplete"), seconds);
+	}
+
+	// a screen cancelled every notification: schedule this manager's own again (each adds none when its time is 0)
+	private void AddOwnNotifications()
+	{
+		AddUnitUpgradeNotification();
+		AddUnitTrainingCompleteNotificationMessage();
 	}
 
 	public void AddUnitTrainingCompleteNotificationMessage()

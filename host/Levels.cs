@@ -512,8 +512,10 @@ public static class Levels
 		}
 		foreach (var (field, holder) in Holders)
 			if (c.GetType().GetField(holder)?.GetValue(c) is GameObject h)
-				foreach (GameObject held in c.GetType().GetField(field).GetValue(c) as GameObject[] ?? new[] { (GameObject)c.GetType().GetField(field).GetValue(c) })
-					held.transform.parent = h.transform;
+			{
+				object held = c.GetType().GetField(field).GetValue(c);
+				foreach (GameObject go in held as GameObject[] ?? new[] { (GameObject)held }) go.transform.parent = h.transform;
+			}
 	}
 
 	// the placeholder for one field value: in the scene under its owner, or a prefab for "...Prefab(s)" fields

@@ -23,10 +23,7 @@ public class NotificationTests
 		Building barracks = play.Build("BtnBarracks");
 		play.TouchBuilding(play.Build("BtnAcademy"));   // a research runs: training keeps its notification
 		play.Tap("researchButton");
-		play.Tap("unitResearchButtons1");
-		play.Do("wait 0.3");
-		play.Tap("researchUnitButton");
-		play.Do("wait 0.3");
+		UnitsTests.Research(play, 1);
 		play.Tap("btnExit");
 		double research = SecondsTo(Text("PN_UnitUpgradeComplete"));
 		play.TouchBuilding(barracks);

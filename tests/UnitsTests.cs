@@ -171,7 +171,7 @@ public class UnitsTests
 	}
 
 	// the academy's research of a unit (its button, then the upgrade panel's research button; both answer after their tween)
-	static void Research(Play play, int unit)
+	internal static void Research(Play play, int unit)
 	{
 		play.Tap("unitResearchButtons" + unit);
 		play.Do("wait 0.3");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using FallingSkies.Constants;
 using FallingSkies.Menus;
 using MxPlate;
@@ -83,19 +84,24 @@ public class NetworkManager : MonoBehaviour {
 		message.StartTime = DateTime.Now;
 		LogRequest(message);
 
-		yield return Instance.StartCoroutine(conn.SendRequest(message));
-
-		message.EndTime = DateTime.Now;
-
-		if (!message.QueryFailed)
+		try
 		{
-			ParseResponse(message);
-			LogResponse(message);
-			message.QueryReady = true;
-		}
-		
+			yield return Instance.StartCoroutine(conn.SendRequest(message));
 
-		mRequestQueue.Dequeue();
+			message.EndTime = DateTime.Now;
+
+			if (!message.QueryFailed)
+			{
+				ParseResponse(message);
+				LogResponse(message);
+				message.QueryReady = true;
+			}
+		
+		}
+		finally
+		{
+			mRequestQueue.Dequeue();
+		}
 	}
 
 	public static void LogRequest(NetworkMessage message)
@@ -839,6 +845,7 @@ public class NetworkManager : MonoBehaviour {
 		message.AddParameter("userid", GameSystems.Instance.playerData.userId);
 		
 		message.AddParameter("type", nType);
+		message.AddParameter("loc", nLoc);
 		message.AddParameter("bDestroyed", nDestroyed);	// 0/1
 		
 		yield return Instance.StartCoroutine(SendRequest(message));
@@ -1000,8 +1007,8 @@ public class NetworkManager : MonoBehaviour {
 		message.AddParameter("type", nType);
 		message.AddParameter("level", nLevel);
 		message.AddParameter("count", nCount);
-		message.AddParameter("locX", fLocX.ToString());
-		message.AddParameter("locY", fLocY.ToString());
+		message.AddParameter("locX", fLocX.ToString(CultureInfo.InvariantCulture));
+		message.AddParameter("locY", fLocY.ToString(CultureInfo.InvariantCulture));
 		message.AddParameter("time", nTime);
 		
 		yield return Instance.StartCoroutine(SendRequest(message));
@@ -1228,7 +1235,7 @@ public class NetworkManager : MonoBehaviour {
 	//			
 	public static System.Collections.IEnumerator GoalsUpdate(NetworkMessage message, int nType, int nLoc)
 	{
-		message.AddParameter("a", "debrisCompleteCollect");
+		message.AddParameter("a", "goalsUpdate");
 		message.AddParameter("userid", GameSystems.Instance.playerData.userId);
 		
 		message.AddParameter("type", nType);

@@ -518,7 +518,7 @@ public class AIControllerEngineer : AIController
             gcPath = new GridManager.GridCoord();
             GridManager.Instance.CartesianToGridCoord(path.vectorPath[pathIndex], out gcPath);
             GameObject g = GridManager.Instance.GetGridObject(gcPath);
-            if (g != GetCurrentTarget())
+            if (g != GetCurrentTarget().gameObject)
             {
               // If our next point is an Attackable, and its not our current target, we must have cut a corner.
               eState = EState.Idle;

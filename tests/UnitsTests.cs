@@ -166,8 +166,14 @@ public class UnitsTests
 		Play.NoErrors();
 
 		play.Do("wait 2");
-		Relogin(play);
+		var again = Relogin(play);
 		Assert.Equal(1, Player.aUnitData[0].unitCount);
+
+		Open(again, Type.Barracks, "trainButton", "ScreenUnitTraining");
+		again.Tap("trainUnitButtons0");
+		Barracks.boostTimeRemaining = 0.5f;   // the boost's last half second
+		again.Do("wait 1");
+		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 9f, 10f);   // back to 10 s a unit
 	}
 
 	// the academy's research of a unit (its button, then the upgrade panel's research button; both answer after their tween)

@@ -160,10 +160,11 @@ public class BuildingBarracks : Building
 	public void UpdateUnitTraining()
 	{
 		bool flag = false;
+		float num2 = trainingTimeMultiplier;
 		if (boostTimeRemaining > 0f)
 		{
 			boostTimeRemaining -= Time.deltaTime;
-			flag = true;
+			flag = boostTimeRemaining > 0f;
 		}
 		if (unitTrainingArchetypeList == null)
 		{
@@ -182,8 +183,8 @@ public class BuildingBarracks : Building
 			}
 			else if (wasBoosting && !flag)
 			{
-				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime * trainingTimeMultiplier);
-				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime * trainingTimeMultiplier);
+				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime * num2);
+				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime * num2);
 			}
 			unitTrainingData.currentUnitTrainingTime -= Time.deltaTime;
 			totalUnitTrainingTime -= Time.deltaTime;

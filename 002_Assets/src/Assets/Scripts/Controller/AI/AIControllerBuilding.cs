@@ -352,7 +352,8 @@ public class AIControllerBuilding : MonoBehaviour
 				worldFirePos = GridManager.Instance.IsometricToCartesian(building.spriteAttachPoint.attachPoints[whichBarrel].position);
 				
 				// trigger muzzle flash 
-				muzzleFlashEffects[whichBarrel].Reset();
+				if (muzzleFlashEffects[whichBarrel] != null)
+					muzzleFlashEffects[whichBarrel].Reset();
 			}
 		}
 		

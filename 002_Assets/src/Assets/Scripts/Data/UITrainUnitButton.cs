@@ -76,6 +76,7 @@ public class UITrainUnitButton : MonoBehaviour
 		UIShader.CacheMaterials( gameObject );
 		unlockedButtonClickedDelegate=buttonClicked;
 		unlockedButtonReleasedDelegate=buttonReleased;
+		lockedButtonClickedDelegate=null;
 		
 		if(UIShader.IsActiveShader(gameObject, "Torus/BrightenMonochrome"))
 		{
@@ -143,6 +144,8 @@ public class UITrainUnitButton : MonoBehaviour
 		SetUnitSprite();
 	
 		lockedButtonClickedDelegate=buttonClicked;
+		unlockedButtonClickedDelegate=null;
+		unlockedButtonReleasedDelegate=null;
 	
 		if(UIShader.IsActiveShader(gameObject, "Torus/Brighten"))
 		{

@@ -134,6 +134,7 @@ public class ScreenAcademy : StructureScreen
 					unitResearchButton.transform.GetChild(j).gameObject.SetActive(true);
 				}
 				
+				isUnitLocked = false;
 				if (!isResearchMaxedOut)
 				{
 					// Set unitLocked if required academy level is higher than the current academy level
@@ -282,7 +283,7 @@ public class ScreenAcademy : StructureScreen
 			
 			PlayerData playerData = gameSystems.playerData;
 			
-			int researchLevel = playerData.aUnitLevels[unitArchetypeUpgradingIndex];			
+			int researchLevel = playerData.aUnitLevels[(int)unitArchetypeActive];			
 			bool isResearchMaxedOut = researchLevel >= 5;
 			
 			if (!isResearchMaxedOut)

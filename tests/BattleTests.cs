@@ -383,6 +383,19 @@ public class BattleTests
 		poor.Until(() => Battle != null && Battle.IsScouting() && Battle.battleId != first, 10);
 		Assert.Equal(ore - 2, Battle.playerOre);
 		Assert.Equal(0, Battle.playerFood);
+
+		Server.Test("food", "70");
+		Server.Test("ore", "0");
+		var broke = play.Again();
+		broke.Tap("btnAttack");
+		broke.Tap("ScreenSinglePlayerMap/btnAttack");
+		UntilScouting(broke);
+		Assert.Equal(20, Battle.playerFood);
+		broke.Tap("goNextTargetButton");
+		broke.UntilScreen(ScreenConfirmOre.screenName);
+		broke.Tap("ScreenConfirmOre/btnConfirm");
+		broke.UntilScreen(ScreenConfirmEnterShop.screenName);   // no ore for the shortfall: the food stays
+		Assert.Equal(20, Battle.playerFood);
 		Assert.Empty(EngineHost.Exceptions);
 	}
 }

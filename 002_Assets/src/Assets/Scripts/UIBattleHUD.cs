@@ -418,11 +418,8 @@ public class UIBattleHUD : StructureScreen
 
 
 		
-		//We want to deduct all the food..
+		//We want to deduct all the food once the ore covers the rest..
 		BattleManager battleManager = BattleManager.Instance;
-		battleManager.playerFood -= nextTargetResourceRequired;
-			  
-		SetFoodPlayer(battleManager.playerFood, battleManager.playerFoodCapacity);
 
 
 		//We now have enough ore
@@ -430,6 +427,9 @@ public class UIBattleHUD : StructureScreen
 		{
 			//Remove the screen..
 			structController.PopScreen();
+
+			battleManager.playerFood -= nextTargetResourceRequired;
+			SetFoodPlayer(battleManager.playerFood, battleManager.playerFoodCapacity);
 
 			//Take the ore required off our total ore...
 			battleManager.playerOre -= oreCost;

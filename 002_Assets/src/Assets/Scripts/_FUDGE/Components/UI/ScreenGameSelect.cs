@@ -529,6 +529,7 @@ public class ScreenGameSelect : StructureScreen
 			else
 			{
 				FSDebug.Log("LoggingIntoFacebook = Failed");
+				gameSelectState = GameSelectState.Ready;
 				StructureController.Instance.PushScreen(ScreenConfirmEnterShop.screenName);
 				
 				GameObject screen = StructureController.Instance.GetCurrentScreen();

@@ -57,8 +57,10 @@ public class TutorialTests
 		play.TouchCell(12, 20, 1.2f);
 		play.UntilScreen("ScreenPostBattle", 200f);
 		Assert.Contains("VICTORY!", play.Show());
+		GameSystems game = Play.Game;
 		play.Tap("btnReturnHome");
 		play.Until(() => Play.InBuildMode);
+		Assert.Same(game, Play.Game);   // the tutorial manager goes, not the game systems it sits on
 
 		Dialog(play, "Tutorial_FoodStorage01");
 		play.PlaceBuilding("BtnFoodStorage");

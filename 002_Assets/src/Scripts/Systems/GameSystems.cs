@@ -152,8 +152,8 @@ public class GameSystems : Singleton<GameSystems>
     		web = null;
             if (tutorialManager != null)
             {
-                tutorialManager.gameObject.SetActive(false);
-                Destroy(tutorialManager.gameObject);
+                tutorialManager.enabled = false;
+                Destroy(tutorialManager);
                 tutorialManager = null;
             }
 
@@ -959,8 +959,8 @@ public class GameSystems : Singleton<GameSystems>
 
         if (tutorialManager != null)
         {
-            tutorialManager.gameObject.SetActive(false);
-            DestroyObject(tutorialManager.gameObject);
+            tutorialManager.enabled = false;
+            Destroy(tutorialManager);
             tutorialManager = null;
         }
 
@@ -994,8 +994,8 @@ public class GameSystems : Singleton<GameSystems>
 
         if (tutorialManager != null)
         {
-            tutorialManager.gameObject.SetActive(false);
-            DestroyObject(tutorialManager.gameObject);
+            tutorialManager.enabled = false;
+            Destroy(tutorialManager);
             tutorialManager = null;
         }
         

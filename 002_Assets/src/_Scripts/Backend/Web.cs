@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using SimpleJSON;
 using FallingSkies.Constants;
 
@@ -526,6 +527,7 @@ public class Web
 		WWWAddFieldCrypt( ref wform, "a", "buildingSetDestroyed" );
 		WWWAddFieldCrypt( ref wform, "userid", Singleton<GameSystems>.Instance.playerData.userId );
 		WWWAddFieldCrypt( ref wform, "type", nType );
+		WWWAddFieldCrypt( ref wform, "loc", nLoc );
 		WWWAddFieldCrypt( ref wform, "bDestroyed", nDestroyed );
 		
 		lastCommand = "BuildingSetDestroyed";
@@ -809,8 +811,8 @@ public class Web
 		WWWAddFieldCrypt( ref wform, "type", nType );
 		WWWAddFieldCrypt( ref wform, "level", nLevel );
 		WWWAddFieldCrypt( ref wform, "count", nCount );
-		WWWAddFieldCrypt( ref wform, "locX", fLocX.ToString() );
-		WWWAddFieldCrypt( ref wform, "locY", fLocY.ToString() );
+		WWWAddFieldCrypt( ref wform, "locX", fLocX.ToString(CultureInfo.InvariantCulture) );
+		WWWAddFieldCrypt( ref wform, "locY", fLocY.ToString(CultureInfo.InvariantCulture) );
 		WWWAddFieldCrypt( ref wform, "time", nTime );
 		
 		lastCommand = "AttackAddUnit";
@@ -1164,7 +1166,7 @@ public class Web
 	public IEnumerator GoalsUpdate( int nType, int nLoc )
 	{
 		WWWForm wform = new WWWForm();
-		WWWAddFieldCrypt( ref wform, "a", "debrisCompleteCollect" );
+		WWWAddFieldCrypt( ref wform, "a", "goalsUpdate" );
 		WWWAddFieldCrypt( ref wform, "userid", Singleton<GameSystems>.Instance.playerData.userId );
 		WWWAddFieldCrypt( ref wform, "type", nType );
 		WWWAddFieldCrypt( ref wform, "loc", nLoc );

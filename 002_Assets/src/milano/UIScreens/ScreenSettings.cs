@@ -310,7 +310,7 @@ public class ScreenSettings : StructureScreen
         tk2dTextMesh textMesh;
         GameObject creditObject = null;
 
-        if (creditLineIndex >= creditLineList.Count - 1)
+        if (creditLineIndex >= creditLineList.Count)
             return;
 
         string[] creditLine = creditLineList[creditLineIndex];

@@ -48,7 +48,7 @@ public class BuildingBarracks : Building
 		{
 			_boostTimeRemaining = value;
 			trainingTimeMultiplier = ((_boostTimeRemaining > 0f) ? 4f : 1f);
-			trainingTimeMultiplier += (Singleton<GameSystems>.Instance.playerData.aBoosts[0] ? 0.1f : 0f);
+			trainingTimeMultiplier += (Singleton<GameSystems>.Instance.playerData.aBoosts[(int)PlayerData.PermaBoost.TimerReduce] ? 0.1f : 0f);
 		}
 	}
 
@@ -73,7 +73,7 @@ public class BuildingBarracks : Building
 			effectBuildBoostTwirl.GetComponent<Effect>().RequestDestroy();
 			effectBuildBoostTwirl = null;
 		}
-		if ((bool)BuildingManager.Instance)
+		if (BuildingManager.Instance)
 		{
 			BuildingManager.Instance.BuildingUpgradedCallback -= BuildingUpgradedCallback;
 		}
@@ -96,15 +96,14 @@ public class BuildingBarracks : Building
 			uiUnitTrainingProgressBar = gameObject.GetComponent<UIUnitTrainingProgressBar>();
 			if (newBuilding || isDestroyed)
 			{
-				((Component)uiUnitTrainingProgressBar).gameObject.SetActive(false);
+				uiUnitTrainingProgressBar.gameObject.SetActive(false);
 			}
 		}
 	}
 
 	private void UpdateTrainingData()
 	{
-		int num = 8;
-		unitTrainingDataList = new UnitTrainingData[num];
+		unitTrainingDataList = new UnitTrainingData[(int)ActorManager.Archetype.UnitCount];
 		unitTrainingArchetypeList = new List<ActorManager.Archetype>();
 		totalUnitTrainingTime = 0f;
 		PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
@@ -112,45 +111,44 @@ public class BuildingBarracks : Building
 		{
 			return;
 		}
-		int num2 = playerData.unitTrainingQueues.Length;
 		for (int i = 0; i < unitTrainingDataList.Length; i++)
 		{
 			unitTrainingDataList[i] = default(UnitTrainingData);
 			unitTrainingDataList[i].unitArchetype = (ActorManager.Archetype)i;
 			unitTrainingDataList[i].unitToTrainCount = 0;
 		}
-		bool flag = true;
-		for (int j = 0; j < num2; j++)
+		bool firstUnit = true;
+		for (int j = 0; j < playerData.unitTrainingQueues.Length; j++)
 		{
 			PlayerData.TrainingQueue trainingQueue = playerData.unitTrainingQueues[j];
 			if (trainingQueue.barracksCellIndex != gridCellIndex)
 			{
 				continue;
 			}
-			int num3 = 0;
+			int unitArchetypeQueueIndex = 0;
 			PlayerData.TrainingQueue.TrainingData[] queueTrainingDataList = trainingQueue.unitTrainingDataList;
 			foreach (PlayerData.TrainingQueue.TrainingData trainingData in queueTrainingDataList)
 			{
-				int num4 = (int)trainingData.unitArchetype;
-				if (num4 >= 8)
+				int archetypeIndex = (int)trainingData.unitArchetype;
+				if (archetypeIndex >= (int)ActorManager.Archetype.UnitCount)
 				{
 					continue;
 				}
-				int num5 = trainingData.unitTrainingCount;
-				while (num5-- > 0)
+				int unitsLeft = trainingData.unitTrainingCount;
+				while (unitsLeft-- > 0)
 				{
-					int num6 = Singleton<GameSystems>.Instance.gameData.unitSizes[num4];
-					if (BuildingManager.Instance.GetCurrentUnitCapacity() + num6 > BuildingManager.Instance.GetTotalUnitCapacity())
+					int unitSize = Singleton<GameSystems>.Instance.gameData.unitSizes[archetypeIndex];
+					if (BuildingManager.Instance.GetCurrentUnitCapacity() + unitSize > BuildingManager.Instance.GetTotalUnitCapacity())
 					{
 						continue;
 					}
-					AddUnitToTrainingQueue(trainingData.unitArchetype, (ActorManager.ActorLevel)playerData.aUnitLevels[num4], out num3);
-					if (flag)
+					AddUnitToTrainingQueue(trainingData.unitArchetype, (ActorManager.ActorLevel)playerData.aUnitLevels[archetypeIndex], out unitArchetypeQueueIndex);
+					if (firstUnit)
 					{
-						float num7 = Mathf.CeilToInt(Mathf.Max(Singleton<GameSystems>.Instance.GetCurrentTime() - trainingData.unitTrainingTimeInSeconds, 0));
-						unitTrainingDataList[num4].currentUnitTrainingTime = unitTrainingDataList[num4].unitTimeToTrain / trainingTimeMultiplier - num7;
-						totalUnitTrainingTime = Mathf.Max(totalUnitTrainingTime - num7, 0f);
-						flag = false;
+						float elapsedTime = Mathf.CeilToInt(Mathf.Max(Singleton<GameSystems>.Instance.GetCurrentTime() - trainingData.unitTrainingTimeInSeconds, 0));
+						unitTrainingDataList[archetypeIndex].currentUnitTrainingTime = unitTrainingDataList[archetypeIndex].unitTimeToTrain / trainingTimeMultiplier - elapsedTime;
+						totalUnitTrainingTime = Mathf.Max(totalUnitTrainingTime - elapsedTime, 0f);
+						firstUnit = false;
 					}
 				}
 			}
@@ -159,12 +157,12 @@ public class BuildingBarracks : Building
 
 	public void UpdateUnitTraining()
 	{
-		bool flag = false;
-		float num2 = trainingTimeMultiplier;
+		bool boosting = false;
+		float boostedMultiplier = trainingTimeMultiplier;
 		if (boostTimeRemaining > 0f)
 		{
 			boostTimeRemaining -= Time.deltaTime;
-			flag = boostTimeRemaining > 0f;
+			boosting = boostTimeRemaining > 0f;
 		}
 		if (unitTrainingArchetypeList == null)
 		{
@@ -173,18 +171,18 @@ public class BuildingBarracks : Building
 		}
 		if (unitTrainingArchetypeList.Count > 0)
 		{
-			int num = (int)unitTrainingArchetypeList[0];
-			UnitTrainingData unitTrainingData = unitTrainingDataList[num];
-			bool flag2 = false;
-			if (!wasBoosting && flag)
+			int archetypeIndex = (int)unitTrainingArchetypeList[0];
+			UnitTrainingData unitTrainingData = unitTrainingDataList[archetypeIndex];
+			bool unitTrained = false;
+			if (!wasBoosting && boosting)
 			{
 				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime / trainingTimeMultiplier);
 				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime / trainingTimeMultiplier);
 			}
-			else if (wasBoosting && !flag)
+			else if (wasBoosting && !boosting)
 			{
-				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime * num2);
-				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime * num2);
+				totalUnitTrainingTime = Mathf.CeilToInt(totalUnitTrainingTime * boostedMultiplier);
+				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.currentUnitTrainingTime * boostedMultiplier);
 			}
 			unitTrainingData.currentUnitTrainingTime -= Time.deltaTime;
 			totalUnitTrainingTime -= Time.deltaTime;
@@ -192,11 +190,9 @@ public class BuildingBarracks : Building
 			{
 				unitTrainingData.currentUnitTrainingTime = Mathf.CeilToInt(unitTrainingData.unitTimeToTrain / trainingTimeMultiplier);
 				unitTrainingData.unitToTrainCount--;
-				flag2 = true;
-				GameSystems instance = Singleton<GameSystems>.Instance;
-				instance.playerData.aUnitData[num].unitCount++;
-				Web web = new Web();
-				Singleton<GameSystems>.Instance.StartCoroutine(web.UnitProcessTrainingQueue());
+				unitTrained = true;
+				Singleton<GameSystems>.Instance.playerData.aUnitData[archetypeIndex].unitCount++;
+				Singleton<GameSystems>.Instance.StartCoroutine(new Web().UnitProcessTrainingQueue());
 				AchievementManager.Instance.IncrementAchievement("ACH_UNITS1", 1);
 				GoalManager.Instance.IncrementGoal("GOALD_UNITS1", 1);
 				GoalManager.Instance.IncrementGoal("GOALW_UNITS1", 1);
@@ -205,8 +201,8 @@ public class BuildingBarracks : Building
 			{
 				unitTrainingArchetypeList.RemoveAt(0);
 			}
-			unitTrainingDataList[num] = unitTrainingData;
-			if (flag2 && unitTrainingCompletedDelegate != null)
+			unitTrainingDataList[archetypeIndex] = unitTrainingData;
+			if (unitTrained && unitTrainingCompletedDelegate != null)
 			{
 				unitTrainingCompletedDelegate(unitTrainingData.unitArchetype);
 			}
@@ -216,13 +212,13 @@ public class BuildingBarracks : Building
 		{
 			if (wasUpgrading)
 			{
-				((Component)uiUnitTrainingProgressBar).gameObject.SetActive(true);
+				uiUnitTrainingProgressBar.gameObject.SetActive(true);
 			}
 			uiUnitTrainingProgressBar.UpdateProgressBar(this);
 		}
 		else if (!wasUpgrading)
 		{
-			((Component)uiUnitTrainingProgressBar).gameObject.SetActive(false);
+			uiUnitTrainingProgressBar.gameObject.SetActive(false);
 		}
 		wasUpgrading = isUpgrading;
 		wasBoosting = boostTimeRemaining > 0f;
@@ -233,10 +229,10 @@ public class BuildingBarracks : Building
 		UnitTrainingData value = unitTrainingDataList[(int)unitArchetype];
 		if (value.unitToTrainCount == 0)
 		{
-			int num = Mathf.Max((int)(unitLevel - 1), 0);
+			int levelIndex = Mathf.Max((int)(unitLevel - 1), 0);
 			value.unitArchetype = unitArchetype;
 			value.unitLevel = unitLevel;
-			value.unitTimeToTrain = Singleton<GameSystems>.Instance.gameData.unitTimes[(int)unitArchetype, num];
+			value.unitTimeToTrain = Singleton<GameSystems>.Instance.gameData.unitTimes[(int)unitArchetype, levelIndex];
 			value.currentUnitTrainingTime = Mathf.CeilToInt(value.unitTimeToTrain / trainingTimeMultiplier);
 		}
 		value.unitToTrainCount++;
@@ -321,50 +317,45 @@ public class BuildingBarracks : Building
 
 	public int GetTotalUnitToTrainCount()
 	{
-		int num = unitTrainingDataList.Length;
-		int num2 = 0;
-		for (int i = 0; i < num; i++)
+		int total = 0;
+		for (int i = 0; i < unitTrainingDataList.Length; i++)
 		{
 			ActorManager.Archetype archetype = (ActorManager.Archetype)i;
-			num2 += GetUnitToTrainCount(archetype) * GetUnitToTrainSize(archetype);
+			total += GetUnitToTrainCount(archetype) * GetUnitToTrainSize(archetype);
 		}
-		return num2;
+		return total;
 	}
 
 	public int GetCurrentBarracksCapacityInUse()
 	{
-		int num = unitTrainingDataList.Length;
-		int num2 = 0;
-		for (int i = 0; i < num; i++)
+		int capacityInUse = 0;
+		for (int i = 0; i < unitTrainingDataList.Length; i++)
 		{
 			ActorManager.Archetype unitArchetype = (ActorManager.Archetype)i;
-			int unitToTrainSize = GetUnitToTrainSize(unitArchetype);
-			num2 += GetUnitTrainedCount(unitArchetype) * unitToTrainSize;
+			capacityInUse += GetUnitTrainedCount(unitArchetype) * GetUnitToTrainSize(unitArchetype);
 		}
-		return num2;
+		return capacityInUse;
 	}
 
 	public int GetTotalBarracksCapacityInUse()
 	{
-		int num = unitTrainingDataList.Length;
-		int num2 = 0;
-		for (int i = 0; i < num; i++)
+		int capacityInUse = 0;
+		for (int i = 0; i < unitTrainingDataList.Length; i++)
 		{
 			ActorManager.Archetype unitArchetype = (ActorManager.Archetype)i;
-			int unitToTrainSize = GetUnitToTrainSize(unitArchetype);
-			num2 += GetUnitToTrainCount(unitArchetype) * unitToTrainSize;
+			capacityInUse += GetUnitToTrainCount(unitArchetype) * GetUnitToTrainSize(unitArchetype);
 		}
-		return num2;
+		return capacityInUse;
 	}
 
 	public int GetUnitToTrainCost(ActorManager.Archetype unitArchetype)
 	{
 		int result = 0;
-		if ((int)unitArchetype < 8)
+		if (unitArchetype < ActorManager.Archetype.UnitCount)
 		{
 			GameSystems instance = Singleton<GameSystems>.Instance;
-			int num = Mathf.Max(instance.playerData.aUnitLevels[(int)unitArchetype] - 1, 0);
-			result = instance.gameData.unitCosts[(int)unitArchetype, num];
+			int levelIndex = Mathf.Max(instance.playerData.aUnitLevels[(int)unitArchetype] - 1, 0);
+			result = instance.gameData.unitCosts[(int)unitArchetype, levelIndex];
 		}
 		return result;
 	}
@@ -416,8 +407,7 @@ public class BuildingBarracks : Building
 
 	public void EmptyTrainingQueue()
 	{
-		int num = unitTrainingDataList.Length;
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < unitTrainingDataList.Length; i++)
 		{
 			Singleton<GameSystems>.Instance.playerData.aUnitData[i].unitCount += unitTrainingDataList[i].unitToTrainCount;
 			unitTrainingDataList[i].unitToTrainCount = 0;
@@ -450,11 +440,11 @@ public class BuildingBarracks : Building
 	{
 		base.BuildingRepaired();
 		Vector3 position = base.transform.position;
-		((Component)uiUnitTrainingProgressBar).gameObject.transform.parent = null;
+		uiUnitTrainingProgressBar.gameObject.transform.parent = null;
 		position.y += GetGroundSpriteHeight();
 		position.z = 9f;
-		((Component)uiUnitTrainingProgressBar).gameObject.transform.position = position;
-		((Component)uiUnitTrainingProgressBar).gameObject.transform.parent = base.transform;
-		((Component)uiUnitTrainingProgressBar).gameObject.SetActive(true);
+		uiUnitTrainingProgressBar.gameObject.transform.position = position;
+		uiUnitTrainingProgressBar.gameObject.transform.parent = base.transform;
+		uiUnitTrainingProgressBar.gameObject.SetActive(true);
 	}
 }

@@ -44,9 +44,9 @@ public class BuildingFarm : BuildingResource
 	protected override void CalculateResourceGenerationRate()
 	{
 		GameSystems instance = Singleton<GameSystems>.Instance;
-		int num = Mathf.Max((int)level, 0);
-		resourceGenerationRate = instance.gameData.farmRates[num];
-		resourceCapacity = instance.gameData.buildingCapacities[(int)type, num];
+		int levelIndex = Mathf.Max((int)level, 0);
+		resourceGenerationRate = instance.gameData.farmRates[levelIndex];
+		resourceCapacity = instance.gameData.buildingCapacities[(int)type, levelIndex];
 	}
 
 	protected override void UpdateResourceIconPosition()

@@ -23,31 +23,31 @@ public class ScreenConfirmOre : StructureScreen
     this.message = message;
     this.oreAmount = oreAmount;
     this.onConfirmCallback = onConfirmCallback;
-    UnityEngine.GameObject gameObject = this.btnConfirm.transform.parent.gameObject;
-    for (int i = 0; i < gameObject.transform.childCount; i++)
+    UnityEngine.GameObject panel = this.btnConfirm.transform.parent.gameObject;
+    for (int i = 0; i < panel.transform.childCount; i++)
     {
-      UnityEngine.GameObject gameObject2 = gameObject.transform.GetChild(i).gameObject;
-      switch (gameObject2.name)
+      UnityEngine.GameObject child = panel.transform.GetChild(i).gameObject;
+      switch (child.name)
       {
         case "Button":
           {
-            tk2dTextMesh componentInChildren = gameObject2.GetComponentInChildren<tk2dTextMesh>();
-            componentInChildren.text = string.Format("{0:#,0}", this.oreAmount);
-            componentInChildren.Commit();
+            tk2dTextMesh buttonText = child.GetComponentInChildren<tk2dTextMesh>();
+            buttonText.text = string.Format("{0:#,0}", this.oreAmount);
+            buttonText.Commit();
             break;
           }
         case "Text":
           {
-            tk2dTextMesh component = gameObject2.GetComponent<tk2dTextMesh>();
-            component.text = this.message;
-            component.Commit();
+            tk2dTextMesh messageText = child.GetComponent<tk2dTextMesh>();
+            messageText.text = this.message;
+            messageText.Commit();
             break;
           }
         case "Title":
           {
-            tk2dTextMesh component2 = gameObject2.GetComponent<tk2dTextMesh>();
-            component2.text = this.title;
-            component2.Commit();
+            tk2dTextMesh titleText = child.GetComponent<tk2dTextMesh>();
+            titleText.text = this.title;
+            titleText.Commit();
             break;
           }
       }
@@ -57,24 +57,24 @@ public class ScreenConfirmOre : StructureScreen
   {
     this.message = message;
     this.oreAmount = oreAmount;
-    UnityEngine.GameObject gameObject = this.btnConfirm.transform.parent.gameObject;
-    for (int i = 0; i < gameObject.transform.childCount; i++)
+    UnityEngine.GameObject panel = this.btnConfirm.transform.parent.gameObject;
+    for (int i = 0; i < panel.transform.childCount; i++)
     {
-      UnityEngine.GameObject gameObject2 = gameObject.transform.GetChild(i).gameObject;
-      switch (gameObject2.name)
+      UnityEngine.GameObject child = panel.transform.GetChild(i).gameObject;
+      switch (child.name)
       {
         case "Button":
           {
-            tk2dTextMesh componentInChildren = gameObject2.GetComponentInChildren<tk2dTextMesh>();
-            componentInChildren.text = string.Format("{0:#,0}", this.oreAmount);
-            componentInChildren.Commit();
+            tk2dTextMesh buttonText = child.GetComponentInChildren<tk2dTextMesh>();
+            buttonText.text = string.Format("{0:#,0}", this.oreAmount);
+            buttonText.Commit();
             break;
           }
         case "Text":
           {
-            tk2dTextMesh component = gameObject2.GetComponent<tk2dTextMesh>();
-            component.text = this.message;
-            component.Commit();
+            tk2dTextMesh messageText = child.GetComponent<tk2dTextMesh>();
+            messageText.text = this.message;
+            messageText.Commit();
             break;
           }
       }

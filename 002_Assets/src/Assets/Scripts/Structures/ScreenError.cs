@@ -22,11 +22,11 @@ public class ScreenError : StructureScreen
     this.message = message;
     this.onConfirmCallback = onConfirmCallback;
     this.btnExit.SetActive(bAllowExit);
-    UnityEngine.GameObject gameObject = this.btnConfirm.transform.parent.gameObject;
-    for (int i = 0; i < gameObject.transform.childCount; i++)
+    UnityEngine.GameObject panel = this.btnConfirm.transform.parent.gameObject;
+    for (int i = 0; i < panel.transform.childCount; i++)
     {
-      UnityEngine.GameObject gameObject2 = gameObject.transform.GetChild(i).gameObject;
-      switch (gameObject2.name)
+      UnityEngine.GameObject child = panel.transform.GetChild(i).gameObject;
+      switch (child.name)
       {
         case "Button":
           if (this.btnTextMesh != null)
@@ -37,16 +37,16 @@ public class ScreenError : StructureScreen
           break;
         case "Text":
           {
-            tk2dTextMesh component = gameObject2.GetComponent<tk2dTextMesh>();
-            component.text = this.message;
-            component.Commit();
+            tk2dTextMesh messageText = child.GetComponent<tk2dTextMesh>();
+            messageText.text = this.message;
+            messageText.Commit();
             break;
           }
         case "Title":
           {
-            tk2dTextMesh component2 = gameObject2.GetComponent<tk2dTextMesh>();
-            component2.text = this.title.ToUpper();
-            component2.Commit();
+            tk2dTextMesh titleText = child.GetComponent<tk2dTextMesh>();
+            titleText.text = this.title.ToUpper();
+            titleText.Commit();
             break;
           }
       }

@@ -141,12 +141,12 @@ public class AIController : MonoBehaviour
             {
                 PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
                 float fBoost = 1.0f;
-                if (playerData.aBoosts[4]) // Offense
+                if (playerData.aBoosts[(int)PlayerData.PermaBoost.TheEdge]) // Offense
                 {
                     fBoost += 0.1f;
                 }
 
-                if (playerData.aGlobalConflictBoosts[6]) // Offense
+                if (playerData.aGlobalConflictBoosts[(int)PlayerData.GlobalConflictBoosts.MilitarySupremacy]) // Offense
                 {
                     fBoost += 0.1f;
                 }

@@ -1,4 +1,4 @@
-// Job 29: business analytics (BusinessAnalyticsManager, the first commit's Apmetrix helpers) as GETs to the loopback
+// Business analytics (BusinessAnalyticsManager, the first commit's Apmetrix helpers) as GETs to the loopback
 // gateway the server stand-in answers; the ad SDK (MillennialMedia) starts and, off Android, sends nothing.
 using System;
 using System.Collections.Generic;
@@ -30,14 +30,14 @@ public class AnalyticsTests
 		Assert.True(first.All(e => e["t"] != "ev" || e["e.v2"] == Play.Game.GetUserIdString()));
 
 		from = Server.Analytics().Length;
-		play.Send(web => web.TutorialSetStage(10));
+		play.Send(web => web.TutorialSetStage((int)TutorialManager.ETutorialStage.Count));
 		play = play.Again();
 		play.Tap("btnShopMain");
 		play.Tap("ScreenShopBoost");
 		play.Tap("boosts0");
 		play.Tap("boosts0");
 		play.Tap("btnConfirm");
-		Assert.True(Play.Game.playerData.aBoosts[0]);
+		Assert.True(Play.Game.playerData.aBoosts[(int)PlayerData.PermaBoost.TimerReduce]);
 		GoogleIAB.TestCompleteNextPurchase();
 		play.Tap("btnShopOre");
 		play.Tap("alienore_003");

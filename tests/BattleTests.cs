@@ -1,4 +1,4 @@
-// Jobs 23, 20 (replay), 24 and 25: multiplayer attack, replay from the battle log, campaign mission, under attack;
+// Multiplayer attack, replay from the battle log, campaign mission, under attack;
 // then the battle rules they rest on. Armies and defences are made through the server's own actions.
 using System;
 using System.Linq;
@@ -81,7 +81,7 @@ public class BattleTests
 		Assert.Equal(food - (skips + 1) * 50 + battle.foodWon, me.food);
 		Assert.Equal(metal + battle.metalWon, me.metal);
 		Assert.Equal(Math.Max(0, prestige + battle.prestigeWon), me.prestige);
-		Assert.True(me.aUnitData[0].unitCount < 10);
+		Assert.True(me.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount < 10);
 		Assert.True(me.shieldTime <= Play.Game.GetCurrentTime());
 
 		var defence = new Play(defenderDevice);
@@ -104,7 +104,7 @@ public class BattleTests
 		play.Runner.Wait(20f);
 		play.Tap("goEndBattleButton");
 		play.UntilScreen("ScreenPostBattle", 10);
-		int id = Battle.battleId, food = Battle.foodTaken, metal = Battle.metalTaken, stars = Battle.isVictory, placed = Battle.aUnitsPlaced[0];
+		int id = Battle.battleId, food = Battle.foodTaken, metal = Battle.metalTaken, stars = Battle.isVictory, placed = Battle.aUnitsPlaced[(int)ActorManager.Archetype.CloseRange];
 		int damage = Battle.GetDamagePercentage();
 
 		var defence = new Play(defenderDevice);
@@ -118,11 +118,11 @@ public class BattleTests
 			defence.Tap(id + "/ReplayButton");
 			defence.Until(() => Play.Game.eState == GameSystems.GameState.Battle && Battle != null && Battle.IsBattleInProgress(), 30);
 			Assert.True(Battle.bIsReplay);
-			Assert.Equal(placed, Battle.aUnitCounts[0]);
+			Assert.Equal(placed, Battle.aUnitCounts[(int)ActorManager.Archetype.CloseRange]);
 			defence.Until(() => ActorManager.Instance.actorInstanceList.Count > 0, 5);
 			Assert.InRange(Battle.battleTimer, 180000 - 40, 180000);
 			defence.UntilScreen("ScreenPostBattle", 200);
-			Assert.Equal(0, Battle.aUnitCounts[0]);
+			Assert.Equal(0, Battle.aUnitCounts[(int)ActorManager.Archetype.CloseRange]);
 			results.Add($"{Battle.foodTaken} {Battle.metalTaken} {Battle.isVictory} {Battle.GetDamagePercentage()}");
 			Assert.Contains(stars > 0 ? "DEFEAT!" : "VICTORY!", defence.Show());
 			defence.Tap("btnReturnHome");
@@ -212,10 +212,10 @@ public class BattleTests
 		AttackDirectly(play, -1);
 		play.TouchCell(21, 21);   // on the base camp (cells 20..23)
 		play.TouchCell(19, 21);   // beside it
-		Assert.Equal(1, Battle.aUnitCounts[0]);
+		Assert.Equal(1, Battle.aUnitCounts[(int)ActorManager.Archetype.CloseRange]);
 		Assert.True(Battle.IsScouting());
 		play.TouchCell(17, 21);
-		Assert.Equal(0, Battle.aUnitCounts[0]);
+		Assert.Equal(0, Battle.aUnitCounts[(int)ActorManager.Archetype.CloseRange]);
 		Assert.True(Battle.IsBattleInProgress());
 		Assert.Single(ActorManager.Instance.actorInstanceList);
 		play.Until(() => SafeZoneAlpha < 0.05f, 5);   // the red ring fades once a unit is down
@@ -365,7 +365,7 @@ public class BattleTests
 		AttackDirectly(play, -1);
 		play.Tap("goEndBattleButton");
 		play.Until(() => Play.InBuildMode, 10);
-		Assert.Equal(2, Play.Game.playerData.aUnitData[0].unitCount);
+		Assert.Equal(2, Play.Game.playerData.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
 
 		Server.Test("food", "20");
 		var poor = play.Again();

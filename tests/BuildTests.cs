@@ -1,4 +1,4 @@
-// Jobs 6-13 (Build mode): camera and input mode, place, move, upgrade, info and unlock panels, collect, boost, debris.
+// Build mode: camera and input mode, place, move, upgrade, info and unlock panels, collect, boost, debris.
 // The world is touched at screen points (`touch`), the UI is tapped (`tap`), as a player would.
 using System;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Job 22: the global conflict screen: phase and timer, donations, the battle phase, switching sides; the rules under it.
+// The global conflict screen: phase and timer, donations, the battle phase, switching sides; the rules under it.
 using FallingSkies.Constants;
 using UnityEngine;
 using Xunit;

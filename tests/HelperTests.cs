@@ -1,4 +1,4 @@
-// Job 31: the helper calls the first commit offers to callers (BaseX, AsyncTask, ReceiverItem).
+// The helper calls the first commit offers to callers (BaseX, AsyncTask, ReceiverItem).
 using System;
 using System.Collections;
 using Svelto.Tasks;
@@ -10,8 +10,7 @@ public class HelperTests
 	[Fact]
 	public void BaseXEncodesAndDecodesBackAndRefusesCharactersOutsideItsAlphabet()
 	{
-		string text = BaseX.Encode(1234567890123L, 64);
-		Assert.Equal("Hzn+mJB", text);
+		Assert.Equal("Hzn+mJB", BaseX.Encode(1234567890123L, 64));
 		Assert.Equal(1234567890, BaseX.Decode(BaseX.Encode(1234567890, 62), 62));
 		Assert.Equal(63, BaseX.Decode("/", 64));
 		Assert.Throws<ArgumentOutOfRangeException>(() => BaseX.Decode("a-b", 64));

@@ -1,4 +1,4 @@
-// Jobs 18, 19, 20 (the log book and its battle log), 21, 27: achievements, goals, the log book, active boosts, settings.
+// Achievements, goals, the log book and its battle log, active boosts, settings.
 using System;
 using System.IO;
 using System.Linq;
@@ -266,7 +266,7 @@ public class LogbookTests
 		play.Tap("ScreenShopBoost/boosts0");
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		play.UntilScreen("UIHud");
-		Assert.True(Play.Game.playerData.aBoosts[0]);
+		Assert.True(Play.Game.playerData.aBoosts[(int)PlayerData.PermaBoost.TimerReduce]);
 
 		OpenTab(play, "btnActiveBoosts", "ScreenActiveBoosts");
 		GameObject drill = StructureController.Instance.GetScreen("ScreenActiveBoosts").GetComponentsInChildren<tk2dTextMesh>().First(t => t.text == "DRILL SERGEANT").transform.parent.gameObject;

@@ -1,4 +1,4 @@
-// Jobs 1-3: Splash to TitleScreen with the managers, a new player to Build mode, a returning player.
+// Splash to TitleScreen with the managers, a new player to Build mode, a returning player.
 using UnityEngine;
 using Xunit;
 

@@ -1,4 +1,4 @@
-// Job 28: local notifications, as the device would hold them (NotificationManager.Scheduled).
+// Local notifications, as the device would hold them (NotificationManager.Scheduled).
 using System;
 using System.Linq;
 using UnityEngine;

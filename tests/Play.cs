@@ -109,8 +109,7 @@ public class Play
 
 	public void Tap(string path)
 	{
-		string said = Do("tap " + path);
-		Assert.DoesNotContain("no tappable item", said);
+		Assert.DoesNotContain("no tappable item", Do("tap " + path));
 	}
 
 	/// <summary>A finger held on the item at that path for the given game seconds, then lifted.</summary>
@@ -193,7 +192,7 @@ public class Play
 	public static Play Veteran(string race = "human")
 	{
 		var first = NewPlayer(race);
-		first.Send(web => web.TutorialSetStage(10));
+		first.Send(web => web.TutorialSetStage((int)TutorialManager.ETutorialStage.Count));
 		return first.Again();
 	}
 
@@ -205,11 +204,11 @@ public class Play
 		first.Send(w => w.BuildingAdd((int)BuildingManager.BuildingType.Barracks, barracks));
 		Server.Test("advance", "20");
 		first.Send(w => w.BuildingCheckUpgrades());
-		first.Send(w => w.UnitStartTraining(0, barracks, units));
+		first.Send(w => w.UnitStartTraining((int)ActorManager.Archetype.CloseRange, barracks, units));
 		Server.Test("advance", (units * 10 + 10).ToString());
 		first.Send(w => w.UnitProcessTrainingQueue());
 		var play = first.Again();
-		Assert.Equal(units, Game.playerData.aUnitData[0].unitCount);
+		Assert.Equal(units, Game.playerData.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
 		return play;
 	}
 

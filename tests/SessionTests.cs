@@ -1,4 +1,4 @@
-// Jobs 4, 5 and 30: the version gate, the server and inactivity errors with their re-login, logout and resume.
+// The version gate, the server and inactivity errors with their re-login, logout and resume.
 using UnityEngine;
 using Xunit;
 

@@ -1,4 +1,4 @@
-// Jobs 16-17: ore packs through the billing stand-in (unpaid unless a test pays), and the ore-priced shop items.
+// Ore packs through the billing stand-in (unpaid unless a test pays), and the ore-priced shop items.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -139,7 +139,7 @@ public class ShopsTests
 
 		play.Tap("boosts0");
 		Confirm(play);
-		Assert.True(Player.aBoosts[0]);
+		Assert.True(Player.aBoosts[(int)PlayerData.PermaBoost.TimerReduce]);
 		Assert.Equal(0, Player.ore);
 
 		play.Tap("btnShopMain");
@@ -151,13 +151,13 @@ public class ShopsTests
 		play.Tap("boosts2");
 		play.Tap("btnConfirm");
 		Assert.Equal("ScreenConfirmEnterShop", Top);
-		Assert.False(Player.aBoosts[2]);
+		Assert.False(Player.aBoosts[(int)PlayerData.PermaBoost.MetalAffinity]);
 		play.Tap("btnConfirm");
 		Assert.StartsWith("screens: ScreenShopAlienOre < ScreenShop < UIHud", play.Show());
 
 		play.Again();
-		Assert.True(Player.aBoosts[0]);
-		Assert.False(Player.aBoosts[2]);
+		Assert.True(Player.aBoosts[(int)PlayerData.PermaBoost.TimerReduce]);
+		Assert.False(Player.aBoosts[(int)PlayerData.PermaBoost.MetalAffinity]);
 		Assert.Equal(0, Player.ore);
 		Assert.Empty(EngineHost.Exceptions);
 	}

@@ -1,10 +1,11 @@
-// Job 26: the tutorial's ten stages, from a new account to the normal game.
+// The tutorial's ten stages, from a new account to the normal game.
 using UnityEngine;
 using Xunit;
+using static TutorialManager;
 
 public class TutorialTests
 {
-	static int Stage => Play.Game.playerData.tutorialStage;
+	static ETutorialStage Stage => (ETutorialStage)Play.Game.playerData.tutorialStage;
 
 	static void TouchBuilding(Play play, BuildingManager.BuildingType type) => play.TouchBuilding(BuildingManager.Instance.GetPlayerBuildingList(type)[0]);
 
@@ -26,11 +27,11 @@ public class TutorialTests
 		Dialog(play, "Tutorial_EnemyAttack01");
 		TouchBuilding(play, BuildingManager.BuildingType.BaseCamp);
 		Assert.Null(BuildingManager.Instance.BuildingSelected);   // the selection lock holds while the enemies come
-		play.Until(() => Stage == 3, 120f);
+		play.Until(() => Stage == ETutorialStage.BuildBarracks, 120f);
 
 		Dialog(play, "Tutorial_BuildBarracks01");
 		play.PlaceBuilding("BtnBarracks");
-		play.Until(() => Stage == 4);
+		play.Until(() => Stage == ETutorialStage.TrainTroops);
 		play.Until(() => BuildingManager.Instance.GetPlayerBuildingList(BuildingManager.BuildingType.Barracks)[0].UpgradeLevel > 0);
 		Assert.Contains("UITutorialHUD text TutorialText: " + LocalisationManager.Instance.GetString("Tutorial_TrainTroops01"), play.Show());
 		TouchBuilding(play, BuildingManager.BuildingType.Barracks);
@@ -47,12 +48,12 @@ public class TutorialTests
 		play.UntilScreen("ScreenConfirmOre");
 		play.Tap("btnConfirm");
 		play.Tap("ScreenUnitTraining/btnExit");
-		play.Until(() => Stage == 5);
+		play.Until(() => Stage == ETutorialStage.StrikeBack);
 
 		Dialog(play, "Tutorial_StrikeBack01");
 		play.Tap("btnAttack");
 		play.Until(() => Play.Game.eState == GameSystems.GameState.Battle);
-		play.Until(() => Stage == 6);
+		play.Until(() => Stage == ETutorialStage.FoodStorage);
 		play.Tap("unitButtons0");
 		play.TouchCell(12, 20, 1.2f);
 		play.UntilScreen("ScreenPostBattle", 200f);
@@ -64,30 +65,30 @@ public class TutorialTests
 
 		Dialog(play, "Tutorial_FoodStorage01");
 		play.PlaceBuilding("BtnFoodStorage");
-		play.Until(() => Stage == 7);
+		play.Until(() => Stage == ETutorialStage.SecondEngineer);
 		Dialog(play, "Tutorial_SecondEngineer01");
 		play.Tap("btnShopMain");
 		play.Tap("ScreenShopBuilding");
 		play.Tap("BtnEngineer");
 		play.Tap("btnConfirm");
-		play.Until(() => Stage == 8);
+		play.Until(() => Stage == ETutorialStage.MetalStorage);
 		Assert.Equal(2, Play.Game.playerData.engineers);
 		play.PlaceBuilding("BtnMetalStorage");
-		play.Until(() => Stage == 9);
+		play.Until(() => Stage == ETutorialStage.BaseCampUpgrade);
 
 		Dialog(play, "Tutorial_BaseCampUpgrade01");
 		TouchBuilding(play, BuildingManager.BuildingType.BaseCamp);
 		play.Tap("upgradeButton");
 		play.Tap("ScreenBuildingUpgrade/btnUpgrade");
 		Dialog(play, "Tutorial_Finished");
-		play.Until(() => Stage == 10);
+		play.Until(() => Stage == ETutorialStage.Count);
 		play.Do("wait 0.1");
 		Assert.True(Play.Game.uiHud.btnGlobalConflict.activeSelf);
 		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // topped up at the end
 		Assert.Empty(EngineHost.Exceptions);
 
 		play.Again();
-		Assert.Equal(10, Stage);
+		Assert.Equal(ETutorialStage.Count, Stage);
 		Assert.Null(Play.Game.tutorialManager);
 		Assert.Equal(BuildingManager.Instance.GetTotalFoodCapacity(), Play.Game.playerData.food);   // the server kept the top-up
 		Assert.InRange(Play.Game.playerData.shieldTime - Play.Game.GetCurrentTime(), 43000, 43200);
@@ -104,12 +105,12 @@ public class TutorialTests
 		Assert.Equal("ScreenShopBuilding", Display.TopScreenName());
 		play.Tap("BtnStraightShooter");
 		play.Tap("UIBuildingCreate/btnConfirm");
-		play.Until(() => Stage == 2);
+		play.Until(() => Stage == ETutorialStage.EnemyAttack);
 
 		var again = play.Again();
-		Assert.Equal(2, Stage);
+		Assert.Equal(ETutorialStage.EnemyAttack, Stage);
 		Dialog(again, "Tutorial_EnemyAttack01");
-		again.Until(() => Stage == 3, 120f);
+		again.Until(() => Stage == ETutorialStage.BuildBarracks, 120f);
 		Assert.Empty(EngineHost.Exceptions);
 	}
 }

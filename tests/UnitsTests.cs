@@ -1,4 +1,4 @@
-// Jobs 14-15: train units in the barracks (queue, remove, ore for a food shortfall, finish with ore, boost, capacity) and
+// Train units in the barracks (queue, remove, ore for a food shortfall, finish with ore, boost, capacity) and
 // research them in the academy (start, countdown, complete, finish with ore, academy level). The server keeps it all.
 using System.Linq;
 using UnityEngine;
@@ -55,7 +55,7 @@ public class UnitsTests
 		play.Do("wait 5");
 		var bar = Barracks.GetComponentInChildren<UIUnitTrainingProgressBar>().progressBar.GetComponent<tk2dUIProgressBar>();
 		Assert.InRange(bar.Value, 0.4f, 0.6f);
-		play.Until(() => Player.aUnitData[0].unitCount == 1, 6);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount == 1, 6);
 		Assert.Equal("x1", Text("unitTrainedCountLabels0"));
 		Assert.Equal(0, Barracks.GetTrainingQueueCount());
 		Assert.Contains("no tappable item", play.Do("tap btnFinishNow"));   // hidden with the empty queue
@@ -69,7 +69,7 @@ public class UnitsTests
 		Play.NoErrors();
 
 		Relogin(play);
-		Assert.Equal(1, Player.aUnitData[0].unitCount);
+		Assert.Equal(1, Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
 		Assert.Equal(food - 25, Player.food);
 		Play.NoErrors();
 	}
@@ -98,7 +98,7 @@ public class UnitsTests
 		Assert.Equal(left, Barracks.GetUnitToTrainCount(ActorManager.Archetype.CloseRange));
 		Assert.Equal(food - left * 25, Player.food);
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 1f, 9f);
-		play.Until(() => Player.aUnitData[0].unitCount == 1, 10);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount == 1, 10);
 		Play.NoErrors();
 	}
 
@@ -133,14 +133,14 @@ public class UnitsTests
 		play.UntilScreen("ScreenConfirmOre", 1);
 		Assert.Equal("1", Text("ScreenConfirmOre/Button/Text"));   // 70 s at 0.2 ore a minute, rounded up
 		play.Tap("ScreenConfirmOre/btnConfirm");
-		Assert.Equal((7, 499), (Player.aUnitData[0].unitCount, Player.ore));
+		Assert.Equal((7, 499), (Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount, Player.ore));
 		Assert.Equal(0, Barracks.GetTrainingQueueCount());
 		Assert.Equal("x7", Text("unitTrainedCountLabels0"));
 		Play.NoErrors();
 
 		Server.Test("ore", "0");
 		play = Relogin(play);
-		Assert.Equal(7, Player.aUnitData[0].unitCount);
+		Assert.Equal(7, Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
 		Open(play, Type.Barracks, "trainButton", "ScreenUnitTraining");
 		play.Tap("trainUnitButtons0");
 		play.Tap("btnFinishNow");
@@ -162,12 +162,12 @@ public class UnitsTests
 		play.UntilScreen("ScreenUnitTraining", 1);
 		play.Tap("trainUnitButtons0");
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 2.9f, 3f);   // 10 s / 4, rounded up
-		play.Until(() => Player.aUnitData[0].unitCount == 1, 3.5f);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount == 1, 3.5f);
 		Play.NoErrors();
 
 		play.Do("wait 2");
 		var again = Relogin(play);
-		Assert.Equal(1, Player.aUnitData[0].unitCount);
+		Assert.Equal(1, Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
 
 		Open(again, Type.Barracks, "trainButton", "ScreenUnitTraining");
 		again.Tap("trainUnitButtons0");
@@ -195,7 +195,7 @@ public class UnitsTests
 		play.Do("wait 0.3");
 		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelInfo").activeSelf);
 		Assert.Equal(new[] { "10", "100", "25", "1" }, play.Show().Split('\n').Where(l => l.Contains("text ValueText")).Select(l => l.Split(": ")[1].Trim()));
-		Assert.Equal(0, Player.aUnitLevels[1]);
+		Assert.Equal(0, Player.aUnitLevels[(int)ActorManager.Archetype.LongRange]);
 		play.Tap("unitResearchButtons1");
 		play.Do("wait 0.3");
 		Assert.Equal("300", Text("unitResearchPanelUpgrade/researchCostText"));
@@ -213,13 +213,13 @@ public class UnitsTests
 		Assert.InRange(Player.unitArchetypeTimeToUpgrade, 230f, 240f);
 		var bar = First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>().progressBar.GetComponent<tk2dUIProgressBar>();
 		Assert.InRange(bar.Value, 0.19f, 0.24f);
-		play.Until(() => Player.aUnitLevels[1] == 1, 245);
+		play.Until(() => Player.aUnitLevels[(int)ActorManager.Archetype.LongRange] == 1, 245);
 		play.Do("wait 0.1");
 		Assert.Null(First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>());
 		Play.NoErrors();
 
 		Relogin(play);
-		Assert.Equal(1, Player.aUnitLevels[1]);
+		Assert.Equal(1, Player.aUnitLevels[(int)ActorManager.Archetype.LongRange]);
 		Assert.Equal(-1, Player.unitArchetypeUpgradingIndex);
 	}
 
@@ -247,12 +247,12 @@ public class UnitsTests
 		Assert.Equal("1", Text("ScreenConfirmOre/Button/Text"));
 		play.Tap("ScreenConfirmOre/btnConfirm");
 		play.Do("wait 0.1");
-		Assert.Equal((1, 499), (Player.aUnitLevels[1], Player.ore));
+		Assert.Equal((1, 499), (Player.aUnitLevels[(int)ActorManager.Archetype.LongRange], Player.ore));
 		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelUpgrade").activeSelf);
 		Play.NoErrors();
 
 		Relogin(play);
-		Assert.Equal((1, 499, -1), (Player.aUnitLevels[1], Player.ore, Player.unitArchetypeUpgradingIndex));
+		Assert.Equal((1, 499, -1), (Player.aUnitLevels[(int)ActorManager.Archetype.LongRange], Player.ore, Player.unitArchetypeUpgradingIndex));
 	}
 
 	[Fact]
@@ -304,14 +304,14 @@ public class UnitsTests
 		int food = Player.food, researched = AchievementManager.Instance.achievementProgress["ACH_UNITS2"].progress;
 		Open(play, Type.Academy, "researchButton", "ScreenAcademy");
 		Research(play, 0);   // instant: no countdown; a second later the server is asked to settle it and it counts
-		Assert.Equal((2, -1, food - 500), (Player.aUnitLevels[0], Player.unitArchetypeUpgradingIndex, Player.food));
+		Assert.Equal((2, -1, food - 500), (Player.aUnitLevels[(int)ActorManager.Archetype.CloseRange], Player.unitArchetypeUpgradingIndex, Player.food));
 		Assert.True(GameObject.Find("ScreenAcademy/unitResearchPanelUpgrade").activeSelf);
 		Assert.Null(First(Type.Academy).GetComponentInChildren<UIUnitUpgradeProgressBar>());
 		play.Do("wait 1");
 		Assert.Equal(researched + 1, AchievementManager.Instance.achievementProgress["ACH_UNITS2"].progress);
 		play.Tap("btnExit");
 		play = Relogin(play);
-		Assert.Equal(2, Player.aUnitLevels[0]);
+		Assert.Equal(2, Player.aUnitLevels[(int)ActorManager.Archetype.CloseRange]);
 
 		food = Player.food;
 
@@ -320,7 +320,7 @@ public class UnitsTests
 		play.Tap("trainUnitButtons0");
 		Assert.Equal(food - 40, Player.food);
 		Assert.InRange(Barracks.GetCurrentUnitTrainingTimeRemaining(), 11.9f, 12f);
-		play.Until(() => Player.aUnitData[0].unitCount == 1, 12.5f);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount == 1, 12.5f);
 		Play.NoErrors();
 	}
 
@@ -339,14 +339,14 @@ public class UnitsTests
 		Assert.Equal(new[] { ActorManager.Archetype.LongRange, ActorManager.Archetype.CloseRange }, Barracks.GetUnitTrainingArchetypeQueue());
 		Assert.Equal("x2", Text("untrainUnitButtons0/unitTrainingCountText"));
 		play.Do("wait 16");
-		Assert.Equal((1, 0), (Player.aUnitData[1].unitCount, Player.aUnitData[0].unitCount));
+		Assert.Equal((1, 0), (Player.aUnitData[(int)ActorManager.Archetype.LongRange].unitCount, Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount));
 		Play.NoErrors();
 
 		play = Relogin(play);
 		Assert.Equal(new[] { ActorManager.Archetype.LongRange, ActorManager.Archetype.CloseRange }, Barracks.GetUnitTrainingArchetypeQueue());
-		play.Until(() => Player.aUnitData[1].unitCount == 2, 15);
-		Assert.Equal(0, Player.aUnitData[0].unitCount);
-		play.Until(() => Player.aUnitData[0].unitCount == 2, 21);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.LongRange].unitCount == 2, 15);
+		Assert.Equal(0, Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount);
+		play.Until(() => Player.aUnitData[(int)ActorManager.Archetype.CloseRange].unitCount == 2, 21);
 		Play.NoErrors();
 	}
 }

@@ -346,10 +346,10 @@ public class GameSystems : Singleton<GameSystems>
         int endTime = playerData.conflictData.endTime;
         while(now >= endTime)
         {
-            endTime += gameData.conflictTimes[0] + gameData.conflictTimes[1];
+            endTime += gameData.conflictTimes[(int)GameData.ConflictPhase.Preparation] + gameData.conflictTimes[(int)GameData.ConflictPhase.Battle];
         }
         int conflictTimeLeft = endTime - now;
-        if(conflictTimeLeft <= gameData.conflictTimes[1])
+        if(conflictTimeLeft <= gameData.conflictTimes[(int)GameData.ConflictPhase.Battle])
         {
             int boostLevel = 0;
 
@@ -502,7 +502,7 @@ public class GameSystems : Singleton<GameSystems>
         if(globalConflictEndTime > 0)
         {
             bool updateConflictData = false;
-            if(isPreparationPhase && (globalConflictEndTime - GetCurrentTime() < gameData.conflictTimes[1]))
+            if(isPreparationPhase && (globalConflictEndTime - GetCurrentTime() < gameData.conflictTimes[(int)GameData.ConflictPhase.Battle]))
             {
                 updateConflictData = true;
             }
@@ -529,7 +529,7 @@ public class GameSystems : Singleton<GameSystems>
         if(conflictWeb != null && conflictWeb.queryReady)
         {
             Web.ParseJSONConflictStateData(out playerData.conflictData, conflictWeb.json["value"]);
-            if(playerData.conflictData.endTime - GetCurrentTime() < gameData.conflictTimes[1])
+            if(playerData.conflictData.endTime - GetCurrentTime() < gameData.conflictTimes[(int)GameData.ConflictPhase.Battle])
             {
                 isPreparationPhase = false;
             }
@@ -537,8 +537,8 @@ public class GameSystems : Singleton<GameSystems>
             {
                 playerData.aGlobalContributionLevel[(int)FallingSkies.Constants.ResourceType.Food] = 0;
                 playerData.aGlobalContributionLevel[(int)FallingSkies.Constants.ResourceType.Metal] = 0;
-                playerData.aGlobalContributionLevel[3] = playerData.aGlobalContributionLevel[2];
-                playerData.aGlobalContributionLevel[2] = 0;
+                playerData.aGlobalContributionLevel[3] = playerData.aGlobalContributionLevel[(int)FallingSkies.Constants.ResourceType.Ore];
+                playerData.aGlobalContributionLevel[(int)FallingSkies.Constants.ResourceType.Ore] = 0;
                 isPreparationPhase = true;
             }
 			
@@ -687,9 +687,9 @@ public class GameSystems : Singleton<GameSystems>
                             PlayerData.TrainingQueue queueData = playerData.unitTrainingQueues[i];
 
                             queueData.barracksCellIndex = barrack.gridCellIndex;
-                            queueData.unitTrainingDataList = new PlayerData.TrainingQueue.TrainingData[8];
+                            queueData.unitTrainingDataList = new PlayerData.TrainingQueue.TrainingData[(int)ActorManager.Archetype.UnitCount];
                             
-                            for (int j = 0; j < 8; j++)
+                            for (int j = 0; j < (int)ActorManager.Archetype.UnitCount; j++)
                             {
                                 PlayerData.TrainingQueue.TrainingData trainingData = queueData.unitTrainingDataList[j];
                                 trainingData.unitArchetype = ActorManager.Archetype.UnitCount;
@@ -743,7 +743,7 @@ public class GameSystems : Singleton<GameSystems>
                         }
                         else
                         {
-                            AudioManager.Instance.PlayRandomMusicTrack(15, 19);
+                            AudioManager.Instance.PlayRandomMusicTrack((int)AudioManager.MusicTracks.Anticipation1, (int)AudioManager.MusicTracks.Tutorial);
                         }
 
                         AudioManager.Instance.SetCurrentEnvironmentTrack(AudioManager.EnvironmentTracks.City);
@@ -1108,7 +1108,7 @@ public class GameSystems : Singleton<GameSystems>
         playerData.shieldTime = pData[7].AsInt;
         playerData.attackTime = pData[8].AsInt;
         playerData.scoutTime = pData[23].AsInt;
-        for( Int32 booster = 0; booster < 6; ++booster )
+        for( Int32 booster = 0; booster < (int)PlayerData.PermaBoost.Count; ++booster )
         {
             playerData.aBoosts[booster] = (pData[9+booster].AsInt == 0) ? false : true;
         }
@@ -1133,14 +1133,14 @@ public class GameSystems : Singleton<GameSystems>
 
         isPreparationPhase = false;
         int conflictTimeLeft = globalConflictEndTime - GetCurrentTime();
-        if(conflictTimeLeft >= gameData.conflictTimes[1])
+        if(conflictTimeLeft >= gameData.conflictTimes[(int)GameData.ConflictPhase.Battle])
         {
             isPreparationPhase = true;
         }
         Web.ParseJSONConflictPreviousStateData(out playerData.previousConflictVictor, web.json["ConflictPreviousState"]);
 
         playerData.unitArchetypeUpgradingIndex = -1;
-        for (int i = 0; i < 8; ++i)
+        for (int i = 0; i < (int)ActorManager.Archetype.UnitCount; ++i)
         {
             if (playerData.aUnitData[i].isUpgrading)
             {
@@ -1206,7 +1206,7 @@ public class GameSystems : Singleton<GameSystems>
     {
         web = new Web();
 
-        if (IsInTutorialMode() && playerData.tutorialStage == 5)
+        if (IsInTutorialMode() && playerData.tutorialStage == (int)TutorialManager.ETutorialStage.StrikeBack)
         {
             StartCoroutine(web.AttackStart(-1, 0));
         }
@@ -1224,14 +1224,14 @@ public class GameSystems : Singleton<GameSystems>
     {
         bool noError = true;
         
-        PlayerData.UnitData[] defendingPlayerUnitData = new PlayerData.UnitData[8];
+        PlayerData.UnitData[] defendingPlayerUnitData = new PlayerData.UnitData[(int)ActorManager.Archetype.UnitCount];
         
         Web.ParseJSONUnitData( defendingPlayerUnitData, web.json["7"] );
 
         bool anyDefendingUnits = false;
         bool defendingUnitsHaveIncreased = false;
                                 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < (int)ActorManager.Archetype.UnitCount; i++)
         {
             if (defendingPlayerUnitData[i].unitCount > 0)
             {
@@ -1288,7 +1288,7 @@ public class GameSystems : Singleton<GameSystems>
 
             battleManager.attackerAllegiance = Singleton<GameSystems>.Instance.playerData.allegiance;
 
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < (int)ActorManager.Archetype.UnitCount; ++i)
             {
                 battleManager.aUnitCounts[i] = playerData.aUnitData[i].unitCount;
             }
@@ -1396,7 +1396,7 @@ public class GameSystems : Singleton<GameSystems>
         {
             for (int j = 0; j < numUnitProps; ++j)
             {
-                nativeArrayUnits[i,j] = (float)attackUnitsData[i].AsArray[j].AsFloat;
+                nativeArrayUnits[i,j] = attackUnitsData[i].AsArray[j].AsFloat;
             }
         }
         
@@ -1429,20 +1429,20 @@ public class GameSystems : Singleton<GameSystems>
         battleManager.prestigeWon = replayData.attackData[3];
         battleManager.defenderBattleReady = replayData.attackData[11];
 
-        FallingSkies.Constants.Allegiance attackerAllegiance = Singleton<GameSystems>.Instance.playerData.allegiance;
+        FallingSkies.Constants.Allegiance playerAllegiance = Singleton<GameSystems>.Instance.playerData.allegiance;
 
         FallingSkies.Constants.Allegiance attacker_allegiance;
         FallingSkies.Constants.Allegiance opponent_allegiance;
         
         if (attacker)
         {
-            attacker_allegiance = attackerAllegiance;
-            opponent_allegiance = (FallingSkies.Constants.Allegiance)(((int)attackerAllegiance + 1) % 2);
+            attacker_allegiance = playerAllegiance;
+            opponent_allegiance = (FallingSkies.Constants.Allegiance)(((int)playerAllegiance + 1) % 2);
         }
         else
         {
-            attacker_allegiance = (FallingSkies.Constants.Allegiance)(((int)attackerAllegiance + 1) % 2);
-            opponent_allegiance = attackerAllegiance;
+            attacker_allegiance = (FallingSkies.Constants.Allegiance)(((int)playerAllegiance + 1) % 2);
+            opponent_allegiance = playerAllegiance;
         }
 
         battleManager.attackerAllegiance = attacker_allegiance;
@@ -1465,7 +1465,7 @@ public class GameSystems : Singleton<GameSystems>
     public bool IsInTutorialMode()
     {
         // check here for tutorial terminal gating
-        if (playerData.tutorialStage < 10)
+        if (playerData.tutorialStage < (int)TutorialManager.ETutorialStage.Count)
         {
             return true;
         }
@@ -1632,7 +1632,7 @@ public class GameSystems : Singleton<GameSystems>
                 string state = localisationManager.GetString(string.Format("GC_state_{0}", playerData.conflictData.state));
                 string final_string = string.Format(battleStart_string, state);
 
-                float battleStart = (globalConflictEndTime - gameData.conflictTimes[1]) - GetCurrentTime();
+                float battleStart = (globalConflictEndTime - gameData.conflictTimes[(int)GameData.ConflictPhase.Battle]) - GetCurrentTime();
                 notificationManager.AddLocalNotification(final_string, battleStart);                
             }
             else

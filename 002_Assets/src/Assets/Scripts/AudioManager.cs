@@ -114,7 +114,7 @@ public class AudioManager : MonoBehaviour
 
             if (bMusicEnabled)
             {
-                PlayRandomMusicTrack(15, 19);
+                PlayRandomMusicTrack((int)MusicTracks.Anticipation1, (int)MusicTracks.Tutorial);
             }
             else
             {

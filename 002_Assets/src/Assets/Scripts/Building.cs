@@ -122,7 +122,7 @@ public class Building : Health
 		{
 			if ( BuildingManager.Instance.IsDefensiveType( type ) )
 			{
-				spriteAttachPoint = this.gameObject.AddComponent<tk2dSpriteAttachPoint>() as tk2dSpriteAttachPoint;
+				spriteAttachPoint = this.gameObject.AddComponent<tk2dSpriteAttachPoint>();
 			}
 		}
 
@@ -134,7 +134,7 @@ public class Building : Health
 		
 		if ( type != BuildingManager.BuildingType.Headquarters )
 		{
-			float reduction = 1.0f - (float) ( thisBuildingMaxHealth / maxEnergyCap );
+			float reduction = 1.0f - ( thisBuildingMaxHealth / maxEnergyCap );
 			energyRegenRate = thisBuildingMaxHealth/10.0f;
 			energyRegenRate *= reduction;
 		}	
@@ -416,7 +416,7 @@ public class Building : Health
 					//this is an arbitrary amount of accumulated damage to make sure we 
 					//only add the penalty after a certain amount of damage has been taken
 					int penaltyDelta = (int)(penaltyDeltaAccum);
-					penaltyDeltaAccum -= (int)(penaltyDelta);
+					penaltyDeltaAccum -= penaltyDelta;
 					if ( penaltyDelta > penalty )
 					{
 						penaltyDelta = penalty;

@@ -21,7 +21,7 @@ public class BuildingAcademy : Building
             if ( gameSystems.playerData.unitArchetypeTimeToUpgrade <= 0.0f )
 			{
                 gameSystems.playerData.aUnitLevels[ gameSystems.playerData.unitArchetypeUpgradingIndex ]++;
-                if (playerData.unitArchetypeUpgradingIndex == 6)
+                if (playerData.unitArchetypeUpgradingIndex == (int)ActorManager.Archetype.Healer)
                 {
                     AchievementManager.Instance.IncrementAchievementMax("ACH_UNITS4", gameSystems.playerData.aUnitLevels[ gameSystems.playerData.unitArchetypeUpgradingIndex ]);
                 }
@@ -43,7 +43,7 @@ public class BuildingAcademy : Building
 	{
         GameSystems gameSystems = GameSystems.Instance;
 
-		for ( int i = 0; i < 8; ++i)
+		for ( int i = 0; i < (int)ActorManager.Archetype.UnitCount; ++i)
 		{
             int timeToResearch = gameSystems.gameData.unitUpgradeTimes[i, 0];
             
@@ -54,7 +54,7 @@ public class BuildingAcademy : Building
                 {
                     if ( gameSystems.playerData.aUnitLevels[i] == 0 )
                     {
-                        if (i == 6)
+                        if (i == (int)ActorManager.Archetype.Healer)
                         {
                             AchievementManager.Instance.IncrementAchievement("ACH_UNITS4", 1);    
                         }

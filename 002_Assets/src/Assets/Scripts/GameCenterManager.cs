@@ -364,7 +364,7 @@ public class GameCenterManager : MonoBehaviour
 		//return progress if exists
 		if (achievement != null)
 		{
-			return (int)achievement.completedSteps;
+			return achievement.completedSteps;
 		}
 
 		return 0;
@@ -378,7 +378,7 @@ public class GameCenterManager : MonoBehaviour
 		//return steps if exists
 		if (achievement != null)
 		{
-			return (int)achievement.numberOfSteps;
+			return achievement.numberOfSteps;
 		}
 
 		return 0;

@@ -61,18 +61,18 @@ public class GameData
 	public int[] farmRates = new int[10];                      // Food earnings rate of the various collectors(each second).
 	public int[] mineRates = new int[10];                      // Metal earnings rate of the various collectors(each second).
 	
-	public int[,] unitHealth =  new int[9, 5];                 // Starting health points for all human units.
-	public int[,] unitDamage = new int[9, 5];                   // Attack damage for all human units.
-	public int[,] unitDamageBonus = new int[9, 2];              // Bonus attack damage for all human units against certain unit types [Infantry, Vehicle]..
-	public int[] unitPriorityTarget = new int[9];               // Non infantry
-	public float[,] unitAttackRate = new float[9, 5];            // Attack rates for all human units.
-	public int[,] unitAttackRange = new int[9, 5];               // Attack ranges for all human units.
-	public int[,] unitTimes = new int[9, 5];                      // Construction time for all human units.
-	public int[,] unitResearchAcademyLevels = new int[9, 5];       // Research academy level required for all human units.
-	public int[,] unitUpgradeTimes = new int[9, 5];                // Times to upgrade for all human units.
-	public int[,] unitUpgradeCosts = new int[9, 5];                // Upgrade costs for all human units.
-	public int[,] unitCosts = new int[9, 5];                      // Training costs for all human units.
-	public int[] unitSizes = new int[9];                         // Unit sizes for population limit.
+	public int[,] unitHealth =  new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                 // Starting health points for all human units.
+	public int[,] unitDamage = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                   // Attack damage for all human units.
+	public int[,] unitDamageBonus = new int[(int)ActorManager.Archetype.Count, 2];              // Bonus attack damage for all human units against certain unit types [Infantry, Vehicle]..
+	public int[] unitPriorityTarget = new int[(int)ActorManager.Archetype.Count];               // Non infantry
+	public float[,] unitAttackRate = new float[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];            // Attack rates for all human units.
+	public int[,] unitAttackRange = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];               // Attack ranges for all human units.
+	public int[,] unitTimes = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                      // Construction time for all human units.
+	public int[,] unitResearchAcademyLevels = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];       // Research academy level required for all human units.
+	public int[,] unitUpgradeTimes = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                // Times to upgrade for all human units.
+	public int[,] unitUpgradeCosts = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                // Upgrade costs for all human units.
+	public int[,] unitCosts = new int[(int)ActorManager.Archetype.Count, (int)ActorManager.ActorLevel.Count];                      // Training costs for all human units.
+	public int[] unitSizes = new int[(int)ActorManager.Archetype.Count];                         // Unit sizes for population limit.
 	public int[] unitLimits = new int[10];                        // Unit limits.
 	
 	public int[] nextAttackTargetCosts = new int[10];             // The amounts of prestige to spend to raise player status 1 level.

@@ -17,9 +17,9 @@ public class PlayerData
 	private int prestige_private;												// Player prestige.
 	private bool prestige_initialised = false;									// Player prestige initialised?
 	// Unit information.
-	public UnitData[] aUnitData = new UnitData[8];								// Unit data.
+	public UnitData[] aUnitData = new UnitData[(int)ActorManager.Archetype.UnitCount];								// Unit data.
 	public TrainingQueue[] unitTrainingQueues;									// Unit training queue, first array is barracks, second array is queue size(only 1 at the moment).
-	public int[] aUnitLevels = new int[8];										// Unit levels.
+	public int[] aUnitLevels = new int[(int)ActorManager.Archetype.UnitCount];										// Unit levels.
 	// Boosts.
 	public bool[] aBoosts = new bool[(int)PermaBoost.Count];					// Boosts.
 	// Tutorial stage.

@@ -209,8 +209,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 							resourceRhythm = BuildingManager.Instance.GetTotalMetalPerMinute();
 						}
 						
-						float oreRequiredPerMin = (resourceShortfall / resourceRhythm);
-						oreCost = Mathf.CeilToInt(oreRequiredPerMin * GameSystems.Instance.orePerMinCost);
+						float minutesToCollectResource = (resourceShortfall / resourceRhythm);
+						oreCost = Mathf.CeilToInt(minutesToCollectResource * GameSystems.Instance.orePerMinCost);
 						
 						LocalisationManager localMan = LocalisationManager.Instance;
 						
@@ -379,8 +379,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 				resourceRhythm = BuildingManager.Instance.GetTotalMetalPerMinute();
 			}
 			
-			float oreRequiredPerMin = (resourceShortfall / resourceRhythm);
-			oreCost = Mathf.CeilToInt(oreRequiredPerMin * GameSystems.Instance.orePerMinCost);
+			float minutesToCollectResource = (resourceShortfall / resourceRhythm);
+			oreCost = Mathf.CeilToInt(minutesToCollectResource * GameSystems.Instance.orePerMinCost);
 			
 			LocalisationManager localMan = LocalisationManager.Instance;
 			
@@ -735,13 +735,13 @@ public class ScreenBuildingUpgrade : StructureScreen
 	{
 		for (int buildingTypeID = 0; buildingTypeID < 13; ++buildingTypeID)
 		{
-			GameObject gameObject = upgradeUnlockPanels[buildingTypeID];
+			GameObject unlockPanel = upgradeUnlockPanels[buildingTypeID];
 			
-			if (gameObject)
+			if (unlockPanel)
 			{
-				UIBuildingUnlockPanel uiBuildingUnlockPanel = gameObject.GetComponent<UIBuildingUnlockPanel>();
+				UIBuildingUnlockPanel uiBuildingUnlockPanel = unlockPanel.GetComponent<UIBuildingUnlockPanel>();
 			
-				BuildingManager.BuildingType buildingType = (BuildingManager.BuildingType)building.type;
+				BuildingManager.BuildingType buildingType = building.type;
 				
 				if ((int)buildingType == buildingTypeID)
 				{
@@ -750,7 +750,7 @@ public class ScreenBuildingUpgrade : StructureScreen
 						uiBuildingUnlockPanel.Enable();
 					}
 					
-					gameObject.SetActive(true);
+					unlockPanel.SetActive(true);
 				}
 				else 
 				{
@@ -759,7 +759,7 @@ public class ScreenBuildingUpgrade : StructureScreen
 						uiBuildingUnlockPanel.Disable();
 					}
 					
-					gameObject.SetActive(false);
+					unlockPanel.SetActive(false);
 				}
 			}	
 		}
@@ -818,8 +818,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 		int buildingId = (int)building.type;
 		
 		float capacityMax = gameData.buildingCapacities[buildingId, 9];
-		float capacityCurr = gameData.buildingCapacities[buildingId, (int)buildingLevel];
-		float capacityUpgrade = gameData.buildingCapacities[buildingId, (int)buildingUpgradeLevel];
+		float capacityCurr = gameData.buildingCapacities[buildingId, buildingLevel];
+		float capacityUpgrade = gameData.buildingCapacities[buildingId, buildingUpgradeLevel];
 		
 		GameObject infoBar = infoBars[infoBarIndex];
 		if (infoBar)
@@ -887,8 +887,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 			}
 			
 			float healthMax = gameData.buildingHealth[buildingId, 9];
-			float healthCurr = gameData.buildingHealth[buildingId, (int)buildingLevel];
-			float healthUpgrade = gameData.buildingHealth[buildingId, (int)buildingUpgradeLevel];
+			float healthCurr = gameData.buildingHealth[buildingId, buildingLevel];
+			float healthUpgrade = gameData.buildingHealth[buildingId, buildingUpgradeLevel];
 			
 			tranformChild = infoBar.transform.FindChild("IncreaseText");
 			if (tranformChild)
@@ -923,14 +923,14 @@ public class ScreenBuildingUpgrade : StructureScreen
 		if (building.type == BuildingManager.BuildingType.Farm)
 		{
 			productionMax = (float)gameData.farmRates[9];
-			productionCurr = (float)gameData.farmRates[(int)buildingLevel];
-			productionUpgrade = (float)gameData.farmRates[(int)buildingUpgradeLevel];
+			productionCurr = (float)gameData.farmRates[buildingLevel];
+			productionUpgrade = (float)gameData.farmRates[buildingUpgradeLevel];
 		}
 		else if (building.type == BuildingManager.BuildingType.MetalMine)
 		{
 			productionMax = (float)gameData.mineRates[9];
-			productionCurr = (float)gameData.mineRates[(int)buildingLevel];
-			productionUpgrade = (float)gameData.mineRates[(int)buildingUpgradeLevel];
+			productionCurr = (float)gameData.mineRates[buildingLevel];
+			productionUpgrade = (float)gameData.mineRates[buildingUpgradeLevel];
 		}
 		
 		GameObject infoBar = infoBars[(int)InfoBar.B];
@@ -999,8 +999,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 			}
 			
 			float damageMax = gameData.buildingAttackDamage[buildingId, 9];
-			float damageCurr = gameData.buildingAttackDamage[buildingId, (int)buildingLevel];
-			float damageUpgrade = gameData.buildingAttackDamage[buildingId, (int)buildingUpgradeLevel];
+			float damageCurr = gameData.buildingAttackDamage[buildingId, buildingLevel];
+			float damageUpgrade = gameData.buildingAttackDamage[buildingId, buildingUpgradeLevel];
 			
 			tranformChild = infoBar.transform.FindChild("IncreaseText");
 			if (tranformChild)
@@ -1048,8 +1048,8 @@ public class ScreenBuildingUpgrade : StructureScreen
 			}
 			
 			float unitCapacityMax = gameData.unitLimits[9];
-			float unitCapacityCurr = gameData.unitLimits[(int)buildingLevel];
-			float unitCapacityUpgrade = gameData.unitLimits[(int)buildingUpgradeLevel];
+			float unitCapacityCurr = gameData.unitLimits[buildingLevel];
+			float unitCapacityUpgrade = gameData.unitLimits[buildingUpgradeLevel];
 			
 			tranformChild = infoBar.transform.FindChild("IncreaseText");
 			if (tranformChild)
@@ -1104,15 +1104,15 @@ public class ScreenBuildingUpgrade : StructureScreen
 		
 		GameObject building = null;
 		
-		int allegianceOffset = (int)buildingType * 10;
+		int prefabIndex = (int)buildingType * 10;
 		
 		switch (allegiance)
 		{
 		case FallingSkies.Constants.Allegiance.Human:
-			building = BuildingManager.Instance.buildingHumanPrefabs[allegianceOffset];
+			building = BuildingManager.Instance.buildingHumanPrefabs[prefabIndex];
 			break;
 		case FallingSkies.Constants.Allegiance.Alien:
-			building = BuildingManager.Instance.buildingAlienPrefabs[allegianceOffset];
+			building = BuildingManager.Instance.buildingAlienPrefabs[prefabIndex];
 			break;
 		}
 		
@@ -1257,7 +1257,7 @@ public class ScreenBuildingUpgrade : StructureScreen
 		
 		int numberUnlocked = 0;
 		
-		for (int unitArchetype = 0; unitArchetype < 8; ++unitArchetype)
+		for (int unitArchetype = 0; unitArchetype < (int)ActorManager.Archetype.UnitCount; ++unitArchetype)
 		{
 			for (int level = 0; level < 5; ++level)
 			{

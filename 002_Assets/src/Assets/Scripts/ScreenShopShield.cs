@@ -293,7 +293,7 @@ public class ScreenShopShield : StructureScreen
             StructureController.Instance.PopToHUD();
 
             int shieldRemain = playerData.shieldTime - gameSystems.GetCurrentTime();
-            int hourRemain = (int)(shieldRemain / 60 / 60);
+            int hourRemain = shieldRemain / 60 / 60;
             AchievementManager.Instance.IncrementAchievementMax("ACH_MISC3", hourRemain);
             GoalManager.Instance.IncrementGoal("GOALD_ORE4", 1);
             

@@ -92,7 +92,7 @@ public class ScreenAcademy : StructureScreen
 		bool isResearchMaxedOut;
 		bool isButtonAvailable;
 		
-		int unitCount = 8;
+		int unitCount = (int)ActorManager.Archetype.UnitCount;
 		
 		// Only 8 units, infiltrator is different
 		unitResearchButtonClickedDelegates 	= new UIUnitResearchButton.ResearchButtonClicked[unitCount];
@@ -296,7 +296,7 @@ public class ScreenAcademy : StructureScreen
 			}
 			
 			// Refresh all the buttons
-			int unitCount = 8;
+			int unitCount = (int)ActorManager.Archetype.UnitCount;
 			bool isUnitLocked = false;
 			for (int i=0; i<unitCount; i++)
 			{
@@ -509,7 +509,7 @@ public class ScreenAcademy : StructureScreen
 		StructureController structureController = StructureController.Instance;
 		
 		GameSystems gameSystems = Singleton<GameSystems>.Instance;
-		int oreCost = Mathf.CeilToInt(gameSystems.playerData.unitArchetypeTimeToUpgrade / 60.0f * gameSystems.orePerMinCost);
+		int finishCost = Mathf.CeilToInt(gameSystems.playerData.unitArchetypeTimeToUpgrade / 60.0f * gameSystems.orePerMinCost);
 		
 		// Ask for confirmation
 		structureController.PushScreen(ScreenConfirmOre.screenName);
@@ -522,8 +522,8 @@ public class ScreenAcademy : StructureScreen
 		screenConfirmOre.InitialiseElements
 		(
 			title.ToUpper(), 
-			string.Format(text, oreCost),
-			oreCost, 
+			string.Format(text, finishCost),
+			finishCost, 
 			UnitFinishNow
 		);		
 	}
@@ -531,19 +531,19 @@ public class ScreenAcademy : StructureScreen
 	private void UnitFinishNow()
 	{
 		GameSystems gameSystems = Singleton<GameSystems>.Instance;
-		int oreCost = Mathf.CeilToInt(gameSystems.playerData.unitArchetypeTimeToUpgrade / 60.0f * gameSystems.orePerMinCost);
+		int finishCost = Mathf.CeilToInt(gameSystems.playerData.unitArchetypeTimeToUpgrade / 60.0f * gameSystems.orePerMinCost);
 		
 		StructureController.Instance.PopScreen();
 		
 		// Pay the ore
-		if (oreCost <= gameSystems.playerData.ore)
+		if (finishCost <= gameSystems.playerData.ore)
 		{
 			Web web = new Web();
 			Singleton<GameSystems>.Instance.StartCoroutine(web.UnitUpgradeSpeedup(gameSystems.playerData.unitArchetypeUpgradingIndex));
 		
 			gameSystems.playerData.unitArchetypeTimeToUpgrade = 0.0f;
 			
-			gameSystems.playerData.ore = gameSystems.playerData.ore - oreCost;
+			gameSystems.playerData.ore = gameSystems.playerData.ore - finishCost;
 			gameSystems.uiHud.UpdateGaugeOre(gameSystems.playerData);
 			
 			// Remove notification
@@ -609,7 +609,7 @@ public class ScreenAcademy : StructureScreen
 			
 			// Clean up
 			// Stop all other buttons from upgrading
-			int unitCount = 8;
+			int unitCount = (int)ActorManager.Archetype.UnitCount;
 			for (int i=0; i<unitCount; i++)
 			{
 				UIUnitResearchButton uiUnitResearchButton = unitResearchButtons[i].GetComponent<UIUnitResearchButton>();

@@ -82,7 +82,7 @@ public class UIBattleHUD : StructureScreen
 		//Scale the HUD based on the resolution.
 		GameObject objCamera = GameObject.FindWithTag("tk2dCameraUI");
 		tk2dCamera tk2dCameraUI = objCamera.GetComponent<tk2dCamera>();
-		float multiplierH = Mathf.Pow((1536.0f / (float)tk2dCameraUI.TargetResolution.y), .2f);
+		float multiplierH = Mathf.Pow((1536.0f / tk2dCameraUI.TargetResolution.y), .2f);
 
 		for(int iChild = 0; iChild < this.gameObject.transform.childCount; iChild++)
 		{
@@ -501,9 +501,9 @@ public class UIBattleHUD : StructureScreen
 		   string buildingList = string.Empty;
 
 		   GameObject playerBuilding;
-			for(int building = 0; building < BuildingManager.Instance.GetPlayerBuildingCount(); building++)
+			for(int buildingIndex = 0; buildingIndex < BuildingManager.Instance.GetPlayerBuildingCount(); buildingIndex++)
 			{
-				playerBuilding = BuildingManager.Instance.GetPlayerBuilding(building);
+				playerBuilding = BuildingManager.Instance.GetPlayerBuilding(buildingIndex);
 
 				if(playerBuilding == null)
 					continue;
@@ -558,9 +558,9 @@ public class UIBattleHUD : StructureScreen
 
  			Web web					= new Web();
 
-			int prestigeRatio = battleManager.bIsSinglePlayerCampaign || battleManager.bIsTutorial ? 0 : battleManager.prestigeWon;
+			int prestigeWon = battleManager.bIsSinglePlayerCampaign || battleManager.bIsTutorial ? 0 : battleManager.prestigeWon;
 
-			Singleton<GameSystems>.Instance.StartCoroutine(web.AttackPostBattle(battleManager.battleId, battleManager.metalTaken, battleManager.foodTaken, battleManager.isVictory, prestigeRatio, battleManager.duration, buildingList, numDeaths, numHealerDeaths));
+			Singleton<GameSystems>.Instance.StartCoroutine(web.AttackPostBattle(battleManager.battleId, battleManager.metalTaken, battleManager.foodTaken, battleManager.isVictory, prestigeWon, battleManager.duration, buildingList, numDeaths, numHealerDeaths));
 
 			if(battleManager.bIsSinglePlayerCampaign)
 			{
@@ -582,7 +582,7 @@ public class UIBattleHUD : StructureScreen
 
 			if(battleManager.isVictory > 0)
 			{
-				AudioManager.Instance.PlayRandomMusicTrack(20,25);
+				AudioManager.Instance.PlayRandomMusicTrack((int)AudioManager.MusicTracks.BattleEnd1, (int)AudioManager.MusicTracks.BattleEnd6);
 
 				//If we are in the single player campaign, we don't want to count the achievement for new bases...
 				if(!battleManager.bIsSinglePlayerCampaign && !battleManager.bIsTutorial)
@@ -654,42 +654,42 @@ public class UIBattleHUD : StructureScreen
 
 	private void PlayPrestigeSting1()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[7], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_1], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting2()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[8], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_2], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting3()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[9], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_3], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting4()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[10], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_4], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting5()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[11], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_5], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting6()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[12], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_6], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting7()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[13], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_7], Vector3.zero );
 	}
 
 	private void PlayPrestigeSting8()
 	{
-		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[14], Vector3.zero );
+		AudioManager.Instance.PlayOnceOff(AudioManager.Instance.music[(int)AudioManager.MusicTracks.Prestige_8], Vector3.zero );
 	}
 
 

@@ -50,33 +50,33 @@ public class UIDonateResourceType : MonoBehaviour {
 
 	public void InitialiseEvents() {
 		if (btnDonate) {
-			tk2dUIItem btnDonateCollider = btnDonate.GetComponent<tk2dUIItem> ();
-			btnDonateCollider.OnClick += BtnDonate_OnClick;
-			btnDonateCollider.OnUpUIItem += Item_OnUpUIItem;
-			btnDonateCollider.OnDownUIItem += Item_OnDownUIItem;
+			tk2dUIItem donateItem = btnDonate.GetComponent<tk2dUIItem> ();
+			donateItem.OnClick += BtnDonate_OnClick;
+			donateItem.OnUpUIItem += Item_OnUpUIItem;
+			donateItem.OnDownUIItem += Item_OnDownUIItem;
 		}
 
 		if (btnInfo) {
-			tk2dUIItem btnInfoCollider = btnInfo.GetComponent<tk2dUIItem> ();
-			btnInfoCollider.OnClickUIItem += btnInfoOnClick;
-			btnInfoCollider.OnUpUIItem += Item_OnUpUIItem;
-			btnInfoCollider.OnDownUIItem += Item_OnDownUIItem;
+			tk2dUIItem infoItem = btnInfo.GetComponent<tk2dUIItem> ();
+			infoItem.OnClickUIItem += btnInfoOnClick;
+			infoItem.OnUpUIItem += Item_OnUpUIItem;
+			infoItem.OnDownUIItem += Item_OnDownUIItem;
 		}
 	}
 
 	public void FinaliseEvents() {
 		if(btnDonate) {
-			tk2dUIItem btnDonateCollider = btnDonate.GetComponent<tk2dUIItem>();
-			btnDonateCollider.OnClick -= BtnDonate_OnClick;
-			btnDonateCollider.OnUpUIItem -= Item_OnUpUIItem;
-			btnDonateCollider.OnDownUIItem -= Item_OnDownUIItem;
+			tk2dUIItem donateItem = btnDonate.GetComponent<tk2dUIItem>();
+			donateItem.OnClick -= BtnDonate_OnClick;
+			donateItem.OnUpUIItem -= Item_OnUpUIItem;
+			donateItem.OnDownUIItem -= Item_OnDownUIItem;
 		}
 
 		if (btnInfo) {
-			tk2dUIItem btnInfoCollider = btnInfo.GetComponent<tk2dUIItem>();
-			btnInfoCollider.OnClickUIItem -= btnInfoOnClick;
-			btnInfoCollider.OnUpUIItem -= Item_OnUpUIItem;
-			btnInfoCollider.OnDownUIItem -= Item_OnDownUIItem;
+			tk2dUIItem infoItem = btnInfo.GetComponent<tk2dUIItem>();
+			infoItem.OnClickUIItem -= btnInfoOnClick;
+			infoItem.OnUpUIItem -= Item_OnUpUIItem;
+			infoItem.OnDownUIItem -= Item_OnDownUIItem;
 		}
 	}
 

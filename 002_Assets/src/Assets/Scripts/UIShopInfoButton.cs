@@ -32,16 +32,16 @@ public class UIShopInfoButton : MonoBehaviour
     
     private void InitialiseEvents()
     {
-        tk2dUIItem sprite = this.GetComponent<tk2dUIItem>();
-        sprite.OnDown += InfoButtonOnDown;
-        sprite.OnRelease += InfoButtonOnRelease;
+        tk2dUIItem uiItem = this.GetComponent<tk2dUIItem>();
+        uiItem.OnDown += InfoButtonOnDown;
+        uiItem.OnRelease += InfoButtonOnRelease;
     }
     
     private void FinaliseEvents()
     {
-        tk2dUIItem sprite = this.GetComponent<tk2dUIItem>();
-        sprite.OnDown -= InfoButtonOnDown;
-        sprite.OnRelease -= InfoButtonOnRelease;
+        tk2dUIItem uiItem = this.GetComponent<tk2dUIItem>();
+        uiItem.OnDown -= InfoButtonOnDown;
+        uiItem.OnRelease -= InfoButtonOnRelease;
     }
 
     private void InfoButtonOnDown()

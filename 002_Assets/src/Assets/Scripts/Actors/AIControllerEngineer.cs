@@ -181,7 +181,7 @@ public class AIControllerEngineer : AIController
   {
     if (targetList.Count > 0)
     {
-      MonoBehaviour first = targetList[0] as MonoBehaviour;
+      MonoBehaviour first = targetList[0];
       if (first != null)
       {
         return true;
@@ -279,7 +279,7 @@ public class AIControllerEngineer : AIController
                 
         float lastTime = Time.time;
         const int buildingTypeCount = 13;
-        const int invalidBuildingType = 3;
+        const int invalidBuildingType = (int)BuildingManager.BuildingType.Wall;
         for (int j = 0; j < buildingTypeCount; ++j)
         {
           if (j == invalidBuildingType)

@@ -12,40 +12,38 @@ public class BuildingCollectResourceIcon : MonoBehaviour
 
 	private void Start()
 	{
-		BuildingManager instance = BuildingManager.Instance;
-		GameSystems instance2 = Singleton<GameSystems>.Instance;
-		PlayerData playerData = instance2.playerData;
+		BuildingManager buildingManager = BuildingManager.Instance;
+		PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
 		resourceStoragesFullLast = false;
 		if (resourceType == BuildingManager.BuildingUpgradeResourceType.Food)
 		{
-			resourceStoragesFullLast = (playerData.food >= instance.GetTotalFoodCapacity());
+			resourceStoragesFullLast = (playerData.food >= buildingManager.GetTotalFoodCapacity());
 		}
 		else if (resourceType == BuildingManager.BuildingUpgradeResourceType.Metal)
 		{
-			resourceStoragesFullLast = (playerData.metal >= instance.GetTotalMetalCapacity());
+			resourceStoragesFullLast = (playerData.metal >= buildingManager.GetTotalMetalCapacity());
 		}
 		SetCollectResourceIconBackground(resourceStoragesFullLast);
 	}
 
 	private void Update()
 	{
-		BuildingManager instance = BuildingManager.Instance;
-		GameSystems instance2 = Singleton<GameSystems>.Instance;
-		PlayerData playerData = instance2.playerData;
-		bool value = false;
+		BuildingManager buildingManager = BuildingManager.Instance;
+		PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
+		bool resourceStoragesFull = false;
 		if (resourceType == BuildingManager.BuildingUpgradeResourceType.Food)
 		{
-			value = (playerData.food >= instance.GetTotalFoodCapacity());
+			resourceStoragesFull = (playerData.food >= buildingManager.GetTotalFoodCapacity());
 		}
 		else if (resourceType == BuildingManager.BuildingUpgradeResourceType.Metal)
 		{
-			value = (playerData.metal >= instance.GetTotalMetalCapacity());
+			resourceStoragesFull = (playerData.metal >= buildingManager.GetTotalMetalCapacity());
 		}
-		if (resourceStoragesFullLast != value)
+		if (resourceStoragesFullLast != resourceStoragesFull)
 		{
-			SetCollectResourceIconBackground(value);
+			SetCollectResourceIconBackground(resourceStoragesFull);
 		}
-		resourceStoragesFullLast = value;
+		resourceStoragesFullLast = resourceStoragesFull;
 	}
 
 	private void SetCollectResourceIconBackground(bool resourceStoragesFull)

@@ -95,20 +95,20 @@ public class UITrainUnitButton : MonoBehaviour
 		if(unitSprite)
 		{
 			Constants.Allegiance allegiance=Singleton<GameSystems>.Instance.playerData.allegiance;
-			string sprite_postfix=string.Empty;
+			string sprite_prefix=string.Empty;
 			if(Constants.Allegiance.Human==allegiance)
 			{
-				sprite_postfix="UI_Icon_H";
+				sprite_prefix="UI_Icon_H";
 			}
 			else if(Constants.Allegiance.Alien==allegiance)
 			{
-				sprite_postfix="UI_Icon_A";
+				sprite_prefix="UI_Icon_A";
 			}
 				
-			if(string.Empty!=sprite_postfix)
+			if(string.Empty!=sprite_prefix)
 			{
 				tk2dSprite sprite_component=unitSprite.GetComponent<tk2dSprite>();
-				sprite_component.SetSprite(string.Format("{0}{1}", sprite_postfix, unitArchetype.ToString()));
+				sprite_component.SetSprite(string.Format("{0}{1}", sprite_prefix, unitArchetype.ToString()));
 			}
 		}
 	}

@@ -67,8 +67,8 @@ public class UIHUD : StructureScreen
 		
 		// HACK: Scale based on height of view
 		GameObject	cameraGO = GameObject.FindWithTag ("tk2dCameraUI") ;
-		tk2dCamera	camera = (tk2dCamera)cameraGO.GetComponent<tk2dCamera>();
-		float fScale = Mathf.Pow (1536/camera.TargetResolution.y , 0.2f);
+		tk2dCamera	uiCamera = cameraGO.GetComponent<tk2dCamera>();
+		float fScale = Mathf.Pow (1536/uiCamera.TargetResolution.y , 0.2f);
 		
 		for (int i = 0; i < gameObject.transform.childCount; i++)
 			{
@@ -451,7 +451,7 @@ public class UIHUD : StructureScreen
 			structureController.PopScreen();
 			resourceShortfall = nextAttackResourceRequired - gameSystem.playerData.food;
 			nextAttackResourceRequired = gameSystem.playerData.food;
-			float timeToMake = (float)resourceShortfall / (float)foodPerMinute;
+			float timeToMake = (float)resourceShortfall / foodPerMinute;
 			oreCost = Mathf.CeilToInt(timeToMake * Singleton<GameSystems>.Instance.orePerMinCost);
 			structureController.PushScreen(ScreenConfirmOre.screenName);
 			GameObject			oreScreen = structureController.GetCurrentScreen();

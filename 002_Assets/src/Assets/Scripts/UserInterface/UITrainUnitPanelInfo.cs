@@ -58,9 +58,9 @@ public class UITrainUnitPanelInfo : MonoBehaviour
 	    tk2dSpriteCollectionData spriteData=spriteCollection.spriteCollection;
 					
 		Constants.Allegiance allegiance=Singleton<GameSystems>.Instance.playerData.allegiance;
-		string sprite_postfix= Constants.Allegiance.Human==allegiance ? "UI_Icon_H" : "UI_Icon_A";
-		string sprite_postfix_2="_Info";	
-		string spriteName=sprite_postfix+unitArchetype.ToString()+sprite_postfix_2;
+		string sprite_prefix= Constants.Allegiance.Human==allegiance ? "UI_Icon_H" : "UI_Icon_A";
+		string sprite_suffix="_Info";	
+		string spriteName=sprite_prefix+unitArchetype.ToString()+sprite_suffix;
 				
 		tk2dSprite sprite_component=unitSprite.GetComponent<tk2dSprite>();
 		sprite_component.SetSprite(spriteData, spriteName);
@@ -87,17 +87,17 @@ public class UITrainUnitPanelInfo : MonoBehaviour
 		
 		// damage
 		current=(float)gameData.unitDamage[unitArchetypeIndex, unitLevelIndex];
-		maximum=(float)gameData.unitDamage[unitArchetypeIndex,4];
+		maximum=(float)gameData.unitDamage[unitArchetypeIndex,(int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar( UITrainUnitPanelInfo.InfoBar.A,  current, maximum);
 		
 		// health
 		current=(float)gameData.unitHealth[unitArchetypeIndex, unitLevelIndex];
-		maximum=(float)gameData.unitHealth[unitArchetypeIndex,4];
+		maximum=(float)gameData.unitHealth[unitArchetypeIndex,(int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar( UITrainUnitPanelInfo.InfoBar.B,  current, maximum);
 		
 		// cost
 		current=(float)gameData.unitCosts[unitArchetypeIndex, unitLevelIndex];
-		maximum=(float)gameData.unitCosts[unitArchetypeIndex,4];
+		maximum=(float)gameData.unitCosts[unitArchetypeIndex,(int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar( UITrainUnitPanelInfo.InfoBar.C,  current, maximum);
 
 		// size
@@ -168,7 +168,7 @@ public class UITrainUnitPanelInfo : MonoBehaviour
 		if(UnitNameText)
 		{
 			// move the unit level text to the right of the unit type
-		    Vector3 unitLameLevelPosition=UnitNameText.transform.position;
+		    Vector3 unitLevelPosition=UnitNameText.transform.position;
 			tk2dTextMesh unit_name_mesh=UnitNameText.GetComponent<tk2dTextMesh>();
 			if(unit_name_mesh)
 			{
@@ -177,12 +177,12 @@ public class UITrainUnitPanelInfo : MonoBehaviour
 				unit_name_mesh.Commit();
 				
 				Vector2 unitNameLength=unit_name_mesh.GetMeshDimensionsForString(stringText);
-				unitLameLevelPosition.x+=unitNameLength.x+10; // 10 is a arbitrary offset for a little space between the unit name and the level text
+				unitLevelPosition.x+=unitNameLength.x+10; // 10 is a arbitrary offset for a little space between the unit name and the level text
 			}
 						
 			if(unitLevelText)
 			{
-				unitLevelText.transform.position=unitLameLevelPosition;
+				unitLevelText.transform.position=unitLevelPosition;
 			
 				tk2dTextMesh unitLevelMesh=unitLevelText.GetComponent<tk2dTextMesh>();
 				if(unitLevelMesh)

@@ -5,7 +5,7 @@ using UnityEngine;
 public class UITutorialHUD : StructureScreen
 {
 	private tk2dTextMesh tutorialText;
-	public TutorialArrow[] tutorialArrows = new TutorialArrow[2];
+	public TutorialArrow[] tutorialArrows = new TutorialArrow[(int)ETutorialArrow.Count];
 	private bool bStartCalled = false;
 	private Building pointerBuilding = null;
     
@@ -33,13 +33,13 @@ public class UITutorialHUD : StructureScreen
         {
             if(gameObject.name == "TutorialArrowPrimary")
             {
-                tutorialArrows[0].goRoot = (GameObject)gameObject;
-                tutorialArrows[0].tutorialArrow = ((GameObject)gameObject).GetComponentsInChildren<tk2dSprite> ()[0];
+                tutorialArrows[(int)ETutorialArrow.Primary].goRoot = (GameObject)gameObject;
+                tutorialArrows[(int)ETutorialArrow.Primary].tutorialArrow = ((GameObject)gameObject).GetComponentsInChildren<tk2dSprite> ()[0];
             }
             else if (gameObject.name == "TutorialArrowSecondary") 
             {
-                tutorialArrows[1].goRoot = (GameObject)gameObject;
-                tutorialArrows[1].tutorialArrow = ((GameObject)gameObject).GetComponentsInChildren<tk2dSprite> ()[0];
+                tutorialArrows[(int)ETutorialArrow.Secondary].goRoot = (GameObject)gameObject;
+                tutorialArrows[(int)ETutorialArrow.Secondary].tutorialArrow = ((GameObject)gameObject).GetComponentsInChildren<tk2dSprite> ()[0];
             }
         }
 		
@@ -130,14 +130,14 @@ public class UITutorialHUD : StructureScreen
 
 	public void ShowPointer(Building building)
 	{
-		tutorialArrows[0].goRoot.SetActive (true);
-		tutorialArrows[0].goRoot.transform.parent = this.transform;
-		tutorialArrows[0].goRoot.transform.localPosition = Vector3.zero;
+		tutorialArrows[(int)ETutorialArrow.Primary].goRoot.SetActive (true);
+		tutorialArrows[(int)ETutorialArrow.Primary].goRoot.transform.parent = this.transform;
+		tutorialArrows[(int)ETutorialArrow.Primary].goRoot.transform.localPosition = Vector3.zero;
 
 		pointerBuilding = building;
 		UpdatePointer ();
 
-		tutorialArrows[0].tutorialArrow.GetComponent<Renderer>().enabled = true;
+		tutorialArrows[(int)ETutorialArrow.Primary].tutorialArrow.GetComponent<Renderer>().enabled = true;
 	}
 	
 	public void UpdatePointer()
@@ -157,8 +157,8 @@ public class UITutorialHUD : StructureScreen
 			screenPosition.y = screenPosition.y/Screen.height*camera.ScreenExtents.height + camera.ScreenExtents.yMin;
 			screenPosition.z = 110.0f;
 			
-			tutorialArrows[0].goRoot.transform.position = screenPosition;
-			tutorialArrows[0].goRoot.transform.localScale = new Vector3( 1.0f, 1.0f, 1.0f);
+			tutorialArrows[(int)ETutorialArrow.Primary].goRoot.transform.position = screenPosition;
+			tutorialArrows[(int)ETutorialArrow.Primary].goRoot.transform.localScale = new Vector3( 1.0f, 1.0f, 1.0f);
 		}
 	}
 
@@ -166,17 +166,17 @@ public class UITutorialHUD : StructureScreen
 	{
         if(eArrow == ETutorialArrow.Primary || eArrow == ETutorialArrow.Count)
         {
-		    tutorialArrows[0].tutorialArrow.GetComponent<Renderer>().enabled = false;
-		    tutorialArrows[0].goRoot.transform.parent = this.transform;
-		    tutorialArrows[0].goRoot.SetActive(false);
+		    tutorialArrows[(int)ETutorialArrow.Primary].tutorialArrow.GetComponent<Renderer>().enabled = false;
+		    tutorialArrows[(int)ETutorialArrow.Primary].goRoot.transform.parent = this.transform;
+		    tutorialArrows[(int)ETutorialArrow.Primary].goRoot.SetActive(false);
 		    pointerBuilding = null;
         }
         
         if(eArrow == ETutorialArrow.Secondary || eArrow == ETutorialArrow.Count)
         {
-            tutorialArrows[1].tutorialArrow.GetComponent<Renderer>().enabled = false;
-		    tutorialArrows[1].goRoot.transform.parent = this.transform;
-		    tutorialArrows[1].goRoot.SetActive(false);
+            tutorialArrows[(int)ETutorialArrow.Secondary].tutorialArrow.GetComponent<Renderer>().enabled = false;
+		    tutorialArrows[(int)ETutorialArrow.Secondary].goRoot.transform.parent = this.transform;
+		    tutorialArrows[(int)ETutorialArrow.Secondary].goRoot.SetActive(false);
         }
 	}
 	

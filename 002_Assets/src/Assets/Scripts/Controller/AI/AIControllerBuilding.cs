@@ -142,8 +142,8 @@ public class AIControllerBuilding : MonoBehaviour
 		upRightCoord.gy = targetAttackRect.gy + targetAttackRect.gh;
 		
 		Vector3 attackRectCartesianBL = GridManager.Instance.GridCoordToCartesian(targetAttackRect.gx, targetAttackRect.gy);
-		Vector3 attackRectCartesianTL = GridManager.Instance.GridCoordToCartesian(upRightCoord);
-		worldPosCenter = (attackRectCartesianTL+attackRectCartesianBL) * 0.5f;
+		Vector3 attackRectCartesianTR = GridManager.Instance.GridCoordToCartesian(upRightCoord);
+		worldPosCenter = (attackRectCartesianTR+attackRectCartesianBL) * 0.5f;
 		worldPosFire = worldPosCenter;
 
 		// calculate the world pos of gun barrel hardpoint

@@ -188,7 +188,7 @@ public class ScreenUnitTraining : StructureScreen
 	public override void Disable() 
 	{
 		//Cleanup button events and resources
-		for(int index = 0; index < 8; index++)
+		for(int index = 0; index < (int)ActorManager.Archetype.UnitCount; index++)
 		{
 			if(trainUnitButtons[index])
 			{
@@ -216,7 +216,7 @@ public class ScreenUnitTraining : StructureScreen
 		PlayerData playerData = Singleton<GameSystems>.Instance.playerData;
 		List<ActorManager.Archetype> unitsTrainingArchetypeQueue = buildingBarracks.GetUnitTrainingArchetypeQueue();
 		
-		int trainUnitButtonCount = 8;
+		int trainUnitButtonCount = (int)ActorManager.Archetype.UnitCount;
 		int trainingQueueCount = unitsTrainingArchetypeQueue.Count;
 		
 		trainUnitButtonClickDelegates = new UITrainUnitButton.ButtonClicked[trainUnitButtons.Length];
@@ -882,9 +882,9 @@ public class ScreenUnitTraining : StructureScreen
 	
 	private int GetAlienOreRequiredToFinishNow()
 	{		
-		float minsRequired = buildingBarracks.GetTotalUnitTrainingTime();
-		minsRequired *= buildingBarracks.TrainingTimeMultiplier;
-		int oreRequiredToFinishNow = Mathf.CeilToInt((minsRequired / 60.0f) * Singleton<GameSystems>.Instance.orePerMinCost);
+		float secondsRequired = buildingBarracks.GetTotalUnitTrainingTime();
+		secondsRequired *= buildingBarracks.TrainingTimeMultiplier;
+		int oreRequiredToFinishNow = Mathf.CeilToInt((secondsRequired / 60.0f) * Singleton<GameSystems>.Instance.orePerMinCost);
 		
 		return oreRequiredToFinishNow;
 	}

@@ -198,11 +198,11 @@ public class ScreenShopBuilding : StructureScreen
                   textMesh.text = string.Format("{0}/{1}", built, limit);
                   textMesh.Commit();
 
-                  child.gameObject.SetActive(true);
+                  child.SetActive(true);
                 }
                 else
                 {
-                  child.gameObject.SetActive(false);
+                  child.SetActive(false);
                 }
               }
               break;
@@ -443,12 +443,12 @@ public class ScreenShopBuilding : StructureScreen
         BuildingManager buildingManager = BuildingManager.Instance;
         BuildingManager.BuildingType buildingType = (BuildingManager.BuildingType)purchaseButtonIndex;
 
-        UIShopButton playSoundAndShowInfoPanel = buildings[purchaseButtonIndex].GetComponent<UIShopButton>();
-        if (playSoundAndShowInfoPanel)
+        UIShopButton shopButton = buildings[purchaseButtonIndex].GetComponent<UIShopButton>();
+        if (shopButton)
         {
-          if (playSoundAndShowInfoPanel.InfoPanelVisible == true)
+          if (shopButton.InfoPanelVisible == true)
           {
-            playSoundAndShowInfoPanel.HideInfoPanel();
+            shopButton.HideInfoPanel();
             return;
           }
         }
@@ -471,18 +471,18 @@ public class ScreenShopBuilding : StructureScreen
           if (buildingManager.GetPlayerBuildingListCount(buildingType) == 0)
           {
             // Find first level limit that is above 0
-            int newLimit = 0;
-            for (; newLimit < gameData.buildingLimits.GetLength(1); ++newLimit)
+            int unlockLevel = 0;
+            for (; unlockLevel < gameData.buildingLimits.GetLength(1); ++unlockLevel)
             {
-              if (gameData.buildingLimits[(int)buildingType, newLimit] > 0)
+              if (gameData.buildingLimits[(int)buildingType, unlockLevel] > 0)
               {
                 break;
               }
             }
                 
-            if (newLimit < gameData.buildingLimits.GetLength(1))
+            if (unlockLevel < gameData.buildingLimits.GetLength(1))
             {
-              string str = locManager.GetString(((BuildingManager.BuildingLevel)newLimit).ToString());
+              string str = locManager.GetString(((BuildingManager.BuildingLevel)unlockLevel).ToString());
               StructureController.Instance.PushErrorMessage(string.Format(locManager.GetString("UpgradeBaseCampToUnlock"), str));
             }
             else
@@ -581,12 +581,12 @@ public class ScreenShopBuilding : StructureScreen
       PlayerData playerData = gameSystems.playerData;
 
       GameObject shopBtn = uiItem.gameObject;
-      UIShopButton playSoundAndShowInfoPanel = shopBtn.GetComponent<UIShopButton>();
-      if (playSoundAndShowInfoPanel)
+      UIShopButton shopButton = shopBtn.GetComponent<UIShopButton>();
+      if (shopButton)
       {
-        if (playSoundAndShowInfoPanel.InfoPanelVisible == true)
+        if (shopButton.InfoPanelVisible == true)
         {
-          playSoundAndShowInfoPanel.HideInfoPanel();
+          shopButton.HideInfoPanel();
           return;
         }
       }

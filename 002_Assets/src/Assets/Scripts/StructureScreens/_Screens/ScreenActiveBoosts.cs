@@ -99,16 +99,16 @@ public class ScreenActiveBoosts : StructureScreen
 			int numPanels = 0;
 			
 			if(j == 0)
-				numPanels = 6;
+				numPanels = (int)PlayerData.PermaBoost.Count;
 			else if(j == 1)
-				numPanels = 9;
+				numPanels = (int)PlayerData.GlobalConflictBoosts.Count;
 			
 			for(int i = 0; i < numPanels; i++)
 			{
 				if(j == 1)
 				{
-					int foodLevel = pData.aGlobalContributionLevel[0];
-					int metLevel = pData.aGlobalContributionLevel[1];
+					int foodLevel = pData.aGlobalContributionLevel[(int)ResourceType.Food];
+					int metLevel = pData.aGlobalContributionLevel[(int)ResourceType.Metal];
 					
 					if(
 						(	i == 0 && foodLevel > 1) ||

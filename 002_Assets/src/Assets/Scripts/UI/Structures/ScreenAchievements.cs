@@ -30,8 +30,8 @@ public class ScreenAchievements : StructureScreen
 		headerMiddleHeight += achievementHeaderPrefab.transform.FindChild("Top").GetComponent<tk2dSprite>().scale.y / 64.0f * 32.0f;
 		float footerMiddleHeight = achievementFooterPrefab.transform.FindChild("Middle").GetComponent<tk2dSprite>().scale.y / 64.0f * 32.0f;
 		footerMiddleHeight += achievementFooterPrefab.transform.FindChild("Top").GetComponent<tk2dSprite>().scale.y / 64.0f * 32.0f;
-		float claimRewardHeight = (float)64.0f;
-		float endOffset = (float)96.0f;
+		float claimRewardHeight = 64.0f;
+		float endOffset = 96.0f;
 		float maxHeight = (7.0f) * (headerMiddleHeight + footerMiddleHeight + (6.0f * panelMiddleHeight + claimRewardHeight)) + endOffset;
 		float scrollY = 0.5f * maxHeight - endOffset;
 		
@@ -233,8 +233,8 @@ public class ScreenAchievements : StructureScreen
 		GameObject logbook = StructureController.Instance.GetScreen(ScreenLogbook.screenName);
 		if(logbook != null)
 		{
-			ScreenLogbook screenLebook = logbook.GetComponentInChildren<ScreenLogbook>();
-			screenLebook.UpdateAlerts();
+			ScreenLogbook screenLogbook = logbook.GetComponentInChildren<ScreenLogbook>();
+			screenLogbook.UpdateAlerts();
 		}
 		
 		// Play sound
@@ -287,16 +287,16 @@ public class ScreenAchievements : StructureScreen
 			}
 			case "AchievementDesc":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(achievement.Key))
 				{
-					index2 = achievementsProgress[achievement.Key].rewarded;
+					rewarded = achievementsProgress[achievement.Key].rewarded;
 				}
 				tk2dTextMesh tk2dTextMesh = childObject.GetComponent<tk2dTextMesh>();
-				if(index2 < 3)
+				if(rewarded < 3)
 				{
 					string localisationKey = achievement.Key.Insert(achievement.Key.Length - 1,"_");
-					localisationKey = localisationKey.Insert(localisationKey.Length,string.Format("_Desc_{0}",index2+1));
+					localisationKey = localisationKey.Insert(localisationKey.Length,string.Format("_Desc_{0}",rewarded+1));
 					tk2dTextMesh.text = LocalisationManager.Instance.GetString(localisationKey);
 				}
 				else
@@ -308,52 +308,52 @@ public class ScreenAchievements : StructureScreen
 			}
 			case "Ribbon1":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(achievement.Key))
 				{
-					index2 = achievementsProgress[achievement.Key].rewarded;
+					rewarded = achievementsProgress[achievement.Key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 0 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 0 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 0 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 0 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "Ribbon2":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(achievement.Key))
 				{
-					index2 = achievementsProgress[achievement.Key].rewarded;
+					rewarded = achievementsProgress[achievement.Key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 1 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 1 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 1 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 1 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "Ribbon3":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(achievement.Key))
 				{
-					index2 = achievementsProgress[achievement.Key].rewarded;
+					rewarded = achievementsProgress[achievement.Key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 2 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 2 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 2 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 2 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "AchievementRewardAmount":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(achievement.Key))
 				{
-					index2 = achievementsProgress[achievement.Key].rewarded;
+					rewarded = achievementsProgress[achievement.Key].rewarded;
 				}
 				tk2dTextMesh tk2dTextMesh = childObject.GetComponent<tk2dTextMesh>();
-				if(index2 < 3)
+				if(rewarded < 3)
 				{
 					childObject.SetActive(true);
-					tk2dTextMesh.text = string.Format("{0:#,0}x", achievement.Value.reward[index2]);
+					tk2dTextMesh.text = string.Format("{0:#,0}x", achievement.Value.reward[rewarded]);
 					tk2dTextMesh.Commit();
 				}
 				else
@@ -558,16 +558,16 @@ public class ScreenAchievements : StructureScreen
 			{
 			case "AchievementDesc":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(key))
 				{
-					index2 = achievementsProgress[key].rewarded;
+					rewarded = achievementsProgress[key].rewarded;
 				}
 				tk2dTextMesh tk2dTextMesh = childObject.GetComponent<tk2dTextMesh>();
-				if(index2 < 3)
+				if(rewarded < 3)
 				{
 					string localisationKey = key.Insert(key.Length - 1,"_");
-					localisationKey = localisationKey.Insert(localisationKey.Length,string.Format("_Desc_{0}",index2+1));
+					localisationKey = localisationKey.Insert(localisationKey.Length,string.Format("_Desc_{0}",rewarded+1));
 					tk2dTextMesh.text = LocalisationManager.Instance.GetString(localisationKey);
 				}
 				else
@@ -579,52 +579,52 @@ public class ScreenAchievements : StructureScreen
 			}
 			case "Ribbon1":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(key))
 				{
-					index2 = achievementsProgress[key].rewarded;
+					rewarded = achievementsProgress[key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 0 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 0 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 0 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 0 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "Ribbon2":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(key))
 				{
-					index2 = achievementsProgress[key].rewarded;
+					rewarded = achievementsProgress[key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 1 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 1 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 1 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 1 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "Ribbon3":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(key))
 				{
-					index2 = achievementsProgress[key].rewarded;
+					rewarded = achievementsProgress[key].rewarded;
 				}
 				tk2dSprite tk2dSprite = childObject.GetComponent<tk2dSprite>();
-				tk2dSprite.color = index2 > 2 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
-				tk2dSprite.spriteId = index2 > 2 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
+				tk2dSprite.color = rewarded > 2 ? Color.white : new Color(1.0f,1.0f,1.0f,0.5f);
+				tk2dSprite.spriteId = rewarded > 2 ? tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_01") : tk2dSprite.GetSpriteIdByName("UI_AchiveRibbon_02");
 				break;
 			}
 			case "AchievementRewardAmount":
 			{
-				int index2 = 0;
+				int rewarded = 0;
 				if(achievementsProgress.ContainsKey(key))
 				{
-					index2 = achievementsProgress[key].rewarded;
+					rewarded = achievementsProgress[key].rewarded;
 				}
 				tk2dTextMesh tk2dTextMesh = childObject.GetComponent<tk2dTextMesh>();
-				if(index2 < 3)
+				if(rewarded < 3)
 				{
 					childObject.SetActive(true);
-					tk2dTextMesh.text = string.Format("{0:#,0}x", achievements[key].reward[index2]);
+					tk2dTextMesh.text = string.Format("{0:#,0}x", achievements[key].reward[rewarded]);
 					tk2dTextMesh.Commit();
 				}
 				else

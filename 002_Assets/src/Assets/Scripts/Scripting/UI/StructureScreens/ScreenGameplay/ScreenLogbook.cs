@@ -265,11 +265,11 @@ public class ScreenLogbook : StructureScreen
                 UIShader.Enable(currentButton, "Torus/Monochrome");
             }
 
-            BoxCollider button = currentButton.GetComponent<BoxCollider>();
+            BoxCollider buttonCollider = currentButton.GetComponent<BoxCollider>();
 
-            if (button)
+            if (buttonCollider)
             {
-                button.enabled = enable;
+                buttonCollider.enabled = enable;
             }
         }
     }

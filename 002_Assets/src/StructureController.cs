@@ -416,17 +416,17 @@ public class StructureController : MonoBehaviour
 			go.transform.localPosition = go.transform.localPosition + new Vector3(0, 100, 0);
 		}
 		
-		GameObject goY = Instantiate(errorMessagePrefab) as GameObject;
-        goY.transform.parent = errorMessageAnchor.transform;
-		goY.transform.localPosition = errorMessagePrefab.transform.localPosition;
+		GameObject messageObject = Instantiate(errorMessagePrefab) as GameObject;
+        messageObject.transform.parent = errorMessageAnchor.transform;
+		messageObject.transform.localPosition = errorMessagePrefab.transform.localPosition;
 		
-		tk2dTextMesh goYText = goY.GetComponent<tk2dTextMesh>();
-		goYText.text = message;
+		tk2dTextMesh messageText = messageObject.GetComponent<tk2dTextMesh>();
+		messageText.text = message;
 		if (blueText == true)
 		{
-			goYText.color = new Color(0.172f, 0.719f, 0.844f);
+			messageText.color = new Color(0.172f, 0.719f, 0.844f);
 		}
-		goYText.Commit();
+		messageText.Commit();
 		
 		if (errorMessages.Count == 5)
 		{
@@ -434,7 +434,7 @@ public class StructureController : MonoBehaviour
 			errorMessages.RemoveAt(0);
 		}
 		
-		errorMessages.Add(new ErrorMessage(goY, 5.0f));
+		errorMessages.Add(new ErrorMessage(messageObject, 5.0f));
 		
 		AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.UnAvailable, Vector3.zero);
 	}

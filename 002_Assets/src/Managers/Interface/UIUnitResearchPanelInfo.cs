@@ -60,15 +60,15 @@ public class UIUnitResearchPanelInfo : UIUnitResearchPanel {
 
 		currentLevelIndex = Mathf.Max((unitLevel - 1), 0);
 		progressCurr = gameData.unitDamage[unitArchetypeIndex, currentLevelIndex];
-		progressMax = gameData.unitDamage[unitArchetypeIndex, 4];
+		progressMax = gameData.unitDamage[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.A, progressCurr, progressMax);
 
 		progressCurr = gameData.unitHealth[unitArchetypeIndex, currentLevelIndex];
-		progressMax = gameData.unitHealth[unitArchetypeIndex, 4];
+		progressMax = gameData.unitHealth[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.B, progressCurr, progressMax);
 
 		progressCurr = gameData.unitCosts[unitArchetypeIndex, currentLevelIndex];
-		progressMax = gameData.unitCosts[unitArchetypeIndex, 4];
+		progressMax = gameData.unitCosts[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.C, progressCurr, progressMax);
 
 		progressCurr = gameData.unitSizes[unitArchetypeIndex];
@@ -155,8 +155,8 @@ public class UIUnitResearchPanelInfo : UIUnitResearchPanel {
 		if (UnitDescriptionText) {
 			textMesh = UnitDescriptionText.GetComponent<tk2dTextMesh>();
 			if (textMesh) {
-				string infoPrefix = "_info";
-				textMesh.text = LocalisationManager.Instance.GetString(archetypePrefix + unitArchetype.ToString() + infoPrefix);
+				string infoSuffix = "_info";
+				textMesh.text = LocalisationManager.Instance.GetString(archetypePrefix + unitArchetype.ToString() + infoSuffix);
 				textMesh.Commit();
 			}
 		}

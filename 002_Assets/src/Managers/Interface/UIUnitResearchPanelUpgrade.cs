@@ -140,17 +140,17 @@ public class UIUnitResearchPanelUpgrade : UIUnitResearchPanel {
 		currentLevelIndex = Mathf.Max((unitLevel - 1), 0);
 		progressCurr = gameData.unitDamage[unitArchetypeIndex, currentLevelIndex];
 		progressNext = (unitLevel > 0 ? gameData.unitDamage[unitArchetypeIndex, unitLevel] : progressCurr);
-		progressMax = gameData.unitDamage[unitArchetypeIndex, 4];
+		progressMax = gameData.unitDamage[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.A, progressCurr, progressNext, progressMax);
 
 		progressCurr = gameData.unitHealth[unitArchetypeIndex, currentLevelIndex];
 		progressNext = (unitLevel > 0 ? gameData.unitHealth[unitArchetypeIndex, unitLevel] : progressCurr);
-		progressMax = gameData.unitHealth[unitArchetypeIndex, 4];
+		progressMax = gameData.unitHealth[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.B, progressCurr, progressNext, progressMax);
 
 		progressCurr = gameData.unitCosts[unitArchetypeIndex, currentLevelIndex];
 		progressNext = (unitLevel > 0 ? gameData.unitCosts[unitArchetypeIndex, unitLevel] : progressCurr);
-		progressMax = gameData.unitCosts[unitArchetypeIndex, 4];
+		progressMax = gameData.unitCosts[unitArchetypeIndex, (int)ActorManager.ActorLevel.Level_5];
 		UpdateInfoBar(InfoBar.C, progressCurr, progressNext, progressMax);
 	}
 

@@ -88,9 +88,9 @@ public class BattleManager : MonoBehaviour {
 
     public int[,] attackBuildingsData { get; set; }
 
-    public int[] aUnitCounts = new int[ 8 ];
-    public int[] aUnitLevels = new int[ 8 ];
-    public int[] aUnitsPlaced = new int[ 8 ];
+    public int[] aUnitCounts = new int[ (int)ActorManager.Archetype.UnitCount ];
+    public int[] aUnitLevels = new int[ (int)ActorManager.Archetype.UnitCount ];
+    public int[] aUnitsPlaced = new int[ (int)ActorManager.Archetype.UnitCount ];
 
     UIBattleHUD uiBattleHUD;
 
@@ -156,16 +156,16 @@ public class BattleManager : MonoBehaviour {
                 if(actors.ContainsKey( (ActorManager.Archetype)i))
                 {
                     // Add to existing list
-                    List<GameObject> list = actors[(ActorManager.Archetype)i];
-                    list.Add(gb);
+                    List<GameObject> actorsOfType = actors[(ActorManager.Archetype)i];
+                    actorsOfType.Add(gb);
                 }
                 else
                 {
                     // New list
-                    List<GameObject> list = new List<GameObject>();
-                    list.Add(gb);
+                    List<GameObject> actorsOfType = new List<GameObject>();
+                    actorsOfType.Add(gb);
 
-                    actors.Add((ActorManager.Archetype)i, list);
+                    actors.Add((ActorManager.Archetype)i, actorsOfType);
                 }
             }
         }
@@ -388,8 +388,8 @@ public class BattleManager : MonoBehaviour {
                 OnTargetDestroyed(b);
 
                 // Building destroyed sound/effect
-                AudioManager.Instance.PlayUIClipOnceOffRand(AudioManager.Instance.uiSounds[4], b.transform.position,0.05f);
-                AudioManager.Instance.PlayUIClipOnceOffRand(AudioManager.Instance.uiSounds[5], b.transform.position,0.05f);
+                AudioManager.Instance.PlayUIClipOnceOffRand(AudioManager.Instance.uiSounds[(int)AudioManager.UISounds.Building_Destroyed], b.transform.position,0.05f);
+                AudioManager.Instance.PlayUIClipOnceOffRand(AudioManager.Instance.uiSounds[(int)AudioManager.UISounds.Explosion], b.transform.position,0.05f);
                 Instance.StartCoroutine(EffectManager.Instance.PlayEffectBuildingDestroyed(b));
             }
         }
@@ -681,7 +681,7 @@ public class BattleManager : MonoBehaviour {
                         BusinessAnalyticsManager.Instance.SendScreenClickEvent("invade " + depUnitArchetype.ToString(), targetUserId.ToString(), mouseCart.x.ToString(), mouseCart.y.ToString());
 
                         // Adding level
-                        BusinessAnalyticsManager.Instance.SendCustomUserEvent("invade", GameSystems.Instance.GetUserIdString(), battleId.ToString(), depUnitArchetype.ToString(), targetUserId.ToString(), (int)(aUnitLevels[depUnitIndex]));
+                        BusinessAnalyticsManager.Instance.SendCustomUserEvent("invade", GameSystems.Instance.GetUserIdString(), battleId.ToString(), depUnitArchetype.ToString(), targetUserId.ToString(), aUnitLevels[depUnitIndex]);
                     }
                 }
                 else
@@ -692,7 +692,7 @@ public class BattleManager : MonoBehaviour {
         }
     }
 
-    GameObject EnableActor(ActorManager.Archetype archetype, ActorManager.ActorLevel level, Vector3 worldPosition, int name = -1) {
+    GameObject EnableActor(ActorManager.Archetype archetype, ActorManager.ActorLevel level, Vector3 worldPosition, int deploymentIndex = -1) {
         if(actors.ContainsKey(archetype)) {
             List<GameObject> actorsOfType = actors[archetype];
             if(actorsOfType != null) {
@@ -712,8 +712,8 @@ public class BattleManager : MonoBehaviour {
                     gb.SetActive(true);
 
                     // For replays, we give each actor a name, which is the current deployment count
-                    if (name != -1) {
-                        gb.name = name.ToString();
+                    if (deploymentIndex != -1) {
+                        gb.name = deploymentIndex.ToString();
                     }
 
                     mouseIso.z = GameSystems.GetGroundDepthZFromY(worldPosition.y) - 0.1f;

@@ -1579,16 +1579,16 @@ public class Web
 
 	public static void ParseJSONConflictStateData( out PlayerData.ConflictState conflictState, JSONNode node )
 	{
-		conflictState.state = (int)node[0].AsInt;
-		conflictState.humanWins = (int)node[1].AsInt;
-		conflictState.alienWins = (int)node[2].AsInt;
-		conflictState.humanFood = (int)node[3].AsInt;
-		conflictState.humanMetal = (int)node[4].AsInt;
-		conflictState.humanOre = (int)node[5].AsInt;
-		conflictState.alienFood = (int)node[6].AsInt;
-		conflictState.alienMetal = (int)node[7].AsInt;
-		conflictState.alienOre = (int)node[8].AsInt;
-		conflictState.endTime = (int)node[9].AsInt;
+		conflictState.state = node[0].AsInt;
+		conflictState.humanWins = node[1].AsInt;
+		conflictState.alienWins = node[2].AsInt;
+		conflictState.humanFood = node[3].AsInt;
+		conflictState.humanMetal = node[4].AsInt;
+		conflictState.humanOre = node[5].AsInt;
+		conflictState.alienFood = node[6].AsInt;
+		conflictState.alienMetal = node[7].AsInt;
+		conflictState.alienOre = node[8].AsInt;
+		conflictState.endTime = node[9].AsInt;
 		
 		if( conflictState.humanFood == conflictState.alienFood )
 		{
@@ -1626,12 +1626,12 @@ public class Web
 		int unitTrainingDataIndex = 0;
 		for( int i = 0; i < arrayLength; i++ )
 		{
-			int unitTypeIndex = node.AsArray[i][3].AsInt;
+			int barracksCellIndex = node.AsArray[i][3].AsInt;
 			int unitArchetype = node.AsArray[i][0].AsInt;
 			int unitTrainingCount = node.AsArray[i][1].AsInt;
 			int unitTrainingTimeInSeconds = node.AsArray[i][2].AsInt;
 
-			if( currentBarracksCellIndex == unitTypeIndex && unitTrainingCount > 0 )
+			if( currentBarracksCellIndex == barracksCellIndex && unitTrainingCount > 0 )
 			{
 				PlayerData.TrainingQueue.TrainingData trainingData = trainingQueue.unitTrainingDataList[unitTrainingDataIndex];
 				trainingData.unitArchetype = (ActorManager.Archetype)unitArchetype;

@@ -74,7 +74,7 @@ public class ScreenRaceSelect : StructureScreen
             UIShader.Disable(playButton,"Torus/Monochrome");
         }
         
-        choice = 1;
+        choice = (int)FallingSkies.Constants.Allegiance.Alien;
         
         AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.Click);
     }
@@ -88,7 +88,7 @@ public class ScreenRaceSelect : StructureScreen
             UIShader.Disable(playButton,"Torus/Monochrome");
         }
 
-        choice = 0;
+        choice = (int)FallingSkies.Constants.Allegiance.Human;
 
         AudioManager.Instance.PlayOnceOff(AudioManager.Sounds.Click);
     }

@@ -167,19 +167,19 @@ public class ScreenSettings : StructureScreen
 
         // Create a camera stack
         BoxCollider container = scrollableWindow.GetComponent<BoxCollider>();
-        GameObject golde=GameObject.FindWithTag("tk2dCameraUI");
+        GameObject cameraUIObject=GameObject.FindWithTag("tk2dCameraUI");
         windowCamera = new GameObject("WindowCamera");
         windowCamera.AddComponent<Camera>();
         tk2dCamera newCam = windowCamera.AddComponent<tk2dCamera>();
-        tk2dCamera baseCam = golde.GetComponent<tk2dCamera>();
+        tk2dCamera baseCam = cameraUIObject.GetComponent<tk2dCamera>();
         
         Vector4 region = new Vector4(baseCam.ScreenExtents.x,
                 scrollableWindow.transform.position.y - container.size.y*0.5f,
                 baseCam.ScreenExtents.width, container.size.y);
 
-        newCam.InheritConfig = golde.GetComponent<tk2dCamera>();
+        newCam.InheritConfig = cameraUIObject.GetComponent<tk2dCamera>();
         newCam.CameraSettings.clearFlags = CameraClearFlags.Depth;
-        newCam.CameraSettings.cullingMask = ((int)1)<<LayerMask.NameToLayer("Window");
+        newCam.CameraSettings.cullingMask = 1<<LayerMask.NameToLayer("Window");
         newCam.CameraSettings.depth= newCam.CameraSettings.depth+1;
         newCam.viewportClippingEnabled=true;
         newCam.CameraSettings.nearClipPlane = -10;

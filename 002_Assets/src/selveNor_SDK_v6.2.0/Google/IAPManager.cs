@@ -16,8 +16,8 @@ public class IAPManager : MonoBehaviour
 
 	public void GetProductData()
 	{
-		string[] skus = new string[] {"alienore_002m", "alienore_003m", "alienore_004m", "alienore_005m", "alienore_006m"};
-		GoogleIAB.queryInventory( skus );
+		string[] productIds = new string[] {"alienore_002m", "alienore_003m", "alienore_004m", "alienore_005m", "alienore_006m"};
+		GoogleIAB.queryInventory( productIds );
 	}
 
 	public void AddPurchaseSucceededCallback (Action<GooglePurchase> callback)

@@ -31,9 +31,9 @@ public class UIUnitTrainingProgressBar : MonoBehaviour {
 
 		GameSystems gameSystems = GameSystems.Instance;
 		PlayerData playerData = gameSystems.playerData;
-		string allegiance = playerData.allegiance == Constants.Allegiance.Human ? "UI_Icon_H" : "UI_Icon_A";
-		allegiance += unitTrainingArchetype.ToString();
-		sprite.SetSprite(spriteCollectionData, allegiance);
+		string spriteName = playerData.allegiance == Constants.Allegiance.Human ? "UI_Icon_H" : "UI_Icon_A";
+		spriteName += unitTrainingArchetype.ToString();
+		sprite.SetSprite(spriteCollectionData, spriteName);
 	}
 
 	public void UpdateUnitCapacity(Building building, int unitCapacity) {

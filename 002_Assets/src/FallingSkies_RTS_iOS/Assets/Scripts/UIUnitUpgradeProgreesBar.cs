@@ -22,9 +22,9 @@ public class UIUnitUpgradeProgressBar : MonoBehaviour {
 
 		GameSystems gameSystems = GameSystems.Instance;
 		PlayerData playerData = gameSystems.playerData;
-		string allegiance = playerData.allegiance == Constants.Allegiance.Human ? "UI_Icon_H" : "UI_Icon_A";
-		allegiance += ((ActorManager.Archetype)playerData.unitArchetypeUpgradingIndex).ToString();
-		sprite.SetSprite(spriteCollectionData, allegiance);
+		string spriteName = playerData.allegiance == Constants.Allegiance.Human ? "UI_Icon_H" : "UI_Icon_A";
+		spriteName += ((ActorManager.Archetype)playerData.unitArchetypeUpgradingIndex).ToString();
+		sprite.SetSprite(spriteCollectionData, spriteName);
 	}
 
 	// Update is called once per frame

@@ -20,21 +20,21 @@ public class UIUntrainUnitButton : MonoBehaviour {
 
 	void InitialiseEvents() {
 		if (minusButton) {
-			tk2dUIItem plusButtonItem = minusButton.GetComponent<tk2dUIItem>();
-			plusButtonItem.OnDown += ButtonDown;
-			plusButtonItem.OnRelease += ButtonUp;
-			plusButtonItem.OnDownUIItem += Item_OnDownUIItem;
-			plusButtonItem.OnUpUIItem += Item_OnUpUIItem;
+			tk2dUIItem minusButtonItem = minusButton.GetComponent<tk2dUIItem>();
+			minusButtonItem.OnDown += ButtonDown;
+			minusButtonItem.OnRelease += ButtonUp;
+			minusButtonItem.OnDownUIItem += Item_OnDownUIItem;
+			minusButtonItem.OnUpUIItem += Item_OnUpUIItem;
 		}
 	}
 
 	void FinaliseEvents() {
 		if (minusButton) {
-			tk2dUIItem plusButtonItem = minusButton.GetComponent<tk2dUIItem>();
-			plusButtonItem.OnRelease -= ButtonUp;
-			plusButtonItem.OnDown -= ButtonDown;
-			plusButtonItem.OnDownUIItem -= Item_OnDownUIItem;
-			plusButtonItem.OnUpUIItem -= Item_OnUpUIItem;
+			tk2dUIItem minusButtonItem = minusButton.GetComponent<tk2dUIItem>();
+			minusButtonItem.OnRelease -= ButtonUp;
+			minusButtonItem.OnDown -= ButtonDown;
+			minusButtonItem.OnDownUIItem -= Item_OnDownUIItem;
+			minusButtonItem.OnUpUIItem -= Item_OnUpUIItem;
 		}
 	}
 

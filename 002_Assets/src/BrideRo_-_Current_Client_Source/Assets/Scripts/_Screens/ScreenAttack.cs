@@ -17,7 +17,7 @@ public class ScreenAttack : StructureScreen
 	public tk2dTextMesh s4CampaignProgressText;
 	public tk2dTextMesh s4CampaignDescriptionText;
 	private double unlockTimer = 0;
-	private int nextLockedMissionTimer;
+	private int nextLockedMissionIndex;
 	private int nextAttackResourceRequired;
 	private int resourceShortfall;
 	private int oreCost;
@@ -30,9 +30,9 @@ public class ScreenAttack : StructureScreen
 			UpdateTimerText();
 			if(unlockTimer <= 0)
 			{
-				nextLockedMissionTimer++;
+				nextLockedMissionIndex++;
 				
-				if(nextLockedMissionTimer == 9)
+				if(nextLockedMissionIndex == 9)
 				{
 					s4CampaignDescriptionText.text = "All missions have been unlocked!";
 					s4CampaignDescriptionText.Commit();
@@ -40,7 +40,7 @@ public class ScreenAttack : StructureScreen
 				}
 				else
 				{
-					unlockTimer = GameSystems.Instance.gameData.campaignS4UnlockTimes[nextLockedMissionTimer] -
+					unlockTimer = GameSystems.Instance.gameData.campaignS4UnlockTimes[nextLockedMissionIndex] -
 						GameSystems.Instance.GetCurrentTime();
 				}
 			}
@@ -101,12 +101,12 @@ public class ScreenAttack : StructureScreen
 		}
 		if(campaignProgressText)
 		{
-			PlayerData.CampaignData[] array = playerData.aCampaignData;
-			int count = array.Length;
+			PlayerData.CampaignData[] campaignData = playerData.aCampaignData;
+			int count = campaignData.Length;
 			
 			for(int i = 0; i < count; i++)
 			{
-				if(array[i].complete == 0)
+				if(campaignData[i].complete == 0)
 				{
 					break;
 				}
@@ -119,13 +119,13 @@ public class ScreenAttack : StructureScreen
 		}
 		if(s4CampaignProgressText)
 		{
-			PlayerData.CampaignData[] array = playerData.aCampaignDataS4;
-			int count = array.Length;
+			PlayerData.CampaignData[] campaignDataS4 = playerData.aCampaignDataS4;
+			int count = campaignDataS4.Length;
 			int campaignProgressS4 = 0;
 			
 			for(int i = 0; i < count; i++)
 			{
-				if(array[i].complete == 0)
+				if(campaignDataS4[i].complete == 0)
 				{
 					break;
 				}
@@ -138,17 +138,17 @@ public class ScreenAttack : StructureScreen
 		}
 		
 		unlockTimer = 0;
-		nextLockedMissionTimer = 9;
+		nextLockedMissionIndex = 9;
 		for(int i = 0; i < gameData.campaignS4UnlockTimes.Length; i++)
 		{
 			if(instance.GetCurrentTime() < gameData.campaignS4UnlockTimes[i])
 			{
 				unlockTimer = gameData.campaignS4UnlockTimes[i] - instance.GetCurrentTime();
-				nextLockedMissionTimer = i;
+				nextLockedMissionIndex = i;
 				break;
 			}
 		}
-		if(nextLockedMissionTimer == 9)
+		if(nextLockedMissionIndex == 9)
 		{
 			s4CampaignDescriptionText.text = "All missions have been unlocked!";
 			s4CampaignDescriptionText.Commit();
@@ -298,9 +298,9 @@ public class ScreenAttack : StructureScreen
 		{
 			// Push the 'not enough ore' warning
 			structureController.PushScreen(ScreenConfirmEnterShop.screenName);
-			var screenShopAlienOre = structureController.GetCurrentScreen();
-			var shopAlienOre = screenShopAlienOre.GetComponent<ScreenConfirmEnterShop>();
-			shopAlienOre.InitialiseElements(
+			var screen = structureController.GetCurrentScreen();
+			var confirmEnterShop = screen.GetComponent<ScreenConfirmEnterShop>();
+			confirmEnterShop.InitialiseElements(
 				LocalisationManager.Instance.GetString("ScreenConfirmEnterShop_NotEnoughOre_Title"), 
 				LocalisationManager.Instance.GetString("ScreenConfirmEnterShop_NotEnoughOre_Body"), 
 				LocalisationManager.Instance.GetString("ScreenConfirmEnterShop_NotEnoughOre_Button"),
@@ -358,14 +358,14 @@ public class ScreenAttack : StructureScreen
 		
 		structureController.PushScreen(ScreenPromptOkCancel.screenName);
 		var prompt = structureController.GetCurrentScreen();
-		var ok = prompt.GetComponent<ScreenPromptOkCancel>();
+		var promptOkCancel = prompt.GetComponent<ScreenPromptOkCancel>();
 		
 		// Get the popup text
 		string screenTitle = localisationManager.GetString("ScreenPromptOkCancel_ShieldActive_Title");
 		string screenText = localisationManager.GetString("ScreenPromptOkCancel_ShieldActive_Text");
 		
-		ok.InitialiseElements(screenTitle, screenText, AttackVerification_Shield_Finish);
-		ok.Parent = gameObject;
+		promptOkCancel.InitialiseElements(screenTitle, screenText, AttackVerification_Shield_Finish);
+		promptOkCancel.Parent = gameObject;
 	}
 	
 	private void AttackVerification_Shield_Finish ()
@@ -401,7 +401,7 @@ public class ScreenAttack : StructureScreen
 			this.resourceShortfall = this.nextAttackResourceRequired - playerData.food;
 			this.nextAttackResourceRequired -= this.resourceShortfall;
 			
-			float foodMinutesMissing = (float)(this.resourceShortfall) / foodPerMinute;
+			float foodMinutesMissing = this.resourceShortfall / foodPerMinute;
 			this.oreCost = Mathf.CeilToInt(foodMinutesMissing * GameSystems.Instance.orePerMinCost);
 			
 			structureController.PushScreen(ScreenConfirmOre.screenName);

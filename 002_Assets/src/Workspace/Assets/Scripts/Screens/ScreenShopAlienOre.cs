@@ -218,23 +218,23 @@ public class ScreenShopAlienOre : StructureScreen
         switch (productId)
         {
             case "alienore_002m":
-                alienOreReward = gameData.shopOreData[1].amount;
+                alienOreReward = gameData.shopOreData[(int)GameData.OreAmounts.BucketOfOre].amount;
                 break;
 
             case "alienore_003m":
-                alienOreReward = gameData.shopOreData[2].amount;
+                alienOreReward = gameData.shopOreData[(int)GameData.OreAmounts.BarrelOfOre].amount;
                 break;
 
             case "alienore_004m":
-                alienOreReward = gameData.shopOreData[3].amount;
+                alienOreReward = gameData.shopOreData[(int)GameData.OreAmounts.CrateOfOre].amount;
                 break;
 
             case "alienore_005m":
-                alienOreReward = gameData.shopOreData[4].amount;
+                alienOreReward = gameData.shopOreData[(int)GameData.OreAmounts.ContainerOfOre].amount;
                 break;
 
             case "alienore_006m":
-                alienOreReward = gameData.shopOreData[5].amount;
+                alienOreReward = gameData.shopOreData[(int)GameData.OreAmounts.TruckloadOfOre].amount;
                 break;
         }
 

@@ -296,37 +296,37 @@ public class ScreenBuildingInfo : StructureScreen {
 
 	void UpdateInforBarsForBaseCamp( Building building ) {
 				
-		UpdateInfoBarForResourceCapacity( 0, building, "Food Capacity: ", true );
-		UpdateInfoBarForResourceCapacity( 1, building, "Metal Capacity: ", true );
-		UpdateInfoBarForHealth( 2, building );
+		UpdateInfoBarForResourceCapacity( (int)InfoBar.A, building, "Food Capacity: ", true );
+		UpdateInfoBarForResourceCapacity( (int)InfoBar.B, building, "Metal Capacity: ", true );
+		UpdateInfoBarForHealth( (int)InfoBar.C, building );
 	}
 
 	void UpdateInforBarsForResourceGatherer( Building building ) {
-		UpdateInfoBarForResourceGeneration( 0, building, "Capacity: ", true );
-		UpdateInfoBarForProductionRate( 1, building );
-		UpdateInfoBarForHealth( 2, building );
+		UpdateInfoBarForResourceGeneration( (int)InfoBar.A, building, "Capacity: ", true );
+		UpdateInfoBarForProductionRate( (int)InfoBar.B, building );
+		UpdateInfoBarForHealth( (int)InfoBar.C, building );
 	}
 
 	void UpdateInforBarsForResourceStorage( Building building ) {
-		UpdateInfoBarForResourceCapacity( 0, building, "Capacity: ", true );		
-		UpdateInfoBarForHealth( 1, building );
+		UpdateInfoBarForResourceCapacity( (int)InfoBar.A, building, "Capacity: ", true );		
+		UpdateInfoBarForHealth( (int)InfoBar.B, building );
 		HideInfoBar( (int)InfoBar.C );
 	}
 
 	void UpdateInforBarsForTower( Building building ) {
-		UpdateInfoBarForDamage( 0, building );
-		UpdateInfoBarForHealth( 1, building );
+		UpdateInfoBarForDamage( (int)InfoBar.A, building );
+		UpdateInfoBarForHealth( (int)InfoBar.B, building );
 		HideInfoBar( (int)InfoBar.C );
 	}
 
 	void UpdateInforBarsForBarracks( Building building ) {		
-		UpdateInfoBarForUnitCapacity( 0, building );
-		UpdateInfoBarForHealth( 1, building );
+		UpdateInfoBarForUnitCapacity( (int)InfoBar.A, building );
+		UpdateInfoBarForHealth( (int)InfoBar.B, building );
 		HideInfoBar( (int)InfoBar.C );
 	}
 
 	void UpdateInforBarsForHealthOnly( Building building ) {
-		UpdateInfoBarForHealth( 0, building );
+		UpdateInfoBarForHealth( (int)InfoBar.A, building );
 		HideInfoBar( (int)InfoBar.B );
 		HideInfoBar( (int)InfoBar.C );
 	}
@@ -433,7 +433,7 @@ public class ScreenBuildingInfo : StructureScreen {
 			productionCurr = bldgResource.ProductionRate;
 		}
 				
-		GameObject productionBar = infoBars[ 1 ];
+		GameObject productionBar = infoBars[ (int)InfoBar.B ];
 		if( productionBar ) {
 			Transform productionTextSprite = productionBar.transform.FindChild( "Text" );
 			if( productionTextSprite ) {
@@ -489,18 +489,18 @@ public class ScreenBuildingInfo : StructureScreen {
 		if( unitCapacityBar ) {
 			Transform unitCapacityTextSprite = unitCapacityBar.transform.FindChild( "Text" );
 			if( unitCapacityTextSprite ) {
-				GameObject healthTextObject = unitCapacityTextSprite.gameObject;
-				if( healthTextObject ) {
-					tk2dTextMesh tm = healthTextObject.GetComponent<tk2dTextMesh>();
+				GameObject unitCapacityTextObject = unitCapacityTextSprite.gameObject;
+				if( unitCapacityTextObject ) {
+					tk2dTextMesh tm = unitCapacityTextObject.GetComponent<tk2dTextMesh>();
 					tm.text = LocalisationManager.Instance.GetString( "screen_building_upgrade_building_unit_capacity" );
 					tm.Commit();
 				}
 			}
 
-			float healthLimit = gameData.unitLimits[ 9 ];
-			float healthCurr = gameData.unitLimits[ Mathf.Max( bldgLevelIdx, 0 ) ];
+			float unitCapacityLimit = gameData.unitLimits[ 9 ];
+			float unitCapacityCurr = gameData.unitLimits[ Mathf.Max( bldgLevelIdx, 0 ) ];
 			
-			UpdateInfoBarProgressBar( unitCapacityBar, healthCurr, healthLimit );
+			UpdateInfoBarProgressBar( unitCapacityBar, unitCapacityCurr, unitCapacityLimit );
 
 			unitCapacityBar.SetActive( true );
 		}

@@ -111,7 +111,7 @@ public class AIController : MonoBehaviour
 
             seeker.startEndModifier.exactEndPoint = StartEndModifier.Exactness.Original;
 
-            if ((int)actor.archetype < 8 && !IsHealer())
+            if ((int)actor.archetype < (int)ActorManager.Archetype.UnitCount && !IsHealer())
             {
                 // Use the flood tracer for scouts and infantry.
                 bUseFloodTracer = true;
@@ -344,7 +344,7 @@ public class AIController : MonoBehaviour
                         if (bIsInGridRect && ChooseFinalDestination(out gcd))
                         {
                             int tag = Singleton<GridManager>.Instance.GetGridTag(gcd);
-                            if (tag == 0 || tag > 11)
+                            if (tag == (int)GridManager.AstarTag.BasicGround || tag > 11)
                             {
                                 worldMoveDest = Singleton<GridManager>.Instance.GridCoordToCartesian(gcd);
                                 worldMoveDest = CalculateOffsetDestination(worldMoveDest, tag);
@@ -423,15 +423,15 @@ public class AIController : MonoBehaviour
         }
     }
 
-    protected void GetRandomWorldPosInGridCell(GridManager.GridCoord gcd, out Vector3 worldPos)
+    protected void GetRandomWorldPosInGridCell(GridManager.GridCoord gcd, out Vector3 randomWorldPos)
     {
         float fGridCellSize = Singleton<GridManager>.Instance.gridCellSize * 0.5f;
         float fGridCellSizeHalf = fGridCellSize * 0.5f;
 
-        worldPos = Singleton<GridManager>.Instance.GridCoordToCartesian(gcd);
-        worldPos.x += fGridCellSizeHalf - (float)(ActorManager.Instance.randDet.NextDouble() * fGridCellSize);
-        worldPos.y += fGridCellSizeHalf - (float)(ActorManager.Instance.randDet.NextDouble() * fGridCellSize);
-        worldPos.z = 0.0f;
+        randomWorldPos = Singleton<GridManager>.Instance.GridCoordToCartesian(gcd);
+        randomWorldPos.x += fGridCellSizeHalf - (float)(ActorManager.Instance.randDet.NextDouble() * fGridCellSize);
+        randomWorldPos.y += fGridCellSizeHalf - (float)(ActorManager.Instance.randDet.NextDouble() * fGridCellSize);
+        randomWorldPos.z = 0.0f;
     }
 
     protected void InitialiseCurrentTargetData(MonoBehaviour target)
@@ -457,11 +457,11 @@ public class AIController : MonoBehaviour
             buildingSize = building.GetBuildingSize();
         }
 
-        targetAttackRect.gx = (int)System.Math.Max(gridX - (attackRange), 0);
-        targetAttackRect.gy = (int)System.Math.Max(gridY - (attackRange), 0);
-        targetAttackRect.gw = (int)System.Math.Min(gridX + buildingSize + (attackRange), Singleton<GridManager>.Instance.gridWidth);
+        targetAttackRect.gx = System.Math.Max(gridX - (attackRange), 0);
+        targetAttackRect.gy = System.Math.Max(gridY - (attackRange), 0);
+        targetAttackRect.gw = System.Math.Min(gridX + buildingSize + (attackRange), Singleton<GridManager>.Instance.gridWidth);
         targetAttackRect.gw -= targetAttackRect.gx;
-        targetAttackRect.gh = (int)System.Math.Min(gridY + buildingSize + (attackRange), Singleton<GridManager>.Instance.gridHeight);
+        targetAttackRect.gh = System.Math.Min(gridY + buildingSize + (attackRange), Singleton<GridManager>.Instance.gridHeight);
         targetAttackRect.gh -= targetAttackRect.gy;
 
         GridManager.GridCoord gcd;
@@ -851,10 +851,10 @@ public class AIController : MonoBehaviour
                 FireTracerHealer(targetActor);
 
                 GridManager.GridCoord gcdTarget = targetActor.GetGridPosition();
-                int xl = (int)Mathf.Max(gcdTarget.gx - attackRange, 0);
-                int yl = (int)Mathf.Max(gcdTarget.gy - attackRange, 0);
-                int xu = (int)Mathf.Min(gcdTarget.gx + attackRange, Singleton<GridManager>.Instance.gridWidth - 1);
-                int yu = (int)Mathf.Min(gcdTarget.gy + attackRange, Singleton<GridManager>.Instance.gridHeight - 1);
+                int xl = Mathf.Max(gcdTarget.gx - attackRange, 0);
+                int yl = Mathf.Max(gcdTarget.gy - attackRange, 0);
+                int xu = Mathf.Min(gcdTarget.gx + attackRange, Singleton<GridManager>.Instance.gridWidth - 1);
+                int yu = Mathf.Min(gcdTarget.gy + attackRange, Singleton<GridManager>.Instance.gridHeight - 1);
 
                 for (int y = yl; y <= yu; y++)
                 {

@@ -395,14 +395,12 @@ public class UIBuildingCreate : MonoBehaviour
             // Test if the building can be placed here.
             GridManager gridManager = Singleton<GridManager>.Instance;
             GridManager.GridCoord gridLocation = selectedBuilding.Location;
-            int size = (int)(selectedBuilding).size;
-            bool buildingStateChanged;
-
-            buildingStateChanged = buildingDeployable;
-            buildingDeployable = gridManager.CanDeployObjectAt(gridLocation.gx, gridLocation.gy, size, size, (selectedBuilding).gameObject);
+            int size = (int)selectedBuilding.size;
+            bool wasDeployable = buildingDeployable;
+            buildingDeployable = gridManager.CanDeployObjectAt(gridLocation.gx, gridLocation.gy, size, size, selectedBuilding.gameObject);
 
             // If the state has changed.
-            if (buildingStateChanged != buildingDeployable)
+            if (wasDeployable != buildingDeployable)
             {
                 if (buildingDeployable)
                 {

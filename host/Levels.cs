@@ -168,7 +168,7 @@ public static class Levels
 	}
 
 	// Unit prefabs, index type * 5 + level: Actor, its controller, a Seeker and an animated sprite with the clips Actor plays.
-	static GameObject[] Units(string race, Type types)
+	static GameObject[] Units(string race, Type actorTypes)
 	{
 		var units = new List<GameObject>();
 		tk2dSpriteAnimation library = new tk2dSpriteAnimation { name = race + "Units" };
@@ -184,7 +184,7 @@ public static class Levels
 				eventInt = f == 3 ? 1 : 0,
 			}).ToArray(),
 		}).ToArray();
-		string[] names = Enum.GetNames(types);
+		string[] names = Enum.GetNames(actorTypes);
 		for (int type = 0; type < (int)ActorManager.Archetype.Count; type++)
 			for (int level = 0; level < (int)ActorManager.ActorLevel.Count; level++)
 			{

@@ -153,7 +153,7 @@ public static class PlayGameServices
 	}
 
 	static readonly Dictionary<string, Dictionary<string, Achievement>> players = new Dictionary<string, Dictionary<string, Achievement>>();
-	static readonly string[] console = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "PlayGamesAchievements.txt"));
+	static readonly string[] achievementIds = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "PlayGamesAchievements.txt"));
 	static string playerId;
 
 	public static void authenticate()
@@ -210,7 +210,7 @@ public static class PlayGameServices
 	{
 		List<GPGAchievementMetadata> list = new List<GPGAchievementMetadata>();
 		if (playerId == null) return list;
-		foreach (string id in console) Find(id);
+		foreach (string id in achievementIds) Find(id);
 		foreach (KeyValuePair<string, Achievement> pair in players[playerId])
 		{
 			Achievement a = pair.Value;

@@ -103,11 +103,11 @@ namespace UnityEngine
 			Collect(this, includeInactive, found);
 			return found.ToArray();
 		}
-		static void Collect<T>(GameObject g, bool all, List<T> found)
+		static void Collect<T>(GameObject g, bool includeInactive, List<T> found)
 		{
-			if (!all && !g.ActiveChain) return;
+			if (!includeInactive && !g.ActiveChain) return;
 			foreach (var c in g.comps) if (c is T t) found.Add(t);
-			foreach (var ch in g.transform.children) Collect(ch.go, all, found);
+			foreach (var ch in g.transform.children) Collect(ch.go, includeInactive, found);
 		}
 
 		public void SendMessage(string methodName) => SendMessage(methodName, null);

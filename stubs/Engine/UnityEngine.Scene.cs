@@ -50,7 +50,7 @@ namespace UnityEngine
 	internal static class Scene
 	{
 		internal class Invocation { internal MonoBehaviour target; internal string method; internal double due; internal float rate; internal int frame; }
-		internal sealed class Msg { internal MethodInfo m; internal int args; }
+		internal sealed class Msg { internal MethodInfo m; internal int parameterCount; }
 
 		internal static readonly List<GameObject> objects = new List<GameObject>();
 		internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -171,7 +171,7 @@ namespace UnityEngine
 			for (var k = type; k != null && m == null; k = k.BaseType)
 				m = k.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
 					.FirstOrDefault(x => x.Name == name && !x.IsGenericMethodDefinition);
-			return methods[(type, name)] = m == null ? null : new Msg { m = m, args = m.GetParameters().Length };
+			return methods[(type, name)] = m == null ? null : new Msg { m = m, parameterCount = m.GetParameters().Length };
 		}
 		static void Send(MonoBehaviour mb, string message, params object[] args)
 		{
@@ -183,7 +183,7 @@ namespace UnityEngine
 		{
 			try
 			{
-				var result = msg.m.Invoke(mb, msg.args == 0 ? null : args);
+				var result = msg.m.Invoke(mb, msg.parameterCount == 0 ? null : args);
 				if (runCoroutine && result is IEnumerator e) StartCoroutine(mb, e);
 				return result;
 			}

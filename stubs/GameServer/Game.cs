@@ -14,11 +14,11 @@ sealed class TrainQueue { public int start; public List<int[]> items = new(); } 
 
 sealed class Account
 {
-	public int id, race, metal, food, ore, prestige, shield, attackTime, scoutTime, tutorial, engineers, upgUnit = -1, upgEnd, lastTarget, cCycle = -1;
+	public int id, race, metal, food, ore, prestige, shield, attackTime, scoutTime, tutorial, engineers, researchUnit = -1, researchEnd, lastTarget, conflictCycle = -1;
 	public string name, uniq, google;
 	public bool[] boosts = new bool[6];
 	public List<Bld> bases = new();
-	public int[] units = new int[8], unitLevels = new int[8], contrib = new int[5], gPeriod = { -1, -1 }, gProg = new int[2], gRew = new int[2];
+	public int[] units = new int[8], unitLevels = new int[8], contrib = new int[5], goalPeriod = { -1, -1 }, goalProgress = new int[2], goalRewarded = new int[2];
 	public Dictionary<int, TrainQueue> queues = new();
 	public Dictionary<string, int[]> ach = new();                 // name -> [progress, rewarded]
 	public int[,] campaign = new int[31, 3];                      // mission -> [stars, food taken, metal taken]
@@ -26,7 +26,7 @@ sealed class Account
 
 sealed class Attack
 {
-	public int id, attacker, defender, time, metal, food, ready, edge, xf, prestige, metalTaken, foodTaken, success, duration, mission;
+	public int id, attacker, defender, time, metal, food, ready, edge, xFactor, prestige, metalTaken, foodTaken, success, duration, mission;
 	public bool committed, posted;
 	public string attackerName, defenderName;
 	public List<Bld> bases;
@@ -284,17 +284,17 @@ sealed class Game
 			case "unitStartUpgrade":
 			{
 				int type = I(f, "type");
-				if (acc.upgUnit >= 0 || type < 0 || type > 7 || acc.unitLevels[type] >= 5) return false;
+				if (acc.researchUnit >= 0 || type < 0 || type > 7 || acc.unitLevels[type] >= 5) return false;
 				int lvl = acc.unitLevels[type], time = Tab("UnitUpgradeTimes", type, lvl);
 				if (AcademyLevel(acc) < Tab("UnitUpgradeAcademyLevel", type, lvl) - 1 || !Pay(acc, 0, Tab("UnitUpgradeCosts", type, lvl), I(f, "ore"))) return false;
-				acc.upgUnit = type;
-				acc.upgEnd = now + time;
+				acc.researchUnit = type;
+				acc.researchEnd = now + time;
 				Settle(acc, now, 0);
 				return true;
 			}
 			case "unitUpgradeSpeedup":
-				if (acc.upgUnit != I(f, "type") || !Spend(acc, OreFor(acc.upgEnd - now))) return false;
-				acc.upgEnd = now;
+				if (acc.researchUnit != I(f, "type") || !Spend(acc, OreFor(acc.researchEnd - now))) return false;
+				acc.researchEnd = now;
 				Settle(acc, now, 0);
 				return true;
 
@@ -365,9 +365,9 @@ sealed class Game
 			{
 				int k = a == "goalClaimDaily" ? 0 : 1;
 				JsonArray row = GoalRow(acc, k);
-				if ((string)row[7] != f.GetValueOrDefault("goalString") || acc.gRew[k] != 0 || now >= (int)row[2]) return false;
-				acc.gProg[k] = Math.Max(acc.gProg[k], (int)row[10]);
-				acc.gRew[k] = 1;
+				if ((string)row[7] != f.GetValueOrDefault("goalString") || acc.goalRewarded[k] != 0 || now >= (int)row[2]) return false;
+				acc.goalProgress[k] = Math.Max(acc.goalProgress[k], (int)row[10]);
+				acc.goalRewarded[k] = 1;
 				acc.ore += (int)row[6];
 				acc.prestige += (int)row[5];
 				return true;
@@ -376,18 +376,18 @@ sealed class Game
 			// conflict
 			case "conflictUpdateContribution":
 			{
-				int k = Cycle(now), fl = I(f, "foodLevel"), ml = I(f, "metalLevel"), ol = I(f, "oreLevel"), useOre = I(f, "useOre");
-				if (ConflictEnd(now) - now < (int)S["ConflictTimes"][1] || fl is < 0 or > 3 || ml is < 0 or > 3 || ol is < 0 or > 3) return false;
-				int fc = (int)S["GCfoodMetalTierCost"][fl], mc = (int)S["GCfoodMetalTierCost"][ml], oc = (int)S["GCOreDonationTierCost"][ol];
-				if (useOre < 0 || useOre + oc > acc.ore || ((acc.food < fc || acc.metal < mc) && useOre == 0)) return false;
+				int k = Cycle(now), foodLevel = I(f, "foodLevel"), metalLevel = I(f, "metalLevel"), oreLevel = I(f, "oreLevel"), useOre = I(f, "useOre");
+				if (ConflictEnd(now) - now < (int)S["ConflictTimes"][1] || foodLevel is < 0 or > 3 || metalLevel is < 0 or > 3 || oreLevel is < 0 or > 3) return false;
+				int foodCost = (int)S["GCfoodMetalTierCost"][foodLevel], metalCost = (int)S["GCfoodMetalTierCost"][metalLevel], oreCost = (int)S["GCOreDonationTierCost"][oreLevel];
+				if (useOre < 0 || useOre + oreCost > acc.ore || ((acc.food < foodCost || acc.metal < metalCost) && useOre == 0)) return false;
 				int[] c = Conflict(k), team = acc.race == 0 ? new[] { 2, 3, 4 } : new[] { 5, 6, 7 };
-				int fd = Math.Min(fc, acc.food), md = Math.Min(mc, acc.metal);
-				acc.food -= fd; acc.metal -= md; acc.ore -= useOre + oc;
-				c[team[0]] += fd; c[team[1]] += md; c[team[2]] += oc;
-				if (fl > 0) acc.contrib[0] = fl;
-				if (ml > 0) acc.contrib[1] = ml;
-				if (ol > 0) acc.contrib[2] = ol;
-				Ev(acc, "oreDonated", oc);
+				int foodGiven = Math.Min(foodCost, acc.food), metalGiven = Math.Min(metalCost, acc.metal);
+				acc.food -= foodGiven; acc.metal -= metalGiven; acc.ore -= useOre + oreCost;
+				c[team[0]] += foodGiven; c[team[1]] += metalGiven; c[team[2]] += oreCost;
+				if (foodLevel > 0) acc.contrib[0] = foodLevel;
+				if (metalLevel > 0) acc.contrib[1] = metalLevel;
+				if (oreLevel > 0) acc.contrib[2] = oreLevel;
+				Ev(acc, "oreDonated", oreCost);
 				return true;
 			}
 
@@ -531,14 +531,14 @@ sealed class Game
 	static JsonArray ReplayRow(Bld x) => new JsonArray(x.type, x.loc, x.level, x.timeToUpgrade, x.destroyed);
 
 	static JsonArray UnitRows(Account a) =>
-		new JsonArray(Enumerable.Range(0, 8).Select(i => (JsonNode)new JsonArray(i, a.units[i], a.upgUnit == i ? 1 : 0, a.upgUnit == i ? a.upgEnd : 0)).ToArray());
+		new JsonArray(Enumerable.Range(0, 8).Select(i => (JsonNode)new JsonArray(i, a.units[i], a.researchUnit == i ? 1 : 0, a.researchUnit == i ? a.researchEnd : 0)).ToArray());
 
 	JsonArray GoalRow(Account a, int k)
 	{
-		int len = k == 0 ? 86400 : 604800, p = a.gPeriod[k];
+		int len = k == 0 ? 86400 : 604800, p = a.goalPeriod[k];
 		JsonArray list = S[k == 0 ? "DailyGoals" : "WeeklyGoals"].AsArray();
 		JsonNode g = list[p % list.Count];
-		return new JsonArray(p % list.Count + 1, k, (p + 1) * len, 0, (int)g[1], (int)g[2], (int)g[3], (string)g[0], a.gProg[k], a.gRew[k], (int)g[4]);
+		return new JsonArray(p % list.Count + 1, k, (p + 1) * len, 0, (int)g[1], (int)g[2], (int)g[3], (string)g[0], a.goalProgress[k], a.goalRewarded[k], (int)g[4]);
 	}
 
 	void Ev(Account a, string ev, int n, bool max = false)
@@ -547,7 +547,7 @@ sealed class Game
 		{
 			if (a.ach.TryGetValue((string)key, out int[] p) && p[1] < 3) p[0] = max ? Math.Max(p[0], n) : p[0] + n;
 			for (int k = 0; k < 2; k++)
-				if (a.gRew[k] == 0 && (string)GoalRow(a, k)[7] == (string)key) a.gProg[k] = Math.Max(0, a.gProg[k] + n);
+				if (a.goalRewarded[k] == 0 && (string)GoalRow(a, k)[7] == (string)key) a.goalProgress[k] = Math.Max(0, a.goalProgress[k] + n);
 		}
 	}
 
@@ -558,14 +558,14 @@ sealed class Game
 		for (int k = 0; k < 2; k++)
 		{
 			int p = now / (k == 0 ? 86400 : 604800);
-			if (a.gPeriod[k] != p) { a.gPeriod[k] = p; a.gProg[k] = 0; a.gRew[k] = 0; }
+			if (a.goalPeriod[k] != p) { a.goalPeriod[k] = p; a.goalProgress[k] = 0; a.goalRewarded[k] = 0; }
 		}
 		foreach (Bld b in a.bases.ToList())
 			if (b.timeToUpgrade > 0 && b.timeToUpgrade <= now + slack) Complete(a, b, now);
-		if (a.upgUnit >= 0 && a.upgEnd <= now + slack)
+		if (a.researchUnit >= 0 && a.researchEnd <= now + slack)
 		{
-			a.unitLevels[a.upgUnit]++;
-			a.upgUnit = -1;
+			a.unitLevels[a.researchUnit]++;
+			a.researchUnit = -1;
 			Ev(a, "unitResearched", 1);
 		}
 		foreach (var kv in a.queues) Train(a, kv.Key, kv.Value, now + slack);
@@ -573,10 +573,10 @@ sealed class Game
 		for (int i = 0; i < 8; i++)
 			if (a.unitLevels[i] == 0 && academy >= 0 && Tab("UnitUpgradeTimes", i, 0) == 0 && academy >= Tab("UnitUpgradeAcademyLevel", i, 0) - 1) a.unitLevels[i] = 1;
 		int cycle = Cycle(now);
-		if (a.cCycle != cycle)
+		if (a.conflictCycle != cycle)
 		{
-			if (a.cCycle >= 0) a.contrib = new[] { 0, 0, 0, a.contrib[2], 0 };
-			a.cCycle = cycle;
+			if (a.conflictCycle >= 0) a.contrib = new[] { 0, 0, 0, a.contrib[2], 0 };
+			a.conflictCycle = cycle;
 		}
 	}
 
@@ -710,7 +710,7 @@ sealed class Game
 	bool AttackStart(Account acc, int defender, int ore, int now, JsonObject o)
 	{
 		if (acc.units.Sum() == 0) { o["0"] = 0; return true; }
-		var at = new Attack { attacker = acc.id, attackerName = acc.name, time = now, edge = acc.boosts[4] ? 1 : 0, xf = acc.boosts[5] ? 1 : 0 };
+		var at = new Attack { attacker = acc.id, attackerName = acc.name, time = now, edge = acc.boosts[4] ? 1 : 0, xFactor = acc.boosts[5] ? 1 : 0 };
 		int[] loot = { (int)S["BotLoot"][0], (int)S["BotLoot"][1] };
 		Account target = null;
 		if (defender < 0 && acc.tutorial < 10) at.defender = -1;
@@ -801,7 +801,7 @@ sealed class Game
 	}
 
 	static JsonArray Row(Attack at) => new JsonArray(at.id, at.attacker, at.defender, at.prestige, at.time, at.metal, at.food,
-		at.metalTaken, at.foodTaken, at.success, at.duration, at.ready, at.edge, at.xf, 0);
+		at.metalTaken, at.foodTaken, at.success, at.duration, at.ready, at.edge, at.xFactor, 0);
 
 	static JsonArray LogRow(Attack at, string opponent)
 	{

@@ -91,9 +91,9 @@ public class BuildingBarracks : Building
 			Vector3 position = base.transform.position;
 			position.y += GetGroundSpriteHeight();
 			position.z = 9f;
-			GameObject gameObject = Object.Instantiate(unitTrainingProgressBar, position, Quaternion.identity) as GameObject;
-			gameObject.transform.parent = base.transform;
-			uiUnitTrainingProgressBar = gameObject.GetComponent<UIUnitTrainingProgressBar>();
+			GameObject progressBarObject = Object.Instantiate(unitTrainingProgressBar, position, Quaternion.identity) as GameObject;
+			progressBarObject.transform.parent = base.transform;
+			uiUnitTrainingProgressBar = progressBarObject.GetComponent<UIUnitTrainingProgressBar>();
 			if (newBuilding || isDestroyed)
 			{
 				uiUnitTrainingProgressBar.gameObject.SetActive(false);

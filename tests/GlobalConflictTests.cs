@@ -87,6 +87,9 @@ public class GlobalConflictTests
 		play.Until(() => !Play.Game.isPreparationPhase, 30f);
 		Assert.Equal(1.05f, Play.Game.GetResourceGlobalConflictBoostModifier(ResourceType.Food), 3);
 		Assert.Equal(1f, Play.Game.GetResourceGlobalConflictBoostModifier(ResourceType.Metal));
+		Me.allegiance = Allegiance.Alien;   // an alien side ahead on food gets the same 5% a tier
+		Me.conflictData.humanFood = 0;
+		Assert.Equal(1.05f, Play.Game.GetResourceGlobalConflictBoostModifier(ResourceType.Food), 3);
 
 		Server.Test("advance", (Me.conflictData.endTime - 10 - Play.Game.GetCurrentTime()).ToString());
 		play = play.Again();

@@ -376,7 +376,7 @@ public class GameSystems : Singleton<GameSystems>
                 {
                     if(alienResource >= humanResource)
                     {
-                        modifier = 1.0f + ((float)boostLevel * 0.50f);
+                        modifier = 1.0f + ((float)boostLevel * 0.05f);
                     }
                 }
                 else
